@@ -1,0 +1,58 @@
+/*
+ * Gathers the outlines placed on one floor of a level, totals their area in square metres and
+ * builds the group's display name.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Autodesk.Revit.DB;
+
+namespace App.Dialogs;
+
+/// <summary>Groupe de contours posés sur un sol d’un niveau.</summary>
+internal sealed class ZoneGroup
+{
+    public Floor Floor;
+    public long FloorId;
+    public int Level;
+    public string CustomName;
+
+    /// <summary>
+    /// This is true exactly when DisplayName would fall through to a name generated from the
+    /// counts.
+    /// </summary>
+    public bool NeedsGeneratedName => CustomName == null && Boundaries.Count > 1;
+
+    /// <summary>Somme des surfaces des contours en m².</summary>
+    public double TotalArea => Boundaries.Sum(boundary => boundary.AreaSquareMeters);
+
+    public string DisplayName()
+    {
+        if (CustomName != null)
+        {
+            return CustomName;
+        }
+
+        if (Boundaries.Count <= 1)
+        {
+            return Localization.Messages.od();
+        }
+
+        // For example, three outlines with 2, 1 and 0 loops give 3, so the format gets 3 outlines
+        // and 3 loops. With no loops at all, only the outline count is shown.
+        int loopCount = Boundaries.Sum(boundary => boundary.Loops.Count);
+        if (loopCount <= 0)
+        {
+            return string.Format(CultureInfo.CurrentCulture, Localization.Messages.oE(), Boundaries.Count);
+        }
+
+        return string.Format(CultureInfo.CurrentCulture, Localization.Messages.oe(), Boundaries.Count, loopCount);
+    }
+
+    public string Code = Localization.Messages.e();
+    public string Category = Localization.Messages.e();
+    public string Remarks = Localization.Messages.e();
+
+    public readonly List<RoomBoundary> Boundaries = new();
+}

@@ -1,0 +1,118 @@
+using App.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Media;
+
+namespace App.Ui
+{
+    static class ControlFactory
+    {
+        public static readonly Brush SecondaryTextBrush = ViewHelper.SecondaryTextBrush;
+
+        public static readonly Brush BorderBrush = ViewHelper.BorderBrush;
+
+        public static readonly Brush SelectedForegroundBrush = ViewHelper.SelectedForegroundBrush;
+
+        public static readonly Brush TextBrush = ViewHelper.TextBrush;
+
+        public static readonly Brush DisabledBrush = ViewHelper.DisabledBrush;
+
+        public static readonly Brush HeaderBrush = ViewHelper.HeaderBrush;
+
+        public static readonly Brush SelectedBackgroundBrush = ViewHelper.SelectedBackgroundBrush;
+
+        public static readonly Brush HoverBrush = ViewHelper.HoverBrush;
+
+        public static TextBlock CreateTextBlock(string text, double width = double.NaN, bool isLabel = false) => new TextBlock
+        {
+            Text = text,
+            Width = width,
+            FontWeight = isLabel ? FontWeights.SemiBold : FontWeights.Normal,
+            Foreground = isLabel ? ViewHelper.LabelBrush : ViewHelper.TextBrush,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 0, 8, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+
+        public static TextBox CreateTextBox(string text, double width = double.NaN) => new TextBox
+        {
+            Text = text ?? StringTable.StringEntry9(),
+            Width = width,
+            MinHeight = 28,
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+
+        public static Button CreateButton(string content, double width = 110, bool isPrimary = false)
+        {
+            var button = new Button
+            {
+                Content = content,
+                Width = width,
+                Height = 30,
+                Margin = new Thickness(0, 0, 8, 0)
+            };
+            if (isPrimary) button.Style = ViewHelper.PrimaryButtonStyle();
+            return button;
+        }
+
+        public static DataGridTextColumn CreateTextColumn(string header, string bindingPath, double width, bool isStar = false) => new DataGridTextColumn
+        {
+            Header = header,
+            Binding = new Binding(bindingPath),
+            Width = isStar ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width)
+        };
+
+        public static DataGrid CreateDataGrid(bool highlightSelected = true)
+        {
+            var grid = new DataGrid
+            {
+                AutoGenerateColumns = false,
+                IsReadOnly = true,
+                CanUserAddRows = false,
+                CanUserDeleteRows = false,
+                SelectionMode = DataGridSelectionMode.Extended,
+                GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+                HorizontalGridLinesBrush = ViewHelper.BorderBrush,
+                HeadersVisibility = DataGridHeadersVisibility.Column,
+                RowHeaderWidth = 0,
+                Background = ViewHelper.SurfaceBrush,
+                RowBackground = ViewHelper.SurfaceBrush,
+                AlternationCount = 2,
+                BorderBrush = ViewHelper.BorderBrush,
+                BorderThickness = new Thickness(1),
+                FontSize = 12,
+                MinRowHeight = 26,
+                EnableRowVirtualization = true,
+                ColumnWidth = new DataGridLength(1, DataGridLengthUnitType.Auto)
+            };
+            if (highlightSelected)
+            {
+                var rowStyle = new Style(typeof(DataGridRow), ViewHelper.RowStyle());
+                var trigger = new DataTrigger
+                {
+                    Binding = new Binding(StringTable.StringEntry1011()),
+                    Value = true
+                };
+                trigger.Setters.Add(new Setter(Control.BackgroundProperty, SelectedBackgroundBrush));
+                trigger.Setters.Add(new Setter(Control.ForegroundProperty, SelectedForegroundBrush));
+                rowStyle.Triggers.Add(trigger);
+                grid.RowStyle = rowStyle;
+            }
+            return grid;
+        }
+
+        public static Border CreateBorder(UIElement child, Thickness? padding = null) => ViewHelper.CreateCard(child, padding ?? new Thickness(14));
+
+        public static StackPanel CreateStackPanel(params UIElement[] children)
+        {
+            var panel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Margin = new Thickness(0, 0, 0, 8)
+            };
+            foreach (var child in children) panel.Children.Add(child);
+            return panel;
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using App.Text;
+using BelvaRa.Core;
+
+namespace BelvaRa.UI
+{
+    // ---- row view-models ----------------------------------------------------
+    public abstract class RowBase : INotifyPropertyChanged
+    {
+        private bool _isChecked;
+        public bool IsChecked { get { return _isChecked; } set { if (_isChecked != value) { _isChecked = value; Raise("IsChecked"); } } }
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected void Raise(string p) { var h = PropertyChanged; if (h != null) h(this, new PropertyChangedEventArgs(p)); }
+    }
+
+    public sealed class AreaRow : RowBase
+    {
+        public AreaDiag Diagnostic;
+        public AreaRow(AreaDiag d) { Diagnostic = d; }
+        public string IdText { get { return Diagnostic.IdValue.ToString(); } }
+        public string Scheme { get { return Diagnostic.SchemeName; } }
+        public string Level { get { return Diagnostic.LevelName; } }
+        public string Number { get { return Diagnostic.Number; } }
+        public string Name { get { return Diagnostic.Name; } }
+        public string AreaText { get { return Units.SqM(Diagnostic.AreaSqFt, 2); } }
+        public string Status { get { return Diagnostic.StatusText; } }
+        public string Summary { get { return Diagnostic.Summary; } }
+        public int Rank { get { return Diagnostic.Status == AreaStatus.Broken ? 0 : (Diagnostic.Status == AreaStatus.Warning ? 1 : 2); } }
+        public System.Windows.Media.Brush StatusBrush
+        {
+            get
+            {
+                switch (Diagnostic.Status)
+                {
+                    case AreaStatus.Broken: return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xC0, 0x2A, 0x2A));
+                    case AreaStatus.Warning: return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xB5, 0x76, 0x00));
+                    default: return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1E, 0x7A, 0x36));
+                }
+            }
+        }
+        public IEnumerable<string> Details
+        {
+            get
+            {
+                if (Diagnostic.Findings.Count == 0) return new string[] { "Room, Solid, geometry complete." };
+                return Diagnostic.Findings.Select(delegate(BelvaRa.Core.Finding f) { return "  • " + f.KindTitle + " — " + f.Message; });
+            }
+        }
+        public void Refresh() { Raise(StringTable.StringEntry337()); Raise(StringTable.StringEntry1882()); Raise(StringTable.StringEntry911()); Raise(StringTable.StringEntry1883()); Raise(StringTable.StringEntry341()); Raise(StringTable.StringEntry1884()); }
+    }
+
+    public sealed class LineRow : RowBase
+    {
+        public LineDiag Diagnostic;
+        public LineRow(LineDiag d) { Diagnostic = d; }
+        public string IdText { get { return Diagnostic.IdValue.ToString(); } }
+        public string Scheme { get { return Diagnostic.SchemeName; } }
+        public string Level { get { return Diagnostic.LevelName; } }
+        public string Kind { get { return Diagnostic.KindTitle; } }
+        public string Message { get { return Diagnostic.Message; } }
+        public string Where { get { return Units.Point(Diagnostic.Location); } }
+    }
+}

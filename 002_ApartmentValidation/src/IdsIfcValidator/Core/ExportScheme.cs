@@ -1,0 +1,6 @@
+namespace IdsIfcValidator.Core {
+    public enum ExportScheme : int {
+        Standard = 0,
+        SingleIfcExportAs = 1,
+    }
+}
