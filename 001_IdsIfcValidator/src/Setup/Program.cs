@@ -29,6 +29,13 @@ namespace IdsIfcValidator.Setup
                 return RunSilent(args);
             }
 
+            return RunWindow();
+        }
+
+        // WPF is touched only here, so /silent runs where WPF does not load.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int RunWindow()
+        {
             return new Application
             {
                 ShutdownMode = ShutdownMode.OnMainWindowClose

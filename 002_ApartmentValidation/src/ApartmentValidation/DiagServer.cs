@@ -62,7 +62,7 @@ namespace ApartmentValidation
             // Repeated calls while running return here, so only one listener and one loop thread
             // ever exist.
             if (_running) return;
-            _token = (Environment.GetEnvironmentVariable(Messages.DiagTokenVariable) ?? Messages.Empty).Trim();
+            _token = (Environment.GetEnvironmentVariable(Messages.DiagTokenVariable) ?? Messages.Empty()).Trim();
             // A token shorter than 8 characters after trimming counts as absent, and nothing is
             // opened.
             if (_token.Length < 8) return; // disabled: a non-authenticated port must never start
@@ -211,11 +211,11 @@ namespace ApartmentValidation
         {
             if (!headers.TryGetValue(Messages.HeaderContentLength, out string cl) || !int.TryParse(cl, out int len) || len <= 0)
             {
-                return Messages.Empty;
+                return Messages.Empty();
             }
 
             // An oversized body is left unread in the stream, and the route gets an empty body.
-            if (len > MaxBodyBytes) return Messages.Empty;
+            if (len > MaxBodyBytes) return Messages.Empty();
 
             byte[] buffer = new byte[len];
             int read = 0;
@@ -231,7 +231,7 @@ namespace ApartmentValidation
 
         private static void WriteResponse(Stream stream, int code, string body)
         {
-            byte[] bodyBytes = Encoding.UTF8.GetBytes(body ?? Messages.Empty);
+            byte[] bodyBytes = Encoding.UTF8.GetBytes(body ?? Messages.Empty());
             // Content-Length is the UTF-8 byte count, not the char count; "é" counts as 2.
             byte[] header = Encoding.ASCII.GetBytes(
                 Messages.HttpLinePrefix + code + (code == 200 ? Messages.HttpStatusOk : Messages.HttpStatusBadRequest) +
@@ -247,7 +247,7 @@ namespace ApartmentValidation
         /// </summary>
         private static string Route(string path, string body)
         {
-            string query = Messages.Empty;
+            string query = Messages.Empty();
             int q = path.IndexOf('?');
             // The query string is split off before matching; only the log route uses it.
             if (q >= 0)

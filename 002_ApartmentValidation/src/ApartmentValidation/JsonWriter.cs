@@ -42,7 +42,7 @@ namespace ApartmentValidation
             Separate();
             // Invariant culture keeps '.' as the decimal separator whatever the user's culture, so
             // 2.5 never becomes 2,5.
-            _sb.Append(Quote(key)).Append(':').Append(value.ToString(Messages.NumberFormat, CultureInfo.InvariantCulture));
+            _sb.Append(Quote(key)).Append(':').Append(value.ToString(Messages.NumberFormat(), CultureInfo.InvariantCulture));
             return this;
         }
 
@@ -97,20 +97,20 @@ namespace ApartmentValidation
 
         public static string FormatNumber(double value)
         {
-            return value.ToString(Messages.NumberFormat, CultureInfo.InvariantCulture);
+            return value.ToString(Messages.NumberFormat(), CultureInfo.InvariantCulture);
         }
 
         public static string Quote(string s)
         {
             StringBuilder sb = new StringBuilder(Messages.JsonQuote);
             // A null input is quoted as Messages.Empty, not written as JSON null.
-            string src = s ?? Messages.Empty;
+            string src = s ?? Messages.Empty();
             for (int i = 0; i < src.Length; i++)
             {
                 char c = src[i];
                 switch (c)
                 {
-                    case '"': sb.Append(Messages.EscapedQuote); break;
+                    case '"': sb.Append(Messages.EscapedQuote()); break;
                     case '\\': sb.Append(Messages.EscapedBackslash); break;
                     case '\n': sb.Append(Messages.EscapedNewline); break;
                     case '\r': sb.Append(Messages.EscapedReturn); break;

@@ -29,7 +29,7 @@ namespace ApartmentValidation
             /// Sum of the row counts that Extract returns for each exported schedule.
             /// </summary>
             public int SkippedRows;
-            public string Error = Messages.Empty;
+            public string Error = Messages.Empty();
             public List<string> Problems = new List<string>();
         }
 
@@ -112,10 +112,10 @@ namespace ApartmentValidation
                 bool rowEmpty = true;
                 for (int c = 0; c < colCount; c++)
                 {
-                    string text = Messages.Empty;
+                    string text = Messages.Empty();
                     // A cell whose text cannot be read stays empty instead of failing the whole
                     // schedule.
-                    try { text = viewSchedule.GetCellText(SectionType.Body, r, c) ?? Messages.Empty; } catch { }
+                    try { text = viewSchedule.GetCellText(SectionType.Body, r, c) ?? Messages.Empty(); } catch { }
                     if (text.Length > 0) rowEmpty = false;
                     row.Add(Cell.Create(text, r == 0 ? RowKind.Header : RowKind.Leaf, 0));
                 }
@@ -145,8 +145,8 @@ namespace ApartmentValidation
         {
             // A throwing or null Name getter gives Messages.Empty, so building messages never
             // fails on the name.
-            try { return viewSchedule.Name ?? Messages.Empty; }
-            catch { return Messages.Empty; }
+            try { return viewSchedule.Name ?? Messages.Empty(); }
+            catch { return Messages.Empty(); }
         }
     }
 }

@@ -62,9 +62,9 @@ namespace ApartmentValidation
 
             // When ToRuleKey returns null, the upper-cased raw schedule name is used as the key
             // instead.
-            string ruleKey = TextNormalizer.ToRuleKey(idsSchedule.Replace(Messages.RuleKeyStrip, Messages.Empty)) ?? idsSchedule.ToUpperInvariant();
+            string ruleKey = TextNormalizer.ToRuleKey(idsSchedule.Replace(Messages.RuleKeyStrip, Messages.Empty())) ?? idsSchedule.ToUpperInvariant();
             string name = entry.Name.ToUpperInvariant();
-            string category = (entry.Category ?? Messages.Empty).ToUpperInvariant();
+            string category = (entry.Category ?? Messages.Empty()).ToUpperInvariant();
 
             // The flat lookup needs a non-empty category, and a hit there wins over the nested
             // rule-key-then-name lookup below.
