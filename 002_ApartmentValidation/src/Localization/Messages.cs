@@ -1209,6 +1209,10 @@ namespace Localization
         public static string Bi() => nameof(Bi);
         public static string bI() => nameof(bI);
         public static string BN() => nameof(BN);
+        public static string BoundaryCheckFailed() => nameof(BoundaryCheckFailed);
+        public static string BoundaryCheckFeature() => nameof(BoundaryCheckFeature);
+        public static string BoundaryCheckOpening() => nameof(BoundaryCheckOpening);
+        public static string BoundaryCheckTitle() => nameof(BoundaryCheckTitle);
         public static string BQ() => nameof(BQ);
         public static string BR() => nameof(BR);
         public static string br() => nameof(br);

@@ -4,6 +4,39 @@ namespace App.Text
 {
     internal static class StringTable
     {
+        public static string BelvaBcfAll() => nameof(BelvaBcfAll);
+        public static string BelvaBcfCancel() => nameof(BelvaBcfCancel);
+        public static string BelvaBcfNone() => nameof(BelvaBcfNone);
+        public static string BelvaBcfOk() => nameof(BelvaBcfOk);
+        public static string BelvaBcfTitle() => nameof(BelvaBcfTitle);
+        public static string BelvaBcfTopic() => nameof(BelvaBcfTopic);
+        public static string BelvaColDefect() => nameof(BelvaColDefect);
+        public static string BelvaColId() => nameof(BelvaColId);
+        public static string BelvaColLevel() => nameof(BelvaColLevel);
+        public static string BelvaColMessage() => nameof(BelvaColMessage);
+        public static string BelvaColName() => nameof(BelvaColName);
+        public static string BelvaColNumber() => nameof(BelvaColNumber);
+        public static string BelvaColObject() => nameof(BelvaColObject);
+        public static string BelvaColScheme() => nameof(BelvaColScheme);
+        public static string BelvaColStatus() => nameof(BelvaColStatus);
+        public static string BelvaColValueMm() => nameof(BelvaColValueMm);
+        public static string BelvaColWhere() => nameof(BelvaColWhere);
+        public static string BelvaFixDone() => nameof(BelvaFixDone);
+        public static string BelvaFixHeadline() => nameof(BelvaFixHeadline);
+        public static string BelvaFixHeadlineDry() => nameof(BelvaFixHeadlineDry);
+        public static string BelvaFixPlanning() => nameof(BelvaFixPlanning);
+        public static string BelvaFixTransaction() => nameof(BelvaFixTransaction);
+        public static string BelvaLogDegenerate() => nameof(BelvaLogDegenerate);
+        public static string BelvaLogGap() => nameof(BelvaLogGap);
+        public static string BelvaLogMoved() => nameof(BelvaLogMoved);
+        public static string BelvaLogOverlap() => nameof(BelvaLogOverlap);
+        public static string BelvaLogPinned() => nameof(BelvaLogPinned);
+        public static string BelvaNewLine() => nameof(BelvaNewLine);
+        public static string BelvaReportArea() => nameof(BelvaReportArea);
+        public static string BelvaReportLine() => nameof(BelvaReportLine);
+        public static string BelvaScanAreas() => nameof(BelvaScanAreas);
+        public static string BelvaScanLines() => nameof(BelvaScanLines);
+        public static string BelvaValueMm() => nameof(BelvaValueMm);
         public static string StringEntry1011() => nameof(StringEntry1011);
         public static string StringEntry109() => nameof(StringEntry109);
         public static string StringEntry1108() => nameof(StringEntry1108);

@@ -240,7 +240,7 @@ namespace App.Ui
             return null;
         }
 
-        static string PluginVersion()
+        internal static string PluginVersion()
         {
             try
             {

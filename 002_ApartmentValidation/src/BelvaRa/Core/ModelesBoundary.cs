@@ -67,6 +67,15 @@ namespace BelvaRa.Core
         public readonly List<Finding> Findings = new List<Finding>();
         public bool SolidOk;
         public bool HolesLost;
+        /// <summary>Boundary loops as read (feet, XY); the first is the outer one.</summary>
+        public readonly List<LoopOutline> Outlines = new List<LoopOutline>();
+        /// <summary>False when the loops do not add up to the area Revit reports.</summary>
+        public bool OutlineTrusted;
+        public double LoopAreaSqFt;      // outer loop minus holes
+        public double OuterAreaSqFt;     // outer loop alone
+        public double IfcAreaSqFt;       // base of the extruded solid (what an IFC export gets)
+        public double IfcFileAreaSqM = -1;   // below 0 = absent
+        public double RusAreaSqM = -1;       // below 0 = absent
 
         public AreaStatus Status
         {
@@ -108,6 +117,15 @@ namespace BelvaRa.Core
                 return string.Join(StringTable.StringEntry445(), parts);
             }
         }
+    }
+
+    /// <summary>One boundary loop of an area as XY points in feet.</summary>
+    public sealed class LoopOutline
+    {
+        public readonly List<double> X = new List<double>();
+        public readonly List<double> Y = new List<double>();
+        public bool IsHole;
+        public bool Lost;                // a hole the area's value does not subtract
     }
 
     /// <summary>Diagnostics for a model line.</summary>

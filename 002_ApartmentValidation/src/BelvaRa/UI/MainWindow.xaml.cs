@@ -29,14 +29,14 @@ namespace BelvaRa.UI
 
         public MainWindow(UIDocument uidoc)
         {
-            ViewHelper.A(this);
+            App.Dialogs.O.a(this);
             InitializeComponent();
-            ContentHost.Content = ViewHelper.A(StringTable.StringEntry611(), StringTable.StringEntry612());
+            ContentHost.Content = App.Dialogs.O.A(StringTable.StringEntry611(), StringTable.StringEntry612());
             _uidoc = uidoc;
             _doc = uidoc.Document;
             _opts = FixOptions.Load();
             LoadSettings();
-            VersionText.Text = StringTable.StringEntry613() + VersionInfo.a();
+            VersionText.Text = StringTable.StringEntry613() + LicenseManager.PluginVersion();
 
             // Сканирование сразу после открытия окна.
             Loaded += (s, e) => Scan();
