@@ -36,7 +36,7 @@ namespace ReportAdapter
                     return Result.Succeeded;
                 }
 
-                Logger2.Write(StringTable.StringEntry4());
+                ApartmentValidation.Logger.AppendLine(StringTable.StringEntry4());
                 _window = new ReportWindow(ViewModelFactory.Create());
                 _window.Closed += (s, a) => _window = null;
 
@@ -48,7 +48,7 @@ namespace ReportAdapter
             }
             catch (Exception ex)
             {
-                Logger2.Write(StringTable.StringEntry5(), ex);
+                ApartmentValidation.Logger.AppendException(StringTable.StringEntry5(), ex);
                 message = ex.Message;
                 return Result.Failed;
             }
@@ -95,7 +95,7 @@ namespace ReportAdapter
         public bool IsChecked { get; set; }
 
         public string Name  => Group.Name;
-        public string KindText => Group.Kind == IssueKind.Self ? StringTable.StringEntry7() : StringTable.StringEntry6();
+        public string KindText => Group.Kind == IssueKind.Clash ? StringTable.StringEntry7() : StringTable.StringEntry6();
         public int Count => Group.Issues.Count;
         public int NoId => Group.Issues.Count(i => !i.BothHaveRevitId);
     }

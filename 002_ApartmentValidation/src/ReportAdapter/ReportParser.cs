@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using App.Text;
 using App.Ui;
+using ApartmentValidation;
 
 namespace ReportAdapter
 {
@@ -58,11 +59,11 @@ namespace ReportAdapter
         {
             var groups = new List<IssueGroup>();
             var map = new Dictionary<string, IssueGroup>();
-            var schemas = ReportJson.GetList(ReportJson.Parse(bim), StringTable.StringEntry254());
+            var schemas = JsonParser.GetList(JsonParser.Parse(bim), StringTable.StringEntry254());
             if (schemas == null) return groups;
             foreach (var schema in schemas)
             {
-                var reqs = ReportJson.GetList(schema, StringTable.StringEntry252());
+                var reqs = JsonParser.GetList(schema, StringTable.StringEntry252());
                 if (reqs == null) continue;
                 string sheet = Meta(schema);
                 foreach (var req in reqs)
@@ -84,7 +85,7 @@ namespace ReportAdapter
         // placeholder when it is missing or blank.
         private static string Meta(object obj)
         {
-            var v = ReportJson.GetValue(obj, StringTable.StringEntry266());
+            var v = JsonParser.GetValue(obj, StringTable.StringEntry266());
             var s = v as string;
             if (s != null) return string.IsNullOrEmpty(s) ? StringTable.StringEntry267() : s;
             var list = v as List<object>;
@@ -103,7 +104,7 @@ namespace ReportAdapter
 
         private static string Meta(object obj, string key)
         {
-            return ReportJson.GetString(obj, key);
+            return JsonParser.GetString(obj, key);
         }
 
         // Scraping fallback for reports without embedded data.
@@ -176,7 +177,8 @@ namespace ReportAdapter
                 Guid = report, Kind = kind, Description = status, Distance = cd,
                 A = BuildElement(elA, modelA, gst, revitIds.Count > 0 ? revitIds[0] : StringTable.StringEntry9()),
                 B = BuildElement(elB, modelB, gend, revitIds.Count > 1 ? revitIds[1] : StringTable.StringEntry9()),
-                ToleranceMeters = ParseTolerance(status, kind)
+                ToleranceMeters = ParseTolerance(status, kind),
+                ImageName = report
             };
         }
 

@@ -4,6 +4,38 @@ namespace App.Text
 {
     internal static class StringTable
     {
+        public static string ReportBrowse() => nameof(ReportBrowse);
+        public static string ReportClose() => nameof(ReportClose);
+        public static string ReportCombinedFileName() => nameof(ReportCombinedFileName);
+        public static string ReportConvert() => nameof(ReportConvert);
+        public static string ReportConverted() => nameof(ReportConverted);
+        public static string ReportCount() => nameof(ReportCount);
+        public static string ReportExportImages() => nameof(ReportExportImages);
+        public static string ReportFileFilter() => nameof(ReportFileFilter);
+        public static string ReportGroupName() => nameof(ReportGroupName);
+        public static string ReportGroups() => nameof(ReportGroups);
+        public static string ReportIdA() => nameof(ReportIdA);
+        public static string ReportIdB() => nameof(ReportIdB);
+        public static string ReportIncludeClashes() => nameof(ReportIncludeClashes);
+        public static string ReportIncludeDuplicates() => nameof(ReportIncludeDuplicates);
+        public static string ReportInputLabel() => nameof(ReportInputLabel);
+        public static string ReportIssues() => nameof(ReportIssues);
+        public static string ReportKind() => nameof(ReportKind);
+        public static string ReportModelA() => nameof(ReportModelA);
+        public static string ReportModelB() => nameof(ReportModelB);
+        public static string ReportModelExtension() => nameof(ReportModelExtension);
+        public static string ReportNameA() => nameof(ReportNameA);
+        public static string ReportNameB() => nameof(ReportNameB);
+        public static string ReportNoId() => nameof(ReportNoId);
+        public static string ReportNumber() => nameof(ReportNumber);
+        public static string ReportOpen() => nameof(ReportOpen);
+        public static string ReportOpened() => nameof(ReportOpened);
+        public static string ReportOutputLabel() => nameof(ReportOutputLabel);
+        public static string ReportSelectAll() => nameof(ReportSelectAll);
+        public static string ReportSelectNone() => nameof(ReportSelectNone);
+        public static string ReportSkipPairsWithoutId() => nameof(ReportSkipPairsWithoutId);
+        public static string ReportSplitByTest() => nameof(ReportSplitByTest);
+        public static string ReportSubtitle() => nameof(ReportSubtitle);
         public static string StringEntry1011() => nameof(StringEntry1011);
         public static string StringEntry109() => nameof(StringEntry109);
         public static string StringEntry1108() => nameof(StringEntry1108);
