@@ -408,7 +408,11 @@ namespace Autodesk.Revit.DB
             foreach (CurveLoop loop in profile)
             {
                 var array = new CurveArray();
-                foreach (Curve curve in loop) array.Append(curve.Clone());
+                foreach (Curve curve in loop)
+                {
+                    array.Append(curve.Clone());
+                    document.Add(new ModelCurve { GeometryCurve = curve.Clone(), OwnerId = sketch.Id, LevelId = levelId }, BuiltInCategory.OST_SketchLines);
+                }
                 sketch.Profile.Append(array);
             }
             floor.SketchId = sketch.Id;
@@ -432,6 +436,10 @@ namespace Autodesk.Revit.DB
     {
         public CurveArrArray Profile { get; set; } = new CurveArrArray();
         public SketchPlane SketchPlane { get; set; }
+
+        /// <summary>The elements the sketch owns (its lines).</summary>
+        public IList<ElementId> GetAllElements()
+            => Document == null ? new List<ElementId>() : Document.Elements.Where(e => e.OwnerId == Id).Select(e => e.Id).ToList();
     }
 
     public class SketchPlane : Element

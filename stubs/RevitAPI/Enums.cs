@@ -5,6 +5,7 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         OST_Walls = -2000011,
+        OST_SketchLines = -2000045,
         OST_Lines = -2000051,
         OST_RoomSeparationLines = -2000066,
         OST_Levels = -2000240,
