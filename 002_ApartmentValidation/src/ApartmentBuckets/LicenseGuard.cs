@@ -70,7 +70,7 @@ namespace ApartmentBuckets
                 // shows the same information as text. That text holds the source name when one is
                 // given, plus the status description, or E() of the current license when no status
                 // was passed.
-                new l(sourceName, status).ShowDialog();
+                new App.Ui.LicenseDialog(sourceName, status).ShowDialog();
             }
             catch (Exception ex)
             {

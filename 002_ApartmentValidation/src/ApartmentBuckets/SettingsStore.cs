@@ -476,7 +476,7 @@ namespace ApartmentBuckets
         /// Evaluated for each new instance, so the fallback scheme is whatever
         /// SchemeDefaults.DefaultScheme() returns when the object is built.
         /// </summary>
-        private ExportScheme exportScheme = SchemeDefaults.DefaultScheme();
+        private ExportScheme exportScheme = App.Ui.SchemeDefaults.DefaultScheme();
         /// <summary>
         /// Kept by Load whenever the stored output name is empty, so this default reappears after
         /// an empty name is saved.

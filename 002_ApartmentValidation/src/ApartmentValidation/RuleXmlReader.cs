@@ -1,7 +1,7 @@
 /*
  * Reads rule specifications from an XML file that uses the namespaces given by
  * Messages.IdsNamespace() and Messages.SchemaNamespace(), turning each specification into a
- * SpecGroup. LoadRules walks every specification element. It collects applicable class names
+ * Filter. LoadRules walks every specification element. It collects applicable class names
  * through ReadEntityNames and property facets through ReadFacet, which in turn uses ReadValue for
  * names and ReadOptions for allowed values. Class names become keys through
  * TextNormalizer.ToRuleKey. IndexByKey then groups the specifications by those keys, so all rules
@@ -11,6 +11,7 @@ using ApartmentBuckets;
 using Localization;
 using System.Xml;
 using System.Xml.Linq;
+using App.Ui;
 
 namespace ApartmentValidation;
 
@@ -20,8 +21,8 @@ internal static class RuleXmlReader {
     private static readonly XNamespace SchemaNs = (XNamespace)Messages.SchemaNamespace();
 
     // Спецификации из файла; без классов или без требований спецификация пропускается.
-    public static List<SpecGroup> LoadRules(string path) {
-        var list = new List<SpecGroup>();
+    public static List<Filter> LoadRules(string path) {
+        var list = new List<Filter>();
         // The DTD is ignored and no resolver is set, so no DTD or external entity is fetched. A
         // missing or malformed file throws to the caller.
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, IgnoreWhitespace = true };
@@ -39,7 +40,7 @@ internal static class RuleXmlReader {
             var applicability = spec.Element(IdsNs + Messages.ApplicabilityTag());
             var requirements = spec.Element(IdsNs + Messages.RequirementsTag());
             var entities = new List<string>();
-            var applicabilityFacets = new List<Facet>();
+            var applicabilityFacets = new List<FilterItem>();
 
             if (applicability != null) {
                 // Only entity and property children are read; other applicability children are
@@ -69,7 +70,7 @@ internal static class RuleXmlReader {
                 }
             }
 
-            var required = new List<Facet>();
+            var required = new List<FilterItem>();
 
             if (requirements != null) {
                 foreach (var g in requirements.Elements(IdsNs + Messages.PropertyTag())) {
@@ -101,19 +102,19 @@ internal static class RuleXmlReader {
             }
 
             foreach (var facet in required) {
-                if (facet.Options.Count > 0) {
+                if (facet.Values.Count > 0) {
                     // Each option is also stored in whitespace-collapsed form, in the same order,
                     // so both lists can be compared by index.
-                    facet.NormalizedOptions = facet.Options.Select(option => TextNormalizer.ToTrimmedText(option)).ToList();
+                    facet.CleanValues = facet.Values.Select(option => TextNormalizer.ToTrimmedText(option)).ToList();
                 }
             }
 
-            list.Add(new SpecGroup {
-                Identifier = fileName,
-                Description = title,
+            list.Add(new Filter {
+                SourceFile = fileName,
+                Name = title,
                 Entities = entities,
-                Attributes = classKeys,
-                Facets = applicabilityFacets,
+                IfcClasses = classKeys,
+                Applicability = applicabilityFacets,
                 Requirements = required
             });
         }
@@ -122,13 +123,13 @@ internal static class RuleXmlReader {
     }
 
     // Индекс: нормализованный ключ класса элемента → спецификации.
-    public static Dictionary<string, List<SpecGroup>> IndexByKey(IEnumerable<SpecGroup> specs) {
-        var index = new Dictionary<string, List<SpecGroup>>(StringComparer.Ordinal);
+    public static Dictionary<string, List<Filter>> IndexByKey(IEnumerable<Filter> specs) {
+        var index = new Dictionary<string, List<Filter>>(StringComparer.Ordinal);
 
         foreach (var spec in specs) {
-            var classKeys = spec.Attributes;
+            var classKeys = spec.IfcClasses;
 
-            // For SpecGroup objects whose Attributes were not filled, keys are rebuilt from
+            // For Filter objects whose IfcClasses were not filled, keys are rebuilt from
             // Entities using the same rule as LoadRules.
             if (classKeys == null || classKeys.Count == 0) {
                 classKeys = new List<string>();
@@ -144,7 +145,7 @@ internal static class RuleXmlReader {
 
             foreach (var ident in classKeys) {
                 if (!index.TryGetValue(ident, out var list)) {
-                    list = new List<SpecGroup>();
+                    list = new List<Filter>();
                     index[ident] = list;
                 }
 
@@ -193,7 +194,7 @@ internal static class RuleXmlReader {
     /// type is stored uppercased in Entity and the cardinality lowercased in Pattern; both are
     /// empty when absent.
     /// </summary>
-    private static Facet ReadFacet(XElement element) {
+    private static FilterItem ReadFacet(XElement element) {
         if (element == null) {
             return null;
         }
@@ -205,14 +206,14 @@ internal static class RuleXmlReader {
             return null;
         }
 
-        var facet = new Facet();
+        var facet = new FilterItem();
 
-        facet.Name = propertySet;
-        facet.Value = property;
+        facet.PropertySet = propertySet;
+        facet.Name = property;
 
-        facet.Entity = ((string)element.Attribute((XName)Messages.DataTypeAttribute()) ?? Messages.Empty()).ToUpperInvariant();
-        facet.Pattern = ((string)element.Attribute((XName)Messages.CardinalityAttribute()) ?? Messages.Empty()).ToLowerInvariant();
-        facet.Options = ReadOptions(element);
+        facet.DataType = ((string)element.Attribute((XName)Messages.DataTypeAttribute()) ?? Messages.Empty()).ToUpperInvariant();
+        facet.Cardinality = ((string)element.Attribute((XName)Messages.CardinalityAttribute()) ?? Messages.Empty()).ToLowerInvariant();
+        facet.Values = ReadOptions(element);
 
         return facet;
     }

@@ -8,28 +8,28 @@ namespace App.Ui
 {
     static class ControlFactory
     {
-        public static readonly Brush SecondaryTextBrush = ViewHelper.SecondaryTextBrush;
+        public static readonly Brush SecondaryTextBrush = App.Dialogs.O.bzq;
 
-        public static readonly Brush BorderBrush = ViewHelper.BorderBrush;
+        public static readonly Brush BorderBrush = App.Dialogs.O.bzr;
 
-        public static readonly Brush SelectedForegroundBrush = ViewHelper.SelectedForegroundBrush;
+        public static readonly Brush SelectedForegroundBrush = App.Dialogs.O.bzt;
 
-        public static readonly Brush TextBrush = ViewHelper.TextBrush;
+        public static readonly Brush TextBrush = App.Dialogs.O.bzq;
 
-        public static readonly Brush DisabledBrush = ViewHelper.DisabledBrush;
+        public static readonly Brush DisabledBrush = App.Dialogs.O.bzm;
 
-        public static readonly Brush HeaderBrush = ViewHelper.HeaderBrush;
+        public static readonly Brush HeaderBrush = App.Dialogs.O.bzw;
 
-        public static readonly Brush SelectedBackgroundBrush = ViewHelper.SelectedBackgroundBrush;
+        public static readonly Brush SelectedBackgroundBrush = App.Dialogs.O.bzu;
 
-        public static readonly Brush HoverBrush = ViewHelper.HoverBrush;
+        public static readonly Brush HoverBrush = App.Dialogs.O.bzv;
 
         public static TextBlock CreateTextBlock(string text, double width = double.NaN, bool isLabel = false) => new TextBlock
         {
             Text = text,
             Width = width,
             FontWeight = isLabel ? FontWeights.SemiBold : FontWeights.Normal,
-            Foreground = isLabel ? ViewHelper.LabelBrush : ViewHelper.TextBrush,
+            Foreground = isLabel ? App.Dialogs.O.bzp : App.Dialogs.O.bzq,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0),
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -52,7 +52,7 @@ namespace App.Ui
                 Height = 30,
                 Margin = new Thickness(0, 0, 8, 0)
             };
-            if (isPrimary) button.Style = ViewHelper.PrimaryButtonStyle();
+            if (isPrimary) button.Style = App.Dialogs.O.A();
             return button;
         }
 
@@ -73,13 +73,13 @@ namespace App.Ui
                 CanUserDeleteRows = false,
                 SelectionMode = DataGridSelectionMode.Extended,
                 GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
-                HorizontalGridLinesBrush = ViewHelper.BorderBrush,
+                HorizontalGridLinesBrush = App.Dialogs.O.bzr,
                 HeadersVisibility = DataGridHeadersVisibility.Column,
                 RowHeaderWidth = 0,
-                Background = ViewHelper.SurfaceBrush,
-                RowBackground = ViewHelper.SurfaceBrush,
+                Background = App.Dialogs.O.bzo,
+                RowBackground = App.Dialogs.O.bzo,
                 AlternationCount = 2,
-                BorderBrush = ViewHelper.BorderBrush,
+                BorderBrush = App.Dialogs.O.bzr,
                 BorderThickness = new Thickness(1),
                 FontSize = 12,
                 MinRowHeight = 26,
@@ -88,7 +88,7 @@ namespace App.Ui
             };
             if (highlightSelected)
             {
-                var rowStyle = new Style(typeof(DataGridRow), ViewHelper.RowStyle());
+                var rowStyle = new Style(typeof(DataGridRow), App.Dialogs.O.a());
                 var trigger = new DataTrigger
                 {
                     Binding = new Binding(StringTable.StringEntry1011()),
@@ -102,7 +102,7 @@ namespace App.Ui
             return grid;
         }
 
-        public static Border CreateBorder(UIElement child, Thickness? padding = null) => ViewHelper.CreateCard(child, padding ?? new Thickness(14));
+        public static Border CreateBorder(UIElement child, Thickness? padding = null) => App.Dialogs.O.A(child, padding ?? new Thickness(14));
 
         public static StackPanel CreateStackPanel(params UIElement[] children)
         {

@@ -18,7 +18,7 @@ namespace App.Ui
             }
             catch (Exception e)
             {
-                ExportLog.Write(StringTable.StringEntry1192() + e.Message);
+                ApartmentValidation.Logger.AppendLine(StringTable.StringEntry1192() + e.Message);
                 TaskDialog.Show(StringTable.StringEntry763(),
                     (string.IsNullOrEmpty(feature)
                         ? StringTable.StringEntry1193()

@@ -106,7 +106,7 @@ namespace App.Ui
                     return ExtractJsonString(reader.GetResult(), StringTable.StringEntry1146());
                 }
             }
-            catch (Exception e) { ExportLog.Write(StringTable.StringEntry1147() + e.Message); return null; }
+            catch (Exception e) { ApartmentValidation.Logger.AppendLine(StringTable.StringEntry1147() + e.Message); return null; }
         }
 
         static string ActivationBody(string key)
@@ -114,19 +114,19 @@ namespace App.Ui
             StringBuilder sb = new StringBuilder();
             sb.Append('{');
             sb.Append(StringTable.StringEntry1148()).Append(Esc(key)).Append(StringTable.StringEntry1149());
-            sb.Append(StringTable.StringEntry1150()).Append(Esc(DeviceIdentity.GetDeviceId())).Append(StringTable.StringEntry1149());
+            sb.Append(StringTable.StringEntry1150()).Append(Esc(ApartmentBuckets.MachineFingerprint.GetFingerprint())).Append(StringTable.StringEntry1149());
             sb.Append(StringTable.StringEntry1151()).Append(Esc(GetProductVersion())).Append(StringTable.StringEntry1149());
             sb.Append(StringTable.StringEntry1152()).Append(Esc(PluginVersion())).Append(StringTable.StringEntry201());
             sb.Append('}');
             return sb.ToString();
         }
         static string ValidationBody(string key) =>
-            StringTable.StringEntry1153() + Esc(key) + StringTable.StringEntry1154() + Esc(DeviceIdentity.GetDeviceId()) + StringTable.StringEntry1155();
+            StringTable.StringEntry1153() + Esc(key) + StringTable.StringEntry1154() + Esc(ApartmentBuckets.MachineFingerprint.GetFingerprint()) + StringTable.StringEntry1155();
 
         static void Reply(string json, bool saveCtx)
         {
             Dictionary<string, object> msg = SignedTokenReader.VerifyAndDecode(json, StringTable.StringEntry1140());
-            if (msg == null) { ExportLog.Write(StringTable.StringEntry1156()); return; }
+            if (msg == null) { ApartmentValidation.Logger.AppendLine(StringTable.StringEntry1156()); return; }
             bool open = Truthy(msg, StringTable.StringEntry1141()).GetValueOrDefault();
             string plan = Text(msg, StringTable.StringEntry1157());
             string reason = Text(msg, StringTable.StringEntry1142());
@@ -189,9 +189,26 @@ namespace App.Ui
             }
             catch (Exception e1)
             {
-                ExportLog.Write(StringTable.StringEntry1169() + e1.Message);
+                ApartmentValidation.Logger.AppendLine(StringTable.StringEntry1169() + e1.Message);
                 LicenseInfo x = new LicenseInfo(); x.Status = JobStage.Resumed; Store(x);
             }
+        }
+
+        /// <summary>True when the server's answer was saved less than a day ago.</summary>
+        public static bool HasFreshCache()
+        {
+            try
+            {
+                if (!File.Exists(StateFile())) return false;
+                foreach (string line in File.ReadAllLines(StateFile()))
+                    if (line.StartsWith(StringTable.StringEntry1167(), StringComparison.Ordinal))
+                    {
+                        DateTime? savedAt = Date(line.Substring(12).Trim());
+                        return savedAt.HasValue && (DateTime.UtcNow - savedAt.Value).TotalDays < 1;
+                    }
+            }
+            catch { }
+            return false;
         }
 
         static void SaveCtx(string j)
@@ -203,7 +220,7 @@ namespace App.Ui
                 File.WriteAllText(StateFile(), StringTable.StringEntry1166() + j + Environment.NewLine + StringTable.StringEntry1167() + w0 + Environment.NewLine,
                     new UTF8Encoding(false));
             }
-            catch (Exception e1) { ExportLog.Write(StringTable.StringEntry1171() + e1.Message); }
+            catch (Exception e1) { ApartmentValidation.Logger.AppendLine(StringTable.StringEntry1171() + e1.Message); }
         }
 
         static string GetStoredKey()

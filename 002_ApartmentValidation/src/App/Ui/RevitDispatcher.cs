@@ -48,8 +48,8 @@ namespace App.Ui
                 try { next(app); }
                 catch (Exception ex)
                 {
-                    AddinLog.Write(StringTable.StringEntry293(), ex);
-                    TaskDialog.Show(StringTable.StringEntry283(), StringTable.StringEntry294() + Environment.NewLine + ex.Message + Environment.NewLine + Environment.NewLine + StringTable.StringEntry292() + AddinLog.GetLogPath());
+                    ApartmentValidation.Logger.AppendException(StringTable.StringEntry293(), ex);
+                    TaskDialog.Show(StringTable.StringEntry283(), StringTable.StringEntry294() + Environment.NewLine + ex.Message + Environment.NewLine + Environment.NewLine + StringTable.StringEntry292() + ApartmentValidation.Logger.GetLogPath());
                 }
             }
         }

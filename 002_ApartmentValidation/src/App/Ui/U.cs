@@ -264,11 +264,11 @@ namespace App.Ui
             if (ab.Length == 0) return null;
 
             var abl = ab.ToUpperInvariant().Replace(StringTable.StringEntry417(), StringTable.StringEntry9()).Replace(StringTable.StringEntry676(), StringTable.StringEntry9()).Replace(StringTable.StringEntry74(), StringTable.StringEntry9());
-            if (ReferenceData.IgnoredClasses.Contains(abl)) return null;
+            if (ApartmentBuckets.CategoryMaps.KnownNames.Contains(abl)) return null;
             if (!abl.StartsWith(StringTable.StringEntry1125(), StringComparison.Ordinal)) abl = StringTable.StringEntry1125() + abl;
 
             // Remove trailing type suffixes, keeping more than three characters of the name.
-            foreach (var bam in ReferenceData.TypeSuffixes)
+            foreach (var bam in ApartmentBuckets.CategoryMaps.PrimaryLabels)
             {
                 if (abl.EndsWith(bam, StringComparison.Ordinal) && abl.Length > bam.Length + 3)
                     abl = abl.Substring(0, abl.Length - bam.Length);
@@ -397,6 +397,14 @@ namespace App.Ui
                 return Math.Max(0, (int)Math.Ceiling((this.ExpiresOn.Value - DateTime.UtcNow).TotalDays));
             }
         }
+
+        /// <summary>True when the licence has an end date, so the guard checks the cache or the server.</summary>
+        public bool C() => this.ExpiresOn.HasValue;
+
+        /// <summary>The base licence allows the action.</summary>
+        public bool D() => this.IsLicensed;
+
+        public string E() => this.GetStatusText();
 
         public string GetStatusText()
         {

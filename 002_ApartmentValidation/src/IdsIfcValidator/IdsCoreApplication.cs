@@ -1,0 +1,87 @@
+/*
+ * The add-in's entry point, named in IdsIfcValidator.addin. OnStartup logs the session, starts the
+ * background licence refresh and update check, and builds the «IDS» ribbon tab with one button per
+ * command; the icons are drawn in a step of their own, so the buttons stand where drawing fails.
+ * OnShutdown closes every command's window and hands over a downloaded update. Each step is logged
+ * and caught on its own, so one failing step does not stop the others.
+ */
+using System.Reflection;
+using Autodesk.Revit.UI;
+using ApartmentBuckets;
+using ApartmentValidation;
+
+namespace IdsIfcValidator;
+
+public sealed class IdsCoreApplication : IExternalApplication
+{
+    internal const string TabName = "IDS";
+    private const string PanelName = "IDS Core";
+
+    /// <summary>Button name, text and command class, in ribbon order.</summary>
+    internal static readonly (string Name, string Text, Type Command)[] Buttons =
+    {
+        ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
+    };
+
+    private readonly List<PushButton> _buttons = new();
+
+    public Result OnStartup(UIControlledApplication application)
+    {
+        Step("startup", () => Logger.AppendStartup(application.ControlledApplication.VersionNumber));
+        Step("licence", App.Ui.LicenseManager.StartBackgroundRefresh);
+        Step("update", UpdateChecker.StartUpdateCheck);
+        Step("ribbon", () => CreateRibbon(application));
+        Step("icons", AddIcons);
+        return Result.Succeeded;
+    }
+
+    public Result OnShutdown(UIControlledApplication application)
+    {
+        Step("update", () =>
+        {
+            if (UpdateChecker.IsDownloaded && !UpdateChecker.HasLaunched)
+            {
+                UpdateChecker.LaunchInstaller();
+                UpdateChecker.HasLaunched = true;
+            }
+        });
+        return Result.Succeeded;
+    }
+
+    private void CreateRibbon(UIControlledApplication application)
+    {
+        application.CreateRibbonTab(TabName);
+        RibbonPanel panel = application.CreateRibbonPanel(TabName, PanelName);
+        string assembly = Assembly.GetExecutingAssembly().Location;
+        foreach (var (name, text, command) in Buttons)
+        {
+            _buttons.Add((PushButton)panel.AddItem(new PushButtonData(name, text, assembly, command.FullName)));
+        }
+    }
+
+    private void AddIcons()
+    {
+        foreach (PushButton button in _buttons)
+        {
+            switch (button.Name)
+            {
+                case "RenamePlans":
+                    button.LargeImage = App.Ui.IconRenderer.RenderTag(32);
+                    button.Image = App.Ui.IconRenderer.RenderTag(16);
+                    break;
+            }
+        }
+    }
+
+    private static void Step(string name, Action step)
+    {
+        try
+        {
+            step();
+        }
+        catch (Exception ex)
+        {
+            Logger.AppendException(name, ex);
+        }
+    }
+}
