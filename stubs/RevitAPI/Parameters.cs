@@ -363,11 +363,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class DefinitionBindingMap : BindingMap
-    {
-        internal DefinitionBindingMap(Document document) : base(document) { }
-    }
-
     public class DefinitionBindingMapIterator
     {
         private readonly List<BindingMap.Entry> _entries;

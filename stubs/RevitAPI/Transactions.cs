@@ -1,5 +1,4 @@
-// Stand-in for the Revit API (not Revit): transactions over the in-memory document; a rollback restores the element list and
-// every element's name and parameter values as they were at Start.
+// Stand-in for the Revit API (not Revit): transactions over the in-memory document; a rollback restores what Start captured.
 using System;
 using System.Collections.Generic;
 using System.Linq;

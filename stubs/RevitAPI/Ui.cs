@@ -1,5 +1,4 @@
-// Stand-in for the Revit API (not Revit): the UI side (commands, applications, ribbon, external events, dialogs, selection)
-// and the application services. A host builds a UIApplication over a Document and runs commands and pending events.
+// Stand-in for the Revit API (not Revit): commands, application, ribbon, external events, dialogs, selection, application services.
 using System;
 using System.Collections.Generic;
 using System.IO;
