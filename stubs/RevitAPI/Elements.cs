@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public class ElementId : IEquatable<ElementId>
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
@@ -22,13 +22,10 @@ namespace Autodesk.Revit.DB
         public bool Equals(ElementId other) => !ReferenceEquals(other, null) && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
-        public int CompareTo(ElementId other) => other == null ? 1 : Value.CompareTo(other.Value);
         public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
 
         public static bool operator ==(ElementId a, ElementId b) => ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
-        public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
     }
 
     /// <summary>A location of an element: a point or a curve.</summary>
@@ -43,12 +40,6 @@ namespace Autodesk.Revit.DB
         public double Rotation { get; set; }
     }
 
-    public class LocationCurve : Location
-    {
-        public LocationCurve(Curve curve) { Curve = curve; }
-        public Curve Curve { get; set; }
-    }
-
     public class Element
     {
         private string _name = string.Empty;
@@ -61,7 +52,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The id of the element's type (what GetTypeId returns).</summary>
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
-        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
         public string UniqueId { get; set; }
@@ -80,29 +70,20 @@ namespace Autodesk.Revit.DB
         protected internal virtual BuiltInCategory DefaultCategory => BuiltInCategory.INVALID;
 
         public ElementId GetTypeId() => TypeId;
-        public ElementId ChangeTypeId(ElementId typeId) { TypeId = typeId; return Id; }
 
         public Parameter LookupParameter(string name)
             => Parameters.FirstOrDefault(p => string.Equals(p.Definition?.Name, name, StringComparison.Ordinal));
 
-        public IList<Parameter> GetParameters(string name)
-            => Parameters.Where(p => string.Equals(p.Definition?.Name, name, StringComparison.Ordinal)).ToList();
-
         public Parameter get_Parameter(BuiltInParameter parameterId)
             => Parameters.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
 
-        public Parameter get_Parameter(Guid guid) => Parameters.FirstOrDefault(p => p.IsShared && p.GUID == guid);
-
+        /// <summary>This element's parameter of the same definition (same built-in id, else same name).</summary>
         public Parameter get_Parameter(Definition definition)
-            => Parameters.FirstOrDefault(p => ReferenceEquals(p.Definition, definition)) ?? LookupParameter(definition?.Name);
+            => definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID ? get_Parameter(d.BuiltInParameter) : LookupParameter(definition?.Name);
 
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
 
         public GeometryElement get_Geometry(Options options) => Geometry;
-
-        public IList<ElementId> GetDependentElements(ElementFilter filter)
-            => Document == null ? new List<ElementId>() : Document.Elements
-                .Where(e => e.OwnerId == Id && (filter == null || filter.PassesFilter(e))).Select(e => e.Id).ToList();
 
         /// <summary>The element this one belongs to (a sketch's floor, a boundary line's sketch).</summary>
         public ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
@@ -126,7 +107,6 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element
     {
-        public string FamilyName { get; set; } = string.Empty;
     }
 
     public class ParameterSet : List<Parameter>
@@ -159,10 +139,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
-        public CategoryType CategoryType { get; set; } = CategoryType.Model;
         public bool AllowsBoundParameters { get; set; } = true;
-        public bool IsCuttable { get; set; }
-        public Category Parent { get; set; }
         public bool get_AllowsVisibilityControl(View view) => true;
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => document?.Settings.Categories.get_Item(categoryId);
@@ -171,8 +148,6 @@ namespace Autodesk.Revit.DB
 
         public override string ToString() => Name;
     }
-
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 4, AnalyticalModel = 5 }
 
     /// <summary>The document's categories; one object per built-in category, made when first asked for.</summary>
     public class Categories : IEnumerable<Category>
@@ -215,11 +190,6 @@ namespace Autodesk.Revit.DB
     public class ProjectInfo : Element
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_ProjectInformation;
-        public string Number { get; set; } = string.Empty;
-        public string Address { get; set; } = string.Empty;
-        public string BuildingName { get; set; } = string.Empty;
-        public string ClientName { get; set; } = string.Empty;
-        public string OrganizationName { get; set; } = string.Empty;
     }
 
     /// <summary>The in-memory model: a list of elements with ids. Build one with <see cref="Add{T}"/>.</summary>
@@ -240,8 +210,6 @@ namespace Autodesk.Revit.DB
         public string PathName { get; set; } = string.Empty;
         public bool IsFamilyDocument { get; set; }
         public bool IsWorkshared { get; set; }
-        public bool IsLinked { get; set; }
-        public bool IsModified { get; set; }
         public bool IsReadOnly { get; set; }
         public View ActiveView { get; set; }
         public Settings Settings { get; } = new Settings();
@@ -270,7 +238,6 @@ namespace Autodesk.Revit.DB
             foreach (Parameter parameter in element.Parameters) parameter.Element = element;
             _elements.Add(element);
             ParameterBindings.AddBoundParameters(element);
-            IsModified = true;
             return element;
         }
 
@@ -289,8 +256,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Element GetElement(string uniqueId) => _elements.FirstOrDefault(e => e.UniqueId == uniqueId);
-
-        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
         /// <summary>Removes the element and the elements it owns; returns every id removed.</summary>
         public ICollection<ElementId> Delete(ElementId elementId)
@@ -319,7 +284,6 @@ namespace Autodesk.Revit.DB
             element.Deleted = true;
             removed.Add(element.Id);
             foreach (Element owned in _elements.Where(e => e.OwnerId == element.Id).ToList()) RemoveWithDependents(owned, removed);
-            IsModified = true;
         }
 
         public void Regenerate() { }
@@ -344,34 +308,11 @@ namespace Autodesk.Revit.DB
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Levels;
         /// <summary>Elevation in feet.</summary>
         public double Elevation { get; set; }
-        public double ProjectElevation { get => Elevation; set => Elevation = value; }
-    }
-
-    public class Family : Element
-    {
-        public Category FamilyCategory { get; set; }
-    }
-
-    public class FamilySymbol : ElementType
-    {
-        public Family Family { get; set; }
-        public bool IsActive { get; set; } = true;
-        public void Activate() => IsActive = true;
-    }
-
-    public class FamilyInstance : Element
-    {
-        public FamilySymbol Symbol { get; set; }
-        public Element Host { get; set; }
-        public Element SuperComponent { get; set; }
     }
 
     public class Wall : Element
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Walls;
-        public WallType WallType { get => Document?.GetElement(TypeId) as WallType; set => TypeId = value?.Id ?? ElementId.InvalidElementId; }
-        public double Width { get; set; }
-        public bool Flipped { get; set; }
     }
 
     public class WallType : ElementType
@@ -382,17 +323,10 @@ namespace Autodesk.Revit.DB
         public double Width { get; set; }
     }
 
-    public class FloorType : ElementType
-    {
-        protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
-        public bool IsFoundationSlab { get; set; }
-    }
-
     public class Floor : Element
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Floors;
 
-        public FloorType FloorType { get => Document?.GetElement(TypeId) as FloorType; set => TypeId = value?.Id ?? ElementId.InvalidElementId; }
         /// <summary>The sketch holding the floor's boundary.</summary>
         public ElementId SketchId { get; set; } = ElementId.InvalidElementId;
 
@@ -420,16 +354,13 @@ namespace Autodesk.Revit.DB
             return floor;
         }
 
+        /// <summary>As the plain overload; the structural flag goes into FLOOR_PARAM_IS_STRUCTURAL (slope is not modelled).</summary>
         public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId, bool isStructural, Curve slopeArrow, double slope)
         {
             Floor floor = Create(document, profile, floorTypeId, levelId);
             floor.AddParameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL, isStructural ? 1 : 0);
             return floor;
         }
-
-        public static ElementId GetDefaultFloorType(Document document, bool isFoundation)
-            => new FilteredElementCollector(document).OfClass(typeof(FloorType)).Cast<FloorType>()
-                .FirstOrDefault(t => t.IsFoundationSlab == isFoundation)?.Id ?? ElementId.InvalidElementId;
     }
 
     public class Sketch : Element
@@ -449,23 +380,12 @@ namespace Autodesk.Revit.DB
 
         public static SketchPlane Create(Document document, Plane plane)
             => document.Add(new SketchPlane { Plane = plane });
-
-        public static SketchPlane Create(Document document, ElementId levelId)
-        {
-            var level = document.GetElement(levelId) as Level;
-            return document.Add(new SketchPlane { Plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, level?.Elevation ?? 0)), LevelId = levelId });
-        }
     }
 
-    public class CurveElement : Element
+    public class ModelCurve : Element
     {
         public Curve GeometryCurve { get; set; }
         public SketchPlane SketchPlane { get; set; }
-        public Element LineStyle { get; set; }
-    }
-
-    public class ModelCurve : CurveElement
-    {
     }
 
     public class RevitLinkType : ElementType
@@ -484,7 +404,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; set; } = Transform.Identity;
         public Document GetLinkDocument() => LinkDocument;
         public Transform GetTotalTransform() => Transform;
-        public Transform GetTransform() => Transform;
     }
 
     public class WorksetId : IEquatable<WorksetId>
@@ -507,21 +426,12 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public WorksetKind Kind { get; set; }
         public bool IsOpen { get; set; } = true;
-        public bool IsVisibleByDefault { get; set; } = true;
     }
 
     public class WorksetTable
     {
         public List<Workset> Worksets { get; } = new List<Workset>();
         public Workset GetWorkset(WorksetId id) => Worksets.FirstOrDefault(w => w.Id == id);
-        public WorksetId GetActiveWorksetId() => Worksets.FirstOrDefault()?.Id ?? WorksetId.InvalidWorksetId;
-    }
-
-    public class Reference
-    {
-        public Reference(Element element) { ElementId = element.Id; }
-        public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
     }
 }
 
@@ -554,12 +464,6 @@ namespace Autodesk.Revit.Creation
                 OwnerViewId = areaView.Id,
                 LevelId = areaView.GenLevel?.Id ?? areaView.LevelId,
             }, BuiltInCategory.OST_AreaSchemeLines);
-
-        public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
-            => _document.Add(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane }, BuiltInCategory.OST_Lines);
-
-        public ModelCurve NewRoomBoundaryLines(SketchPlane sketchPlane, Curve geometryCurve, View view)
-            => _document.Add(new ModelCurve { GeometryCurve = geometryCurve, SketchPlane = sketchPlane, OwnerViewId = view.Id }, BuiltInCategory.OST_RoomSeparationLines);
     }
 
     /// <summary>The application's object-making helpers (Application.Create).</summary>
@@ -567,7 +471,5 @@ namespace Autodesk.Revit.Creation
     {
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
-        public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
-        public XYZ NewXYZ(double x, double y, double z) => new XYZ(x, y, z);
     }
 }

@@ -6,14 +6,10 @@ namespace Autodesk.Revit.DB
         INVALID = -1,
         OST_Walls = -2000011,
         OST_SketchLines = -2000045,
-        OST_Lines = -2000051,
-        OST_RoomSeparationLines = -2000066,
         OST_Levels = -2000240,
-        OST_Views = -2000279,
         OST_AreaSchemes = -2000485,
         OST_Schedules = -2000573,
         OST_RvtLinks = -2001352,
-        OST_Sheets = -2003100,
         OST_ProjectInformation = -2003101,
         OST_Windows = -2000014,
         OST_Doors = -2000023,
@@ -74,8 +70,6 @@ namespace Autodesk.Revit.DB
     public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
 
     public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5 }
-
-    public enum ViewType { Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, EngineeringPlan = 115, AreaPlan = 116, Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121, ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemsAnalysisReport = 126, Internal = 214 }
 
     public enum ScheduleFieldType { Instance = 1, ElementType = 2, Count = 3, ViewBased = 4, Formula = 5, Percentage = 6, Room = 7, FromRoom = 8, ToRoom = 9, ProjectInfo = 10, Material = 11, MaterialQuantity = 12, RevitLinkInstance = 13, RevitLinkType = 14, StructuralMaterial = 15, Space = 16, Analytical = 17 }
 

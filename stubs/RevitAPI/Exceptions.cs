@@ -33,16 +33,4 @@ namespace Autodesk.Revit.Exceptions
         public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
     }
-
-    /// <summary>Thrown when the model is changed while no transaction is open.</summary>
-    public class ModificationOutsideTransactionException : InvalidOperationException
-    {
-        public ModificationOutsideTransactionException() : base("Attempt to modify the model outside of transaction.") { }
-    }
-
-    /// <summary>Thrown when a deleted element is used.</summary>
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException() : base("The referenced object is not valid, possibly because it has been deleted from the database.") { }
-    }
 }

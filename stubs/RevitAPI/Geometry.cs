@@ -30,10 +30,7 @@ namespace Autodesk.Revit.DB
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;
         public XYZ CrossProduct(XYZ source) => new XYZ(Y * source.Z - Z * source.Y, Z * source.X - X * source.Z, X * source.Y - Y * source.X);
-        public double TripleProduct(XYZ middle, XYZ right) => DotProduct(middle.CrossProduct(right));
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
         public double DistanceTo(XYZ source) => Subtract(source).GetLength();
 
         public XYZ Normalize()
@@ -45,21 +42,6 @@ namespace Autodesk.Revit.DB
         public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
         public bool IsAlmostEqualTo(XYZ source, double tolerance)
             => Math.Abs(X - source.X) <= tolerance && Math.Abs(Y - source.Y) <= tolerance && Math.Abs(Z - source.Z) <= tolerance;
-
-        public double AngleTo(XYZ source)
-        {
-            double cos = Normalize().DotProduct(source.Normalize());
-            return Math.Acos(Math.Max(-1, Math.Min(1, cos)));
-        }
-
-        /// <summary>Angle from this vector to <paramref name="right"/> about <paramref name="normal"/>, in [0, 2π).</summary>
-        public double AngleOnPlaneTo(XYZ right, XYZ normal)
-        {
-            XYZ n = normal.Normalize();
-            XYZ a = Subtract(n.Multiply(DotProduct(n))), b = right.Subtract(n.Multiply(right.DotProduct(n)));
-            double angle = Math.Atan2(n.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-            return angle < 0 ? angle + 2 * Math.PI : angle;
-        }
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
@@ -75,51 +57,19 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
-        public static UV Zero => new UV(0, 0);
-        public static UV BasisU => new UV(1, 0);
-        public static UV BasisV => new UV(0, 1);
-
-        public UV() { }
         public UV(double u, double v) { U = u; V = v; }
-
         public double U { get; }
         public double V { get; }
-
-        public UV Add(UV source) => new UV(U + source.U, V + source.V);
-        public UV Subtract(UV source) => new UV(U - source.U, V - source.V);
-        public UV Multiply(double value) => new UV(U * value, V * value);
-        public UV Divide(double value) => new UV(U / value, V / value);
-        public UV Negate() => new UV(-U, -V);
-        public double DotProduct(UV source) => U * source.U + V * source.V;
-        public double CrossProduct(UV source) => U * source.V - V * source.U;
-        public double GetLength() => Math.Sqrt(U * U + V * V);
-        public double DistanceTo(UV source) => Subtract(source).GetLength();
-        public UV Normalize() { double l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
-        public bool IsAlmostEqualTo(UV source) => IsAlmostEqualTo(source, 1e-9);
-        public bool IsAlmostEqualTo(UV source, double tolerance) => Math.Abs(U - source.U) <= tolerance && Math.Abs(V - source.V) <= tolerance;
-
-        public static UV operator +(UV a, UV b) => a.Add(b);
-        public static UV operator -(UV a, UV b) => a.Subtract(b);
-        public static UV operator -(UV a) => a.Negate();
-        public static UV operator *(UV a, double value) => a.Multiply(value);
-        public static UV operator *(double value, UV a) => a.Multiply(value);
-        public static UV operator /(UV a, double value) => a.Divide(value);
-
-        public override string ToString()
-            => "(" + U.ToString("0.000000000", CultureInfo.InvariantCulture) + ", " + V.ToString("0.000000000", CultureInfo.InvariantCulture) + ")";
     }
 
     public abstract class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry { get; set; } = true;
         internal abstract GeometryObject Transformed(Transform transform);
     }
 
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; set; }
-        public UV UVPoint { get; set; }
         public double Parameter { get; set; }
         public double Distance { get; set; }
     }
@@ -129,7 +79,6 @@ namespace Autodesk.Revit.DB
         private readonly List<IntersectionResult> _items = new List<IntersectionResult>();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public IntersectionResult get_Item(int index) => _items[index];
         public void Append(IntersectionResult item) => _items.Add(item);
         public IEnumerator<IntersectionResult> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -142,11 +91,8 @@ namespace Autodesk.Revit.DB
 
         public abstract bool IsBound { get; }
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
-        public bool IsCyclic => false;
-        public double Period => 0;
 
-        public abstract double GetEndParameter(int index);
+        internal abstract double GetEndParameter(int index);
 
         /// <summary>The point at a raw parameter.</summary>
         internal abstract XYZ PointAt(double rawParameter);
@@ -166,17 +112,12 @@ namespace Autodesk.Revit.DB
             return Math.Abs(end - start) < 1e-15 ? 0 : (rawParameter - start) / (end - start);
         }
 
-        public double ComputeRawParameter(double normalizedParameter)
-            => GetEndParameter(0) + normalizedParameter * (GetEndParameter(1) - GetEndParameter(0));
-
-        public XYZ Evaluate(double parameter, bool normalized) => PointAt(normalized ? ComputeRawParameter(parameter) : parameter);
-
-        /// <summary>Points along the curve: the two ends for a line, a chain of points for an arc.</summary>
+        /// <summary>Points along the curve (the two ends of a line).</summary>
         public virtual IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
 
         public abstract IntersectionResult Project(XYZ point);
 
-        public double Distance(XYZ point) => Project(point)?.Distance ?? double.MaxValue;
+        internal double Distance(XYZ point) => Project(point).Distance;
 
         public Curve CreateTransformed(Transform transform) => TransformedCurve(transform);
 
@@ -185,8 +126,6 @@ namespace Autodesk.Revit.DB
         public Curve Clone() => TransformedCurve(Transform.Identity);
 
         internal override GeometryObject Transformed(Transform transform) => TransformedCurve(transform);
-
-        public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
 
         /// <summary>Crossing points of the two curves (Overlap with results), identical curves (Equal), one lying on the other
         /// (Subset/Superset) or none (Disjoint).</summary>
@@ -258,15 +197,13 @@ namespace Autodesk.Revit.DB
 
     public class Line : Curve
     {
-        private readonly bool _bound;
         private readonly double _length;
 
-        private Line(XYZ origin, XYZ direction, double length, bool bound)
+        private Line(XYZ origin, XYZ direction, double length)
         {
             Origin = origin;
             Direction = direction;
             _length = length;
-            _bound = bound;
         }
 
         /// <summary>Shortest line Revit accepts (its ShortCurveTolerance, in feet).</summary>
@@ -274,121 +211,34 @@ namespace Autodesk.Revit.DB
 
         public XYZ Origin { get; }
         public XYZ Direction { get; }
-        public override bool IsBound => _bound;
-        public override double Length => _bound ? _length : double.PositiveInfinity;
+        public override bool IsBound => true;
+        public override double Length => _length;
 
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2)
         {
             if (endpoint1 == null || endpoint2 == null) throw new Exceptions.ArgumentNullException("endpoint");
             double length = endpoint1.DistanceTo(endpoint2);
             if (length < ShortCurveTolerance) throw new Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance.");
-            return new Line(endpoint1, (endpoint2 - endpoint1) / length, length, true);
+            return new Line(endpoint1, (endpoint2 - endpoint1) / length, length);
         }
 
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, direction.Normalize(), 0, false);
-
-        public override double GetEndParameter(int index) => index == 0 ? 0 : _length;
+        internal override double GetEndParameter(int index) => index == 0 ? 0 : _length;
         internal override XYZ PointAt(double rawParameter) => Origin + Direction * rawParameter;
 
         public override IntersectionResult Project(XYZ point)
         {
-            double t = (point - Origin).DotProduct(Direction);
-            if (_bound) t = Math.Max(0, Math.Min(_length, t));
+            double t = Math.Max(0, Math.Min(_length, (point - Origin).DotProduct(Direction)));
             XYZ onLine = PointAt(t);
             return new IntersectionResult { XYZPoint = onLine, Parameter = t, Distance = onLine.DistanceTo(point) };
         }
 
         internal override Curve TransformedCurve(Transform transform)
-            => _bound ? new Line(transform.OfPoint(Origin), transform.OfVector(Direction).Normalize(), transform.OfPoint(PointAt(_length)).DistanceTo(transform.OfPoint(Origin)), true)
-                      : new Line(transform.OfPoint(Origin), transform.OfVector(Direction).Normalize(), 0, false);
-
-        public override Curve CreateReversed()
         {
-            if (!_bound) return new Line(Origin, Direction.Negate(), 0, false);
-            return new Line(PointAt(_length), Direction.Negate(), _length, true);
-        }
-    }
-
-    /// <summary>A circular arc: center + radius·(cos θ·XDirection + sin θ·YDirection) for θ in [start, end].</summary>
-    public class Arc : Curve
-    {
-        private readonly double _start, _end;
-
-        private Arc(XYZ center, double radius, double start, double end, XYZ xAxis, XYZ yAxis)
-        {
-            Center = center;
-            Radius = radius;
-            _start = start;
-            _end = end;
-            XDirection = xAxis.Normalize();
-            YDirection = yAxis.Normalize();
-            Normal = XDirection.CrossProduct(YDirection).Normalize();
+            XYZ start = transform.OfPoint(Origin), end = transform.OfPoint(PointAt(_length));
+            return new Line(start, (end - start).Normalize(), start.DistanceTo(end));
         }
 
-        public XYZ Center { get; }
-        public double Radius { get; }
-        public XYZ XDirection { get; }
-        public XYZ YDirection { get; }
-        public XYZ Normal { get; }
-        public override bool IsBound => true;
-        public override double Length => Radius * (_end - _start);
-
-        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
-        {
-            if (radius <= 0 || endAngle <= startAngle) throw new Exceptions.ArgumentException("Bad arc radius or angles.");
-            return new Arc(center, radius, startAngle, endAngle, xAxis, yAxis);
-        }
-
-        public static Arc Create(Plane plane, double radius, double startAngle, double endAngle)
-            => Create(plane.Origin, radius, startAngle, endAngle, plane.XVec, plane.YVec);
-
-        /// <summary>The arc from <paramref name="end0"/> through <paramref name="pointOnArc"/> to <paramref name="end1"/>.</summary>
-        public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
-        {
-            XYZ ab = pointOnArc - end0, ac = end1 - end0, n = ab.CrossProduct(ac);
-            double n2 = n.DotProduct(n);
-            if (n2 < 1e-18) throw new Exceptions.ArgumentsInconsistentException("The points are collinear.");
-            XYZ center = end0 + (n.CrossProduct(ab) * ac.DotProduct(ac) + ac.CrossProduct(n) * ab.DotProduct(ab)) / (2 * n2);
-            XYZ x = (end0 - center).Normalize(), normal = n.Normalize(), y = normal.CrossProduct(x);
-            double radius = center.DistanceTo(end0);
-            double end = x.AngleOnPlaneTo(end1 - center, normal);
-            return new Arc(center, radius, 0, end, x, y);
-        }
-
-        public override double GetEndParameter(int index) => index == 0 ? _start : _end;
-
-        internal override XYZ PointAt(double rawParameter)
-            => Center + XDirection * (Radius * Math.Cos(rawParameter)) + YDirection * (Radius * Math.Sin(rawParameter));
-
-        public override IList<XYZ> Tessellate()
-        {
-            int segments = Math.Max(2, (int)Math.Ceiling((_end - _start) / (Math.PI / 36)));
-            var points = new List<XYZ>();
-            for (int i = 0; i <= segments; i++) points.Add(PointAt(_start + (_end - _start) * i / segments));
-            return points;
-        }
-
-        public override IntersectionResult Project(XYZ point)
-        {
-            double angle = XDirection.AngleOnPlaneTo(point - Center, Normal);
-            if (angle < _start) angle += 2 * Math.PI;
-            if (angle > _end)
-            {
-                double toStart = PointAt(_start).DistanceTo(point), toEnd = PointAt(_end).DistanceTo(point);
-                angle = toStart <= toEnd ? _start : _end;
-            }
-            XYZ onArc = PointAt(angle);
-            return new IntersectionResult { XYZPoint = onArc, Parameter = angle, Distance = onArc.DistanceTo(point) };
-        }
-
-        internal override Curve TransformedCurve(Transform transform)
-        {
-            XYZ x = transform.OfVector(XDirection), y = transform.OfVector(YDirection);
-            return new Arc(transform.OfPoint(Center), Radius * x.GetLength(), _start, _end, x, y);
-        }
-
-        public override Curve CreateReversed()
-            => new Arc(Center, Radius, -_end, -_start, XDirection, YDirection.Negate());
+        public override Curve CreateReversed() => new Line(PointAt(_length), Direction.Negate(), _length);
     }
 
     public class CurveLoop : IEnumerable<Curve>
@@ -405,8 +255,6 @@ namespace Autodesk.Revit.DB
             return loop;
         }
 
-        public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original.Select(c => c.Clone()).ToList());
-
         public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform)
             => Create(loop.Select(c => c.CreateTransformed(transform)).ToList());
 
@@ -419,35 +267,11 @@ namespace Autodesk.Revit.DB
             _curves.Add(curve);
         }
 
-        public int NumberOfCurves() => _curves.Count;
-
         public bool IsOpen() => _curves.Count == 0 || _curves[_curves.Count - 1].GetEndPoint(1).DistanceTo(_curves[0].GetEndPoint(0)) > JoinTolerance;
 
         public double GetExactLength() => _curves.Sum(c => c.Length);
 
-        public bool HasPlane() => !IsOpen() && Normal().GetLength() > 1e-12;
-
-        public Plane GetPlane()
-        {
-            if (!HasPlane()) throw new Exceptions.InvalidOperationException("The loop is not planar.");
-            return Plane.CreateByNormalAndOrigin(Normal().Normalize(), _curves[0].GetEndPoint(0));
-        }
-
         public bool IsCounterclockwise(XYZ normal) => Normal().DotProduct(normal) > 0;
-
-        public void Flip()
-        {
-            var reversed = _curves.Select(c => c.CreateReversed()).Reverse().ToList();
-            _curves.Clear();
-            _curves.AddRange(reversed);
-        }
-
-        public void Transform(Transform transform)
-        {
-            var moved = _curves.Select(c => c.CreateTransformed(transform)).ToList();
-            _curves.Clear();
-            _curves.AddRange(moved);
-        }
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -498,8 +322,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public Curve get_Item(int index) => _items[index];
         public void Append(Curve curve) => _items.Add(curve);
-        public void Insert(Curve curve, int index) => _items.Insert(index, curve);
-        public void Clear() => _items.Clear();
         public IEnumerator<Curve> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -511,7 +333,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public CurveArray get_Item(int index) => _items[index];
         public void Append(CurveArray array) => _items.Add(array);
-        public void Clear() => _items.Clear();
         public IEnumerator<CurveArray> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -536,28 +357,12 @@ namespace Autodesk.Revit.DB
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
 
-        public bool IsIdentity => Origin.IsAlmostEqualTo(XYZ.Zero) && IsTranslation;
-        public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public double Scale => BasisX.GetLength();
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
 
         public static Transform CreateTranslation(XYZ vector)
         {
             Transform t = Identity;
             t.Origin = vector;
-            return t;
-        }
-
-        /// <summary>Rotation by <paramref name="angle"/> radians about <paramref name="axis"/> through the origin.</summary>
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
-
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
-        {
-            XYZ k = axis.Normalize();
-            double cos = Math.Cos(angle), sin = Math.Sin(angle);
-            XYZ Rotate(XYZ v) => v * cos + k.CrossProduct(v) * sin + k * (k.DotProduct(v) * (1 - cos));
-            var t = new Transform { BasisX = Rotate(XYZ.BasisX), BasisY = Rotate(XYZ.BasisY), BasisZ = Rotate(XYZ.BasisZ) };
-            t.Origin = origin - t.OfVector(origin);
             return t;
         }
 
@@ -588,8 +393,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public bool AlmostEqual(Transform other)
-            => Origin.IsAlmostEqualTo(other.Origin) && BasisX.IsAlmostEqualTo(other.BasisX) && BasisY.IsAlmostEqualTo(other.BasisY) && BasisZ.IsAlmostEqualTo(other.BasisZ);
     }
 
     public class BoundingBoxXYZ
@@ -598,34 +401,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
-        public bool get_MinEnabled(int dimension) => Enabled;
-        public bool get_MaxEnabled(int dimension) => Enabled;
-    }
-
-    public class Outline
-    {
-        public Outline(XYZ minimumPoint, XYZ maximumPoint) { MinimumPoint = minimumPoint; MaximumPoint = maximumPoint; }
-        public Outline(Outline outline) : this(outline.MinimumPoint, outline.MaximumPoint) { }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
-
-        public void AddPoint(XYZ point)
-        {
-            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, point.X), Math.Min(MinimumPoint.Y, point.Y), Math.Min(MinimumPoint.Z, point.Z));
-            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, point.X), Math.Max(MaximumPoint.Y, point.Y), Math.Max(MaximumPoint.Z, point.Z));
-        }
-
-        public bool Contains(XYZ point, double tolerance)
-            => point.X >= MinimumPoint.X - tolerance && point.X <= MaximumPoint.X + tolerance
-               && point.Y >= MinimumPoint.Y - tolerance && point.Y <= MaximumPoint.Y + tolerance
-               && point.Z >= MinimumPoint.Z - tolerance && point.Z <= MaximumPoint.Z + tolerance;
-
-        public bool Intersects(Outline other, double tolerance)
-            => MinimumPoint.X <= other.MaximumPoint.X + tolerance && other.MinimumPoint.X <= MaximumPoint.X + tolerance
-               && MinimumPoint.Y <= other.MaximumPoint.Y + tolerance && other.MinimumPoint.Y <= MaximumPoint.Y + tolerance
-               && MinimumPoint.Z <= other.MaximumPoint.Z + tolerance && other.MinimumPoint.Z <= MaximumPoint.Z + tolerance;
     }
 
     public class Plane : GeometryObject
@@ -634,29 +409,12 @@ namespace Autodesk.Revit.DB
         {
             Normal = normal.Normalize();
             Origin = origin;
-            XYZ helper = Math.Abs(Normal.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
-            if (Normal.IsAlmostEqualTo(XYZ.BasisZ)) { XVec = XYZ.BasisX; YVec = XYZ.BasisY; }
-            else
-            {
-                XVec = helper.CrossProduct(Normal).Normalize();
-                YVec = Normal.CrossProduct(XVec);
-            }
         }
 
         public XYZ Normal { get; }
         public XYZ Origin { get; }
-        public XYZ XVec { get; }
-        public XYZ YVec { get; }
 
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane(normal, origin);
-        public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3) => new Plane((point2 - point1).CrossProduct(point3 - point1), point1);
-
-        public void Project(XYZ point, out UV uv, out double distance)
-        {
-            XYZ d = point - Origin;
-            uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
-            distance = Math.Abs(d.DotProduct(Normal));
-        }
 
         internal override GeometryObject Transformed(Transform transform) => new Plane(transform.OfVector(Normal), transform.OfPoint(Origin));
     }
@@ -664,9 +422,7 @@ namespace Autodesk.Revit.DB
     public class Options
     {
         public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public View View { get; set; }
     }
 
     /// <summary>An element's geometry: a list of geometry objects.</summary>
@@ -677,33 +433,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement() { _items = new List<GeometryObject>(); }
         public GeometryElement(IEnumerable<GeometryObject> objects) { _items = objects.ToList(); }
 
-        public IList<GeometryObject> Objects => _items;
-
         public GeometryElement GetTransformed(Transform transform) => new GeometryElement(_items.Select(o => o.Transformed(transform)));
-
-        public BoundingBoxXYZ GetBoundingBox()
-        {
-            var points = _items.SelectMany(GeometryPoints).ToList();
-            if (points.Count == 0) return null;
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
-                Max = new XYZ(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)),
-            };
-        }
-
-        private static IEnumerable<XYZ> GeometryPoints(GeometryObject o)
-        {
-            switch (o)
-            {
-                case Curve c: return c.Tessellate();
-                case Solid s: return s.Faces.SelectMany(f => f.Loops).SelectMany(l => l.Points());
-                case Mesh m: return m.Vertices;
-                case GeometryInstance g: return g.GetInstanceGeometry().SelectMany(GeometryPoints);
-                case GeometryElement e: return e.SelectMany(GeometryPoints);
-                default: return Enumerable.Empty<XYZ>();
-            }
-        }
 
         internal override GeometryObject Transformed(Transform transform) => GetTransformed(transform);
 
@@ -723,9 +453,7 @@ namespace Autodesk.Revit.DB
         public GeometryElement SymbolGeometry { get; set; }
         public Transform Transform { get; set; }
 
-        public GeometryElement GetSymbolGeometry() => SymbolGeometry;
         public GeometryElement GetInstanceGeometry() => SymbolGeometry.GetTransformed(Transform);
-        public GeometryElement GetInstanceGeometry(Transform transform) => SymbolGeometry.GetTransformed(transform.Multiply(Transform));
 
         internal override GeometryObject Transformed(Transform transform) => new GeometryInstance(SymbolGeometry, transform.Multiply(Transform));
     }
@@ -738,18 +466,6 @@ namespace Autodesk.Revit.DB
         public Solid(IEnumerable<Face> faces) { foreach (Face face in faces) Faces.Append(face); }
 
         public FaceArray Faces { get; } = new FaceArray();
-
-        public EdgeArray Edges
-        {
-            get
-            {
-                var edges = new EdgeArray();
-                foreach (Face face in Faces)
-                    foreach (CurveLoop loop in face.Loops)
-                        foreach (Curve curve in loop) edges.Append(new Edge(curve));
-                return edges;
-            }
-        }
 
         /// <summary>The volume: as set, else from the closed planar faces (divergence theorem).</summary>
         public double Volume
@@ -770,16 +486,6 @@ namespace Autodesk.Revit.DB
             set => _volume = value;
         }
 
-        public double SurfaceArea => Faces.Sum(f => f.Area);
-
-        public XYZ ComputeCentroid()
-        {
-            var points = Faces.SelectMany(f => f.Loops).SelectMany(l => l.Points()).ToList();
-            return points.Count == 0 ? XYZ.Zero : new XYZ(points.Average(p => p.X), points.Average(p => p.Y), points.Average(p => p.Z));
-        }
-
-        public BoundingBoxXYZ GetBoundingBox() => new GeometryElement(new[] { this }).GetBoundingBox();
-
         internal override GeometryObject Transformed(Transform transform)
         {
             var solid = new Solid(Faces.Select(f => (Face)f.Transformed(transform)));
@@ -798,13 +504,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The mesh Triangulate returns; when unset, the outer loop is triangulated.</summary>
         public Mesh Mesh { get; set; }
 
-        public virtual double Area => CurveLoop.AreaOf(Loops);
-
-        public IList<CurveLoop> GetEdgesAsCurveLoops() => Loops;
-
-        public XYZ ComputeNormal(UV point) => Loops.Count == 0 ? XYZ.BasisZ : Loops[0].Normal().Normalize();
-
-        public Mesh Triangulate() => Triangulate(0.5);
+        public double Area => CurveLoop.AreaOf(Loops);
 
         /// <summary>Ear-clips the outer loop (holes are not cut out).</summary>
         public Mesh Triangulate(double levelOfDetail)
@@ -843,27 +543,8 @@ namespace Autodesk.Revit.DB
 
         internal override GeometryObject Transformed(Transform transform)
         {
-            var loops = Loops.Select(l => CurveLoop.CreateViaTransform(l, transform));
-            return this is PlanarFace ? new PlanarFace(loops) : new Face(loops);
+            return new Face(Loops.Select(l => CurveLoop.CreateViaTransform(l, transform))) { Mesh = (Mesh)Mesh?.Transformed(transform) };
         }
-    }
-
-    public class PlanarFace : Face
-    {
-        public PlanarFace() { }
-        public PlanarFace(IEnumerable<CurveLoop> loops) : base(loops) { }
-        public XYZ FaceNormal => ComputeNormal(null);
-        public XYZ Origin => Loops.Count == 0 ? XYZ.Zero : Loops[0].First().GetEndPoint(0);
-    }
-
-    public class Edge : GeometryObject
-    {
-        public Edge(Curve curve) { Curve = curve; }
-        public Curve Curve { get; }
-        public double ApproximateLength => Curve.Length;
-        public Curve AsCurve() => Curve;
-        public IList<XYZ> Tessellate() => Curve.Tessellate();
-        internal override GeometryObject Transformed(Transform transform) => new Edge(Curve.CreateTransformed(transform));
     }
 
     public class FaceArray : IEnumerable<Face>
@@ -871,20 +552,8 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _items = new List<Face>();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public Face get_Item(int index) => _items[index];
         public void Append(Face face) => _items.Add(face);
         public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public class EdgeArray : IEnumerable<Edge>
-    {
-        private readonly List<Edge> _items = new List<Edge>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge get_Item(int index) => _items[index];
-        public void Append(Edge edge) => _items.Add(edge);
-        public IEnumerator<Edge> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
@@ -912,6 +581,5 @@ namespace Autodesk.Revit.DB
         private readonly int[] _indices;
         internal MeshTriangle(Mesh mesh, int[] indices) { _mesh = mesh; _indices = indices; }
         public XYZ get_Vertex(int index) => _mesh.Vertices[_indices[index]];
-        public int get_Index(int index) => _indices[index];
     }
 }

@@ -47,8 +47,7 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; set; }
         public bool HasValue { get; set; }
         public bool IsReadOnly { get; set; }
-        public bool UserModifiable { get; set; } = true;
-        public ElementId Id { get; set; } = ElementId.InvalidElementId;
+        public ElementId Id => (Definition as InternalDefinition)?.Id ?? ElementId.InvalidElementId;
         public bool IsShared => (Definition as ExternalDefinition)?.GUID != null || (Definition as InternalDefinition)?.SharedGuid != null;
 
         public Guid GUID
@@ -95,27 +94,6 @@ namespace Autodesk.Revit.DB
         public bool Set(double value) => SetRaw(StorageType.Double, value);
         public bool Set(int value) => SetRaw(StorageType.Integer, value);
         public bool Set(ElementId value) => SetRaw(StorageType.ElementId, value);
-
-        /// <summary>Reads a displayed value back (numbers in the display units of AsValueString).</summary>
-        public bool SetValueString(string text)
-        {
-            if (IsReadOnly || StorageType != StorageType.Double || text == null) return false;
-            string number = new string(text.Trim().TakeWhile(c => char.IsDigit(c) || c == '.' || c == ',' || c == '-').ToArray()).Replace(',', '.');
-            if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)) return false;
-            ForgeTypeId spec = Definition?.GetDataType();
-            if (spec == SpecTypeId.Area) value = UnitUtils.ConvertToInternalUnits(value, UnitTypeId.SquareMeters);
-            else if (spec == SpecTypeId.Length) value = UnitUtils.ConvertToInternalUnits(value, UnitTypeId.Millimeters);
-            else if (spec == SpecTypeId.Volume) value = UnitUtils.ConvertToInternalUnits(value, UnitTypeId.CubicMeters);
-            return Set(value);
-        }
-
-        public bool ClearValue()
-        {
-            if (IsReadOnly) return false;
-            _value = null;
-            HasValue = false;
-            return true;
-        }
 
         private bool SetRaw(StorageType type, object value)
         {
@@ -188,19 +166,13 @@ namespace Autodesk.Revit.DB
     {
         public ExternalDefinition(string name, Guid guid) : base(name) { GUID = guid; }
         public Guid GUID { get; }
-        public string Description { get; set; } = string.Empty;
-        public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
-        public DefinitionGroup OwnerGroup { get; set; }
     }
 
     public class Definitions : IEnumerable<Definition>
     {
         private readonly List<Definition> _items = new List<Definition>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public Definition get_Item(string name) => _items.FirstOrDefault(d => d.Name == name);
-        public bool Contains(Definition definition) => _items.Contains(definition);
         internal void Add(Definition definition) => _items.Add(definition);
         public IEnumerator<Definition> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -217,9 +189,8 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<DefinitionGroup> _items = new List<DefinitionGroup>();
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public DefinitionGroup get_Item(string name) => _items.FirstOrDefault(g => g.Name == name);
-        public DefinitionGroup Create(string name) { var group = new DefinitionGroup(name); _items.Add(group); return group; }
+        internal DefinitionGroup Create(string name) { var group = new DefinitionGroup(name); _items.Add(group); return group; }
         public IEnumerator<DefinitionGroup> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -246,10 +217,6 @@ namespace Autodesk.Revit.DB
                     var definition = new ExternalDefinition(cells[2], guid)
                     {
                         DataType = SpecTypeId.FromFileDataType(cells[3].Trim()),
-                        Visible = cells.Length <= 6 || cells[6].Trim() != "0",
-                        Description = cells.Length > 7 ? cells[7] : string.Empty,
-                        UserModifiable = cells.Length <= 8 || cells[8].Trim() != "0",
-                        OwnerGroup = group,
                     };
                     group.Definitions.Add(definition);
                 }
@@ -287,8 +254,6 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _items.Count == 0;
         public bool Insert(Category category) { if (category == null || Contains(category)) return false; _items.Add(category); return true; }
         public bool Contains(Category category) => category != null && _items.Any(c => c.Id == category.Id);
-        public int Erase(Category category) => _items.RemoveAll(c => c.Id == category.Id);
-        public void Clear() => _items.Clear();
         public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -309,7 +274,6 @@ namespace Autodesk.Revit.DB
         internal BindingMap(Document document) { _document = document; }
 
         public int Size => _entries.Count;
-        public bool IsEmpty => _entries.Count == 0;
 
         public Binding this[Definition key] => Find(key)?.Binding;
         public bool Contains(Definition key) => Find(key) != null;
@@ -342,8 +306,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public bool Remove(Definition key) => _entries.RemoveAll(e => e.Definition.Name == key?.Name) > 0;
-        public void Clear() => _entries.Clear();
 
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(_entries.ToList());
         public IEnumerator GetEnumerator() => _entries.Select(e => e.Binding).GetEnumerator();
@@ -373,7 +335,6 @@ namespace Autodesk.Revit.DB
         public Definition Key => _index >= 0 && _index < _entries.Count ? _entries[_index].Definition : null;
         public object Current => _index >= 0 && _index < _entries.Count ? _entries[_index].Binding : null;
         public bool MoveNext() => ++_index < _entries.Count;
-        public void Reset() => _index = -1;
     }
 
     /// <summary>An identifier of a spec, unit or group (its TypeId text).</summary>
@@ -382,7 +343,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId() : this(string.Empty) { }
         public ForgeTypeId(string typeId) { TypeId = typeId ?? string.Empty; }
         public string TypeId { get; }
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId other) => !ReferenceEquals(other, null) && other.TypeId == TypeId;
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();
@@ -440,11 +400,7 @@ namespace Autodesk.Revit.DB
     public static class GroupTypeId
     {
         public static ForgeTypeId Data { get; } = new ForgeTypeId("autodesk.parameter.group:data-1.0.0");
-        public static ForgeTypeId IdentityData { get; } = new ForgeTypeId("autodesk.parameter.group:identityData-1.0.0");
         public static ForgeTypeId Ifc { get; } = new ForgeTypeId("autodesk.parameter.group:ifc-1.0.0");
-        public static ForgeTypeId Text { get; } = new ForgeTypeId("autodesk.parameter.group:text-1.0.0");
-        public static ForgeTypeId General { get; } = new ForgeTypeId("autodesk.parameter.group:general-1.0.0");
-        public static ForgeTypeId Geometry { get; } = new ForgeTypeId("autodesk.parameter.group:geometry-1.0.0");
     }
 
     public static class UnitTypeId

@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
     public class SpatialElementBoundaryOptions
     {
         public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; } = SpatialElementBoundaryLocation.Finish;
-        public bool StoreFreeBoundaryFaces { get; set; }
     }
 
     public class BoundarySegment
@@ -23,7 +22,6 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The element that forms this part of the boundary (a wall, a boundary line...).</summary>
         public ElementId ElementId { get; }
-        public ElementId LinkElementId { get; set; } = ElementId.InvalidElementId;
         public Curve GetCurve() => _curve;
     }
 
@@ -86,13 +84,11 @@ namespace Autodesk.Revit.DB
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Areas;
         public ElementId AreaSchemeId { get; set; } = ElementId.InvalidElementId;
         public AreaScheme AreaScheme => Document?.GetElement(AreaSchemeId) as AreaScheme;
-        public bool IsGrossInterior => AreaScheme?.IsGrossBuildingArea ?? false;
     }
 
     public class AreaScheme : Element
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_AreaSchemes;
-        public bool IsGrossBuildingArea { get; set; }
     }
 }
 
@@ -101,8 +97,6 @@ namespace Autodesk.Revit.DB.Architecture
     public class Room : SpatialElement
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Rooms;
-        public double Volume { get; set; }
-        public double UnboundedHeight { get; set; }
     }
 }
 
@@ -111,7 +105,6 @@ namespace Autodesk.Revit.DB.Mechanical
     public class Space : SpatialElement
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_MEPSpaces;
-        public double Volume { get; set; }
     }
 }
 

@@ -54,13 +54,9 @@ namespace Autodesk.Revit.DB
 
         public Document Document { get; }
         public string Name { get; private set; }
-        public bool IsValidObject => true;
-
         public string GetName() => Name;
-        public void SetName(string name) => Name = name;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
 
         public TransactionStatus Start(string name)
         {
@@ -102,68 +98,5 @@ namespace Autodesk.Revit.DB
         {
             if (_status == TransactionStatus.Started) RollBack();
         }
-    }
-
-    public class SubTransaction : IDisposable
-    {
-        private DocumentSnapshot _snapshot;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-
-        public SubTransaction(Document document) { Document = document; }
-
-        public Document Document { get; }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
-
-        public TransactionStatus Start()
-        {
-            if (Document.OpenTransaction == null) throw new Exceptions.InvalidOperationException("A sub-transaction needs an open transaction.");
-            _snapshot = new DocumentSnapshot(Document);
-            return _status = TransactionStatus.Started;
-        }
-
-        public TransactionStatus Commit() { _snapshot = null; return _status = TransactionStatus.Committed; }
-
-        public TransactionStatus RollBack()
-        {
-            _snapshot?.Restore();
-            _snapshot = null;
-            return _status = TransactionStatus.RolledBack;
-        }
-
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
-    }
-
-    public class TransactionGroup : IDisposable
-    {
-        private DocumentSnapshot _snapshot;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-
-        public TransactionGroup(Document document) : this(document, null) { }
-        public TransactionGroup(Document document, string name) { Document = document; Name = name; }
-
-        public Document Document { get; }
-        public string Name { get; set; }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
-
-        public TransactionStatus Start()
-        {
-            _snapshot = new DocumentSnapshot(Document);
-            return _status = TransactionStatus.Started;
-        }
-
-        public TransactionStatus Start(string name) { Name = name; return Start(); }
-        public TransactionStatus Commit() { _snapshot = null; return _status = TransactionStatus.Committed; }
-        public TransactionStatus Assimilate() => Commit();
-
-        public TransactionStatus RollBack()
-        {
-            _snapshot?.Restore();
-            _snapshot = null;
-            return _status = TransactionStatus.RolledBack;
-        }
-
-        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 }

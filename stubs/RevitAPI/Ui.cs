@@ -11,16 +11,12 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public string VersionNumber { get; set; } = "2024";
         public string VersionName { get; set; } = "Autodesk Revit 2024";
-        public string VersionBuild { get; set; } = "24.0.0.0";
-        public string Language { get; set; } = "English_USA";
     }
 
     public class Application
     {
         public string VersionNumber { get; set; } = "2024";
         public string VersionName { get; set; } = "Autodesk Revit 2024";
-        public string VersionBuild { get; set; } = "24.0.0.0";
-        public string Username { get; set; } = Environment.UserName;
         /// <summary>Path of the shared parameter file OpenSharedParameterFile reads.</summary>
         public string SharedParametersFilename { get; set; } = string.Empty;
         public double ShortCurveTolerance => Line.ShortCurveTolerance;
@@ -48,8 +44,6 @@ namespace Autodesk.Revit.UI
     [Flags]
     public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
-    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1, TaskDialogIconError = 2, TaskDialogIconInformation = 3, TaskDialogIconShield = 4 }
-
     public interface IExternalCommand
     {
         Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
@@ -71,7 +65,6 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication Application { get; set; }
         public View View { get; set; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
     }
 
     public class UIApplication
@@ -100,20 +93,16 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
         public View ActiveView { get => Document?.ActiveView; set => Document.ActiveView = value; }
-        public View ActiveGraphicalView => ActiveView;
         /// <summary>The ids ShowElements was last asked to show.</summary>
         public ICollection<ElementId> ShownElementIds { get; private set; } = new List<ElementId>();
 
         public void ShowElements(ElementId elementId) => ShowElements(new List<ElementId> { elementId });
-        public void ShowElements(Element element) => ShowElements(element.Id);
 
         public void ShowElements(ICollection<ElementId> elementIds)
         {
             if (elementIds == null || elementIds.Count == 0) throw new Exceptions.ArgumentException("No elements to show.");
             ShownElementIds = elementIds.ToList();
         }
-
-        public void RefreshActiveView() { }
     }
 
     public class TaskDialog
@@ -123,11 +112,6 @@ namespace Autodesk.Revit.UI
         public string Title { get; set; }
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string ExpandedContent { get; set; }
-        public string FooterText { get; set; }
-        public string VerificationText { get; set; }
-        public bool AllowCancellation { get; set; } = true;
-        public TaskDialogIcon MainIcon { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Ok;
         public TaskDialogResult DefaultButton { get; set; }
 
@@ -198,8 +182,6 @@ namespace Autodesk.Revit.UI
         public UIControlledApplication() { }
 
         public ApplicationServices.ControlledApplication ControlledApplication { get; } = new ApplicationServices.ControlledApplication();
-        public IntPtr MainWindowHandle => IntPtr.Zero;
-
         public void CreateRibbonTab(string tabName)
         {
             if (string.IsNullOrEmpty(tabName)) throw new Exceptions.ArgumentException("tabName is empty.");
@@ -235,9 +217,6 @@ namespace Autodesk.Revit.UI
         internal RibbonPanel(string name) { Name = name; }
 
         public string Name { get; set; }
-        public string Title { get => Name; set => Name = value; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
@@ -247,7 +226,6 @@ namespace Autodesk.Revit.UI
             return item;
         }
 
-        public void AddSeparator() { }
         public IList<RibbonItem> GetItems() => _items.ToList();
     }
 
@@ -256,7 +234,6 @@ namespace Autodesk.Revit.UI
         protected RibbonItemData(string name) { Name = name; }
         public string Name { get; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
         internal abstract RibbonItem CreateItem();
     }
 
@@ -266,7 +243,6 @@ namespace Autodesk.Revit.UI
         public string Text { get; set; }
         public object LargeImage { get; set; }
         public object Image { get; set; }
-        public object ToolTipImage { get; set; }
     }
 
     public class PushButtonData : ButtonData
@@ -279,8 +255,6 @@ namespace Autodesk.Revit.UI
 
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
-
         internal override RibbonItem CreateItem() => new PushButton(this);
     }
 
@@ -290,9 +264,7 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
         public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public class PushButton : RibbonItem
@@ -301,17 +273,14 @@ namespace Autodesk.Revit.UI
         {
             ItemText = data.Text;
             ToolTip = data.ToolTip;
-            LongDescription = data.LongDescription;
             AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
             LargeImage = data.LargeImage;
             Image = data.Image;
-            AvailabilityClassName = data.AvailabilityClassName;
         }
 
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
         public object LargeImage { get; set; }
         public object Image { get; set; }
     }

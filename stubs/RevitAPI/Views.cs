@@ -10,15 +10,9 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, RevitLinkGraphicsSettings> _linkOverrides = new Dictionary<ElementId, RevitLinkGraphicsSettings>();
 
-        public ViewType ViewType { get; set; } = ViewType.Undefined;
         public bool IsTemplate { get; set; }
-        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public int Scale { get; set; } = 100;
-        public string Title => Name;
         public bool CropBoxActive { get; set; }
         public BoundingBoxXYZ CropBox { get; set; }
-        public bool CanBePrinted => !IsTemplate;
         /// <summary>Categories hidden in this view.</summary>
         public HashSet<ElementId> HiddenCategories { get; } = new HashSet<ElementId>();
 
@@ -45,17 +39,13 @@ namespace Autodesk.Revit.DB
 
     public class View3D : View
     {
-        public View3D() { ViewType = ViewType.ThreeD; }
         public bool IsSectionBoxActive { get; set; }
         public BoundingBoxXYZ SectionBox { get; set; }
         public BoundingBoxXYZ GetSectionBox() => SectionBox;
-        public void SetSectionBox(BoundingBoxXYZ box) { SectionBox = box; IsSectionBoxActive = box != null; }
     }
 
     public class ViewPlan : View
     {
-        public ViewPlan() { ViewType = ViewType.FloorPlan; }
-
         /// <summary>The plan's level (its LevelId).</summary>
         public Level GenLevel
         {
@@ -66,18 +56,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The area scheme of an area plan (InvalidElementId for other plans).</summary>
         public ElementId AreaSchemeId { get; set; } = ElementId.InvalidElementId;
         public AreaScheme AreaScheme => Document?.GetElement(AreaSchemeId) as AreaScheme;
-
-        public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
-            => document.Add(new ViewPlan { TypeId = viewFamilyTypeId, LevelId = levelId, Name = document.GetElement(levelId)?.Name ?? string.Empty });
-
-        public static ViewPlan CreateAreaPlan(Document document, ElementId areaSchemeId, ElementId levelId)
-            => document.Add(new ViewPlan { ViewType = ViewType.AreaPlan, AreaSchemeId = areaSchemeId, LevelId = levelId, Name = document.GetElement(levelId)?.Name ?? string.Empty });
-    }
-
-    public class ViewSheet : View
-    {
-        public ViewSheet() { ViewType = ViewType.DrawingSheet; }
-        public string SheetNumber { get; set; } = string.Empty;
     }
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>
@@ -126,7 +104,6 @@ namespace Autodesk.Revit.DB
         public bool IsHidden { get; set; }
         internal string Name { get; }
         public string GetName() => Name;
-        public SchedulableField GetSchedulableField() => new SchedulableField(FieldType, ParameterId, Name);
     }
 
     public class ScheduleSortGroupField
@@ -136,8 +113,6 @@ namespace Autodesk.Revit.DB
         public ScheduleSortGroupField(ScheduleFieldId fieldId, ScheduleSortOrder sortOrder) { FieldId = fieldId; SortOrder = sortOrder; }
         public ScheduleFieldId FieldId { get; set; }
         public ScheduleSortOrder SortOrder { get; set; }
-        public bool ShowHeader { get; set; }
-        public bool ShowFooter { get; set; }
     }
 
     public class ScheduleDefinition
@@ -153,7 +128,6 @@ namespace Autodesk.Revit.DB
         public ElementId AreaSchemeId { get; internal set; } = ElementId.InvalidElementId;
         public bool IsItemized { get; set; } = true;
         public bool ShowHeaders { get; set; } = true;
-        public bool ShowGrandTotal { get; set; }
 
         /// <summary>The parameters found on the schedule's elements and bound to its category, one field per name.</summary>
         public IList<SchedulableField> GetSchedulableFields()
@@ -171,8 +145,6 @@ namespace Autodesk.Revit.DB
             return fields;
         }
 
-        public bool IsSchedulableField(SchedulableField field) => GetSchedulableFields().Any(f => f.GetName(_schedule.Document) == field.GetName(_schedule.Document));
-
         public ScheduleField AddField(SchedulableField field)
         {
             var added = new ScheduleField(new ScheduleFieldId(_nextFieldId++), field, field.GetName(_schedule.Document));
@@ -180,19 +152,10 @@ namespace Autodesk.Revit.DB
             return added;
         }
 
-        public ScheduleField AddField(ScheduleFieldType fieldType, ElementId parameterId) => AddField(new SchedulableField(fieldType, parameterId));
-
         public int GetFieldCount() => _fields.Count;
         public ScheduleField GetField(int index) => _fields[index];
-        public ScheduleField GetField(ScheduleFieldId fieldId) => _fields.FirstOrDefault(f => f.FieldId.Equals(fieldId));
-        public ScheduleFieldId GetFieldId(int index) => _fields[index].FieldId;
-        public IList<ScheduleFieldId> GetFieldOrder() => _fields.Select(f => f.FieldId).ToList();
-        public void RemoveField(ScheduleFieldId fieldId) => _fields.RemoveAll(f => f.FieldId.Equals(fieldId));
 
         public void AddSortGroupField(ScheduleSortGroupField field) => _sortFields.Add(field);
-        public int GetSortGroupFieldCount() => _sortFields.Count;
-        public ScheduleSortGroupField GetSortGroupField(int index) => _sortFields[index];
-        public void ClearSortGroupFields() => _sortFields.Clear();
 
         internal IList<ScheduleField> Fields => _fields;
         internal IList<ScheduleSortGroupField> SortFields => _sortFields;
@@ -203,7 +166,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewSchedule()
         {
-            ViewType = ViewType.Schedule;
             Definition = new ScheduleDefinition(this);
         }
 
@@ -275,7 +237,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly TableSectionData _body;
         internal TableData(List<string[]> bodyRows) { _body = new TableSectionData(bodyRows); }
-        public int NumberOfSections => 2;
         public TableSectionData GetSectionData(SectionType sectionType)
             => sectionType == SectionType.Body ? _body : new TableSectionData(new List<string[]>());
     }
@@ -286,10 +247,6 @@ namespace Autodesk.Revit.DB
         internal TableSectionData(List<string[]> rows) { _rows = rows; }
         public int NumberOfRows => _rows.Count;
         public int NumberOfColumns => _rows.Count == 0 ? 0 : _rows.Max(r => r.Length);
-        public int FirstRowNumber => 0;
-        public int LastRowNumber => _rows.Count - 1;
-        public int FirstColumnNumber => 0;
-        public int LastColumnNumber => NumberOfColumns - 1;
 
         public string GetCellText(int row, int column)
         {
