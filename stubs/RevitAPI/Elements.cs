@@ -350,7 +350,7 @@ namespace Autodesk.Revit.DB
                 sketch.Profile.Append(array);
             }
             floor.SketchId = sketch.Id;
-            floor.AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, Math.Abs(CurveLoop.AreaOf(profile)));
+            floor.AddParameter(BuiltInParameter.HOST_AREA_COMPUTED, CurveLoop.AreaOf(profile)).IsReadOnly = true;
             return floor;
         }
 

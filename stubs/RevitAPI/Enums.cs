@@ -43,7 +43,7 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         ALL_MODEL_MARK = -1001203,
-        HOST_AREA_COMPUTED = -1001203 + 2,
+        HOST_AREA_COMPUTED = -1012805,
         LEVEL_PARAM = -1001952,
         FLOOR_PARAM_IS_STRUCTURAL = -1001954,
         ROOM_NUMBER = -1006900,
