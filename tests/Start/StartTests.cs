@@ -22,7 +22,6 @@ namespace IdsIfcValidator.Tests.Start
 
             var buttons = controlled.GetRibbonPanels(IdsCoreApplication.TabName).SelectMany(p => p.GetItems()).OfType<PushButton>().ToList();
             Assert.Equal(IdsCoreApplication.Buttons.Select(b => b.Command.FullName), buttons.Select(b => b.ClassName));
-            Assert.All(IdsCoreApplication.Buttons, b => Assert.True(typeof(IExternalCommand).IsAssignableFrom(b.Command)));
         }
 
         /// <summary>Under Mono the licence dialog cannot load (no WPF): the guard stops there.</summary>

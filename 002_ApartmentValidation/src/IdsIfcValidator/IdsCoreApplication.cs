@@ -21,6 +21,7 @@ public sealed class IdsCoreApplication : IExternalApplication
     internal static readonly (string Name, string Text, Type Command)[] Buttons =
     {
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
+        ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
     };
 
     private readonly List<PushButton> _buttons = new();
@@ -37,6 +38,7 @@ public sealed class IdsCoreApplication : IExternalApplication
 
     public Result OnShutdown(UIControlledApplication application)
     {
+        Step("close", ReportAdapter.AdapterCommand.CloseWindow);
         Step("update", () =>
         {
             if (UpdateChecker.IsDownloaded && !UpdateChecker.HasLaunched)
@@ -68,6 +70,10 @@ public sealed class IdsCoreApplication : IExternalApplication
                 case "RenamePlans":
                     button.LargeImage = App.Ui.IconRenderer.RenderTag(32);
                     button.Image = App.Ui.IconRenderer.RenderTag(16);
+                    break;
+                case "ClashReport":
+                    button.LargeImage = App.Dialogs.IconCatalog.RenderCopy(32);
+                    button.Image = App.Dialogs.IconCatalog.RenderCopy(16);
                     break;
             }
         }
