@@ -6,6 +6,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using App.Text;
 using App.Ui;
+using ApartmentValidation;
 
 namespace IfcParamFiller
 {
@@ -39,7 +40,7 @@ namespace IfcParamFiller
                     window.Activate();
                     return Result.Succeeded;
                 }
-                AddinLog.Write(StringTable.StringEntry286() + (uidoc.Document.Title ?? StringTable.StringEntry287()) + StringTable.StringEntry288() + (uidoc.Document.ActiveView != null ? uidoc.Document.ActiveView.Name : StringTable.StringEntry289()));
+                Logger.AppendLine(StringTable.StringEntry286() + (uidoc.Document.Title ?? StringTable.StringEntry287()) + StringTable.StringEntry288() + (uidoc.Document.ActiveView != null ? uidoc.Document.ActiveView.Name : StringTable.StringEntry289()));
                 var external = RevitDispatcher.Create();
                 window = new FillerWindow(commandData.Application, external);
                 window.Closed += (s, a) => window = null;
@@ -50,9 +51,9 @@ namespace IfcParamFiller
             }
             catch (Exception ex)
             {
-                AddinLog.Write(StringTable.StringEntry290(), ex);
+                Logger.AppendException(StringTable.StringEntry290(), ex);
                 message = ex.Message;
-                TaskDialog.Show(StringTable.StringEntry283(), StringTable.StringEntry291() + Environment.NewLine + ex.Message + Environment.NewLine + Environment.NewLine + StringTable.StringEntry292() + AddinLog.GetLogPath());
+                TaskDialog.Show(StringTable.StringEntry283(), StringTable.StringEntry291() + Environment.NewLine + ex.Message + Environment.NewLine + Environment.NewLine + StringTable.StringEntry292() + Logger.GetLogPath());
                 return Result.Failed;
             }
         }
