@@ -95,6 +95,19 @@ namespace Autodesk.Revit.DB
         public bool Set(int value) => SetRaw(StorageType.Integer, value);
         public bool Set(ElementId value) => SetRaw(StorageType.ElementId, value);
 
+        /// <summary>Reads a displayed number back (leading number, in the display units of AsValueString).</summary>
+        public bool SetValueString(string text)
+        {
+            if (IsReadOnly || StorageType != StorageType.Double || text == null) return false;
+            string number = new string(text.Trim().TakeWhile(c => char.IsDigit(c) || c == '.' || c == ',' || c == '-').ToArray()).Replace(',', '.');
+            if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)) return false;
+            ForgeTypeId spec = Definition?.GetDataType();
+            if (spec == SpecTypeId.Area) value = UnitUtils.ConvertToInternalUnits(value, UnitTypeId.SquareMeters);
+            else if (spec == SpecTypeId.Length) value = UnitUtils.ConvertToInternalUnits(value, UnitTypeId.Millimeters);
+            else if (spec == SpecTypeId.Volume) value = UnitUtils.ConvertToInternalUnits(value, UnitTypeId.CubicMeters);
+            return Set(value);
+        }
+
         private bool SetRaw(StorageType type, object value)
         {
             if (IsReadOnly || StorageType != type) return false;
