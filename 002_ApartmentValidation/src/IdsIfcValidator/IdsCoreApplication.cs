@@ -22,6 +22,7 @@ public sealed class IdsCoreApplication : IExternalApplication
     {
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
         ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
+        ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
 
     private readonly List<PushButton> _buttons = new();
@@ -39,6 +40,7 @@ public sealed class IdsCoreApplication : IExternalApplication
     public Result OnShutdown(UIControlledApplication application)
     {
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);
+        Step("close", IfcParamFiller.FillerCommand.CloseWindow);
         Step("update", () =>
         {
             if (UpdateChecker.IsDownloaded && !UpdateChecker.HasLaunched)
@@ -70,6 +72,10 @@ public sealed class IdsCoreApplication : IExternalApplication
                 case "RenamePlans":
                     button.LargeImage = App.Ui.IconRenderer.RenderTag(32);
                     button.Image = App.Ui.IconRenderer.RenderTag(16);
+                    break;
+                case "FillFromXlsx":
+                    button.LargeImage = App.Ui.IconRenderer.RenderTable(32);
+                    button.Image = App.Ui.IconRenderer.RenderTable(16);
                     break;
                 case "ClashReport":
                     button.LargeImage = App.Dialogs.IconCatalog.RenderCopy(32);
