@@ -902,4 +902,15 @@ namespace ApartmentValidation
             return label;
         }
     }
+
+    /// <summary>
+    /// Grouping modes of BuildGroupsByMode, in the order of the window's mode combo (index 0 to 3).
+    /// </summary>
+    internal enum OpenIfcDocumentType
+    {
+        Workset,
+        Group,
+        SpatialStructure,
+        NonSpatialStructure
+    }
 }

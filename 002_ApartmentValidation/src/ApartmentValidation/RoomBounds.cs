@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 
 using Autodesk.Revit.DB;
-using IdsIfcValidator.RoomClassifier;
 
 namespace ApartmentValidation;
 

@@ -1,7 +1,7 @@
 /*
  * Collects apartment elements from the active Revit document, groups them, and writes a name and a
  * section value into parameters the user chooses. Every model access runs inside a delegate passed
- * to _dataSource.A, which receives the UIApplication. Results come back to the window through
+ * to _dataSource.Enqueue, which receives the UIApplication. Results come back to the window through
  * Dispatcher.Invoke, and SetBusy brackets each round trip so the action buttons stay disabled
  * while it runs. ScanModel runs on load and whenever the active-view box changes; it fills the
  * parameter combos and _collectedIds, while BuildClusters and ExtractGroups fill _rows.
@@ -44,7 +44,7 @@ internal sealed class ValidationWindow : Window
     /// When this is null, ScanModel, BuildClusters, ExtractGroups, ShowSelectedRow and ApplyValues
     /// all return without doing anything.
     /// </summary>
-    private readonly ClassifierDataSource _dataSource;
+    private readonly App.Ui.RevitDispatcher _dataSource;
     /// <summary>
     /// Loaded once at construction. It supplies the saved parameter choices and the mapping file
     /// path, and ApplyValues writes the chosen parameters back into it.
@@ -158,7 +158,7 @@ internal sealed class ValidationWindow : Window
     /// The layout is built before Loaded is hooked, so the first ScanModel finds the combos, grid
     /// and report box already in place.
     /// </summary>
-    public ValidationWindow(ClassifierDataSource dataSource)
+    public ValidationWindow(App.Ui.RevitDispatcher dataSource)
     {
         _dataSource = dataSource;
         base.Title = Localization.Messages.aDr();
@@ -480,7 +480,7 @@ internal sealed class ValidationWindow : Window
             SetBusy(flag: true, Localization.Messages.Oe());
             // The checkbox is read here, before the delegate, so the callback uses a plain bool.
             bool flag = _activeViewCheck.IsChecked.GetValueOrDefault();
-            _dataSource.A(delegate (UIApplication app)
+            _dataSource.Enqueue(delegate (UIApplication app)
             {
                 List<ElementId> list2 = new List<ElementId>();
                 Dictionary<string, int> dictionary = new Dictionary<string, int>();
@@ -549,8 +549,8 @@ internal sealed class ValidationWindow : Window
     /// </summary>
     private void FillParameterCombos(List<string> names, (string, string) fromMapping)
     {
-        FillCombo(_nameParamCombo, names, ChooseDefault(_settings.ValueM(), fromMapping.Item1, names, Localization.Messages.add(), Localization.Messages.adE()));
-        FillCombo(_sectionParamCombo, names, ChooseDefault(_settings.ValueN(), fromMapping.Item2, names, Localization.Messages.ade(), Localization.Messages.adF()));
+        FillCombo(_nameParamCombo, names, ChooseDefault(_settings.ValueM, fromMapping.Item1, names, Localization.Messages.add(), Localization.Messages.adE()));
+        FillCombo(_sectionParamCombo, names, ChooseDefault(_settings.ValueN, fromMapping.Item2, names, Localization.Messages.ade(), Localization.Messages.adF()));
     }
 
     private static void FillCombo(ComboBox combo, List<string> items, string preferred)
@@ -632,10 +632,10 @@ internal sealed class ValidationWindow : Window
     /// </summary>
     private ValueMap LoadMapping()
     {
-        string text = _settings.ValueL();
+        string text = _settings.ValueL;
         if (string.IsNullOrWhiteSpace(text))
         {
-            text = _settings.Label();
+            text = _settings.Label;
         }
         if (string.IsNullOrWhiteSpace(text) || !File.Exists(text))
         {
@@ -673,7 +673,7 @@ internal sealed class ValidationWindow : Window
         }
         bool flag = _activeViewCheck.IsChecked.GetValueOrDefault();
         SetBusy(flag: true, Localization.Messages.adG());
-        _dataSource.A(delegate (UIApplication app)
+        _dataSource.Enqueue(delegate (UIApplication app)
         {
             ElementGrouper.GroupingResult result = null;
             string text = Localization.Messages.e();
@@ -737,7 +737,7 @@ internal sealed class ValidationWindow : Window
         }
         ((ToggleButton)_extractRadio).IsChecked = true;
         // When nothing is selected, SelectedIndex is -1; Max clamps it to the first mode.
-        i mode = (i)Math.Max(0, _modeCombo.SelectedIndex);
+        OpenIfcDocumentType mode = (OpenIfcDocumentType)Math.Max(0, _modeCombo.SelectedIndex);
         string sourceName = _modeCombo.SelectedItem as string ?? Localization.Messages.e();
         // The name is read from the text box here on the UI thread, so the callback only uses the
         // copied string.
@@ -748,7 +748,7 @@ internal sealed class ValidationWindow : Window
         }
         bool flag = _activeViewCheck.IsChecked.GetValueOrDefault();
         SetBusy(flag: true, Localization.Messages.adH());
-        _dataSource.A(delegate (UIApplication app)
+        _dataSource.Enqueue(delegate (UIApplication app)
         {
             ElementGrouper.GroupingResult result = null;
             string text = Localization.Messages.e();
@@ -824,7 +824,7 @@ internal sealed class ValidationWindow : Window
             // The ids are copied into a new list before the delegate, so later changes to the row
             // do not change the request.
             List<ElementId> elementIds = objectRow.GetSource().ElementIds.ToList();
-            _dataSource.A(delegate (UIApplication app)
+            _dataSource.Enqueue(delegate (UIApplication app)
             {
                 string result = SelectionHelper.SelectElements(app, elementIds, false);
                 if (result != null)
@@ -893,11 +893,11 @@ internal sealed class ValidationWindow : Window
         }
         // The choices are stored and saved before the model write starts, so they are kept even if
         // the write fails.
-        _settings.OptionQ(mapped);
-        _settings.SelectedItems(mapped2);
+        _settings.ValueM = mapped;
+        _settings.ValueN = mapped2;
         _settings.Save();
         SetBusy(flag: true, Localization.Messages.JK());
-        _dataSource.A(delegate (UIApplication app)
+        _dataSource.Enqueue(delegate (UIApplication app)
         {
             LabelBuilder labels = null;
             string message = Localization.Messages.e();

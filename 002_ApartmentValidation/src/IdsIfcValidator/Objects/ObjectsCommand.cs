@@ -47,7 +47,7 @@ public sealed class ObjectsCommand : IExternalCommand
             }
 
             Logger.AppendLine(Messages.OpenObjects());
-            _window = new ValidationWindow(ClassifierDataSource.Load());
+            _window = new ValidationWindow(App.Ui.RevitDispatcher.Create());
             _window.Closed += (_, _) => _window = null;
 
             // With the Revit main window as owner, this window stays above it, and Show leaves
@@ -104,7 +104,7 @@ public sealed class ObjectRow : INotifyPropertyChanged
         // The format 0.## keeps up to two decimals and drops trailing zeros, so width 3.456 and
         // depth 2 give 3.46 and 2, joined by the separator and suffix. These texts are set once
         // here and do not follow later changes.
-        _sizeText = proposal.Width().ToString("0.##", CultureInfo.CurrentCulture) + Messages.ProfileRowSizeSeparator() + proposal.Depth().ToString("0.##", CultureInfo.CurrentCulture) + Messages.ProfileRowSizeSuffix();
+        _sizeText = proposal.Width.ToString("0.##", CultureInfo.CurrentCulture) + Messages.ProfileRowSizeSeparator() + proposal.Depth.ToString("0.##", CultureInfo.CurrentCulture) + Messages.ProfileRowSizeSuffix();
     }
 
     internal RoomBounds GetSource() => _proposal;

@@ -43,7 +43,7 @@ namespace IdsIfcValidator.Utilities
 				}
 
 				Logger.AppendLine("Open the Transformer? window.");
-				Window = new SplitFloorWindow(ClassifierDataSource.Load());
+				Window = new SplitFloorWindow(App.Ui.RevitDispatcher.Create());
 				Window.Closed += delegate
 				{
 					Window = null;
@@ -87,15 +87,15 @@ namespace IdsIfcValidator.Utilities
 			Id = candidate.FloorId;
 			// The initial tick and CanSplit both come from NeedsGeneratedName, so only rows that
 			// can be split start checked.
-			_isChecked = candidate.NeedsGeneratedName();
-			CanSplit = candidate.NeedsGeneratedName();
+			_isChecked = candidate.NeedsGeneratedName;
+			CanSplit = candidate.NeedsGeneratedName;
 			TypeName = candidate.Code;
 			LevelName = candidate.Category;
 			Loops = candidate.Level;
 			// When CustomName is set, regions and area show "-" and IsFail is true. Otherwise area
 			// is formatted N2 in the current culture, e.g. 12.5 becomes "12.50" under en-US.
 			RegionsText = candidate.CustomName != null ? "-" : candidate.Boundaries.Count.ToString(CultureInfo.CurrentCulture);
-			AreaText = candidate.CustomName != null ? "-" : candidate.TotalArea().ToString("N2", CultureInfo.CurrentCulture);
+			AreaText = candidate.CustomName != null ? "-" : candidate.TotalArea.ToString("N2", CultureInfo.CurrentCulture);
 			Status = candidate.DisplayName();
 			Source = candidate.Remarks;
 			IsFail = candidate.CustomName != null;
