@@ -491,6 +491,13 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public static class BoundaryValidation
+    {
+        /// <summary>True when every loop is closed, planar and horizontal.</summary>
+        public static bool IsValidHorizontalBoundary(IList<CurveLoop> curveLoops)
+            => curveLoops != null && curveLoops.Count > 0 && curveLoops.All(l => l != null && l.HasPlane() && Math.Abs(l.GetPlane().Normal.Z) > 1 - 1e-9);
+    }
+
     public class CurveArray : IEnumerable<Curve>
     {
         private readonly List<Curve> _items = new List<Curve>();

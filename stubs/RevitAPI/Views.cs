@@ -11,6 +11,17 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<ElementId, RevitLinkGraphicsSettings> _linkOverrides = new Dictionary<ElementId, RevitLinkGraphicsSettings>();
 
         public ViewType ViewType { get; set; } = ViewType.Undefined;
+        /// <summary>A view's name is unique among the document's views of its type; a taken name is refused.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<View>().Any(v => v != this && v.ViewType == ViewType && v.Name == value))
+                    throw new Exceptions.ArgumentException("The name is already in use.");
+                base.Name = value;
+            }
+        }
         public bool IsTemplate { get; set; }
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
