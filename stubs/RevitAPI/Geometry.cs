@@ -317,9 +317,10 @@ namespace Autodesk.Revit.DB
 
     public static class BoundaryValidation
     {
-        /// <summary>True when every loop is closed, planar and horizontal.</summary>
+        /// <summary>True when every loop is closed, encloses an area and lies in one horizontal plane.</summary>
         public static bool IsValidHorizontalBoundary(IList<CurveLoop> curveLoops)
-            => curveLoops != null && curveLoops.Count > 0 && curveLoops.All(l => l != null && l.HasPlane() && Math.Abs(l.GetPlane().Normal.Z) > 1 - 1e-9);
+            => curveLoops != null && curveLoops.Count > 0 && curveLoops.All(l => l != null && !l.IsOpen() && l.Area() > 1e-9
+                && l.Points().All(p => Math.Abs(p.Z - l.Points()[0].Z) < 1e-9));
     }
 
     public class CurveArray : IEnumerable<Curve>

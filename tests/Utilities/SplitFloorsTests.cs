@@ -18,7 +18,7 @@ namespace IdsIfcValidator.Tests.Utilities
         private static Floor AddFloor(Document doc, params CurveLoop[] loops)
         {
             var level = doc.Add(new Level { Name = "L1" });
-            var type = doc.Add(new FloorType { Name = "Slab 200" });
+            var type = doc.Add(new ElementType { Name = "Slab 200" });
             return Floor.Create(doc, loops, type.Id, level.Id);
         }
 

@@ -36,7 +36,7 @@ internal static class ParameterHelper
 
         // The first nested dictionary with a non-blank value for the key wins; blank values are
         // skipped, not returned.
-        foreach (Dictionary<string, string> values in document.Nested().Values)
+        foreach (Dictionary<string, string> values in document.Nested.Values)
         {
             if (values.TryGetValue(objectKey, out var value) && !string.IsNullOrWhiteSpace(value))
             {
