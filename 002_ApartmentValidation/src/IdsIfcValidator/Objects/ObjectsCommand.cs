@@ -1,5 +1,5 @@
 /*
- * Opens at most one modeless window of proposed objects, built from ClassifierDataSource.Load(),
+ * Opens at most one modeless window of proposed objects, built from RevitDispatcher.Create(),
  * after a license check, and brings the open window forward instead of opening another. A static
  * field holds that window, and both its Closed handler and CloseWindow clear the field, so the
  * next run creates a fresh window. ObjectRow wraps each proposal for binding, with an editable

@@ -1,5 +1,5 @@
 /*
- * Opens a single modeless window for splitting floors, built from ClassifierDataSource.Load(), and
+ * Opens a single modeless window for splitting floors, built from RevitDispatcher.Create(), and
  * brings the existing window forward instead of opening a second one. A static reference tracks
  * the window and is cleared when it closes, so the next run builds a fresh one. SplitFloorRow
  * turns each ZoneGroup into display values for one row of that window.
