@@ -20,7 +20,9 @@ public sealed class IdsCoreApplication : IExternalApplication
     /// <summary>Button name, text and command class, in ribbon order.</summary>
     internal static readonly (string Name, string Text, Type Command)[] Buttons =
     {
+        ("Objects", "Объекты", typeof(Objects.ObjectsCommand)),
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
+        ("SplitFloors", "Разделить\nперекрытия", typeof(Utilities.SplitFloorsCommand)),
         ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
         ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
@@ -39,6 +41,8 @@ public sealed class IdsCoreApplication : IExternalApplication
 
     public Result OnShutdown(UIControlledApplication application)
     {
+        Step("close", Objects.ObjectsCommand.CloseWindow);
+        Step("close", Utilities.SplitFloorsCommand.CloseWindow);
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);
         Step("close", IfcParamFiller.FillerCommand.CloseWindow);
         Step("update", () =>
@@ -67,21 +71,17 @@ public sealed class IdsCoreApplication : IExternalApplication
     {
         foreach (PushButton button in _buttons)
         {
-            switch (button.Name)
+            Func<int, System.Windows.Media.Imaging.BitmapSource> render = button.Name switch
             {
-                case "RenamePlans":
-                    button.LargeImage = App.Ui.IconRenderer.RenderTag(32);
-                    button.Image = App.Ui.IconRenderer.RenderTag(16);
-                    break;
-                case "FillFromXlsx":
-                    button.LargeImage = App.Ui.IconRenderer.RenderTable(32);
-                    button.Image = App.Ui.IconRenderer.RenderTable(16);
-                    break;
-                case "ClashReport":
-                    button.LargeImage = App.Dialogs.IconCatalog.RenderCopy(32);
-                    button.Image = App.Dialogs.IconCatalog.RenderCopy(16);
-                    break;
-            }
+                "Objects" => App.Dialogs.IconCatalog.RenderCube,
+                "RenamePlans" => App.Ui.IconRenderer.RenderTag,
+                "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit,
+                "ClashReport" => App.Dialogs.IconCatalog.RenderCopy,
+                "FillFromXlsx" => App.Ui.IconRenderer.RenderTable,
+                _ => size => App.Dialogs.CheckmarkBadge.Render(size),
+            };
+            button.LargeImage = render(32);
+            button.Image = render(16);
         }
     }
 
