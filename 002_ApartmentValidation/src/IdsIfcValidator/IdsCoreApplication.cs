@@ -71,19 +71,22 @@ public sealed class IdsCoreApplication : IExternalApplication
     {
         foreach (PushButton button in _buttons)
         {
-            Func<int, System.Windows.Media.Imaging.BitmapSource> render = button.Name switch
-            {
-                "Objects" => App.Dialogs.IconCatalog.RenderCube,
-                "RenamePlans" => App.Ui.IconRenderer.RenderTag,
-                "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit,
-                "ClashReport" => App.Dialogs.IconCatalog.RenderCopy,
-                "FillFromXlsx" => App.Ui.IconRenderer.RenderTable,
-                _ => size => App.Dialogs.CheckmarkBadge.Render(size),
-            };
-            button.LargeImage = render(32);
-            button.Image = render(16);
+            button.LargeImage = RenderIcon(button.Name, 32);
+            button.Image = RenderIcon(button.Name, 16);
         }
     }
+
+    // Direct calls, not delegates: cached delegates of WPF types would stop the whole class
+    // from loading where WPF does not.
+    private static System.Windows.Media.Imaging.BitmapSource RenderIcon(string name, int size) => name switch
+    {
+        "Objects" => App.Dialogs.IconCatalog.RenderCube(size),
+        "RenamePlans" => App.Ui.IconRenderer.RenderTag(size),
+        "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit(size),
+        "ClashReport" => App.Dialogs.IconCatalog.RenderCopy(size),
+        "FillFromXlsx" => App.Ui.IconRenderer.RenderTable(size),
+        _ => App.Dialogs.CheckmarkBadge.Render(size),
+    };
 
     private static void Step(string name, Action step)
     {
