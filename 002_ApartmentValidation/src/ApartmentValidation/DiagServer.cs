@@ -49,7 +49,7 @@ namespace ApartmentValidation
         /// Created once in Start2 and shared by every request; RunOnUiThread depends on it being
         /// set.
         /// </summary>
-        private static ClassifierDataSource _host;
+        private static App.Ui.RevitDispatcher _host;
         /// <summary>
         /// Volatile so that ServerLoop, on its own thread, sees a change made by Stop2 without a
         /// cached value.
@@ -80,7 +80,7 @@ namespace ApartmentValidation
             {
                 // The host is created before the listener, so the first accepted request already
                 // has a dispatcher.
-                _host = ClassifierDataSource.Create();
+                _host = App.Ui.RevitDispatcher.Create();
                 _listener = new TcpListener(IPAddress.Loopback, port);
                 _listener.Start();
                 // Set before the thread starts, otherwise ServerLoop's while condition would be
@@ -300,7 +300,7 @@ namespace ApartmentValidation
             {
                 // The callback runs later on the host's thread; it stores the result or the
                 // exception in outcome and always signals done.
-                _host.Execute(uiApp =>
+                _host.Enqueue(uiApp =>
                 {
                     try { outcome.Result = work(uiApp); }
                     catch (Exception ex) { outcome.Exception = ex; }

@@ -1952,6 +1952,14 @@ namespace Localization
         public static string Se() => nameof(Se);
         public static string sE() => nameof(sE);
         public static string se() => nameof(se);
+        public static string SectionBottomPrefix() => nameof(SectionBottomPrefix);
+        public static string SectionMissingPrefix() => nameof(SectionMissingPrefix);
+        public static string SectionNothingCut() => nameof(SectionNothingCut);
+        public static string SectionOpenEdgesPrefix() => nameof(SectionOpenEdgesPrefix);
+        public static string SectionReadFailedPrefix() => nameof(SectionReadFailedPrefix);
+        public static string SectionSharePrefix() => nameof(SectionSharePrefix);
+        public static string SectionSmallPiecePrefix() => nameof(SectionSmallPiecePrefix);
+        public static string SectionTopPrefix() => nameof(SectionTopPrefix);
         public static string SelectionScopeLabel() => nameof(SelectionScopeLabel);
         public static string ServerLoopFailedPrefix => nameof(ServerLoopFailedPrefix);
         public static string SF() => nameof(SF);

@@ -43,7 +43,7 @@ namespace App.Dialogs
 	/// </summary>
 	internal sealed class AreaPlanWindow : Window
 	{
-		private readonly ClassifierDataSource dataSource;
+		private readonly App.Ui.RevitDispatcher dataSource;
 
 		private readonly ComboBox schemeCombo;
 
@@ -160,7 +160,7 @@ namespace App.Dialogs
 		/// Stored settings are applied afterwards and overwrite the defaults set here. The model is
 		/// not read until the Loaded event.
 		/// </summary>
-		public AreaPlanWindow(ClassifierDataSource dataSource)
+		public AreaPlanWindow(App.Ui.RevitDispatcher dataSource)
 		{
 			ComboBox schemeCombo = new ComboBox();
 			schemeCombo.Width = 240.0;
@@ -246,14 +246,14 @@ namespace App.Dialogs
 			// level names from this instance, while SaveSettings always loads a fresh store to
 			// write into.
 			this.settings = SettingsStore.Load();
-			this.exteriorRadio.IsChecked = this.settings.OptionE();
-			this.interiorRadio.IsChecked = !this.settings.OptionE();
-			this.includeOpeningsCheck.IsChecked = this.settings.OptionF();
-			this.extraOptionCheck.IsChecked = this.settings.OptionG();
+			this.exteriorRadio.IsChecked = this.settings.OptionE;
+			this.interiorRadio.IsChecked = !this.settings.OptionE;
+			this.includeOpeningsCheck.IsChecked = this.settings.OptionF;
+			this.extraOptionCheck.IsChecked = this.settings.OptionG;
 			// A stored tolerance of zero or less falls back to 50. A stored value above 100 is
 			// shown as it is and replaced only when GetTolerancePercent next reads the box.
-			this.toleranceBox.Text = ((this.settings.Limit() > 0) ? this.settings.Limit() : 50).ToString(CultureInfo.InvariantCulture);
-			this.roundValuesCheck.IsChecked = this.settings.OptionH();
+			this.toleranceBox.Text = ((this.settings.Limit > 0) ? this.settings.Limit : 50).ToString(CultureInfo.InvariantCulture);
+			this.roundValuesCheck.IsChecked = this.settings.OptionH;
 			// Model loading waits for Loaded, so the window appears before the query starts.
 			// Closed saves the options once more.
 			base.Loaded += OnWindowLoaded;
@@ -319,7 +319,7 @@ namespace App.Dialogs
 			string text = GetRevitYearFolder();
 			// The year-folder part is appended only when GetRevitYearFolder found such a folder;
 			// otherwise the fallback text is appended instead.
-			versionText.Text = Messages.Og() + UpdateChecker.CurrentVersion() + ((text.Length > 0) ? (Messages.OH() + text) : Messages.e());
+			versionText.Text = Messages.Og() + UpdateChecker.CurrentVersion + ((text.Length > 0) ? (Messages.OH() + text) : Messages.e());
 			Grid.SetColumn(versionText, 1);
 			grid3.Children.Add(versionText);
 			Grid.SetRow(grid3, 4);
@@ -465,7 +465,7 @@ namespace App.Dialogs
 			if (dataSource != null)
 			{
 				SetBusy(busy: true, Messages.Oe());
-				dataSource.A(LoadModelData);
+				dataSource.Enqueue(LoadModelData);
 			}
 		}
 
@@ -490,6 +490,7 @@ namespace App.Dialogs
                 TakeoffSettings options = new TakeoffSettings
 				{
 					IncludeOpenings = (includeOpeningsCheck.IsChecked == true),
+					IncludeHidden = (extraOptionCheck.IsChecked == true),
 					Tolerance = (double)GetTolerancePercent() / 100.0,
 					RoundValues = (roundValuesCheck.IsChecked == true)
 				};
@@ -497,7 +498,7 @@ namespace App.Dialogs
 				// throws.
 				SaveSettings();
 				SetBusy(busy: true, Messages.ON());
-				dataSource.A(delegate(UIApplication uiApp)
+				dataSource.Enqueue(delegate(UIApplication uiApp)
 				{
 					TakeoffReport report = null;
 					string error = Messages.e();
@@ -715,13 +716,13 @@ namespace App.Dialogs
 			try
 			{
 				SettingsStore store = SettingsStore.Load();
-				store.b((schemeCombo.SelectedItem as string) ?? Messages.e());
-				store.C((levelCombo.SelectedItem as string) ?? Messages.e());
-				store.C(exteriorRadio.IsChecked == true);
-				store.c(includeOpeningsCheck.IsChecked == true);
-				store.D(extraOptionCheck.IsChecked == true);
-				store.A(GetTolerancePercent());
-				store.d(roundValuesCheck.IsChecked == true);
+				store.ValueB = (schemeCombo.SelectedItem as string) ?? Messages.e();
+				store.ValueC = (levelCombo.SelectedItem as string) ?? Messages.e();
+				store.OptionE = exteriorRadio.IsChecked == true;
+				store.OptionF = includeOpeningsCheck.IsChecked == true;
+				store.OptionG = extraOptionCheck.IsChecked == true;
+				store.Limit = GetTolerancePercent();
+				store.OptionH = roundValuesCheck.IsChecked == true;
 				store.Save();
 			}
 			catch (Exception ex)
@@ -732,8 +733,8 @@ namespace App.Dialogs
 
 		/// <summary>
 		/// Clamps the new zoom to 0.4 to 40 and returns without redrawing when it would not change,
-		/// such as 40 times 1.25. The horizontal pan is rescaled so the plan point under the anchor
-		/// column stays there. For example, with a width of 600, pan 0, anchor x 400 and zoom going
+		/// such as 40 times 1.25. The pan is rescaled so the plan point under the anchor stays
+		/// there, in Y as in X. For example, with a width of 600, pan 0, anchor x 400 and zoom going
 		/// from 1 to 1.25, the new pan.X is (300 - 400) * 1.25 - 300 + 400 = -25.
 		/// </summary>
 		private void ZoomAt(double factor, Point anchor)
@@ -746,7 +747,7 @@ namespace App.Dialogs
 			double num2 = planCanvas.ActualWidth / 2.0;
 			double num3 = planCanvas.ActualHeight / 2.0;
 			double num4 = num / zoom;
-			panOffset = new Point((panOffset.X + num2 - anchor.X) * num4 - num2 + anchor.X, (panOffset.Y - num3 + anchor.Y) * num4 + num3 - anchor.Y);
+			panOffset = new Point((panOffset.X + num2 - anchor.X) * num4 - num2 + anchor.X, (panOffset.Y + num3 - anchor.Y) * num4 - num3 + anchor.Y);
 			zoom = num;
 			RedrawPlan();
 		}
@@ -852,7 +853,7 @@ namespace App.Dialogs
 				long levelId = resultLevelId;
 				AreaMode mode = resultMode;
 				SetBusy(busy: true, Messages.Ot());
-				dataSource.A(delegate(UIApplication uiApp)
+				dataSource.Enqueue(delegate(UIApplication uiApp)
 				{
 					AreaResult result = null;
 					string error = Messages.e();
@@ -943,7 +944,7 @@ namespace App.Dialogs
 				StringBuilder stringBuilder = new StringBuilder();
 				// The header line combines the version, the year folder (possibly the fallback
 				// text) and the current time, followed by the document, scheme and report titles.
-				stringBuilder.AppendLine(Messages.Og() + UpdateChecker.CurrentVersion() + Messages.Ow() + GetRevitYearFolder() + Messages.eG() + DateTime.Now.ToString(Messages.fk(), CultureInfo.CurrentCulture));
+				stringBuilder.AppendLine(Messages.Og() + UpdateChecker.CurrentVersion + Messages.Ow() + GetRevitYearFolder() + Messages.eG() + DateTime.Now.ToString(Messages.fk(), CultureInfo.CurrentCulture));
 				stringBuilder.AppendLine(Messages.OX() + documentTitle);
 				stringBuilder.AppendLine(Messages.Ox() + (schemeCombo.SelectedItem as string));
 				stringBuilder.AppendLine(reportTitle);
@@ -1000,7 +1001,7 @@ namespace App.Dialogs
 			List<long> idsCopy = ids.ToList();
 			string objectCategory = label;
 			SetBusy(busy: true, Messages.oa());
-			dataSource.A(delegate(UIApplication uiApp)
+			dataSource.Enqueue(delegate(UIApplication uiApp)
 			{
 				string message = Messages.e();
 				try
@@ -1194,7 +1195,7 @@ namespace App.Dialogs
 				schemeCombo.ItemsSource = schemes.Select((((long Id, string Name) s) => s.Name)).ToList();
 				// The non-short-circuit | makes sure both combos get a selection even when the
 				// scheme already matched by id. The result is true when either one matched by id.
-				bool matched = SelectEntry(schemeCombo, schemes, activeSchemeId, settings.ValueB()) | SelectEntry(levelCombo, levels, activeLevelId, settings.ValueC());
+				bool matched = SelectEntry(schemeCombo, schemes, activeSchemeId, settings.ValueB) | SelectEntry(levelCombo, levels, activeLevelId, settings.ValueC);
 				// The mode radios change only when the active view's names gave a hint; otherwise
 				// the stored setting stays.
 				if (guessedMode.HasValue)

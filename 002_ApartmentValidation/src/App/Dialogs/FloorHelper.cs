@@ -560,7 +560,7 @@ namespace App.Dialogs
         /// is nearest to the current tip. A loop is kept only when it closes within the tolerance;
         /// <paramref name="unconnected"/> counts the curves that could not be turned into loops.
         /// </summary>
-        private static System.Collections.Generic.List<CurveLoop> ChainCurves(System.Collections.Generic.List<Curve> curves, double chainTolerance, out int unconnected)
+        internal static System.Collections.Generic.List<CurveLoop> ChainCurves(System.Collections.Generic.List<Curve> curves, double chainTolerance, out int unconnected)
         {
             unconnected = 0;
             System.Collections.Generic.List<CurveLoop> loops = new System.Collections.Generic.List<CurveLoop>();
@@ -664,7 +664,7 @@ namespace App.Dialogs
         /// Groups boundary loops into components by containment: loops at even nesting depth are outer
         /// boundaries, loops at odd depth are holes of their direct parent.
         /// </summary>
-        private static List<RoomBoundary> GroupLoops(List<CurveLoop> loops)
+        internal static List<RoomBoundary> GroupLoops(List<CurveLoop> loops)
         {
             List<ProfileLoopNode> candidates = new List<ProfileLoopNode>();
             foreach (CurveLoop loop in loops)
@@ -747,7 +747,7 @@ namespace App.Dialogs
             return components;
         }
 
-        private static List<Curve> GetCurves(CurveLoop loop)
+        internal static List<Curve> GetCurves(CurveLoop loop)
         {
             List<Curve> curves = new List<Curve>();
             foreach (Curve curve in loop)
@@ -762,7 +762,7 @@ namespace App.Dialogs
         /// curve's first point, giving a closed polygon without repeated vertices. A curve that
         /// cannot be tessellated contributes only its start point.
         /// </summary>
-        private static List<XYZ> SamplePoints(List<Curve> curves)
+        internal static List<XYZ> SamplePoints(List<Curve> curves)
         {
             List<XYZ> points = new List<XYZ>();
             foreach (Curve curve in curves)

@@ -44,7 +44,7 @@ public sealed class ZonePlacerCommand : IExternalCommand
             }
 
             Logger.AppendLine(Localization.Messages.oc());
-            _window = new AreaPlanWindow(ClassifierDataSource.a());
+            _window = new AreaPlanWindow(global::App.Ui.RevitDispatcher.Create());
             // Clearing the field on close makes the next run build a new window rather than try to
             // activate a closed one.
             _window.Closed += static (_, _) => _window = null;
