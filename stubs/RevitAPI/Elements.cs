@@ -97,6 +97,7 @@ namespace Autodesk.Revit.DB
             => Parameters.FirstOrDefault(p => ReferenceEquals(p.Definition, definition)) ?? LookupParameter(definition?.Name);
 
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
 
         public GeometryElement get_Geometry(Options options) => Geometry;
 

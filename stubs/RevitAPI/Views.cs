@@ -22,6 +22,9 @@ namespace Autodesk.Revit.DB
         /// <summary>Categories hidden in this view.</summary>
         public HashSet<ElementId> HiddenCategories { get; } = new HashSet<ElementId>();
 
+        /// <summary>Elements hidden in this view (what Element.IsHidden reads).</summary>
+        public HashSet<ElementId> HiddenElementIds { get; } = new HashSet<ElementId>();
+
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
 
         public void SetCategoryHidden(ElementId categoryId, bool hide)

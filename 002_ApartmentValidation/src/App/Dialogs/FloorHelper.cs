@@ -1010,12 +1010,12 @@ namespace App.Dialogs
         /// </summary>
         private static long ToLong(ElementId id)
         {
-            return ApartmentBuckets.ValidationEngine.ElementIdToLong(id);
+            return ApartmentBuckets.ElementIdConverter.ToLong(id);
         }
 
         private static ElementId ToElementId(long value)
         {
-            return ApartmentBuckets.ValidationEngine.LongToElementId(value);
+            return ApartmentBuckets.ElementIdConverter.ToElementId(value);
         }
 
         /// <summary>Scratch record for grouping boundary loops by containment parent.</summary>

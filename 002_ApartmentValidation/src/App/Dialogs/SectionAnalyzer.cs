@@ -84,7 +84,8 @@ namespace App.Dialogs
             }
             if (mode == AreaMode.Exterior)
             {
-                foreach (RoomBoundary component in FloorHelper.GroupLoops(MergeOutlines(allLoops, level.Elevation, out int open)))
+                List<CurveLoop> outlines = MergeOutlines(allLoops, level.Elevation, out int open);
+                foreach (RoomBoundary component in FloorHelper.GroupLoops(outlines))
                     report.Rooms.Add(ToLoopArea(component, Messages.e(), settings.RoundValues));
                 // Edges that could not be closed into an outline leave the plate's outline open.
                 report.IsDirty = open > 0;

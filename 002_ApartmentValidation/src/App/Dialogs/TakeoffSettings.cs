@@ -2,7 +2,6 @@
  * Carries takeoff options, defaulting to include openings and hidden elements, round values, and
  * use tolerance 0.5.
  */
-using System.Text.Json;
 using Autodesk.Revit.DB;
 namespace App.Dialogs
 {
