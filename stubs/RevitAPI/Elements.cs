@@ -311,6 +311,12 @@ namespace Autodesk.Revit.DB
         public double Elevation { get; set; }
     }
 
+    /// <summary>A placed family instance (a door, a window...); Host is the element it sits in.</summary>
+    public class FamilyInstance : Element
+    {
+        public Element Host { get; set; }
+    }
+
     public class Wall : Element
     {
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Walls;
