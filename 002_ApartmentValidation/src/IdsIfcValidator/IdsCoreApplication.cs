@@ -23,6 +23,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         ("Objects", "Объекты", typeof(Objects.ObjectsCommand)),
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
         ("SplitFloors", "Разделить\nперекрытия", typeof(Utilities.SplitFloorsCommand)),
+        ("ZonePlacer", "Зоны\nпо контуру", typeof(ZonePlacer.ZonePlacerCommand)),
         ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
         ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
@@ -34,6 +35,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         Step("startup", () => Logger.AppendStartup(application.ControlledApplication.VersionNumber));
         Step("licence", App.Ui.LicenseManager.StartBackgroundRefresh);
         Step("update", UpdateChecker.StartUpdateCheck);
+        Step("diagnostics", DiagServer.Start2);
         Step("ribbon", () => CreateRibbon(application));
         Step("icons", AddIcons);
         return Result.Succeeded;
@@ -43,8 +45,10 @@ public sealed class IdsCoreApplication : IExternalApplication
     {
         Step("close", Objects.ObjectsCommand.CloseWindow);
         Step("close", Utilities.SplitFloorsCommand.CloseWindow);
+        Step("close", ZonePlacer.ZonePlacerCommand.Close2);
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);
         Step("close", IfcParamFiller.FillerCommand.CloseWindow);
+        Step("diagnostics", DiagServer.Stop2);
         Step("update", () =>
         {
             if (UpdateChecker.IsDownloaded && !UpdateChecker.HasLaunched)
@@ -83,6 +87,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         "Objects" => App.Dialogs.IconCatalog.RenderCube(size),
         "RenamePlans" => App.Ui.IconRenderer.RenderTag(size),
         "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit(size),
+        "ZonePlacer" => App.Dialogs.IconCatalog.RenderLayout(size),
         "ClashReport" => App.Dialogs.IconCatalog.RenderCopy(size),
         "FillFromXlsx" => App.Ui.IconRenderer.RenderTable(size),
         _ => App.Dialogs.CheckmarkBadge.Render(size),
