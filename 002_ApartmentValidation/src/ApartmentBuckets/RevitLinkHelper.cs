@@ -2,7 +2,7 @@
  * Finds Revit link instances and collects the elements of linked models that a host view would
  * show. CollectLinkSources groups instances by linked document into LinkSource entries that hold
  * instance ids as longs. FindLinkedDocument and GetLinkedElements turn those ids back into
- * instances through ValidationEngine. GetLinkedElements picks one of three scopes: the whole
+ * instances through ElementIdConverter. GetLinkedElements picks one of three scopes: the whole
  * linked model when there is no view, the linked view when the link is shown by linked view, or
  * otherwise the whole model filtered by host-view category visibility and by the section or crop
  * box mapped through the link transform. Revit API errors are logged or swallowed and give empty
@@ -77,7 +77,7 @@ namespace ApartmentBuckets
                 }
                 // Every instance id is kept, so later lookups can fall back to another placement
                 // when the first one no longer resolves.
-                source.InstanceIds.Add(ValidationEngine.ElementIdToLong(instance.Id));
+                source.InstanceIds.Add(ElementIdConverter.ToLong(instance.Id));
             }
 
             // The list keeps discovery order until here and is then sorted by display name using
@@ -93,7 +93,7 @@ namespace ApartmentBuckets
             // null.
             foreach (long id in source.InstanceIds)
             {
-                RevitLinkInstance instance = document.GetElement(ValidationEngine.LongToElementId(id)) as RevitLinkInstance;
+                RevitLinkInstance instance = document.GetElement(ElementIdConverter.ToElementId(id)) as RevitLinkInstance;
                 if (instance == null)
                 {
                     continue;
@@ -127,7 +127,7 @@ namespace ApartmentBuckets
 
             // Only the first id that still resolves supplies the link overrides and the transform;
             // the other placements of the same source are not used here.
-            RevitLinkInstance instance = source.InstanceIds.Select(id => document.GetElement(ValidationEngine.LongToElementId(id)) as RevitLinkInstance).FirstOrDefault(i => i != null);
+            RevitLinkInstance instance = source.InstanceIds.Select(id => document.GetElement(ElementIdConverter.ToElementId(id)) as RevitLinkInstance).FirstOrDefault(i => i != null);
             if (instance == null)
             {
                 return elements;
@@ -243,7 +243,7 @@ namespace ApartmentBuckets
                     // Elements without a category count as hidden.
                     return true;
                 }
-                long categoryId = ValidationEngine.ElementIdToLong(category.Id);
+                long categoryId = ElementIdConverter.ToLong(category.Id);
                 bool hidden;
                 if (cache.TryGetValue(categoryId, out hidden))
                 {

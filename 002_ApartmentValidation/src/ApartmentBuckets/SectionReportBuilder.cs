@@ -45,7 +45,7 @@ internal sealed class SectionReportBuilder
 
         // Grouping uses the normalized names, but each column shows the most frequent raw spelling
         // in its group, so columns sort by what the reader sees.
-        var rowGroups = allRows.GroupBy(row => new B<string, string>(TextNormalizer.Normalize(row.Object), TextNormalizer.Normalize(row.Subobject)))
+        var rowGroups = allRows.GroupBy(row => new CompositeKey<string, string>(TextNormalizer.Normalize(row.Object), TextNormalizer.Normalize(row.Subobject)))
             .Select(g => new RowGroup
             {
                 ObjectName = DisplayName(TextNormalizer.MostFrequent(g.Select(row => row.Object))),
@@ -58,7 +58,7 @@ internal sealed class SectionReportBuilder
 
         // This regroups with the same key as above, so each pass over spelling variants covers
         // exactly one column's rows.
-        foreach (IGrouping<B<string, string>, TepSpaceRow> group in allRows.GroupBy(row => new B<string, string>(TextNormalizer.Normalize(row.Object), TextNormalizer.Normalize(row.Subobject))))
+        foreach (IGrouping<CompositeKey<string, string>, TepSpaceRow> group in allRows.GroupBy(row => new CompositeKey<string, string>(TextNormalizer.Normalize(row.Object), TextNormalizer.Normalize(row.Subobject))))
         {
             // The labels keep the raw text, so two spellings that normalize alike still differ
             // here.

@@ -205,7 +205,7 @@ internal sealed class SpaceTabulator {
 
 		// Apartments are built from the finished rows of every source, so this must follow the
 		// loop; the bucket counts are stored on totals before fields and summary read them.
-		totals.SetFloorCounts(ApartmentAggregator.CountByAreaBucket(ApartmentAggregator.BuildApartments(result.Spaces, options.ApartmentAreaWithSummer)));
+		totals.FloorCounts = ApartmentAggregator.CountByAreaBucket(ApartmentAggregator.BuildApartments(result.Spaces, options.ApartmentAreaWithSummer));
 		result.Sources = sources;
 		// With no project file the null-conditional call makes the lookup return null for every
 		// key.
@@ -274,7 +274,7 @@ internal sealed class SpaceTabulator {
 			// AreaText uses format Messages.PF() with invariant culture, so decimals do not follow
 			// the user's locale.
 			TepSpaceRow row = new() {
-				ElementId = ValidationEngine.ElementIdToLong(element.Id), Source = source.Title, Kind = residential ? Messages.ame() : Messages.Hz(), Category = GetCategoryName(element),
+				ElementId = ElementIdConverter.ToLong(element.Id), Source = source.Title, Kind = residential ? Messages.ame() : Messages.Hz(), Category = GetCategoryName(element),
 				IfcClass = Messages.afe(),
 				Name = input.RoomFallback, RusName = input.GroupType, Fno = input.AreaType, Object = ReadFirst(element, parameters.ObjectParams), Subobject = ReadFirst(element, parameters.SubobjectParams),
 				Floor = GetLevelName(element, parameters.FloorParams), Basement = FormatFlag(input.IsFirstFloor),
@@ -313,7 +313,7 @@ internal sealed class SpaceTabulator {
 			// Because | binds tighter than &&, this reads IsSpecialRoom() && (!StrictZoneKind |
 			// residential): in strict mode only residential special rooms join apartments,
 			// otherwise any special room does.
-			if (input.IsSpecialRoom() && !options.StrictZoneKind | residential) {
+			if (input.IsSpecialRoom && !options.StrictZoneKind | residential) {
 				AddApartmentRoom(totals, source.Key, input);
 			}
 
@@ -390,7 +390,7 @@ internal sealed class SpaceTabulator {
 
 			// Ordinary residential rooms get Messages.e(); only special rooms are checked for
 			// missing FNO, the BasementParams flag and the group number.
-			return !input.IsSpecialRoom() ? Messages.e() :
+			return !input.IsSpecialRoom ? Messages.e() :
 				Combine(input);
 
 			static string Combine(ReportFields.ApartmentInput room) {
@@ -445,7 +445,7 @@ internal sealed class SpaceTabulator {
 	private static void AddApartmentRoom(ReportFields.AreaAccumulator totals, string sourceKey, ReportFields.ApartmentInput input) {
 		// A special room without group number belongs to no apartment and only raises StoryCount.
 		if (string.IsNullOrEmpty(input.RoomNote)) {
-			totals.SetStoryCount(totals.StoryCount() + 1);
+			totals.StoryCount = totals.StoryCount + 1;
 			return;
 		}
 
@@ -454,15 +454,15 @@ internal sealed class SpaceTabulator {
 		string key = sourceKey + Messages.Cy() + input.RoomNote;
 		// Created at 0, so an apartment is listed even when none of its rooms is in
 		// ChildAreaNames.
-		if (!totals.RoomCounts().ContainsKey(key)) {
-			totals.RoomCounts()[key] = 0;
+		if (!totals.RoomCounts.ContainsKey(key)) {
+			totals.RoomCounts[key] = 0;
 		}
 
 		// Only a room whose trimmed alternative code is in ChildAreaNames (ordinal,
 		// case-sensitive) adds one; e.g. an apartment of three rooms, two of them listed, ends at
 		// 2.
 		if (ReportFields.ChildAreaNames.Contains((input.RoomAltCode ?? Messages.e()).Trim(), StringComparer.Ordinal)) {
-			totals.RoomCounts()[key]++;
+			totals.RoomCounts[key]++;
 		}
 	}
 
@@ -558,7 +558,7 @@ internal sealed class SpaceTabulator {
 			// IfcClass is Messages.amr() for civil elements not classed Messages.ahb(), else
 			// Messages.amR(); a missing area shows as 0.
 			TepSpaceRow row = new() {
-				ElementId = ValidationEngine.ElementIdToLong(element.Id), Source = source.Title, Kind = Messages.amq(), Category = GetCategoryName(element),
+				ElementId = ElementIdConverter.ToLong(element.Id), Source = source.Title, Kind = Messages.amq(), Category = GetCategoryName(element),
 				IfcClass = civil && exportClass != Messages.ahb() ? Messages.amr() : Messages.amR(),
 				Name = GetElementName(element), RusName = rusName, Object = ReadFirst(element, parameters.ObjectParams), Subobject = ReadFirst(element, parameters.SubobjectParams), Floor = GetLevelName(element, parameters.FloorParams),
 				Area = area ?? 0, AreaText = (area ?? 0).ToString(Messages.PF(), CultureInfo.InvariantCulture)
@@ -611,7 +611,7 @@ internal sealed class SpaceTabulator {
 		// Labels in CategoryMaps.ExtraLabels are read on the element first and win; the type is
 		// read only with the separate list CategoryMaps.AltLabels.
 		foreach (string name in CategoryMaps.ExtraLabels) {
-			string value = TextNormalizer.ToRuleKey(ReadParameter(element, name));
+			string value = ApartmentValidation.TextNormalizer.ToRuleKey(ReadParameter(element, name));
 			if (value != null) {
 				return value;
 			}
@@ -634,7 +634,7 @@ internal sealed class SpaceTabulator {
 		}
 
 		foreach (string name in CategoryMaps.AltLabels) {
-			string value = TextNormalizer.ToRuleKey(ReadParameter(type, name));
+			string value = ApartmentValidation.TextNormalizer.ToRuleKey(ReadParameter(type, name));
 			if (value != null) {
 				return value;
 			}
@@ -668,7 +668,7 @@ internal sealed class SpaceTabulator {
 			}
 
 			foreach (Element element in found) {
-				if (element != null && seen.Add(ValidationEngine.ElementIdToLong(element.Id))) {
+				if (element != null && seen.Add(ElementIdConverter.ToLong(element.Id))) {
 					elements.Add(element);
 				}
 			}
@@ -1243,10 +1243,10 @@ internal sealed class SpaceTabulator {
 		// 6 gets the Messages.aNU() prefix and no number.
 		int[] histogram = totals.BuildFloorHistogram();
 		report.AppendLine(Messages.aNS());
-		report.AppendLine(Messages.aNs() + totals.EffectiveCount().ToString(CultureInfo.CurrentCulture));
+		report.AppendLine(Messages.aNs() + totals.EffectiveCount.ToString(CultureInfo.CurrentCulture));
 		// The room total is printed separately only when it differs from the effective count.
-		if (totals.RoomTotal() != totals.EffectiveCount()) {
-			report.AppendLine(Messages.aNT() + totals.RoomTotal().ToString(CultureInfo.CurrentCulture));
+		if (totals.RoomTotal != totals.EffectiveCount) {
+			report.AppendLine(Messages.aNT() + totals.RoomTotal.ToString(CultureInfo.CurrentCulture));
 		}
 
 		for (int rooms = 1; rooms <= 6; rooms++) {
@@ -1255,17 +1255,17 @@ internal sealed class SpaceTabulator {
 				histogram[rooms]));
 		}
 
-		if (totals.CountZeroRooms() > 0) {
-			report.AppendLine(Messages.aNu() + totals.CountZeroRooms().ToString(CultureInfo.CurrentCulture));
+		if (totals.CountZeroRooms > 0) {
+			report.AppendLine(Messages.aNu() + totals.CountZeroRooms.ToString(CultureInfo.CurrentCulture));
 		}
 
-		if (totals.StoryCount() > 0) {
-			report.AppendLine(Messages.aNV() + totals.StoryCount().ToString(CultureInfo.CurrentCulture));
+		if (totals.StoryCount > 0) {
+			report.AppendLine(Messages.aNV() + totals.StoryCount.ToString(CultureInfo.CurrentCulture));
 		}
 
 		// No bucket counts gives three zeros; the loop runs to BucketNames.Length, so the array
 		// must be at least that long.
-		int[] buckets = totals.FloorCounts() ?? new int[3];
+		int[] buckets = totals.FloorCounts ?? new int[3];
 		string apartmentParam = string.IsNullOrWhiteSpace(options.ApartmentParam) ? Messages.QJ() : options.ApartmentParam.Trim();
 		report.AppendLine();
 		report.AppendLine(Messages.aNv() + apartmentParam + Messages.aNW() + (options.ApartmentAreaWithSummer ? Messages.aNX() : Messages.aNw()) +
@@ -1275,11 +1275,11 @@ internal sealed class SpaceTabulator {
 		}
 
 		// With no apartment bucketed, the hint names the apartment parameter in use (Messages.QJ()
-		// by default) and, when CountByAreaBucket over the raw rows finds candidates, their
+		// by default) and, when CountUnassignedSpaces over the raw rows finds candidates, their
 		// number.
 		if (buckets.Sum() == 0) {
 			// квартиры не набраны — подсказка про параметр номера квартиры
-			int candidates = ApartmentAggregator.CountByAreaBucket(result.Spaces);
+			int candidates = ApartmentAggregator.CountUnassignedSpaces(result.Spaces);
 			report.AppendLine(Messages.aNx() + apartmentParam + Messages.aNY() +
 			                  (candidates > 0 ? Messages.aNy() + candidates.ToString(CultureInfo.CurrentCulture) : Messages.e()) +
 			                  Messages.aNZ());
@@ -1334,13 +1334,13 @@ internal sealed class SpaceTabulator {
 		report.AppendLine();
 		report.AppendLine(Messages.anB());
 		// Groups are keyed by Category and GroupType and printed largest total area first.
-		foreach (IGrouping<App.Dialogs.a<string, string>, TepSpaceRow> group in rows.GroupBy(row => new App.Dialogs.a<string, string>(row.Category, row.GroupType)).OrderByDescending(grp => grp.Sum(row => row.Area))) {
+		foreach (IGrouping<CompositeKey<string, string>, TepSpaceRow> group in rows.GroupBy(row => new CompositeKey<string, string>(row.Category, row.GroupType)).OrderByDescending(grp => grp.Sum(row => row.Area))) {
 			// Counts distinct source and group-number pairs, ignoring rows without a group number.
 			int groupCount = group.Where(row => row.GroupNumber.Length > 0).Select(row => row.Source + Messages.Cy() + row.GroupNumber)
 				.Distinct(StringComparer.Ordinal).Count();
 			report.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.anb(),
-				string.IsNullOrEmpty(group.Key.A()) ? Messages.MG() : group.Key.A(),
-				string.IsNullOrEmpty(group.Key.bbs()) ? Messages.anC() : Messages.io() + group.Key.bbs() + Messages.BN(),
+				string.IsNullOrEmpty(group.Key.First()) ? Messages.MG() : group.Key.First(),
+				string.IsNullOrEmpty(group.Key.Second()) ? Messages.anC() : Messages.io() + group.Key.Second() + Messages.BN(),
 				group.Count(), group.Sum(row => row.Area).ToString(Messages.PF(), CultureInfo.InvariantCulture), groupCount));
 		}
 

@@ -23,10 +23,10 @@ namespace ApartmentBuckets {
             // by the grouping and again by the total row.
             List<TepSpaceRow> rows = (spaces ?? Enumerable.Empty<TepSpaceRow>()).ToList();
             List<TepBreakdownRow> result = new List<TepBreakdownRow>();
-            // Floor mode drops Object and Subobject from the key, and None mode drops the floor.
+            // Floor mode drops Object and Subobject from the key, and Section mode drops the floor.
             // Any other mode keeps all four, so each floor of each object gets its own row.
             bool includeObjects = mode != TepBreakdownMode.Floor;
-            bool includeFloor = mode != TepBreakdownMode.None;
+            bool includeFloor = mode != TepBreakdownMode.Section;
 
             // A dropped component gets the same placeholder for every space, so it never splits
             // groups. Source is used as is, while Object and Subobject go through

@@ -505,4 +505,26 @@ namespace ApartmentBuckets
 
 		private const string XmlDeclaration = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>";
 	}
+
+	/// <summary>
+	/// Cell style: the value is the index of the cell format that BuildStyles writes, in its order
+	/// (plain, bold and header text, title, then a plain and a bold form of each of the three
+	/// number formats). dK and Qn are the plain four- and two-decimal formats under the names
+	/// ParameterExporter uses.
+	/// </summary>
+	internal enum N
+	{
+		A,
+		a,
+		B,
+		b,
+		C,
+		c,
+		D,
+		d,
+		E,
+		e,
+		dK = E,
+		Qn = C
+	}
 }

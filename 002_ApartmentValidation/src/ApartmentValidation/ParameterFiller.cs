@@ -150,7 +150,7 @@ namespace ApartmentValidation
             foreach (var update in pending.Take(10))
             {
                 result.PreviewLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.PreviewLineFormat(),
-                    ValidationEngine.ElementIdToLong(update.Element.Id), GetName(update.Element),
+                    ElementIdConverter.ToLong(update.Element.Id), GetName(update.Element),
                     update.DisplayValue.Length > 0 ? update.DisplayValue : Messages.EmptyValuePlaceholder(), update.Value));
             }
 
@@ -252,7 +252,7 @@ namespace ApartmentValidation
                         return Math.Abs((SpaceTabulator.IsAreaParameter(p) ? SpaceTabulator.SquareFeetToSquareMeters(raw) : raw) - update.Value) < 0.005;
                     }
                     case StorageType.Integer:
-                        return p.AsInteger() == (int)Math.Round(update.Value);
+                        return p.AsInteger() == (int)Math.Round(update.Value, MidpointRounding.AwayFromZero);
                     case StorageType.String:
                         return string.Equals(p.AsString() ?? Messages.Empty(), FormatInvariant(update.Value), StringComparison.Ordinal);
                     default:

@@ -2094,6 +2094,9 @@ namespace Localization
         public static string tE() => nameof(tE);
         public static string te() => nameof(te);
         public static string TemporarySharedParametersFileName() => nameof(TemporarySharedParametersFileName);
+        public static string TepFailed() => nameof(TepFailed);
+        public static string TepFeature() => nameof(TepFeature);
+        public static string TepOpening() => nameof(TepOpening);
         public static string TF() => nameof(TF);
         public static string Tf() => nameof(Tf);
         public static string tF() => nameof(tF);

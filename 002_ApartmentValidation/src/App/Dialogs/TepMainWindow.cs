@@ -1,7 +1,7 @@
 /*
  * Builds and drives a WPF window that runs a building-indicator calculation against the active
  * Revit document and shows the results in tabs for fields, floor breakdown, apartments, spaces and
- * log. Every Revit-side step goes to dataSource.A as a delegate that receives a UIApplication.
+ * log. Every Revit-side step goes to dataSource.Enqueue as a delegate that receives a UIApplication.
  * Control updates inside those delegates go back through Dispatcher.Invoke. The usual cycle is
  * LoadSources, then RunCalculation, then ShowResult, which fills the observable collections that
  * the grids are bound to. WriteToProjectFile, ExportReport, ExportParameters and SelectInRevit all
@@ -38,7 +38,7 @@ namespace App.Dialogs
         /// The host object that every Revit-side action is handed to as a delegate taking a
         /// UIApplication. LoadSources and ShowFillDialog do nothing when it is null.
         /// </summary>
-        private readonly ClassifierDataSource dataSource;
+        private readonly App.Ui.RevitDispatcher dataSource;
         /// <summary>
         /// Loaded once in the constructor. LoadSettings copies it into the controls, and
         /// LoadSources falls back to its saved exclusion list while the sources grid is still
@@ -133,7 +133,7 @@ namespace App.Dialogs
         /// afterwards so the initial values do not fire them, and LoadSources finally uses the
         /// restored mapping path.
         /// </summary>
-        public TepMainWindow(ClassifierDataSource dataSource)
+        public TepMainWindow(App.Ui.RevitDispatcher dataSource)
         {
             xmlPathBox = ControlFactory.CreateTextBox(Localization.Messages.e(), double.NaN);
             mappingPathBox = ControlFactory.CreateTextBox(Localization.Messages.e(), double.NaN);
@@ -719,23 +719,23 @@ namespace App.Dialogs
 
         private void LoadSettings()
         {
-            xmlPathBox.Text = settings.ValueD();
+            xmlPathBox.Text = settings.ValueD;
             // When no mapping path is saved, the box falls back to the store's Label value.
-            mappingPathBox.Text = (string.IsNullOrWhiteSpace(settings.ValueE()) ? settings.Label() : settings.ValueE());
-            includeZonesCheck.IsChecked = settings.OptionI();
-            includeCivilCheck.IsChecked = settings.OptionJ();
-            strictZoneKindCheck.IsChecked = settings.OptionK();
-            skipNotExportedCheck.IsChecked = settings.OptionL();
-            useRevitAreaCheck.IsChecked = settings.OptionM();
-            summerAreaCheck.IsChecked = settings.OptionN();
-            sectionReportCheck.IsChecked = settings.OptionO();
+            mappingPathBox.Text = (string.IsNullOrWhiteSpace(settings.ValueE) ? settings.Label : settings.ValueE);
+            includeZonesCheck.IsChecked = settings.OptionI;
+            includeCivilCheck.IsChecked = settings.OptionJ;
+            strictZoneKindCheck.IsChecked = settings.OptionK;
+            skipNotExportedCheck.IsChecked = settings.OptionL;
+            useRevitAreaCheck.IsChecked = settings.OptionM;
+            summerAreaCheck.IsChecked = settings.OptionN;
+            sectionReportCheck.IsChecked = settings.OptionO;
             // A saved true selects the second area mode (index 1). Otherwise the first mode is
             // selected.
-            apartmentAreaModeCombo.SelectedIndex = (settings.FlagM() ? 1 : 0);
+            apartmentAreaModeCombo.SelectedIndex = (settings.FlagM ? 1 : 0);
 
             // A saved apartment parameter is first added to the combo list and then selected,
             // because SelectedItem can only take a value that is already among the items.
-            string text = (settings.ValueF() ?? Localization.Messages.e()).Trim();
+            string text = (settings.ValueF ?? Localization.Messages.e()).Trim();
             if (text.Length > 0)
             {
                 FillApartmentParams(new System.Collections.Generic.List<string> { text });
@@ -755,23 +755,23 @@ namespace App.Dialogs
         private void SaveSettings()
         {
             SettingsStore store = SettingsStore.Load();
-            store.OptionD(xmlPathBox.Text);
-            store.ValueA(mappingPathBox.Text);
-            store.ValueC(includeZonesCheck.IsChecked ?? false);
-            store.OptionE(includeCivilCheck.IsChecked ?? false);
-            store.OptionF(strictZoneKindCheck.IsChecked ?? false);
-            store.OptionG(skipNotExportedCheck.IsChecked ?? false);
-            store.Limit(useRevitAreaCheck.IsChecked ?? false);
-            store.OptionH(summerAreaCheck.IsChecked ?? false);
-            store.SelectedItems(sectionReportCheck.IsChecked ?? false);
-            store.ValueB(GetApartmentParam());
-            store.OptionQ(apartmentAreaModeCombo.SelectedIndex == 1);
+            store.ValueD = xmlPathBox.Text;
+            store.ValueE = mappingPathBox.Text;
+            store.OptionI = includeZonesCheck.IsChecked ?? false;
+            store.OptionJ = includeCivilCheck.IsChecked ?? false;
+            store.OptionK = strictZoneKindCheck.IsChecked ?? false;
+            store.OptionL = skipNotExportedCheck.IsChecked ?? false;
+            store.OptionM = useRevitAreaCheck.IsChecked ?? false;
+            store.OptionN = summerAreaCheck.IsChecked ?? false;
+            store.OptionO = sectionReportCheck.IsChecked ?? false;
+            store.ValueF = GetApartmentParam();
+            store.FlagM = apartmentAreaModeCombo.SelectedIndex == 1;
             // Only the keys of excluded sources are stored. Sources that appear later are
             // therefore included by default.
-            store.FolderPath(sources
+            store.PatternList = sources
                 .Where(source => !source.Include)
                 .Select(source => source.Key)
-                .ToList());
+                .ToList();
             store.Save();
         }
         #endregion
@@ -793,12 +793,12 @@ namespace App.Dialogs
             // Exclusions come from the current grid once it has rows, otherwise from settings.
             // They are compared case-insensitively, so "Key" and "KEY" count as the same source.
             System.Collections.Generic.HashSet<string> excludedKeys = new System.Collections.Generic.HashSet<string>(
-                (sources.Count > 0 ? sources.Where(source => !source.Include).Select(source => source.Key) : settings.PatternList()) ?? new System.Collections.Generic.List<string>(),
+                (sources.Count > 0 ? sources.Where(source => !source.Include).Select(source => source.Key) : settings.PatternList) ?? new System.Collections.Generic.List<string>(),
                 System.StringComparer.OrdinalIgnoreCase);
             statusText.Text = Localization.Messages.kd();
             // The delegate works on the document only through app. Every control update inside it
             // goes through Dispatcher.Invoke.
-            dataSource.A(delegate (UIApplication app)
+            dataSource.Enqueue(delegate (UIApplication app)
             {
                 string title = Localization.Messages.e();
                 List<TepSource> loaded;
@@ -888,9 +888,9 @@ namespace App.Dialogs
                 projectFile = ProjectFile.Load(path);
                 List<string> source = projectFile.GetElementNames();
                 rulesInfoText.Text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.kE(), Path.GetFileName(path), source.Count);
-                if (!string.Equals(projectFile.RootElementName(), Localization.Messages.ke(), StringComparison.Ordinal))
+                if (!string.Equals(projectFile.RootElementName, Localization.Messages.ke(), StringComparison.Ordinal))
                 {
-                    ShowMessage(Localization.Messages.kF() + projectFile.RootElementName() + Localization.Messages.kf());
+                    ShowMessage(Localization.Messages.kF() + projectFile.RootElementName + Localization.Messages.kf());
                 }
                 Logger.AppendLine(Localization.Messages.kG() + path + Localization.Messages.kg() + source.Count);
             }
@@ -909,7 +909,7 @@ namespace App.Dialogs
         #region Расчёт ТЭП
         /// <summary>
         /// Checks the inputs on the UI thread, takes a snapshot of every option into TepOptions,
-        /// then hands the tabulation to dataSource.A. The outcome always comes back through
+        /// then hands the tabulation to dataSource.Enqueue. The outcome always comes back through
         /// ShowResult.
         /// </summary>
         private void RunCalculation()
@@ -921,7 +921,7 @@ namespace App.Dialogs
             string text = xmlPathBox.Text.Trim();
             // The rules file is reloaded only when the path changed. The comparison ignores case,
             // so "C:\A.xml" and "c:\a.xml" count as the same loaded file.
-            if (text.Length > 0 && (projectFile == null || !string.Equals(projectFile.FilePath(), text, StringComparison.OrdinalIgnoreCase)))
+            if (text.Length > 0 && (projectFile == null || !string.Equals(projectFile.FilePath, text, StringComparison.OrdinalIgnoreCase)))
             {
                 if (!File.Exists(text))
                 {
@@ -976,7 +976,7 @@ namespace App.Dialogs
             // Copied into a local so the delegate uses the file that was loaded at launch, even if
             // projectFile is reassigned meanwhile.
             ProjectFile targetFile = projectFile;
-            dataSource.A(delegate (UIApplication app)
+            dataSource.Enqueue(delegate (UIApplication app)
             {
                 Stopwatch stopwatch = Stopwatch.StartNew();
                 TepResult result;
@@ -1163,7 +1163,7 @@ namespace App.Dialogs
             // first three buckets with its name.
             int[] array = ApartmentAggregator.CountByAreaBucket((System.Collections.Generic.IEnumerable<TepApartmentRow>)apartmentRows);
             apartmentSummaryText.Text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.kN(), array.Sum(), ApartmentAggregator.BucketNames[0], array[0], ApartmentAggregator.BucketNames[1], array[1], ApartmentAggregator.BucketNames[2], array[2]);
-            int count = ApartmentAggregator.CountByAreaBucket((System.Collections.Generic.IEnumerable<TepSpaceRow>)result.Spaces);
+            int count = ApartmentAggregator.CountUnassignedSpaces(result.Spaces);
             // With no apartments built, the hint shows one message. Otherwise it shows a message
             // plus the space-based count when that count is positive, and is left blank when it is
             // zero.
@@ -1297,7 +1297,7 @@ namespace App.Dialogs
                 item.XmlTag, (string.IsNullOrEmpty(item.XmlValue) ? Localization.Messages.kr() : item.XmlValue), ReportFields.FormatNumber(item.Numeric.Value, item.Decimals)));
             }
             stringBuilder.AppendLine();
-            stringBuilder.AppendLine(Localization.Messages.kS() + projectFile.FilePath());
+            stringBuilder.AppendLine(Localization.Messages.kS() + projectFile.FilePath);
             stringBuilder.AppendLine();
             stringBuilder.AppendLine(Localization.Messages.ks());
             stringBuilder.AppendLine(Localization.Messages.kT());
@@ -1309,7 +1309,7 @@ namespace App.Dialogs
                 return;
             }
 
-            string targetPath = projectFile.FilePath();
+            string targetPath = projectFile.FilePath;
             string backupPath = null;
             // The save dialog opens in the folder of the current file when that folder exists.
             if (answer == MessageBoxResult.No)
@@ -1318,9 +1318,9 @@ namespace App.Dialogs
                 {
                     Title = Localization.Messages.kU(),
                     Filter = Localization.Messages.ku(),
-                    FileName = Path.GetFileNameWithoutExtension(projectFile.FilePath()) + Localization.Messages.kV()
+                    FileName = Path.GetFileNameWithoutExtension(projectFile.FilePath) + Localization.Messages.kV()
                 };
-                string text2 = GetExistingDirectory(projectFile.FilePath());
+                string text2 = GetExistingDirectory(projectFile.FilePath);
                 if (text2 != null)
                 {
                     saveFileDialog.InitialDirectory = text2;
@@ -1360,7 +1360,7 @@ namespace App.Dialogs
                 // Values are set in memory first and written to disk once, to targetPath.
                 projectFile.Save(targetPath);
                 // The path box now shows the written file. The next run compares this text with
-                // projectFile.FilePath() and reloads the file when they differ.
+                // projectFile.FilePath and reloads the file when they differ.
                 xmlPathBox.Text = targetPath;
                 fieldsGrid.Items.Refresh();
                 statusText.Foreground = ControlFactory.HoverBrush;
@@ -1403,7 +1403,7 @@ namespace App.Dialogs
             }
             // The ids are turned into Revit ElementIds inside the delegate and checked against the
             // document there. The status text is updated through Dispatcher.Invoke.
-            dataSource.A(delegate (UIApplication app)
+            dataSource.Enqueue(delegate (UIApplication app)
             {
                 UIDocument activeUIDocument = app.ActiveUIDocument;
                 if (activeUIDocument == null)
@@ -1417,7 +1417,7 @@ namespace App.Dialogs
                     // An id that LongToElementId cannot convert is skipped silently.
                     try
                     {
-                        elementId = ValidationEngine.LongToElementId(item);
+                        elementId = ElementIdConverter.ToElementId(item);
                     }
                     catch
                     {
@@ -1509,7 +1509,7 @@ namespace App.Dialogs
         private void ExportParameters()
         {
             // Needs fields from a calculation. It writes the parameter table to the chosen file
-            // and lists in the status any names returned by FillNumericValues.
+            // and lists in the status any names returned by GetMissingNames.
             if (fields.Count == 0)
             {
                 ShowMessage(Localization.Messages.kp());
@@ -1530,7 +1530,7 @@ namespace App.Dialogs
             try
             {
                 ParameterExporter.WriteReport(saveFileDialog.FileName, fields);
-                List<string> list = ParameterExporter.FillNumericValues(ParameterExporter.FillNumericValues(fields));
+                List<string> list = ParameterExporter.GetMissingNames(ParameterExporter.FillNumericValues(fields));
                 string text = Localization.Messages.LF() + saveFileDialog.FileName;
                 // The returned names are joined into the status message only when there are any.
                 if (list.Count > 0)
@@ -1556,7 +1556,7 @@ namespace App.Dialogs
             Localization.Messages.Lg(),
             System.DateTime.Now, string.IsNullOrEmpty(documentTitle) ? Localization.Messages.cj() : documentTitle);
             builder.WriteWorksheet(path, title);
-            Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Localization.Messages.LH(), builder.Columns().Count, builder.Rows().Count, path));
+            Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Localization.Messages.LH(), builder.Columns.Count, builder.Rows.Count, path));
         }
         #endregion
 
@@ -1657,7 +1657,7 @@ namespace App.Dialogs
         {
             // Exceptions from UpdateParameter become an UpdateResult with an error message, so
             // callback is always invoked exactly once, from inside the delegate.
-            dataSource.A(delegate (UIApplication app)
+            dataSource.Enqueue(delegate (UIApplication app)
             {
                 ParameterFiller.UpdateResult result;
                 try

@@ -94,6 +94,7 @@ namespace IdsIfcValidator.Core
          private string _groupNumber = StringTable.StringEntry9();
          private string _msskName = StringTable.StringEntry9();
          private string _msskCode = StringTable.StringEntry9();
+         private string _apartKey = StringTable.StringEntry9();
          private long _elementId;
          private string _areaText = StringTable.StringEntry9();
          private string _hits = StringTable.StringEntry9();
@@ -199,6 +200,12 @@ namespace IdsIfcValidator.Core
         {
             get { return _msskCode; }
             set { _msskCode = value; }
+        }
+
+        public string ApartKey
+        {
+            get { return _apartKey; }
+            set { _apartKey = value; }
         }
 
         public double Area
@@ -482,6 +489,8 @@ namespace IdsIfcValidator.Core
          private bool _strictZoneKind = true;
          private bool _skipNotExported = true;
          private bool _useRevitArea = true;
+         private string _apartmentParam = StringTable.StringEntry9();
+         private bool _apartmentAreaWithSummer;
         public string XmlPath
         {
             get { return this._xmlPath; }
@@ -535,6 +544,18 @@ namespace IdsIfcValidator.Core
             get { return _totalFloorAreaAsSummer; }
             set { _totalFloorAreaAsSummer = value; }
         }
+
+        public string ApartmentParam
+        {
+            get { return _apartmentParam; }
+            set { _apartmentParam = value; }
+        }
+
+        public bool ApartmentAreaWithSummer
+        {
+            get { return _apartmentAreaWithSummer; }
+            set { _apartmentAreaWithSummer = value; }
+        }
     }
 
     public sealed class TepResult
@@ -543,6 +564,7 @@ namespace IdsIfcValidator.Core
          private List<TepFieldRow> _fields = new List<TepFieldRow>();
          private List<TepSpaceRow> _spaces = new List<TepSpaceRow>();
          private List<TepSource> _sources = new List<TepSource>();
+         private List<string> _roomParams = new List<string>();
          private string _summary = StringTable.StringEntry9();
          private int _spacesTotal;
          private int _civilTotal;
@@ -567,6 +589,12 @@ namespace IdsIfcValidator.Core
         {
             get { return _sources; }
             set { _sources = value; }
+        }
+
+        public List<string> RoomParams
+        {
+            get { return _roomParams; }
+            set { _roomParams = value; }
         }
 
         public string Summary
