@@ -40,6 +40,7 @@ namespace Autodesk.Revit.DB
         OST_Areas = -2003200,
         OST_Mass = -2003400,
         OST_MEPSpaces = -2003600,
+        OST_HVAC_Zones = -2008107,
         OST_VolumeOfInterest = -2006000,
     }
 

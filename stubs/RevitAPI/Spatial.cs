@@ -113,6 +113,13 @@ namespace Autodesk.Revit.DB.Mechanical
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_MEPSpaces;
         public double Volume { get; set; }
     }
+
+    /// <summary>An HVAC zone: its area (square feet) is what the callers read.</summary>
+    public class Zone : Element
+    {
+        protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_HVAC_Zones;
+        public double Area { get; set; }
+    }
 }
 
 namespace Autodesk.Revit.DB.Structure
