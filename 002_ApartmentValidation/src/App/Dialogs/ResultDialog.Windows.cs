@@ -12,7 +12,6 @@
 namespace App.Dialogs
 {
     using System.Text;
-    using System.Windows;
     using System.Windows.Controls;
 
     internal sealed class ResultDialog : System.Windows.Window
