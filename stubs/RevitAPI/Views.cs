@@ -10,6 +10,17 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, RevitLinkGraphicsSettings> _linkOverrides = new Dictionary<ElementId, RevitLinkGraphicsSettings>();
 
+        /// <summary>A view's name is unique among the document's views of its class; a taken name is refused.</summary>
+        public override string Name
+        {
+            get => base.Name;
+            set
+            {
+                if (Document != null && Document.Elements.OfType<View>().Any(v => v != this && v.GetType() == GetType() && v.Name == value))
+                    throw new Exceptions.ArgumentException("The name is already in use.");
+                base.Name = value;
+            }
+        }
         public bool IsTemplate { get; set; }
         public bool CropBoxActive { get; set; }
         public BoundingBoxXYZ CropBox { get; set; }
