@@ -287,7 +287,8 @@ namespace Autodesk.Revit.DB
             foreach (Element owned in _elements.Where(e => e.OwnerId == element.Id).ToList()) RemoveWithDependents(owned, removed);
         }
 
-        public void Regenerate() { }
+        /// <summary>Areas placed in an area plan with boundary lines take their boundary from those lines.</summary>
+        public void Regenerate() => Area.EncloseByLines(this);
 
         public WorksetTable GetWorksetTable() => WorksetTable;
 

@@ -323,6 +323,18 @@ namespace Autodesk.Revit.DB
                 && l.Points().All(p => Math.Abs(p.Z - l.Points()[0].Z) < 1e-9));
     }
 
+    /// <summary>Solids from profiles: an extrusion of closed loops has the profile's area times the distance as volume.</summary>
+    public static class GeometryCreationUtilities
+    {
+        public static Solid CreateExtrusionGeometry(IList<CurveLoop> profileLoops, XYZ extrusionDir, double extrusionDist)
+        {
+            if (profileLoops == null || profileLoops.Count == 0) throw new Exceptions.ArgumentException("The profile is empty.");
+            foreach (CurveLoop loop in profileLoops)
+                if (loop == null || loop.IsOpen()) throw new Exceptions.ArgumentException("The profile loops must be closed.");
+            return new Solid { Volume = CurveLoop.AreaOf(profileLoops) * Math.Abs(extrusionDist) };
+        }
+    }
+
     public class CurveArray : IEnumerable<Curve>
     {
         private readonly List<Curve> _items = new List<Curve>();
