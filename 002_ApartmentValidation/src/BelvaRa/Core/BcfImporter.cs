@@ -27,7 +27,7 @@ namespace BelvaRa.Core
     public sealed class BcfSelection
     {
         public string Path = StringTable.StringEntry9();
-        public string Error = StringTable.StringEntry9();
+        public string Error = "";
         public readonly List<BcfTopic> Topics = new List<BcfTopic>();
     }
 

@@ -87,8 +87,8 @@ namespace BelvaRa.Core
                         if (a.Deleted || b.Deleted || !a.IsLine || !b.IsLine || !(a.Target || b.Target)) continue;
                         if (!GeoUtils.CollinearOverlap((Line)a.Current(), (Line)b.Current(), AreaAnalyzer.Touch, out len, out bInA, out aInB)) continue;
                         Work extra = bInA && b.Target ? b : (aInB && a.Target ? a : null);
-                        if (extra != null) { Delete(extra, rep, StringTable.BelvaLogOverlap()); continue; }
-                        if (!a.Target) continue;
+                        if (extra != null) Delete(extra, rep, StringTable.BelvaLogOverlap());
+                        if (bInA || aInB || !a.Target) continue;
                         // Partly overlapping: the first line takes the span of both, the second goes.
                         XYZ dir = (a.B - a.A).Normalize();
                         var pts = new[] { a.A, a.B, b.A, b.B }.OrderBy(p => (p - a.A).DotProduct(dir)).ToList();
