@@ -37,17 +37,17 @@ namespace ApartmentValidation
     /// </summary>
     internal static class ScheduleFieldPopulator
     {
-        private static readonly string[] PrimarySortParameterPriority;
-        private static readonly string[] AdditionalSortParameterPriority;
-        private static readonly string[] SecondarySortParameterPriority;
-        private static readonly string[] RoomFieldOrder;
-        private static readonly string[] AreaFieldOrder;
-        private static readonly string[] OptionalNames;
-        private static readonly string[] MaterialGeometryNames;
-        private static readonly string[] AreaFloorSortNames;
-        private static readonly string[] AreaOptionalExtensionNames;
-        private static readonly BuiltInCategory[] SpatialElementCategories;
-        private static readonly BuiltInCategory[] MaterialGeometryCategories;
+        private static readonly string[] PrimarySortParameterPriority = { };
+        private static readonly string[] AdditionalSortParameterPriority = { };
+        private static readonly string[] SecondarySortParameterPriority = { };
+        private static readonly string[] RoomFieldOrder = { };
+        private static readonly string[] AreaFieldOrder = { };
+        private static readonly string[] OptionalNames = { };
+        private static readonly string[] MaterialGeometryNames = { };
+        private static readonly string[] AreaFloorSortNames = { };
+        private static readonly string[] AreaOptionalExtensionNames = { };
+        private static readonly BuiltInCategory[] SpatialElementCategories = { };
+        private static readonly BuiltInCategory[] MaterialGeometryCategories = { };
 
         /// <summary>
         /// The input is materialized once because both the binding pass and the creation loop

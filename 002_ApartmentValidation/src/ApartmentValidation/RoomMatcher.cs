@@ -93,14 +93,14 @@ internal sealed class RoomMatcher
 		// at weight 0.96.
 		foreach (IdsIfcValidator.RoomClassifier.MsskEntry item in catalog.GetEligible())
 		{
-			AddEntry(item, item.GetSearchName(), item.HasMsskPrefix() ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.NonApartment, item.IsEnabled() ? 1.0 : 0.96);
+			AddEntry(item, item.GetSearchName(), item.HasMsskPrefix() ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.Common, item.IsEnabled() ? 1.0 : 0.96);
 		}
 		foreach (RoomRule rule in rules.GetRules())
 		{
 			IdsIfcValidator.RoomClassifier.MsskEntry msskEntry = catalog.FindEntry(rule.Label);
 			// An explicit rule scope wins; with Unknown the scope follows the target entry's
 			// prefix, and rules whose label resolves to no entry are skipped below.
-			IdsIfcValidator.RoomClassifier.RoomScope roomScope = ((rule.Scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown) ? rule.Scope : ((msskEntry?.HasMsskPrefix() ?? false) ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.NonApartment));
+			IdsIfcValidator.RoomClassifier.RoomScope roomScope = ((rule.Scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown) ? rule.Scope : ((msskEntry?.HasMsskPrefix() ?? false) ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.Common));
 			if (msskEntry != null)
 			{
 				AddEntry(msskEntry, rule.Key, roomScope, 1.0);
@@ -168,7 +168,7 @@ internal sealed class RoomMatcher
 		}
 		// The index is taken before AddEntry so it points at the entry about to be appended.
 		int index = entries.Count;
-		AddEntry(msskEntry, text, (scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown) ? scope : (msskEntry.HasMsskPrefix() ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.NonApartment), 1.0);
+		AddEntry(msskEntry, text, (scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown) ? scope : (msskEntry.HasMsskPrefix() ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.Common), 1.0);
 		// Only the new entry's postings and norm are updated; existing IDF values are kept, and
 		// trigrams new to the index use defaultIdf.
 		foreach (string gram in entries[index].Trigrams)
@@ -325,7 +325,7 @@ internal sealed class RoomMatcher
 		{
 			result.Entry = ruleEntry;
 			result.Score = score;
-			result.Source = ((catalogEntry != null && catalogEntry.Code == ruleEntry.Code) ? IdsIfcValidator.RoomClassifier.MatchSource.Catalog : IdsIfcValidator.RoomClassifier.MatchSource.Phrase);
+			result.Source = ((catalogEntry != null && catalogEntry.Code == ruleEntry.Code) ? IdsIfcValidator.RoomClassifier.MatchSource.Catalog : IdsIfcValidator.RoomClassifier.MatchSource.Dictionary);
 			return true;
 		}
 		if (catalogEntry == null)

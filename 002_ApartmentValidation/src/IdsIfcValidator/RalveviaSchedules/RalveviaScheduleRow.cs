@@ -35,13 +35,13 @@ public sealed class RalveviaScheduleRow : INotifyPropertyChanged
             : string.Join(Messages.eG(), entry.MissingParameters.Select(f => f.ResolvedCode));
         // Status is checked in order of precedence: an existing view schedule wins, then zero
         // elements, then the remaining case.
-        Status = entry.HasViewSchedule() ? Messages.agf() : entry.ElementCount == 0 ? Messages.agF() : Messages.age();
+        Status = entry.HasViewSchedule ? Messages.agf() : entry.ElementCount == 0 ? Messages.agF() : Messages.age();
         Note = entry.Config.Alias ?? Messages.e();
 
         // A row starts checked only when no view schedule exists yet, at least one element is
         // present, and the configuration is not IncludeAll. For example, Ramps with 5 elements
         // starts unchecked, while Walls with 5 elements and no schedule starts checked.
-        _isChecked = !entry.HasViewSchedule() && entry.ElementCount > 0 && !entry.Config.IncludeAll;
+        _isChecked = !entry.HasViewSchedule && entry.ElementCount > 0 && !entry.Config.IncludeAll;
     }
 
     /// <summary>The schedule this row represents.</summary>

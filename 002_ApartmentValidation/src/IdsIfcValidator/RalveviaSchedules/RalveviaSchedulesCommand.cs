@@ -44,7 +44,7 @@ namespace IdsIfcValidator.RalveviaSchedules
                 }
 
                 Logger.AppendLine("Ralvevia Schedules diagnostics window opening.");
-                _window = new ScheduleWindow(ClassifierDataSource.Create());
+                _window = new ScheduleWindow(App.Ui.RevitDispatcher.Create());
                 _window.Closed += (s, e) => _window = null;
                 // Setting the owner ties the modeless window to the Revit main window, keeping it
                 // above it.

@@ -56,7 +56,7 @@ public sealed class ClassifierCommand : IExternalCommand
             }
 
             Logger.AppendLine(Messages.ClassifierOpening());
-            window = new RoomClassifierWindow(ClassifierDataSource.Create());
+            window = new RoomClassifierWindow(App.Ui.RevitDispatcher.Create());
             // Clearing the field on close lets the next run build a new window and data source.
             window.Closed += (_, _) => window = null;
             // Окно принадлежит главному окну Revit: без владельца оно получает
