@@ -2,6 +2,8 @@
  * The licence client the guards and the classifier cache use: it reads and refreshes the state
  * kept by App.Ui.LicenseManager, which holds the one server protocol.
  */
+using ApartmentBuckets;
+using App.Text;
 using App.Ui;
 
 namespace ApartmentValidation;
@@ -35,4 +37,36 @@ internal static class LicenseClient
             Status = info.GetStatusText()
         };
     }
+
+    /// <summary>
+    /// The classifier's code lines, extra lines and their version, sent by the server as a signed
+    /// token like the licence reply; null when the request or the token fails.
+    /// </summary>
+    public static List<string> FetchEntitlements(out List<string> extras, out string version)
+    {
+        extras = null;
+        version = null;
+        string raw = LicenseManager.Post(StringTable.EntitlementsPath(), Request().ToString());
+        Dictionary<string, object> data = raw != null ? SignedTokenReader.VerifyAndDecode(raw, StringTable.StringEntry1140()) : null;
+        if (data == null) return null;
+        version = data.TryGetValue(StringTable.EntitlementsVersion(), out object value) ? value as string : null;
+        extras = Lines(data, StringTable.EntitlementsExtras());
+        return Lines(data, StringTable.EntitlementsCodes());
+    }
+
+    /// <summary>Sends learnt room mappings as key|category|value lines; false when the server gave no answer.</summary>
+    public static bool ReportUsage(List<RoomMapping> mappings)
+    {
+        JsonWriter body = Request().AddArray(StringTable.UsageMappings(), mappings.Select(m => m.Key + '|' + m.Category + '|' + m.Value));
+        return LicenseManager.Post(StringTable.UsagePath(), body.ToString()) != null;
+    }
+
+    private static JsonWriter Request() => JsonWriter.Begin()
+        .Add(StringTable.RequestKey(), LicenseManager.GetCurrentState().Owner)
+        .Add(StringTable.RequestDevice(), MachineFingerprint.GetFingerprint());
+
+    private static List<string> Lines(Dictionary<string, object> data, string key) =>
+        data.TryGetValue(key, out object value) && value is string text
+            ? text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList()
+            : new List<string>();
 }

@@ -4,6 +4,12 @@ namespace App.Text
 {
     internal static class StringTable
     {
+        public static string EntitlementsCodes() => nameof(EntitlementsCodes);
+        public static string EntitlementsExtras() => nameof(EntitlementsExtras);
+        public static string EntitlementsPath() => nameof(EntitlementsPath);
+        public static string EntitlementsVersion() => nameof(EntitlementsVersion);
+        public static string RequestDevice() => nameof(RequestDevice);
+        public static string RequestKey() => nameof(RequestKey);
         public static string StringEntry1011() => nameof(StringEntry1011);
         public static string StringEntry109() => nameof(StringEntry109);
         public static string StringEntry1108() => nameof(StringEntry1108);
@@ -335,5 +341,7 @@ namespace App.Text
         public static string StringEntry9() => nameof(StringEntry9);
         public static string StringEntry911() => nameof(StringEntry911);
         public static string StringEntry96() => nameof(StringEntry96);
+        public static string UsageMappings() => nameof(UsageMappings);
+        public static string UsagePath() => nameof(UsagePath);
     }
 }

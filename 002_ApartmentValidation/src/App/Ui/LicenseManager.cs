@@ -95,7 +95,7 @@ namespace App.Ui
             return GetCurrentState();
         }
 
-        static string Post(string path, string body)
+        internal static string Post(string path, string body)
         {
             try
             {

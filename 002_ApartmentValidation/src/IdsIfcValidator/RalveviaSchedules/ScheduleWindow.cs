@@ -24,6 +24,7 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using Grid = System.Windows.Controls.Grid;
 using TextBox = System.Windows.Controls.TextBox;
+using Binding = System.Windows.Data.Binding;
 using Messages = Localization.Messages;
 
 namespace IdsIfcValidator.RalveviaSchedules

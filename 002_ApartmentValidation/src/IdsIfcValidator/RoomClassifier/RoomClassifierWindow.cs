@@ -23,6 +23,7 @@ using Microsoft.Win32;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Grid = System.Windows.Controls.Grid;
 using TextBox = System.Windows.Controls.TextBox;
+using Binding = System.Windows.Data.Binding;
 using Messages = Localization.Messages;
 
 namespace IdsIfcValidator.RoomClassifier;
