@@ -20,7 +20,11 @@ public sealed class IdsCoreApplication : IExternalApplication
     /// <summary>Button name, text and command class, in ribbon order.</summary>
     internal static readonly (string Name, string Text, Type Command)[] Buttons =
     {
+        ("Objects", "Объекты", typeof(Objects.ObjectsCommand)),
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
+        ("SplitFloors", "Разделить\nперекрытия", typeof(Utilities.SplitFloorsCommand)),
+        ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
+        ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
 
     private readonly List<PushButton> _buttons = new();
@@ -37,6 +41,10 @@ public sealed class IdsCoreApplication : IExternalApplication
 
     public Result OnShutdown(UIControlledApplication application)
     {
+        Step("close", Objects.ObjectsCommand.CloseWindow);
+        Step("close", Utilities.SplitFloorsCommand.CloseWindow);
+        Step("close", ReportAdapter.AdapterCommand.CloseWindow);
+        Step("close", IfcParamFiller.FillerCommand.CloseWindow);
         Step("update", () =>
         {
             if (UpdateChecker.IsDownloaded && !UpdateChecker.HasLaunched)
@@ -63,15 +71,22 @@ public sealed class IdsCoreApplication : IExternalApplication
     {
         foreach (PushButton button in _buttons)
         {
-            switch (button.Name)
-            {
-                case "RenamePlans":
-                    button.LargeImage = App.Ui.IconRenderer.RenderTag(32);
-                    button.Image = App.Ui.IconRenderer.RenderTag(16);
-                    break;
-            }
+            button.LargeImage = RenderIcon(button.Name, 32);
+            button.Image = RenderIcon(button.Name, 16);
         }
     }
+
+    // Direct calls, not delegates: cached delegates of WPF types would stop the whole class
+    // from loading where WPF does not.
+    private static System.Windows.Media.Imaging.BitmapSource RenderIcon(string name, int size) => name switch
+    {
+        "Objects" => App.Dialogs.IconCatalog.RenderCube(size),
+        "RenamePlans" => App.Ui.IconRenderer.RenderTag(size),
+        "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit(size),
+        "ClashReport" => App.Dialogs.IconCatalog.RenderCopy(size),
+        "FillFromXlsx" => App.Ui.IconRenderer.RenderTable(size),
+        _ => App.Dialogs.CheckmarkBadge.Render(size),
+    };
 
     private static void Step(string name, Action step)
     {
