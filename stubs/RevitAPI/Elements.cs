@@ -82,6 +82,7 @@ namespace Autodesk.Revit.DB
             => definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID ? get_Parameter(d.BuiltInParameter) : LookupParameter(definition?.Name);
 
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
 
         public GeometryElement get_Geometry(Options options) => Geometry;
 
@@ -308,6 +309,12 @@ namespace Autodesk.Revit.DB
         protected internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Levels;
         /// <summary>Elevation in feet.</summary>
         public double Elevation { get; set; }
+    }
+
+    /// <summary>A placed family instance (a door, a window...); Host is the element it sits in.</summary>
+    public class FamilyInstance : Element
+    {
+        public Element Host { get; set; }
     }
 
     public class Wall : Element
