@@ -20,6 +20,7 @@ public sealed class IdsCoreApplication : IExternalApplication
     /// <summary>Button name, text and command class, in ribbon order.</summary>
     internal static readonly (string Name, string Text, Type Command)[] Buttons =
     {
+        ("Tep", "Сбор\nТЭП", typeof(Tep.TepCommand)),
         ("Objects", "Объекты", typeof(Objects.ObjectsCommand)),
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
         ("SplitFloors", "Разделить\nперекрытия", typeof(Utilities.SplitFloorsCommand)),
@@ -43,6 +44,7 @@ public sealed class IdsCoreApplication : IExternalApplication
 
     public Result OnShutdown(UIControlledApplication application)
     {
+        Step("close", Tep.TepCommand.CloseWindow);
         Step("close", Objects.ObjectsCommand.CloseWindow);
         Step("close", Utilities.SplitFloorsCommand.CloseWindow);
         Step("close", ZonePlacer.ZonePlacerCommand.Close2);
@@ -84,6 +86,7 @@ public sealed class IdsCoreApplication : IExternalApplication
     // from loading where WPF does not.
     private static System.Windows.Media.Imaging.BitmapSource RenderIcon(string name, int size) => name switch
     {
+        "Tep" => App.Ui.IconRenderer.RenderBarChart(size),
         "Objects" => App.Dialogs.IconCatalog.RenderCube(size),
         "RenamePlans" => App.Ui.IconRenderer.RenderTag(size),
         "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit(size),
