@@ -25,6 +25,8 @@ public sealed class IdsCoreApplication : IExternalApplication
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
         ("SplitFloors", "Разделить\nперекрытия", typeof(Utilities.SplitFloorsCommand)),
         ("ZonePlacer", "Зоны\nпо контуру", typeof(ZonePlacer.ZonePlacerCommand)),
+        ("RalveviaSchedules", "Спецификации\nRALVEVIA", typeof(RalveviaSchedules.RalveviaSchedulesCommand)),
+        ("RoomClassifier", "Классификатор\nпомещений", typeof(RoomClassifier.ClassifierCommand)),
         ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
         ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
@@ -48,6 +50,8 @@ public sealed class IdsCoreApplication : IExternalApplication
         Step("close", Objects.ObjectsCommand.CloseWindow);
         Step("close", Utilities.SplitFloorsCommand.CloseWindow);
         Step("close", ZonePlacer.ZonePlacerCommand.Close2);
+        Step("close", RalveviaSchedules.RalveviaSchedulesCommand.CloseWindow);
+        Step("close", RoomClassifier.ClassifierCommand.CloseWindow);
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);
         Step("close", IfcParamFiller.FillerCommand.CloseWindow);
         Step("diagnostics", DiagServer.Stop2);
@@ -91,6 +95,8 @@ public sealed class IdsCoreApplication : IExternalApplication
         "RenamePlans" => App.Ui.IconRenderer.RenderTag(size),
         "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit(size),
         "ZonePlacer" => App.Dialogs.IconCatalog.RenderLayout(size),
+        "RalveviaSchedules" => App.Dialogs.IconCatalog.RenderList(size),
+        "RoomClassifier" => App.Dialogs.IconCatalog.RenderSearch(size),
         "ClashReport" => App.Dialogs.IconCatalog.RenderCopy(size),
         "FillFromXlsx" => App.Ui.IconRenderer.RenderTable(size),
         _ => App.Dialogs.CheckmarkBadge.Render(size),
