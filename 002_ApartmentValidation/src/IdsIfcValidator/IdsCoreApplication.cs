@@ -20,10 +20,13 @@ public sealed class IdsCoreApplication : IExternalApplication
     /// <summary>Button name, text and command class, in ribbon order.</summary>
     internal static readonly (string Name, string Text, Type Command)[] Buttons =
     {
+        ("Tep", "Сбор\nТЭП", typeof(Tep.TepCommand)),
         ("Objects", "Объекты", typeof(Objects.ObjectsCommand)),
         ("RenamePlans", "Переименовать\nпланы", typeof(Utilities.RenamePlansCommand)),
         ("SplitFloors", "Разделить\nперекрытия", typeof(Utilities.SplitFloorsCommand)),
         ("ZonePlacer", "Зоны\nпо контуру", typeof(ZonePlacer.ZonePlacerCommand)),
+        ("RalveviaSchedules", "Спецификации\nRALVEVIA", typeof(RalveviaSchedules.RalveviaSchedulesCommand)),
+        ("RoomClassifier", "Классификатор\nпомещений", typeof(RoomClassifier.ClassifierCommand)),
         ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
         ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
@@ -43,9 +46,12 @@ public sealed class IdsCoreApplication : IExternalApplication
 
     public Result OnShutdown(UIControlledApplication application)
     {
+        Step("close", Tep.TepCommand.CloseWindow);
         Step("close", Objects.ObjectsCommand.CloseWindow);
         Step("close", Utilities.SplitFloorsCommand.CloseWindow);
         Step("close", ZonePlacer.ZonePlacerCommand.Close2);
+        Step("close", RalveviaSchedules.RalveviaSchedulesCommand.CloseWindow);
+        Step("close", RoomClassifier.ClassifierCommand.CloseWindow);
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);
         Step("close", IfcParamFiller.FillerCommand.CloseWindow);
         Step("diagnostics", DiagServer.Stop2);
@@ -84,10 +90,13 @@ public sealed class IdsCoreApplication : IExternalApplication
     // from loading where WPF does not.
     private static System.Windows.Media.Imaging.BitmapSource RenderIcon(string name, int size) => name switch
     {
+        "Tep" => App.Ui.IconRenderer.RenderBarChart(size),
         "Objects" => App.Dialogs.IconCatalog.RenderCube(size),
         "RenamePlans" => App.Ui.IconRenderer.RenderTag(size),
         "SplitFloors" => App.Dialogs.IconCatalog.RenderSplit(size),
         "ZonePlacer" => App.Dialogs.IconCatalog.RenderLayout(size),
+        "RalveviaSchedules" => App.Dialogs.IconCatalog.RenderList(size),
+        "RoomClassifier" => App.Dialogs.IconCatalog.RenderSearch(size),
         "ClashReport" => App.Dialogs.IconCatalog.RenderCopy(size),
         "FillFromXlsx" => App.Ui.IconRenderer.RenderTable(size),
         _ => App.Dialogs.CheckmarkBadge.Render(size),

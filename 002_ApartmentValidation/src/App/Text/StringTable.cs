@@ -37,6 +37,10 @@ namespace App.Text
         public static string BelvaScanAreas() => nameof(BelvaScanAreas);
         public static string BelvaScanLines() => nameof(BelvaScanLines);
         public static string BelvaValueMm() => nameof(BelvaValueMm);
+        public static string EntitlementsCodes() => nameof(EntitlementsCodes);
+        public static string EntitlementsExtras() => nameof(EntitlementsExtras);
+        public static string EntitlementsPath() => nameof(EntitlementsPath);
+        public static string EntitlementsVersion() => nameof(EntitlementsVersion);
         public static string ReportBrowse() => nameof(ReportBrowse);
         public static string ReportClose() => nameof(ReportClose);
         public static string ReportCombinedFileName() => nameof(ReportCombinedFileName);
@@ -69,6 +73,8 @@ namespace App.Text
         public static string ReportSkipPairsWithoutId() => nameof(ReportSkipPairsWithoutId);
         public static string ReportSplitByTest() => nameof(ReportSplitByTest);
         public static string ReportSubtitle() => nameof(ReportSubtitle);
+        public static string RequestDevice() => nameof(RequestDevice);
+        public static string RequestKey() => nameof(RequestKey);
         public static string StringEntry1011() => nameof(StringEntry1011);
         public static string StringEntry109() => nameof(StringEntry109);
         public static string StringEntry1108() => nameof(StringEntry1108);
@@ -400,5 +406,7 @@ namespace App.Text
         public static string StringEntry9() => nameof(StringEntry9);
         public static string StringEntry911() => nameof(StringEntry911);
         public static string StringEntry96() => nameof(StringEntry96);
+        public static string UsageMappings() => nameof(UsageMappings);
+        public static string UsagePath() => nameof(UsagePath);
     }
 }
