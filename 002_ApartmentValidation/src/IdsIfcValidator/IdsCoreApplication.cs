@@ -27,6 +27,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         ("ZonePlacer", "Зоны\nпо контуру", typeof(ZonePlacer.ZonePlacerCommand)),
         ("RalveviaSchedules", "Спецификации\nRALVEVIA", typeof(RalveviaSchedules.RalveviaSchedulesCommand)),
         ("RoomClassifier", "Классификатор\nпомещений", typeof(RoomClassifier.ClassifierCommand)),
+        ("BoundaryCheck", "Проверка\nзон", typeof(BelvaRa.BoundaryCheckCommand)),
         ("ClashReport", "Отчёт\nколлизий", typeof(ReportAdapter.AdapterCommand)),
         ("FillFromXlsx", "Параметры\nиз XLSX", typeof(IfcParamFiller.FillerCommand)),
     };
@@ -97,6 +98,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         "ZonePlacer" => App.Dialogs.IconCatalog.RenderLayout(size),
         "RalveviaSchedules" => App.Dialogs.IconCatalog.RenderList(size),
         "RoomClassifier" => App.Dialogs.IconCatalog.RenderSearch(size),
+        "BoundaryCheck" => App.Ui.IconRenderer.RenderCheckDocument(size),
         "ClashReport" => App.Dialogs.IconCatalog.RenderCopy(size),
         "FillFromXlsx" => App.Ui.IconRenderer.RenderTable(size),
         _ => App.Dialogs.CheckmarkBadge.Render(size),
