@@ -128,6 +128,32 @@ internal static class ControlFactory
         return column;
     }
 
+    /// <summary>
+    /// A centred tick column bound two-way to isCheckedPath, so each tick reaches the row at once;
+    /// with enabledPath the box is enabled only where that row property is true.
+    /// </summary>
+    public static DataGridTemplateColumn CreateCheckColumn(string isCheckedPath, string enabledPath = null)
+    {
+        FrameworkElementFactory check = new FrameworkElementFactory(typeof(CheckBox));
+        check.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        check.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        check.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding(isCheckedPath)
+        {
+            Mode = BindingMode.TwoWay,
+            UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
+        });
+        if (enabledPath != null)
+        {
+            check.SetBinding(UIElement.IsEnabledProperty, new Binding(enabledPath));
+        }
+        return new DataGridTemplateColumn
+        {
+            Header = Messages.e(),
+            Width = new DataGridLength(40),
+            CellTemplate = new DataTemplate { VisualTree = check }
+        };
+    }
+
     public static DataGrid CreateDataGrid(bool highlightRows = true)
     {
         DataGrid grid = new DataGrid

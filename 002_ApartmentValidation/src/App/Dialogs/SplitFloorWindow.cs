@@ -18,10 +18,8 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ApartmentValidation;
 using IdsIfcValidator.Utilities;
-using Binding = System.Windows.Data.Binding;
 using Grid = System.Windows.Controls.Grid;
 using TextBox = System.Windows.Controls.TextBox;
-using ToggleButton = System.Windows.Controls.Primitives.ToggleButton;
 
 namespace App.Dialogs;
 
@@ -127,21 +125,7 @@ internal sealed class SplitFloorWindow : Window
     private UIElement BuildTable()
     {
         _grid.IsReadOnly = false;
-        FrameworkElementFactory check = new FrameworkElementFactory(typeof(CheckBox));
-        check.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        check.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-        check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(SplitFloorRow.IsChecked))
-        {
-            Mode = BindingMode.TwoWay,
-            UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
-        });
-        check.SetBinding(UIElement.IsEnabledProperty, new Binding(nameof(SplitFloorRow.CanSplit)));
-        _grid.Columns.Add(new DataGridTemplateColumn
-        {
-            Header = Localization.Messages.e(),
-            Width = new DataGridLength(40),
-            CellTemplate = new DataTemplate { VisualTree = check }
-        });
+        _grid.Columns.Add(ControlFactory.CreateCheckColumn(nameof(SplitFloorRow.IsChecked), nameof(SplitFloorRow.CanSplit)));
         (string, string, double, bool)[] columns =
         {
             (Localization.Messages.SplitFloorsColumnId(), nameof(SplitFloorRow.IdText), 80, false),

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using ApartmentBuckets;
 using ApartmentValidation;
@@ -24,7 +23,6 @@ using Autodesk.Revit.UI;
 using Microsoft.Win32;
 using Grid = System.Windows.Controls.Grid;
 using TextBox = System.Windows.Controls.TextBox;
-using Binding = System.Windows.Data.Binding;
 using Messages = Localization.Messages;
 
 namespace IdsIfcValidator.RalveviaSchedules
@@ -118,10 +116,7 @@ namespace IdsIfcValidator.RalveviaSchedules
         private void BuildTable()
         {
             grid.IsReadOnly = false;
-            FrameworkElementFactory check = new FrameworkElementFactory(typeof(CheckBox));
-            check.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(RalveviaScheduleRow.IsChecked)) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-            grid.Columns.Add(new DataGridTemplateColumn { Header = Messages.e(), Width = new DataGridLength(40.0), CellTemplate = new DataTemplate { VisualTree = check } });
+            grid.Columns.Add(ControlFactory.CreateCheckColumn(nameof(RalveviaScheduleRow.IsChecked)));
             AddColumn(Messages.SchedulesColumnName(), nameof(RalveviaScheduleRow.Name), 2.0, true);
             AddColumn(Messages.SchedulesColumnCategory(), nameof(RalveviaScheduleRow.Category), 150.0, false);
             AddColumn(Messages.SchedulesColumnIfcClass(), nameof(RalveviaScheduleRow.IfcClass), 140.0, false);

@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using ApartmentValidation;
 using App.Dialogs;
@@ -23,7 +22,6 @@ using Microsoft.Win32;
 using ComboBox = System.Windows.Controls.ComboBox;
 using Grid = System.Windows.Controls.Grid;
 using TextBox = System.Windows.Controls.TextBox;
-using Binding = System.Windows.Data.Binding;
 using Messages = Localization.Messages;
 
 namespace IdsIfcValidator.RoomClassifier;
@@ -123,10 +121,7 @@ internal sealed class RoomClassifierWindow : Window
     private void BuildTable()
     {
         grid.IsReadOnly = false;
-        FrameworkElementFactory check = new FrameworkElementFactory(typeof(CheckBox));
-        check.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(RoomGroupRow.IsChecked)) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-        grid.Columns.Add(new DataGridTemplateColumn { Header = Messages.e(), Width = new DataGridLength(40.0), CellTemplate = new DataTemplate { VisualTree = check } });
+        grid.Columns.Add(ControlFactory.CreateCheckColumn(nameof(RoomGroupRow.IsChecked)));
         AddColumn(Messages.ClassifierColumnName(), nameof(RoomGroupRow.DisplayName), 2.0, true);
         AddColumn(Messages.ClassifierColumnScope(), nameof(RoomGroupRow.ScopeText), 100.0, false);
         AddColumn(Messages.ClassifierColumnCount(), nameof(RoomGroupRow.Count), 60.0, false);
