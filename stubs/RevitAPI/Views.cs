@@ -240,7 +240,7 @@ namespace Autodesk.Revit.DB
 
         private static string CellText(Element element, ScheduleField field)
         {
-            Parameter parameter = field.ParameterId.Value < 0 ? element.get_Parameter((BuiltInParameter)(int)field.ParameterId.Value) : null;
+            Parameter parameter = field.ParameterId.Value < 0 && field.ParameterId != ElementId.InvalidElementId ? element.get_Parameter((BuiltInParameter)(int)field.ParameterId.Value) : null;
             parameter = parameter ?? element.LookupParameter(field.GetName());
             if (parameter == null || !parameter.HasValue) return string.Empty;
             return (parameter.StorageType == StorageType.String ? parameter.AsString() : parameter.AsValueString()) ?? string.Empty;

@@ -177,15 +177,16 @@ namespace IdsIfcValidator.Tests.BelvaRa
         public void ShortAndDanglingLinesAreReported_PinnedLinesStayWithoutUnpin()
         {
             var m = new Model();
-            ModelCurve lone = m.Line(50, 0, 60, 0), tiny = m.Line(70, 0, 70 + 2 * Mm, 0);
+            ModelCurve lone = m.Line(50, 0, 60, 0), tiny = m.Line(70, 0, 70 + 2 * Mm, 0), pinned = m.Line(6, 0, 14, 0);
+            pinned.Pinned = true;
             ScanResult scan = m.Scan();
             Assert.Equal(2, scan.Lines.Count(l => l.LineId == lone.Id && l.Kind == IssueKind.DanglingLine));
             Assert.Equal(IssueKind.ShortSegment, scan.Lines.Single(l => l.LineId == tiny.Id).Kind);
 
             m.Extra.Pinned = true;
             FixReport report = BoundaryRepair.Fix(m.Doc, new List<AreaDiag>(), scan.Lines.Where(l => l.Kind == IssueKind.Overlap).ToList(), new FixOptions { Unpin = false }, null);
-            Assert.Equal((0, 1), (report.Deleted, report.Skipped));
-            Assert.True(m.Extra.IsValidObject);
+            Assert.Equal((0, 2), (report.Deleted, report.Skipped));
+            Assert.True(m.Extra.IsValidObject && pinned.IsValidObject);
         }
 
         [Fact]

@@ -75,6 +75,11 @@ namespace IdsIfcValidator.Tests.Schedules
             ViewSchedule created = doc.Elements.OfType<ViewSchedule>().Single(v => v.Name == walls.Name);
             Assert.Equal(walls.Parameters.Count - 1, created.Definition.GetFieldCount());
             Assert.False(created.Definition.IsItemized);
+
+            Wall wall = doc.Elements.OfType<Wall>().Single();
+            foreach (Parameter p in wall.Parameters) p.Set(p.Definition.Name + "=");
+            int column = Enumerable.Range(0, created.Definition.GetFieldCount()).Last(i => created.Definition.GetField(i).ParameterId == ElementId.InvalidElementId);
+            Assert.Equal(wall.LookupParameter(created.Definition.GetField(column).GetName()).AsString(), created.GetCellText(SectionType.Body, 1, column));
         }
 
         [Fact]

@@ -362,6 +362,7 @@ namespace App.Dialogs
 			stackPanel2.Children.Add(interiorRadio);
 			stackPanel2.Children.Add(includeOpeningsCheck);
 			stackPanel2.Children.Add(roundValuesCheck);
+			stackPanel2.Children.Add(extraOptionCheck);
 			StackPanel stackPanel3 = new StackPanel
 			{
 				Orientation = Orientation.Horizontal

@@ -88,7 +88,7 @@ namespace BelvaRa.Core
                         if (!GeoUtils.CollinearOverlap((Line)a.Current(), (Line)b.Current(), AreaAnalyzer.Touch, out len, out bInA, out aInB)) continue;
                         Work extra = bInA && b.Target ? b : (aInB && a.Target ? a : null);
                         if (extra != null) Delete(extra, rep, StringTable.BelvaLogOverlap());
-                        if (bInA || aInB || !a.Target) continue;
+                        if (bInA || aInB || !a.Target || !b.Target) continue;
                         // Partly overlapping: the first line takes the span of both, the second goes.
                         XYZ dir = (a.B - a.A).Normalize();
                         var pts = new[] { a.A, a.B, b.A, b.B }.OrderBy(p => (p - a.A).DotProduct(dir)).ToList();
