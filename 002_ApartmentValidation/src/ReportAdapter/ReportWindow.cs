@@ -132,11 +132,7 @@ namespace ReportAdapter
         private static void AddColumns(DataGrid grid, params (string Header, string Path, double Width)[] columns)
         {
             foreach (var c in columns)
-            {
-                var column = ControlFactory.CreateTextColumn(c.Header, c.Path, c.Width, true);
-                column.IsReadOnly = true;
-                grid.Columns.Add(column);
-            }
+                grid.Columns.Add(ControlFactory.CreateTextColumn(c.Header, c.Path, c.Width, true, readOnly: true));
         }
 
         private static UIElement WithHeading(string heading, DataGrid grid)

@@ -113,12 +113,13 @@ internal static class ControlFactory
         return button;
     }
 
-    public static DataGridTextColumn CreateTextColumn(string header, string bindingPath, double width, bool star = false)
+    public static DataGridTextColumn CreateTextColumn(string header, string bindingPath, double width, bool star = false, bool readOnly = false)
     {
         DataGridTextColumn column = new DataGridTextColumn
         {
             Header = header,
-            Binding = new Binding(bindingPath)
+            Binding = new Binding(bindingPath),
+            IsReadOnly = readOnly
         };
         
         // With star, width is a weight for sharing the leftover space. For example, star columns

@@ -138,11 +138,7 @@ internal sealed class SplitFloorWindow : Window
             (Localization.Messages.SplitFloorsColumnSource(), nameof(SplitFloorRow.Source), 1, true)
         };
         foreach (var (header, path, width, star) in columns)
-        {
-            DataGridTextColumn column = ControlFactory.CreateTextColumn(header, path, width, star);
-            column.IsReadOnly = true;
-            _grid.Columns.Add(column);
-        }
+            _grid.Columns.Add(ControlFactory.CreateTextColumn(header, path, width, star, readOnly: true));
         _grid.ItemsSource = _rows;
         return _grid;
     }

@@ -117,20 +117,13 @@ namespace IdsIfcValidator.RalveviaSchedules
         {
             grid.IsReadOnly = false;
             grid.Columns.Add(ControlFactory.CreateCheckColumn(nameof(RalveviaScheduleRow.IsChecked)));
-            AddColumn(Messages.SchedulesColumnName(), nameof(RalveviaScheduleRow.Name), 2.0, true);
-            AddColumn(Messages.SchedulesColumnCategory(), nameof(RalveviaScheduleRow.Category), 150.0, false);
-            AddColumn(Messages.SchedulesColumnIfcClass(), nameof(RalveviaScheduleRow.IfcClass), 140.0, false);
-            AddColumn(Messages.SchedulesColumnElements(), nameof(RalveviaScheduleRow.ElementsText), 80.0, false);
-            AddColumn(Messages.SchedulesColumnMissing(), nameof(RalveviaScheduleRow.MissingText), 2.0, true);
-            AddColumn(Messages.SchedulesColumnStatus(), nameof(RalveviaScheduleRow.Status), 140.0, false);
-            AddColumn(Messages.SchedulesColumnNote(), nameof(RalveviaScheduleRow.Note), 1.0, true);
-        }
-
-        private void AddColumn(string header, string path, double width, bool star)
-        {
-            DataGridTextColumn column = ControlFactory.CreateTextColumn(header, path, width, star);
-            column.IsReadOnly = true;
-            grid.Columns.Add(column);
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnName(), nameof(RalveviaScheduleRow.Name), 2.0, true, readOnly: true));
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnCategory(), nameof(RalveviaScheduleRow.Category), 150.0, false, readOnly: true));
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnIfcClass(), nameof(RalveviaScheduleRow.IfcClass), 140.0, false, readOnly: true));
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnElements(), nameof(RalveviaScheduleRow.ElementsText), 80.0, false, readOnly: true));
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnMissing(), nameof(RalveviaScheduleRow.MissingText), 2.0, true, readOnly: true));
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnStatus(), nameof(RalveviaScheduleRow.Status), 140.0, false, readOnly: true));
+            grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.SchedulesColumnNote(), nameof(RalveviaScheduleRow.Note), 1.0, true, readOnly: true));
         }
 
         private void BrowseMapping()

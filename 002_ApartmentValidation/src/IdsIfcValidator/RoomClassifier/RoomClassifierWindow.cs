@@ -122,24 +122,17 @@ internal sealed class RoomClassifierWindow : Window
     {
         grid.IsReadOnly = false;
         grid.Columns.Add(ControlFactory.CreateCheckColumn(nameof(RoomGroupRow.IsChecked)));
-        AddColumn(Messages.ClassifierColumnName(), nameof(RoomGroupRow.DisplayName), 2.0, true);
-        AddColumn(Messages.ClassifierColumnScope(), nameof(RoomGroupRow.ScopeText), 100.0, false);
-        AddColumn(Messages.ClassifierColumnCount(), nameof(RoomGroupRow.Count), 60.0, false);
-        AddColumn(Messages.ClassifierColumnCurrent(), nameof(RoomGroupRow.CurrentCode), 110.0, false);
-        AddColumn(Messages.ClassifierColumnCode(), nameof(RoomGroupRow.Code), 110.0, false);
-        AddColumn(Messages.ClassifierColumnMsskName(), nameof(RoomGroupRow.MsskName), 2.0, true);
-        AddColumn(Messages.ClassifierColumnScore(), nameof(RoomGroupRow.ScoreText), 70.0, false);
-        AddColumn(Messages.ClassifierColumnSource(), nameof(RoomGroupRow.SourceText), 100.0, false);
-        AddColumn(Messages.ClassifierColumnStatus(), nameof(RoomGroupRow.Status), 1.5, true);
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnName(), nameof(RoomGroupRow.DisplayName), 2.0, true, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnScope(), nameof(RoomGroupRow.ScopeText), 100.0, false, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnCount(), nameof(RoomGroupRow.Count), 60.0, false, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnCurrent(), nameof(RoomGroupRow.CurrentCode), 110.0, false, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnCode(), nameof(RoomGroupRow.Code), 110.0, false, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnMsskName(), nameof(RoomGroupRow.MsskName), 2.0, true, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnScore(), nameof(RoomGroupRow.ScoreText), 70.0, false, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnSource(), nameof(RoomGroupRow.SourceText), 100.0, false, readOnly: true));
+        grid.Columns.Add(ControlFactory.CreateTextColumn(Messages.ClassifierColumnStatus(), nameof(RoomGroupRow.Status), 1.5, true, readOnly: true));
         grid.SelectionChanged += (_, _) =>
             candidateCombo.ItemsSource = (grid.SelectedItem as RoomGroupRow)?.GetCandidates();
-    }
-
-    private void AddColumn(string header, string path, double width, bool star)
-    {
-        DataGridTextColumn column = ControlFactory.CreateTextColumn(header, path, width, star);
-        column.IsReadOnly = true;
-        grid.Columns.Add(column);
     }
 
     private void BrowseMapping()
