@@ -70,6 +70,19 @@ namespace IdsIfcValidator.Tests.Diagnostics
         }
 
         [Fact]
+        public void QueryWithOnlyAnUpperHeightLeavesOutElementsAboveIt()
+        {
+            var doc = new Document();
+            Wall low = doc.Add(new Wall { BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(1, 1, 10) } });
+            Wall high = doc.Add(new Wall { BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 30), Max = new XYZ(1, 1, 40) } });
+            string json = "{\"" + Messages.adQ() + "\":[" + ElementIdConverter.ToLong(low.Id).ToString(CultureInfo.InvariantCulture) + ","
+                + ElementIdConverter.ToLong(high.Id).ToString(CultureInfo.InvariantCulture) + "],\"" + Messages.ads() + "\":5}";
+
+            string answer = ReportExporter.QueryElements(new UIApplication(doc), json);
+            Assert.Contains(Messages.adt() + "\":1", answer);
+        }
+
+        [Fact]
         public void SetParameterWritesOnlyWithItsApplyFlag()
         {
             var doc = new Document();

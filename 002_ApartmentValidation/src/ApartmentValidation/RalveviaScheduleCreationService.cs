@@ -78,17 +78,20 @@ namespace ApartmentValidation
                     continue;
                 }
 
+                ViewSchedule view = null;
                 try
                 {
-                    var view = CreateSchedule(document, item);
+                    view = CreateSchedule(document, item);
                     ConfigureSchedule(document, view, item, row);
                     // The name is assigned only after configuration succeeds. An exception in
-                    // creation or configuration leaves Created false and stores the message.
+                    // creation or configuration deletes the new view, leaves Created false and
+                    // stores the message.
                     view.Name = item.Name;
                     row.Created = true;
                 }
                 catch (Exception ex)
                 {
+                    if (view != null) document.Delete(view.Id);
                     Logger.AppendException(Localization.Messages.RalveviaCreateFailed() + item.Name, ex);
                     row.Error = ex.Message;
                 }

@@ -87,7 +87,7 @@ namespace ReportAdapter
         {
             var v = JsonParser.GetValue(obj, StringTable.StringEntry266());
             var s = v as string;
-            if (s != null) return string.IsNullOrEmpty(s) ? StringTable.StringEntry267() : s;
+            if (s != null) return string.IsNullOrWhiteSpace(s) ? StringTable.StringEntry267() : s;
             var list = v as List<object>;
             if (list != null)
             {

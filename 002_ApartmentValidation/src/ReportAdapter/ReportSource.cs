@@ -37,12 +37,20 @@ namespace ReportAdapter
             if (string.Equals(Path.GetExtension(path), StringTable.StringEntry250(), StringComparison.OrdinalIgnoreCase))
             {
                 src.archive = ZipFile.OpenRead(path);
-                var entry = System.Linq.Enumerable.FirstOrDefault(
-                    src.archive.Entries,
-                    e => e.FullName.EndsWith(StringTable.StringEntry247(), StringComparison.OrdinalIgnoreCase));
-                if (entry == null) throw new FileNotFoundException(StringTable.StringEntry251() + path);
-                using (var reader = new StreamReader(entry.Open(), System.Text.Encoding.UTF8))
-                    src.Html = reader.ReadToEnd();
+                try
+                {
+                    var entry = System.Linq.Enumerable.FirstOrDefault(
+                        src.archive.Entries,
+                        e => e.FullName.EndsWith(StringTable.StringEntry247(), StringComparison.OrdinalIgnoreCase));
+                    if (entry == null) throw new FileNotFoundException(StringTable.StringEntry251() + path);
+                    using (var reader = new StreamReader(entry.Open(), System.Text.Encoding.UTF8))
+                        src.Html = reader.ReadToEnd();
+                }
+                catch
+                {
+                    src.Dispose();
+                    throw;
+                }
             }
             else
             {

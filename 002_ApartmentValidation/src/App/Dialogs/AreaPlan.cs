@@ -113,7 +113,11 @@ namespace App.Dialogs
                     // Regenerate before enumerating placed areas.
                     doc.Regenerate();
                     PlaceAreas(doc, plan, regions, areaName, result);
-                    transaction.Commit();
+                    if (transaction.Commit() != TransactionStatus.Committed)
+                    {
+                        result.ErrorMessage = Localization.Messages.nS();
+                        return result;
+                    }
                     result.Succeeded = true;
                 }
                 catch (System.Exception ex)

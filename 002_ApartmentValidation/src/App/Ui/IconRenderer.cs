@@ -16,7 +16,7 @@ internal static class IconRenderer
 	{
 		return Render(size, AccentBlue, delegate(DrawingContext dc, double scale, Pen pen)
 		{
-			Geometry outline = Polyline(scale, 0.28, 0.2, 0.62, 0.2, 0.74, 0.32, 0.74, 0.8, 0.28, 0.8);
+			Geometry outline = Polyline(scale, 0.28, 0.2, 0.62, 0.2, 0.74, 0.32, 0.74, 0.8, 0.28, 0.8, 0.28, 0.2);
 			dc.DrawGeometry(null, pen, outline);
 			dc.DrawGeometry(null, pen, Polyline(scale, 0.38, 0.52, 0.48, 0.63, 0.65, 0.42));
 		});
