@@ -124,16 +124,7 @@ internal sealed class ValidationWindow : Window
         Content = Localization.Messages.aDR(),
         Margin = new Thickness(0, 10, 0, 0)
     };
-    private readonly TextBox _reportBox = new TextBox
-    {
-        IsReadOnly = true,
-        FontFamily = O.bzy,
-        FontSize = 12,
-        BorderThickness = new Thickness(0),
-        TextWrapping = TextWrapping.NoWrap,
-        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Auto
-    };
+    private readonly TextBox _reportBox = ControlFactory.CreateReportBox();
     private readonly TextBlock _statusText = new TextBlock
     {
         Text = Localization.Messages.Oe(),

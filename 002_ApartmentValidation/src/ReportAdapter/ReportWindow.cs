@@ -27,16 +27,7 @@ namespace ReportAdapter
         private readonly CheckBox _imagesCheck = new CheckBox { Content = StringTable.ReportExportImages(), Margin = new Thickness(0, 0, 16, 0) };
         private readonly DataGrid _groupGrid = ControlFactory.CreateDataGrid(false);
         private readonly DataGrid _issueGrid = ControlFactory.CreateDataGrid(false);
-        private readonly TextBox _logBox = new TextBox
-        {
-            IsReadOnly = true,
-            FontFamily = O.bzy,
-            FontSize = 12,
-            BorderThickness = new Thickness(0),
-            TextWrapping = TextWrapping.NoWrap,
-            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto
-        };
+        private readonly TextBox _logBox = ControlFactory.CreateReportBox();
 
         public ReportWindow(ReportViewModel vm)
         {

@@ -65,6 +65,21 @@ internal static class ControlFactory
         return textBox;
     }
 
+    /// <summary>Read-only monospaced text box for a window's report or log, scrolling both ways.</summary>
+    public static TextBox CreateReportBox()
+    {
+        return new TextBox
+        {
+            IsReadOnly = true,
+            FontFamily = O.bzy,
+            FontSize = 12,
+            BorderThickness = new Thickness(0),
+            TextWrapping = TextWrapping.NoWrap,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto
+        };
+    }
+
     public static TextBox CreateTextBoxWithTooltip(string text, double width, string toolTip)
     {
         TextBox textBox = CreateTextBox(text, width);

@@ -47,16 +47,7 @@ internal sealed class SplitFloorWindow : Window
     private readonly Button _splitButton = ControlFactory.CreateButton(Localization.Messages.SplitFloorsRun(), 190, true);
     private readonly DataGrid _grid = ControlFactory.CreateDataGrid(true);
     private readonly ObservableCollection<SplitFloorRow> _rows = new ObservableCollection<SplitFloorRow>();
-    private readonly TextBox _reportBox = new TextBox
-    {
-        IsReadOnly = true,
-        FontFamily = O.bzy,
-        FontSize = 12,
-        BorderThickness = new Thickness(0),
-        TextWrapping = TextWrapping.NoWrap,
-        VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-        HorizontalScrollBarVisibility = ScrollBarVisibility.Auto
-    };
+    private readonly TextBox _reportBox = ControlFactory.CreateReportBox();
     private readonly TextBlock _statusText = new TextBlock
     {
         Text = Localization.Messages.Oe(),
