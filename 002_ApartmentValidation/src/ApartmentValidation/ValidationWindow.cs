@@ -128,7 +128,7 @@ internal sealed class ValidationWindow : Window
     private readonly TextBlock _statusText = new TextBlock
     {
         Text = Localization.Messages.Oe(),
-        Foreground = O.bzq,
+        Foreground = Theme.Text,
         VerticalAlignment = VerticalAlignment.Center,
         TextTrimming = TextTrimming.CharacterEllipsis
     };
@@ -158,7 +158,7 @@ internal sealed class ValidationWindow : Window
         base.MinWidth = 820;
         base.MinHeight = 600;
         base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        O.a(this);
+        Theme.Apply(this);
         base.Content = BuildLayout();
         base.Loaded += OnLoaded;
     }
@@ -195,7 +195,7 @@ internal sealed class ValidationWindow : Window
         {
             Height = GridLength.Auto
         });
-        Border border = O.A(Localization.Messages.aDS(), Localization.Messages.aDs());
+        Border border = Theme.Header(Localization.Messages.aDS(), Localization.Messages.aDs());
         Grid.SetRow(border, 0);
         grid.Children.Add(border);
         Border border2 = ControlFactory.CreateBorder(BuildOptionsPanel());
@@ -250,7 +250,7 @@ internal sealed class ValidationWindow : Window
         {
             Margin = new Thickness(0.0, 0.0, 16.0, 0.0)
         };
-        stackPanel.Children.Add(O.A(Localization.Messages.aDT()));
+        stackPanel.Children.Add(Theme.Heading(Localization.Messages.aDT()));
         // _manualRadio is already checked in its initializer, before this handler is attached, so
         // no Checked event fires for the initial state. The first UpdateControls call comes from
         // SetBusy in ScanModel.
@@ -269,7 +269,7 @@ internal sealed class ValidationWindow : Window
         stackPanel2.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDt(),
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             VerticalAlignment = VerticalAlignment.Center
         });
         _nameBox.Margin = new Thickness(8.0, 0.0, 16.0, 0.0);
@@ -277,7 +277,7 @@ internal sealed class ValidationWindow : Window
         stackPanel2.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDU(),
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             VerticalAlignment = VerticalAlignment.Center
         });
         _sectionBox.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
@@ -294,7 +294,7 @@ internal sealed class ValidationWindow : Window
         stackPanel3.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDV(),
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             VerticalAlignment = VerticalAlignment.Center
         });
         _gapBox.Margin = new Thickness(8.0, 0.0, 12.0, 0.0);
@@ -326,13 +326,13 @@ internal sealed class ValidationWindow : Window
         Grid.SetColumn(stackPanel, 0);
         grid.Children.Add(stackPanel);
         StackPanel stackPanel5 = new StackPanel();
-        stackPanel5.Children.Add(O.A(Localization.Messages.aDY()));
+        stackPanel5.Children.Add(Theme.Heading(Localization.Messages.aDY()));
         stackPanel5.Children.Add(CreateLabeledCombo(Localization.Messages.aDy(), _nameParamCombo));
         stackPanel5.Children.Add(CreateLabeledCombo(Localization.Messages.aDZ(), _sectionParamCombo));
         stackPanel5.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDz(),
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             FontSize = 12.0,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0.0, 8.0, 0.0, 0.0)
@@ -344,7 +344,7 @@ internal sealed class ValidationWindow : Window
         stackPanel5.Children.Add(new TextBlock
         {
             Text = Localization.Messages.adA(),
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             FontSize = 12.0,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(22.0, 2.0, 0.0, 0.0)
@@ -359,7 +359,7 @@ internal sealed class ValidationWindow : Window
         return new TextBlock
         {
             Text = text,
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             FontSize = 12.0,
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(22.0, 4.0, 8.0, 0.0)
@@ -379,7 +379,7 @@ internal sealed class ValidationWindow : Window
         stackPanel.Children.Add(new TextBlock
         {
             Text = label,
-            Foreground = O.bzq,
+            Foreground = Theme.Text,
             Width = 72.0,
             VerticalAlignment = VerticalAlignment.Center
         });
@@ -452,7 +452,7 @@ internal sealed class ValidationWindow : Window
         // Show button.
         _grid.MouseDoubleClick += OnGridDoubleClick;
         DockPanel dockPanel = new DockPanel();
-        TextBlock textBlock = O.A(Localization.Messages.adD());
+        TextBlock textBlock = Theme.Heading(Localization.Messages.adD());
         DockPanel.SetDock(textBlock, Dock.Top);
         dockPanel.Children.Add(textBlock);
         dockPanel.Children.Add(_grid);

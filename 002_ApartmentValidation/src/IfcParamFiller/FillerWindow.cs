@@ -90,7 +90,7 @@ namespace IfcParamFiller
             this.statusText = new TextBlock
             {
                 Text = Messages.Filler_ChooseFile(),
-                Foreground = O.bzq,
+                Foreground = Theme.Text,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
@@ -100,7 +100,7 @@ namespace IfcParamFiller
             base.MinWidth = 760.0;
             base.MinHeight = 480.0;
             base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            O.a(this);
+            Theme.Apply(this);
             base.Content = BuildLayout();
             this.browseButton.Click += (s, e) => ChooseFile();
             this.runButton.Click += (s, e) => Run();
@@ -120,7 +120,7 @@ namespace IfcParamFiller
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1.0, GridUnitType.Star) });
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            UIElement header = O.A(Messages.Filler_Title(), Messages.Filler_Subtitle());
+            UIElement header = Theme.Header(Messages.Filler_Title(), Messages.Filler_Subtitle());
             Grid.SetRow(header, 0);
             grid.Children.Add(header);
             Border fileCard = ControlFactory.CreateBorder(ControlFactory.CreateStackPanel(this.pathBox, this.browseButton, this.runButton));

@@ -39,7 +39,7 @@ namespace ReportAdapter
             MinWidth = 900;
             MinHeight = 600;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            O.a(this);
+            Theme.Apply(this);
             Content = BuildLayout();
             Closed += (s, e) => _vm.Logged -= AppendLog;
         }
@@ -53,7 +53,7 @@ namespace ReportAdapter
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1.0, GridUnitType.Star) });
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(120.0) });
-            AddRow(grid, O.A(StringTable.StringEntry3(), StringTable.ReportSubtitle()), 0);
+            AddRow(grid, Theme.Header(StringTable.StringEntry3(), StringTable.ReportSubtitle()), 0);
             AddRow(grid, ControlFactory.CreateBorder(BuildOptions()), 1);
             var tables = new Grid { Margin = new Thickness(0, 10, 0, 0) };
             tables.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.0, GridUnitType.Star) });
@@ -129,7 +129,7 @@ namespace ReportAdapter
         private static UIElement WithHeading(string heading, DataGrid grid)
         {
             var panel = new DockPanel();
-            var title = O.A(heading);
+            var title = Theme.Heading(heading);
             DockPanel.SetDock(title, Dock.Top);
             panel.Children.Add(title);
             panel.Children.Add(grid);

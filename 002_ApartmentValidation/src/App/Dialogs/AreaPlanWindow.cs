@@ -209,7 +209,7 @@ namespace App.Dialogs
             this.selectElementsButton = ControlFactory.CreateButton(Messages.OE(), 190.0);
 			TextBlock versionText = new TextBlock
 			{
-				Foreground = O.bzq,
+				Foreground = Theme.Text,
 				FontSize = 11.0
 			};
 			versionText.VerticalAlignment = VerticalAlignment.Center;
@@ -220,7 +220,7 @@ namespace App.Dialogs
             this.planCanvas = planCanvas;
 			TextBox reportBox = new TextBox();
 			reportBox.IsReadOnly = true;
-			reportBox.FontFamily = O.bzy;
+			reportBox.FontFamily = Theme.Monospace;
 			reportBox.FontSize = 12.0;
 			reportBox.BorderThickness = new Thickness(0.0);
 			reportBox.TextWrapping = TextWrapping.NoWrap;
@@ -228,7 +228,7 @@ namespace App.Dialogs
             this.reportBox = reportBox;
 			TextBlock statusText = new TextBlock
 			{
-                Text = Messages.Oe(), Foreground = O.bzq
+                Text = Messages.Oe(), Foreground = Theme.Text
             };
 			statusText.VerticalAlignment = VerticalAlignment.Center;
             statusText.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -239,7 +239,7 @@ namespace App.Dialogs
 			base.MinWidth = 860.0;
 			base.MinHeight = 560.0;
 			base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-			O.a(this);
+			Theme.Apply(this);
 			base.Content = BuildLayout();
             this.dataSource = dataSource;
 			// Settings are loaded once and kept. LoadModelData later reads the stored scheme and
@@ -289,7 +289,7 @@ namespace App.Dialogs
 			{
 				Height = GridLength.Auto
 			});
-			Border border = O.A(Messages.Of(), Messages.OG());
+			Border border = Theme.Header(Messages.Of(), Messages.OG());
 			Grid.SetRow(border, 0);
 			grid.Children.Add(border);
 			Border border2 = ControlFactory.CreateBorder(BuildOptionsPanel());
@@ -357,7 +357,7 @@ namespace App.Dialogs
 			StackPanel stackPanel = new StackPanel();
 			stackPanel.Margin = new Thickness(0.0, 0.0, 16.0, 0.0);
 			StackPanel stackPanel2 = stackPanel;
-			stackPanel2.Children.Add(O.A(Messages.Oh()));
+			stackPanel2.Children.Add(Theme.Heading(Messages.Oh()));
 			stackPanel2.Children.Add(exteriorRadio);
 			stackPanel2.Children.Add(interiorRadio);
 			stackPanel2.Children.Add(includeOpeningsCheck);
@@ -372,20 +372,20 @@ namespace App.Dialogs
 			stackPanel4.Children.Add(new TextBlock
 			{
 				Text = Messages.OI(),
-				Foreground = O.bzq,
+				Foreground = Theme.Text,
 				VerticalAlignment = VerticalAlignment.Center,
 				Margin = new Thickness(0.0, 0.0, 8.0, 0.0)
 			});
 			stackPanel4.Children.Add(toleranceBox);
 			stackPanel4.Children.Add(new TextBlock
 			{
-                Text = Messages.Oi(), Foreground = O.bzq, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8.0, 0.0, 0.0, 0.0)
+                Text = Messages.Oi(), Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8.0, 0.0, 0.0, 0.0)
             });
 			stackPanel2.Children.Add(stackPanel4);
 			Grid.SetColumn(stackPanel, 0);
 			grid.Children.Add(stackPanel);
 			StackPanel stackPanel5 = new StackPanel();
-			stackPanel5.Children.Add(O.A(Messages.OJ()));
+			stackPanel5.Children.Add(Theme.Heading(Messages.OJ()));
 			StackPanel stackPanel6 = new StackPanel
 			{
 				Orientation = Orientation.Horizontal
@@ -446,7 +446,7 @@ namespace App.Dialogs
 			stackPanel5.Children.Add(new TextBlock
 			{
 				Text = Messages.OM(),
-				Foreground = O.bzq,
+				Foreground = Theme.Text,
 				FontSize = 12.0,
 				TextWrapping = TextWrapping.Wrap,
 				Margin = new Thickness(0.0, 10.0, 0.0, 0.0)

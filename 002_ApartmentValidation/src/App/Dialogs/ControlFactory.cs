@@ -21,14 +21,14 @@ internal static class ControlFactory
     /// These brushes are read once, when the type is first used, and then shared by every control
     /// that uses them.
     /// </summary>
-    public static readonly Brush AccentBrush = O.bzk;
-    public static readonly Brush AccentTextBrush = O.bzl;
-    public static readonly Brush SurfaceBrush = O.bzn;
-    public static readonly Brush GridLineBrush = O.bzr;
-    public static readonly Brush SelectedBackgroundBrush = O.bzu;
-    public static readonly Brush SelectedForegroundBrush = O.bzt;
-    public static readonly Brush HoverBrush = O.bzv;
-    public static readonly Brush TextBrush = O.bzq;
+    public static readonly Brush AccentBrush = Theme.Accent;
+    public static readonly Brush AccentTextBrush = Theme.OnAccent;
+    public static readonly Brush SurfaceBrush = Theme.Surface;
+    public static readonly Brush GridLineBrush = Theme.Line;
+    public static readonly Brush SelectedBackgroundBrush = Theme.SelectedBackground;
+    public static readonly Brush SelectedForegroundBrush = Theme.SelectedText;
+    public static readonly Brush HoverBrush = Theme.Hover;
+    public static readonly Brush TextBrush = Theme.Text;
 
     /// <summary>
     /// The default NaN width means Auto in WPF, so the block sizes to its text. With a fixed width,
@@ -43,7 +43,7 @@ internal static class ControlFactory
             Text = text,
             Width = width,
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
-            Foreground = bold ? O.bzp : O.bzq,
+            Foreground = bold ? Theme.Ink : Theme.Text,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0),
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -71,7 +71,7 @@ internal static class ControlFactory
         return new TextBox
         {
             IsReadOnly = true,
-            FontFamily = O.bzy,
+            FontFamily = Theme.Monospace,
             FontSize = 12,
             BorderThickness = new Thickness(0),
             TextWrapping = TextWrapping.NoWrap,
@@ -98,10 +98,10 @@ internal static class ControlFactory
         };
         
         // A non-primary button keeps the default button style, and only primary buttons get the
-        // O.A() style.
+        // Theme.PrimaryButton() style.
         if (primary)
         {
-            button.Style = O.A();
+            button.Style = Theme.PrimaryButton();
         }
         
         return button;
@@ -180,13 +180,13 @@ internal static class ControlFactory
             CanUserDeleteRows = false,
             SelectionMode = DataGridSelectionMode.Extended,
             GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
-            HorizontalGridLinesBrush = O.bzr,
+            HorizontalGridLinesBrush = Theme.Line,
             HeadersVisibility = DataGridHeadersVisibility.Column,
             RowHeaderWidth = 0,
-            Background = O.bzo,
-            RowBackground = O.bzo,
+            Background = Theme.Card,
+            RowBackground = Theme.Card,
             AlternationCount = 2,
-            BorderBrush = O.bzr,
+            BorderBrush = Theme.Line,
             BorderThickness = new Thickness(1),
             FontSize = 12,
             MinRowHeight = 26,
@@ -196,9 +196,9 @@ internal static class ControlFactory
 
         if (highlightRows)
         {
-            // The row style is based on O.a(), so the trigger adds to that style instead of
+            // The row style is based on Theme.TableRow(), so the trigger adds to that style instead of
             // replacing it.
-            Style rowStyle = new Style(typeof(DataGridRow), O.a());
+            Style rowStyle = new Style(typeof(DataGridRow), Theme.TableRow());
             // This trigger binds to the row item's property whose path is given by Messages.Lu().
             // Rows where that value is true get the selected brushes. Rows where it is false, or
             // where the binding fails, keep the base style.
@@ -221,7 +221,7 @@ internal static class ControlFactory
         // A null padding becomes 14 on every side. An explicit Thickness, including zero, is used
         // as given.
         Thickness valueOrDefault = padding ?? new Thickness(14);
-        Border result = O.A(child, valueOrDefault);
+        Border result = Theme.CardPanel(child, valueOrDefault);
         return result;
     }
 

@@ -51,7 +51,7 @@ internal sealed class SplitFloorWindow : Window
     private readonly TextBlock _statusText = new TextBlock
     {
         Text = Localization.Messages.Oe(),
-        Foreground = O.bzq,
+        Foreground = Theme.Text,
         VerticalAlignment = VerticalAlignment.Center,
         TextTrimming = TextTrimming.CharacterEllipsis
     };
@@ -66,7 +66,7 @@ internal sealed class SplitFloorWindow : Window
         base.MinWidth = 820;
         base.MinHeight = 560;
         base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        O.a(this);
+        Theme.Apply(this);
         base.Content = BuildLayout();
         base.Loaded += (_, _) => Scan();
     }
@@ -82,7 +82,7 @@ internal sealed class SplitFloorWindow : Window
             grid.RowDefinitions.Add(new RowDefinition { Height = height });
         }
         StackPanel options = new StackPanel();
-        options.Children.Add(O.A(Localization.Messages.SplitFloorsSource()));
+        options.Children.Add(Theme.Heading(Localization.Messages.SplitFloorsSource()));
         options.Children.Add(_viewRadio);
         options.Children.Add(_selectionRadio);
         options.Children.Add(_deleteSourceCheck);
@@ -95,7 +95,7 @@ internal sealed class SplitFloorWindow : Window
         buttons.Children.Add(_scanButton);
         UIElement[] parts =
         {
-            O.A(Localization.Messages.SplitFloorsHeader(), Localization.Messages.SplitFloorsHint()),
+            Theme.Header(Localization.Messages.SplitFloorsHeader(), Localization.Messages.SplitFloorsHint()),
             ControlFactory.CreateBorder(options),
             table,
             buttons,

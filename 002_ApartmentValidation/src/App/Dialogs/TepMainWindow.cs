@@ -199,7 +199,7 @@ namespace App.Dialogs
             MinHeight = 620d;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             // O.a receives the window before the content is built.
-            O.a(this);
+            Theme.Apply(this);
             Content = BuildLayout();
 
             LoadSettings();
@@ -226,7 +226,7 @@ namespace App.Dialogs
             grid.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
             grid.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
 
-            Border border = O.A(Localization.Messages.JZ(), Localization.Messages.Jz());
+            Border border = Theme.Header(Localization.Messages.JZ(), Localization.Messages.Jz());
             System.Windows.Controls.Grid.SetRow(border, 0);
             grid.Children.Add(border);
 

@@ -8,28 +8,28 @@ namespace App.Ui
 {
     static class ControlFactory
     {
-        public static readonly Brush SecondaryTextBrush = App.Dialogs.O.bzq;
+        public static readonly Brush SecondaryTextBrush = App.Dialogs.Theme.Text;
 
-        public static readonly Brush BorderBrush = App.Dialogs.O.bzr;
+        public static readonly Brush BorderBrush = App.Dialogs.Theme.Line;
 
-        public static readonly Brush SelectedForegroundBrush = App.Dialogs.O.bzt;
+        public static readonly Brush SelectedForegroundBrush = App.Dialogs.Theme.SelectedText;
 
-        public static readonly Brush TextBrush = App.Dialogs.O.bzq;
+        public static readonly Brush TextBrush = App.Dialogs.Theme.Text;
 
-        public static readonly Brush DisabledBrush = App.Dialogs.O.bzm;
+        public static readonly Brush DisabledBrush = App.Dialogs.Theme.Disabled;
 
-        public static readonly Brush HeaderBrush = App.Dialogs.O.bzw;
+        public static readonly Brush HeaderBrush = App.Dialogs.Theme.HeaderBand;
 
-        public static readonly Brush SelectedBackgroundBrush = App.Dialogs.O.bzu;
+        public static readonly Brush SelectedBackgroundBrush = App.Dialogs.Theme.SelectedBackground;
 
-        public static readonly Brush HoverBrush = App.Dialogs.O.bzv;
+        public static readonly Brush HoverBrush = App.Dialogs.Theme.Hover;
 
         public static TextBlock CreateTextBlock(string text, double width = double.NaN, bool isLabel = false) => new TextBlock
         {
             Text = text,
             Width = width,
             FontWeight = isLabel ? FontWeights.SemiBold : FontWeights.Normal,
-            Foreground = isLabel ? App.Dialogs.O.bzp : App.Dialogs.O.bzq,
+            Foreground = isLabel ? App.Dialogs.Theme.Ink : App.Dialogs.Theme.Text,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 8, 0),
             TextTrimming = TextTrimming.CharacterEllipsis
@@ -52,7 +52,7 @@ namespace App.Ui
                 Height = 30,
                 Margin = new Thickness(0, 0, 8, 0)
             };
-            if (isPrimary) button.Style = App.Dialogs.O.A();
+            if (isPrimary) button.Style = App.Dialogs.Theme.PrimaryButton();
             return button;
         }
 
@@ -73,13 +73,13 @@ namespace App.Ui
                 CanUserDeleteRows = false,
                 SelectionMode = DataGridSelectionMode.Extended,
                 GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
-                HorizontalGridLinesBrush = App.Dialogs.O.bzr,
+                HorizontalGridLinesBrush = App.Dialogs.Theme.Line,
                 HeadersVisibility = DataGridHeadersVisibility.Column,
                 RowHeaderWidth = 0,
-                Background = App.Dialogs.O.bzo,
-                RowBackground = App.Dialogs.O.bzo,
+                Background = App.Dialogs.Theme.Card,
+                RowBackground = App.Dialogs.Theme.Card,
                 AlternationCount = 2,
-                BorderBrush = App.Dialogs.O.bzr,
+                BorderBrush = App.Dialogs.Theme.Line,
                 BorderThickness = new Thickness(1),
                 FontSize = 12,
                 MinRowHeight = 26,
@@ -88,7 +88,7 @@ namespace App.Ui
             };
             if (highlightSelected)
             {
-                var rowStyle = new Style(typeof(DataGridRow), App.Dialogs.O.a());
+                var rowStyle = new Style(typeof(DataGridRow), App.Dialogs.Theme.TableRow());
                 var trigger = new DataTrigger
                 {
                     Binding = new Binding(StringTable.StringEntry1011()),
@@ -102,7 +102,7 @@ namespace App.Ui
             return grid;
         }
 
-        public static Border CreateBorder(UIElement child, Thickness? padding = null) => App.Dialogs.O.A(child, padding ?? new Thickness(14));
+        public static Border CreateBorder(UIElement child, Thickness? padding = null) => App.Dialogs.Theme.CardPanel(child, padding ?? new Thickness(14));
 
         public static StackPanel CreateStackPanel(params UIElement[] children)
         {

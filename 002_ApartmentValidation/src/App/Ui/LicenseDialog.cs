@@ -21,7 +21,7 @@ namespace App.Ui
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            App.Dialogs.O.a(this);
+            App.Dialogs.Theme.Apply(this);
 
             stateText.Text = (string.IsNullOrEmpty(feature) ? string.Empty : feature + Environment.NewLine)
                 + (status != null ? status.Describe() : LicenseManager.GetCurrentState().GetStatusText());

@@ -29,9 +29,9 @@ namespace BelvaRa.UI
 
         public MainWindow(UIDocument uidoc)
         {
-            App.Dialogs.O.a(this);
+            App.Dialogs.Theme.Apply(this);
             InitializeComponent();
-            ContentHost.Content = App.Dialogs.O.A(StringTable.StringEntry611(), StringTable.StringEntry612());
+            ContentHost.Content = App.Dialogs.Theme.Header(StringTable.StringEntry611(), StringTable.StringEntry612());
             _uidoc = uidoc;
             _doc = uidoc.Document;
             _opts = FixOptions.Load();

@@ -46,9 +46,9 @@ namespace IdsIfcValidator.RalveviaSchedules
 
         private readonly Button exportButton = ControlFactory.CreateButton(Messages.SchedulesExport(), 170.0);
 
-        private readonly TextBox reportBox = new TextBox { IsReadOnly = true, FontFamily = O.bzy, FontSize = 12.0, BorderThickness = new Thickness(0.0), TextWrapping = TextWrapping.NoWrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        private readonly TextBox reportBox = new TextBox { IsReadOnly = true, FontFamily = Theme.Monospace, FontSize = 12.0, BorderThickness = new Thickness(0.0), TextWrapping = TextWrapping.NoWrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-        private readonly TextBlock statusText = new TextBlock { Foreground = O.bzq, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        private readonly TextBlock statusText = new TextBlock { Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
 
         /// <summary>The rows of the last planning run, in the order ScheduleBuilder returned them.</summary>
         private List<RalveviaScheduleRow> rows = new List<RalveviaScheduleRow>();
@@ -64,7 +64,7 @@ namespace IdsIfcValidator.RalveviaSchedules
             base.MinWidth = 860.0;
             base.MinHeight = 520.0;
             base.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            O.a(this);
+            Theme.Apply(this);
             base.Content = BuildLayout();
             base.Loaded += (s, e) => Refresh();
         }
@@ -76,7 +76,7 @@ namespace IdsIfcValidator.RalveviaSchedules
             {
                 root.RowDefinitions.Add(new RowDefinition { Height = height });
             }
-            AddRow(root, O.A(Messages.SchedulesTitle(), Messages.SchedulesSubtitle()), 0);
+            AddRow(root, Theme.Header(Messages.SchedulesTitle(), Messages.SchedulesSubtitle()), 0);
 
             Button browseButton = ControlFactory.CreateButton(Messages.SchedulesBrowse(), 90.0);
             browseButton.Click += (s, e) => BrowseMapping();

@@ -42,7 +42,7 @@ internal sealed class RoomClassifierWindow : Window
     private readonly Button collectButton = ControlFactory.CreateButton(Messages.ClassifierCollect(), 150.0, true);
     private readonly Button writeButton = ControlFactory.CreateButton(Messages.ClassifierWrite(), 150.0);
     private readonly Button applyButton = ControlFactory.CreateButton(Messages.ClassifierApply(), 150.0);
-    private readonly TextBlock statusText = new TextBlock { Foreground = O.bzq, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+    private readonly TextBlock statusText = new TextBlock { Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
     private List<RoomGroupRow> rows = new List<RoomGroupRow>();
     /// <summary>Built on first use and dropped when the background refresh brings new codes.</summary>
     private RoomMatcher? matcher;
@@ -59,7 +59,7 @@ internal sealed class RoomClassifierWindow : Window
         MinWidth = 900.0;
         MinHeight = 560.0;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        O.a(this);
+        Theme.Apply(this);
         Content = BuildLayout();
         Loaded += (_, _) =>
         {
@@ -77,7 +77,7 @@ internal sealed class RoomClassifierWindow : Window
         Grid root = new Grid { Margin = new Thickness(12.0) };
         foreach (GridLength height in new[] { GridLength.Auto, GridLength.Auto, new GridLength(1.0, GridUnitType.Star), GridLength.Auto, GridLength.Auto })
             root.RowDefinitions.Add(new RowDefinition { Height = height });
-        AddRow(root, O.A(Messages.ClassifierTitle(), Messages.ClassifierSubtitle()), 0);
+        AddRow(root, Theme.Header(Messages.ClassifierTitle(), Messages.ClassifierSubtitle()), 0);
 
         modeCombo.ItemsSource = new[] { Messages.ClassifierModeView(), Messages.ClassifierModeDocument(), Messages.ClassifierModeSelection() };
         modeCombo.SelectedIndex = 0;
@@ -100,7 +100,7 @@ internal sealed class RoomClassifierWindow : Window
         searchButton.Click += (_, _) => Search();
         applyButton.Click += (_, _) => ApplyPick();
         StackPanel pick = new StackPanel();
-        pick.Children.Add(O.A(Messages.ClassifierPickHeading()));
+        pick.Children.Add(Theme.Heading(Messages.ClassifierPickHeading()));
         pick.Children.Add(ControlFactory.CreateStackPanel(ControlFactory.CreateTextBlock(Messages.ClassifierCandidates(), 150.0), candidateCombo, applyButton));
         pick.Children.Add(ControlFactory.CreateStackPanel(ControlFactory.CreateTextBlock(Messages.ClassifierSearch(), 150.0), searchBox, searchButton));
         pick.Children.Add(searchList);
