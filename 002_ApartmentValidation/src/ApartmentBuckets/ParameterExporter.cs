@@ -24,7 +24,7 @@ internal static class ParameterExporter
     {
         var list = new List<ParameterRow>();
         list.Add(new ParameterRow { Name = Localization.Messages.afr(), Label = Localization.Messages.aBx(), Kind = 2 });
-        // Scale 1e-4 turns a matched value of 25000 into 2.5, and Kind 4 selects the N.dK format
+        // Scale 1e-4 turns a matched value of 25000 into 2.5, and Kind 4 selects the CellStyle.FourDecimals format
         // in WriteReport.
         list.Add(new ParameterRow { Name = Localization.Messages.aOg(), Label = Localization.Messages.aoh(), Code = Localization.Messages.amS(), Scale = 1e-4, Kind = 4 });
         list.Add(new ParameterRow { Name = Localization.Messages.anO(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anO() });
@@ -94,16 +94,16 @@ internal static class ParameterExporter
         sheet.AddRow(new double[] { 46, 14, 7 });
         foreach (var row in list)
         {
-            // Kind 0 uses N.A, Kind 4 uses N.dK, and every other Kind, including the default 2,
-            // uses N.Qn.
-            var format = row.Kind == 0 ? N.A : row.Kind == 4 ? N.dK : N.Qn;
+            // Kind 0 uses CellStyle.Text, Kind 4 uses CellStyle.FourDecimals, and every other Kind, including the default 2,
+            // uses CellStyle.TwoDecimals.
+            var format = row.Kind == 0 ? CellStyle.Text : row.Kind == 4 ? CellStyle.FourDecimals : CellStyle.TwoDecimals;
             // Each row becomes three cells: name, value and label. A missing value is written as
             // Messages.e() text with N.A rather than as a number.
             sheet.AddRow(new Cell[]
             {
-                Cell.Create(row.Name, N.A),
-                row.NumericValue == null ? Cell.Create(Localization.Messages.e(), N.A) : Cell.Create(row.NumericValue, format),
-                Cell.Create(row.Label, N.A)
+                Cell.Create(row.Name, CellStyle.Text),
+                row.NumericValue == null ? Cell.Create(Localization.Messages.e(), CellStyle.Text) : Cell.Create(row.NumericValue, format),
+                Cell.Create(row.Label, CellStyle.Text)
             });
         }
 

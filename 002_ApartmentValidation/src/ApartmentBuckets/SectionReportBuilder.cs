@@ -291,15 +291,15 @@ internal sealed class SectionReportBuilder
         }
         sheet.AddRow(widths);
 
-        List<Cell> titleRow = new() { Cell.Create(title, N.b, 0) };
+        List<Cell> titleRow = new() { Cell.Create(title, CellStyle.Title, 0) };
         sheet.AddRow(titleRow);
 
-        List<Cell> objectRow = new() { Cell.Create(Localization.Messages.jM(), N.B, 0) };
-        List<Cell> subobjectRow = new() { Cell.Create(Localization.Messages.e(), N.B, 0) };
+        List<Cell> objectRow = new() { Cell.Create(Localization.Messages.jM(), CellStyle.Header, 0) };
+        List<Cell> subobjectRow = new() { Cell.Create(Localization.Messages.e(), CellStyle.Header, 0) };
         foreach (TepSectionColumn column in this.Columns)
         {
-            objectRow.Add(Cell.Create(column.Object, N.B, 0));
-            subobjectRow.Add(Cell.Create(column.IsTotal ? Localization.Messages.e() : column.Subobject, N.B, 0));
+            objectRow.Add(Cell.Create(column.Object, CellStyle.Header, 0));
+            subobjectRow.Add(Cell.Create(column.IsTotal ? Localization.Messages.e() : column.Subobject, CellStyle.Header, 0));
         }
         sheet.AddRow(objectRow);
         sheet.AddRow(subobjectRow);
@@ -338,7 +338,7 @@ internal sealed class SectionReportBuilder
 
         foreach (TepSectionRow sectionRow in this.Rows)
         {
-            List<Cell> cells = new() { Cell.Create(sectionRow.Name, sectionRow.IsBold ? N.a : N.A, sectionRow.Indent) };
+            List<Cell> cells = new() { Cell.Create(sectionRow.Name, sectionRow.IsBold ? CellStyle.BoldText : CellStyle.Text, sectionRow.Indent) };
             for (int index = 0; index < this.Columns.Count; index++)
             {
                 bool isTotal = this.Columns[index].IsTotal;
@@ -356,16 +356,16 @@ internal sealed class SectionReportBuilder
     /// Zero or fewer decimals, four or more, and anything in between each map to their own pair of
     /// styles; the bold form is used for bold rows and for the total column.
     /// </summary>
-    private static N NumberStyle(int decimals, bool isBold)
+    private static CellStyle NumberStyle(int decimals, bool isBold)
     {
         if (decimals <= 0)
         {
-            return isBold ? N.d : N.D;
+            return isBold ? CellStyle.BoldInteger : CellStyle.Integer;
         }
         if (decimals >= 4)
         {
-            return isBold ? N.e : N.E;
+            return isBold ? CellStyle.BoldFourDecimals : CellStyle.FourDecimals;
         }
-        return isBold ? N.c : N.C;
+        return isBold ? CellStyle.BoldTwoDecimals : CellStyle.TwoDecimals;
     }
 }

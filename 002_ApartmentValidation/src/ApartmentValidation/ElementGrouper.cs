@@ -270,7 +270,7 @@ namespace ApartmentValidation
         /// Gruppiert die Elemente nach Bearbeitungsbereich, Modellgruppe oder
         /// nach der Grundfläche, in der der Mittelpunkt ihrer Bounding Box liegt.
         /// </summary>
-        public static GroupingResult BuildGroupsByMode(Document document, OpenIfcDocumentType mode, View view = null)
+        public static GroupingResult BuildGroupsByMode(Document document, GroupingMode mode, View view = null)
         {
             // Depending on mode, elements go into groups by workset, model group or containing
             // footprint; others are skipped. Footprints are loaded before elements are collected,
@@ -278,15 +278,15 @@ namespace ApartmentValidation
             GroupingResult result = new GroupingResult();
 
             List<Footprint> footprints = null;
-            if (mode == OpenIfcDocumentType.SpatialStructure ||
-                mode == OpenIfcDocumentType.NonSpatialStructure)
+            if (mode == GroupingMode.ScopeBox ||
+                mode == GroupingMode.Mass)
             {
-                // Spatial mode uses the plan bounding boxes of one fixed category; the other mode
+                // Scope-box mode uses the plan bounding boxes of the scope boxes; mass mode
                 // uses triangulated mass geometry.
-                footprints = mode == OpenIfcDocumentType.SpatialStructure ? LoadBoundingBoxFootprints(document) : LoadMassFootprints(document);
+                footprints = mode == GroupingMode.ScopeBox ? LoadBoundingBoxFootprints(document) : LoadMassFootprints(document);
                 if (footprints.Count == 0)
                 {
-                    result.Message = mode == OpenIfcDocumentType.SpatialStructure
+                    result.Message = mode == GroupingMode.ScopeBox
                         ? Localization.Messages.aDC()
                         : Localization.Messages.aDb();
                     return result;
@@ -299,7 +299,7 @@ namespace ApartmentValidation
 
             // Worksets only exist in workshared documents, so without them there is nothing to
             // group by.
-            if (mode == OpenIfcDocumentType.Workset && !document.IsWorkshared)
+            if (mode == GroupingMode.Workset && !document.IsWorkshared)
             {
                 result.Message = Localization.Messages.aDc();
                 return result;
@@ -499,7 +499,7 @@ namespace ApartmentValidation
             try
             {
                 FilteredElementCollector collector = new FilteredElementCollector(document)
-                    .OfCategory((BuiltInCategory)(-2006000))
+                    .OfCategory(BuiltInCategory.OST_VolumeOfInterest)
                     .WhereElementIsNotElementType();
                 foreach (Element element in collector)
                 {
@@ -671,7 +671,7 @@ namespace ApartmentValidation
         // --- Gruppierungsschlüssel bestimmen ---
 
         private static (string, string) ResolveGroupKey(
-            Document document, Element element, OpenIfcDocumentType mode, List<Footprint> footprints)
+            Document document, Element element, GroupingMode mode, List<Footprint> footprints)
         {
             // Returns a grouping key and a display label, or nulls when the element joins no
             // group. Any exception is logged and also yields nulls.
@@ -682,7 +682,7 @@ namespace ApartmentValidation
                 PointLocator locator = new PointLocator();
                 switch (mode)
                 {
-                    case OpenIfcDocumentType.Workset:
+                    case GroupingMode.Workset:
                         Workset workset = document.GetWorksetTable().GetWorkset(element.WorksetId);
                         // Only user worksets form groups; elements in system worksets are skipped.
                         if (workset == null || workset.Kind != WorksetKind.UserWorkset)
@@ -691,7 +691,7 @@ namespace ApartmentValidation
                         }
                         return (workset.Name, workset.Name);
 
-                    case OpenIfcDocumentType.Group:
+                    case GroupingMode.Group:
                         ElementId groupId = element.GroupId;
                         if (groupId == null || groupId == ElementId.InvalidElementId)
                         {
@@ -707,8 +707,8 @@ namespace ApartmentValidation
                             System.Globalization.CultureInfo.InvariantCulture),
                                 groupElement.Name ?? Localization.Messages.Ku());
 
-                    case OpenIfcDocumentType.SpatialStructure:
-                    case OpenIfcDocumentType.NonSpatialStructure:
+                    case GroupingMode.ScopeBox:
+                    case GroupingMode.Mass:
                         BoundingBoxXYZ box = GetBoundingBox(element);
                         if (box == null)
                         {
@@ -906,11 +906,11 @@ namespace ApartmentValidation
     /// <summary>
     /// Grouping modes of BuildGroupsByMode, in the order of the window's mode combo (index 0 to 3).
     /// </summary>
-    internal enum OpenIfcDocumentType
+    internal enum GroupingMode
     {
         Workset,
         Group,
-        SpatialStructure,
-        NonSpatialStructure
+        ScopeBox,
+        Mass
     }
 }

@@ -117,7 +117,7 @@ namespace ApartmentValidation
                     // schedule.
                     try { text = viewSchedule.GetCellText(SectionType.Body, r, c) ?? Messages.Empty(); } catch { }
                     if (text.Length > 0) rowEmpty = false;
-                    row.Add(Cell.Create(text, r == 0 ? N.B : N.A, 0));
+                    row.Add(Cell.Create(text, r == 0 ? CellStyle.Header : CellStyle.Text, 0));
                 }
 
                 // Row 0 is kept even when blank; later blank rows are dropped and not counted. A

@@ -728,7 +728,7 @@ internal sealed class ValidationWindow : Window
         }
         ((ToggleButton)_extractRadio).IsChecked = true;
         // When nothing is selected, SelectedIndex is -1; Max clamps it to the first mode.
-        OpenIfcDocumentType mode = (OpenIfcDocumentType)Math.Max(0, _modeCombo.SelectedIndex);
+        GroupingMode mode = (GroupingMode)Math.Max(0, _modeCombo.SelectedIndex);
         string sourceName = _modeCombo.SelectedItem as string ?? Localization.Messages.e();
         // The name is read from the text box here on the UI thread, so the callback only uses the
         // copied string.

@@ -22,7 +22,7 @@ namespace ApartmentBuckets
 	/// </summary>
 	internal struct Cell
 	{
-		public static Cell Create(string text, N style = N.A, int indent = 0)
+		public static Cell Create(string text, CellStyle style = CellStyle.Text, int indent = 0)
 		{
 			Cell cell = default(Cell);
 			cell.Text = text;
@@ -35,7 +35,7 @@ namespace ApartmentBuckets
 		/// No text or indent is set here, so BuildWorksheet writes the number, or an empty styled
 		/// cell when the number is null.
 		/// </summary>
-		public static Cell Create(double? number, N style)
+		public static Cell Create(double? number, CellStyle style)
 		{
 			Cell cell = default(Cell);
 			cell.Number = number;
@@ -47,7 +47,7 @@ namespace ApartmentBuckets
 
 		public double? Number;
 
-		public N Style;
+		public CellStyle Style;
 
 		public int Indent;
 	}
@@ -389,11 +389,11 @@ namespace ApartmentBuckets
 				for (int k = 0; k < list.Count; k++)
 				{
 					Cell cell = list[k];
-					// A cell with no number and no text is skipped only when its style is N.A;
+					// A cell with no number and no text is skipped only when its style is CellStyle.Text;
 					// with any other style it is kept, so formatting such as fills still appears
 					// on blank cells.
 					bool flag = cell.Number == null && string.IsNullOrEmpty(cell.Text);
-					if (!flag || cell.Style != N.A)
+					if (!flag || cell.Style != CellStyle.Text)
 					{
 						stringBuilder.Append(Localization.Messages.aQZ()).Append(Sheet.CellReference(j + 1, k + 1)).Append(Localization.Messages.aQz()).Append((int)cell.Style).Append(Localization.Messages.br());
 						// When a cell has both a number and text, the number wins and the text is
@@ -509,22 +509,19 @@ namespace ApartmentBuckets
 	/// <summary>
 	/// Cell style: the value is the index of the cell format that BuildStyles writes, in its order
 	/// (plain, bold and header text, title, then a plain and a bold form of each of the three
-	/// number formats). dK and Qn are the plain four- and two-decimal formats under the names
-	/// ParameterExporter uses.
+	/// number formats).
 	/// </summary>
-	internal enum N
+	internal enum CellStyle
 	{
-		A,
-		a,
-		B,
-		b,
-		C,
-		c,
-		D,
-		d,
-		E,
-		e,
-		dK = E,
-		Qn = C
+		Text,
+		BoldText,
+		Header,
+		Title,
+		TwoDecimals,
+		BoldTwoDecimals,
+		Integer,
+		BoldInteger,
+		FourDecimals,
+		BoldFourDecimals
 	}
 }
