@@ -251,7 +251,7 @@ namespace IdsIfcValidator.Setup
             log("Скопировано: IdsIfcValidator.addin");
 
             RemoveLegacyPlugins(target, log);
-            CleanupStrayManifests(target, log);
+            WarnAboutDuplicateInstalls(target, log);
         }
 
         /// <summary>
@@ -332,7 +332,7 @@ namespace IdsIfcValidator.Setup
             return duplicates;
         }
 
-        private static void CleanupStrayManifests(InstallTarget target, Action<string> log)
+        private static void WarnAboutDuplicateInstalls(InstallTarget target, Action<string> log)
         {
             foreach (var dup in FindDuplicateInstalls(target))
             {
