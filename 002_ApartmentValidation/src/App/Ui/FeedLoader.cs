@@ -12,216 +12,216 @@ namespace App.Ui
     /// </summary>
     internal static class FeedLoader
     {
-        public static List<Filter> LoadFilters(string aa)
+        public static List<Filter> LoadFilters(string path)
         {
-            List<Filter> ab = new List<Filter>();
-            XDocument av = XDocument.Load(aa);
-            string ac = Path.GetFileName(aa);
+            List<Filter> specifications = new List<Filter>();
+            XDocument document = XDocument.Load(path);
+            string fileName = Path.GetFileName(path);
 
-            foreach (XElement aw in av.Descendants(awn + StringTable.StringEntry1108()))
+            foreach (XElement spec in document.Descendants(IdsNamespace + StringTable.StringEntry1108()))
             {
-                string ae = (string)aw.Attribute(StringTable.StringEntry473()) ?? ac;
+                string title = (string)spec.Attribute(StringTable.StringEntry473()) ?? fileName;
 
-                XElement af = aw.Element(awn + StringTable.StringEntry1109());
-                XElement ag = aw.Element(awn + StringTable.StringEntry1110());
+                XElement applicability = spec.Element(IdsNamespace + StringTable.StringEntry1109());
+                XElement requirements = spec.Element(IdsNamespace + StringTable.StringEntry1110());
 
-                List<string> ah = new List<string>();
-                List<FilterItem> ai = new List<FilterItem>();
-                if (af != null)
+                List<string> entities = new List<string>();
+                List<FilterItem> applicabilityFacets = new List<FilterItem>();
+                if (applicability != null)
                 {
-                    foreach (XElement am in af.Elements())
+                    foreach (XElement item in applicability.Elements())
                     {
-                        string an = am.Name.LocalName;
-                        if (an == StringTable.StringEntry1111())
+                        string tag = item.Name.LocalName;
+                        if (tag == StringTable.StringEntry1111())
                         {
-                            foreach (string ap in ReadEntityNames(am))
+                            foreach (string name in ReadEntityNames(item))
                             {
-                                if (!ah.Contains(ap))
-                                    ah.Add(ap);
+                                if (!entities.Contains(name))
+                                    entities.Add(name);
                             }
                         }
-                        else if (an == StringTable.StringEntry1112())
+                        else if (tag == StringTable.StringEntry1112())
                         {
-                            FilterItem aq = ReadFacet(am);
-                            if (aq != null)
-                                ai.Add(aq);
+                            FilterItem facet = ReadFacet(item);
+                            if (facet != null)
+                                applicabilityFacets.Add(facet);
                         }
                     }
                 }
 
-                List<FilterItem> aj = new List<FilterItem>();
-                if (ag != null)
+                List<FilterItem> requiredFacets = new List<FilterItem>();
+                if (requirements != null)
                 {
-                    foreach (XElement be in ag.Elements(awn + StringTable.StringEntry1112()))
+                    foreach (XElement element in requirements.Elements(IdsNamespace + StringTable.StringEntry1112()))
                     {
-                        FilterItem ar = ReadFacet(be);
-                        if (ar != null)
-                            aj.Add(ar);
+                        FilterItem facet = ReadFacet(element);
+                        if (facet != null)
+                            requiredFacets.Add(facet);
                     }
                 }
 
-                if (ah.Count == 0 || aj.Count == 0)
+                if (entities.Count == 0 || requiredFacets.Count == 0)
                     continue;
 
-                List<string> ak = new List<string>();
-                foreach (string bd in ah)
+                List<string> classKeys = new List<string>();
+                foreach (string entity in entities)
                 {
-                    string @as = TextNormalizer.NormalizeDomain(bd);
-                    if (@as != null && !ak.Contains(@as))
-                        ak.Add(@as);
+                    string key = TextNormalizer.NormalizeDomain(entity);
+                    if (key != null && !classKeys.Contains(key))
+                        classKeys.Add(key);
                 }
 
-                foreach (FilterItem au in aj)
+                foreach (FilterItem facet in requiredFacets)
                 {
-                    if (au.Values.Count > 0)
-                        au.CleanValues = au.Values.Select(v => TextNormalizer.ToCleanString(v)).ToList();
+                    if (facet.Values.Count > 0)
+                        facet.CleanValues = facet.Values.Select(v => TextNormalizer.ToCleanString(v)).ToList();
                 }
 
-                ab.Add(new Filter
+                specifications.Add(new Filter
                 {
-                    SourceFile = ac,
-                    Name = ae,
-                    Entities = ah,
-                    IfcClasses = ak,
-                    Applicability = ai,
-                    Requirements = aj
+                    SourceFile = fileName,
+                    Name = title,
+                    Entities = entities,
+                    IfcClasses = classKeys,
+                    Applicability = applicabilityFacets,
+                    Requirements = requiredFacets
                 });
             }
 
-            return ab;
+            return specifications;
         }
 
-        public static Dictionary<string, List<Filter>> GroupByKey(IEnumerable<Filter> aa)
+        public static Dictionary<string, List<Filter>> GroupByKey(IEnumerable<Filter> specs)
         {
-            var ab = new Dictionary<string, List<Filter>>(StringComparer.Ordinal);
-            foreach (var ad in aa)
+            var index = new Dictionary<string, List<Filter>>(StringComparer.Ordinal);
+            foreach (var spec in specs)
             {
-                var ae = ad.IfcClasses;
-                if (ae == null || ae.Count == 0)
+                var classKeys = spec.IfcClasses;
+                if (classKeys == null || classKeys.Count == 0)
                 {
-                    ae = new List<string>();
+                    classKeys = new List<string>();
                     // Derive classes from the applicability entities.
-                    foreach (var aj in ad.Entities)
+                    foreach (var entity in spec.Entities)
                     {
-                        var ag = TextNormalizer.NormalizeDomain(aj);
-                        if (ag != null && !ae.Contains(ag))
-                            ae.Add(ag);
+                        var key = TextNormalizer.NormalizeDomain(entity);
+                        if (key != null && !classKeys.Contains(key))
+                            classKeys.Add(key);
                     }
                 }
 
-                foreach (var ah in ae)
+                foreach (var classKey in classKeys)
                 {
-                    List<Filter> ai;
-                    if (!ab.TryGetValue(ah, out ai))
+                    List<Filter> list;
+                    if (!index.TryGetValue(classKey, out list))
                     {
-                        ai = new List<Filter>();
-                        ab[ah] = ai;
+                        list = new List<Filter>();
+                        index[classKey] = list;
                     }
-                    ai.Add(ad);
+                    list.Add(spec);
                 }
             }
-            return ab;
+            return index;
         }
 
-        private static List<string> ReadEntityNames(XElement aa)
+        private static List<string> ReadEntityNames(XElement element)
         {
-            List<string> ab = new List<string>();
-            XElement ac = aa?.Element(awn + StringTable.StringEntry473());
-            if (ac == null)
-                return ab;
+            List<string> names = new List<string>();
+            XElement nameElement = element?.Element(IdsNamespace + StringTable.StringEntry473());
+            if (nameElement == null)
+                return names;
 
-            foreach (XElement ak in ac.Descendants(awn + StringTable.StringEntry1113()))
+            foreach (XElement item in nameElement.Descendants(IdsNamespace + StringTable.StringEntry1113()))
             {
-                string af = (ak.Value ?? StringTable.StringEntry9()).Trim();
-                if (af.Length > 0)
-                    ab.Add(af.ToUpperInvariant());
+                string text = (item.Value ?? StringTable.StringEntry9()).Trim();
+                if (text.Length > 0)
+                    names.Add(text.ToUpperInvariant());
             }
 
-            XElement ad = ac.Descendants(awo + StringTable.StringEntry1114()).FirstOrDefault();
-            if (ad != null)
+            XElement restriction = nameElement.Descendants(SchemaNamespace + StringTable.StringEntry1114()).FirstOrDefault();
+            if (restriction != null)
             {
-                foreach (XElement aj in ad.Elements(awo + StringTable.StringEntry1115()))
+                foreach (XElement enumeration in restriction.Elements(SchemaNamespace + StringTable.StringEntry1115()))
                 {
-                    string ag = (string)aj.Attribute(StringTable.StringEntry1116());
-                    if (!string.IsNullOrWhiteSpace(ag))
-                        ab.Add(ag.Trim().ToUpperInvariant());
+                    string value = (string)enumeration.Attribute(StringTable.StringEntry1116());
+                    if (!string.IsNullOrWhiteSpace(value))
+                        names.Add(value.Trim().ToUpperInvariant());
                 }
             }
 
-            return ab.Distinct().ToList();
+            return names.Distinct().ToList();
         }
 
-        private static FilterItem ReadFacet(XElement aa)
+        private static FilterItem ReadFacet(XElement element)
         {
-            if (aa == null)
+            if (element == null)
                 return null;
 
-            string ab = ReadValue(aa, awn + StringTable.StringEntry1117());
-            string ac = ReadValue(aa, awn + StringTable.StringEntry1118());
-            if (string.IsNullOrEmpty(ac))
+            string propertySet = ReadValue(element, IdsNamespace + StringTable.StringEntry1117());
+            string baseName = ReadValue(element, IdsNamespace + StringTable.StringEntry1118());
+            if (string.IsNullOrEmpty(baseName))
                 return null;
 
             return new FilterItem
             {
-                PropertySet = ab,
-                Name = ac,
-                DataType = ((string)aa.Attribute(StringTable.StringEntry1119()) ?? StringTable.StringEntry9()).ToUpperInvariant(),
-                Cardinality = ((string)aa.Attribute(StringTable.StringEntry1120()) ?? StringTable.StringEntry9()).ToLowerInvariant(),
-                Values = ReadValues(aa)
+                PropertySet = propertySet,
+                Name = baseName,
+                DataType = ((string)element.Attribute(StringTable.StringEntry1119()) ?? StringTable.StringEntry9()).ToUpperInvariant(),
+                Cardinality = ((string)element.Attribute(StringTable.StringEntry1120()) ?? StringTable.StringEntry9()).ToLowerInvariant(),
+                Values = ReadValues(element)
             };
         }
 
-        private static string ReadValue(XElement aa, XName ab)
+        private static string ReadValue(XElement element, XName name)
         {
-            XElement ac = aa.Element(ab);
-            if (ac == null)
+            XElement child = element.Element(name);
+            if (child == null)
                 return null;
 
-            XElement ad = ac.Element(awn + StringTable.StringEntry1113());
-            if (ad != null)
+            XElement simpleValue = child.Element(IdsNamespace + StringTable.StringEntry1113());
+            if (simpleValue != null)
             {
-                string af = (ad.Value ?? StringTable.StringEntry9()).Trim();
-                if (af.Length > 0)
-                    return af;
+                string text = (simpleValue.Value ?? StringTable.StringEntry9()).Trim();
+                if (text.Length > 0)
+                    return text;
             }
 
-            string ae = string.Concat(ac.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
-            return ae.Length > 0 ? ae : null;
+            string textRuns = string.Concat(child.Nodes().OfType<XText>().Select(t => t.Value)).Trim();
+            return textRuns.Length > 0 ? textRuns : null;
         }
 
-        private static List<string> ReadValues(XElement aa)
+        private static List<string> ReadValues(XElement element)
         {
-            List<string> ab = new List<string>();
-            XElement ac = aa.Element(awn + StringTable.StringEntry1116());
-            if (ac == null)
-                return ab;
+            List<string> values = new List<string>();
+            XElement valueElement = element.Element(IdsNamespace + StringTable.StringEntry1116());
+            if (valueElement == null)
+                return values;
 
-            XElement ad = ac.Element(awn + StringTable.StringEntry1113());
-            if (ad != null)
+            XElement simpleValue = valueElement.Element(IdsNamespace + StringTable.StringEntry1113());
+            if (simpleValue != null)
             {
-                string af = (ad.Value ?? StringTable.StringEntry9()).Trim();
-                if (af.Length > 0)
+                string text = (simpleValue.Value ?? StringTable.StringEntry9()).Trim();
+                if (text.Length > 0)
                 {
-                    ab.Add(af);
-                    return ab;
+                    values.Add(text);
+                    return values;
                 }
             }
 
-            XElement ae = ac.Element(awo + StringTable.StringEntry1114());
-            if (ae != null)
+            XElement restriction = valueElement.Element(SchemaNamespace + StringTable.StringEntry1114());
+            if (restriction != null)
             {
-                foreach (XElement aj in ae.Elements(awo + StringTable.StringEntry1115()))
+                foreach (XElement enumeration in restriction.Elements(SchemaNamespace + StringTable.StringEntry1115()))
                 {
-                    string ah = (string)aj.Attribute(StringTable.StringEntry1116());
-                    if (!string.IsNullOrWhiteSpace(ah))
-                        ab.Add(ah.Trim());
+                    string value = (string)enumeration.Attribute(StringTable.StringEntry1116());
+                    if (!string.IsNullOrWhiteSpace(value))
+                        values.Add(value.Trim());
                 }
             }
 
-            return ab;
+            return values;
         }
 
-        private static readonly XNamespace awn = StringTable.StringEntry1121();
-        private static readonly XNamespace awo = StringTable.StringEntry1122();
+        private static readonly XNamespace IdsNamespace = StringTable.StringEntry1121();
+        private static readonly XNamespace SchemaNamespace = StringTable.StringEntry1122();
     }
 }
