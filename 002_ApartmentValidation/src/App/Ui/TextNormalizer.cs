@@ -6,130 +6,130 @@ namespace App.Ui
 {
     internal static class TextNormalizer
     {
-        public static string ToCleanString(object aa)
+        public static string ToCleanString(object value)
         {
-            if (aa == null)
+            if (value == null)
                 return StringTable.StringEntry9();
 
-            string ab = Convert.ToString(aa, System.Globalization.CultureInfo.InvariantCulture);
-            if (string.IsNullOrEmpty(ab))
+            string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            if (string.IsNullOrEmpty(text))
                 return StringTable.StringEntry9();
 
-            string[] ac = ab.Split(new[] { ' ', '\t', '\r', '\n', '\f', '\v' }, StringSplitOptions.RemoveEmptyEntries);
-            return string.Join(StringTable.StringEntry417(), ac);
+            string[] tokens = text.Split(new[] { ' ', '\t', '\r', '\n', '\f', '\v' }, StringSplitOptions.RemoveEmptyEntries);
+            return string.Join(StringTable.StringEntry417(), tokens);
         }
 
-        public static string ToKey(object aa)
+        public static string ToKey(object value)
         {
-            if (aa == null)
+            if (value == null)
                 return null;
 
-            string ab = ToCleanString(aa).ToUpperInvariant().Replace(StringTable.StringEntry1123(), StringTable.StringEntry1124());
-            return !string.IsNullOrEmpty(ab) ? ab : null;
+            string canonical = ToCleanString(value).ToUpperInvariant().Replace(StringTable.StringEntry1123(), StringTable.StringEntry1124());
+            return !string.IsNullOrEmpty(canonical) ? canonical : null;
         }
 
-        public static string NormalizeDomain(object aa)
+        public static string NormalizeDomain(object value)
         {
-            if (aa == null) return null;
+            if (value == null) return null;
 
-            string ab = Convert.ToString(aa, System.Globalization.CultureInfo.InvariantCulture);
-            if (ab == null) return null;
-            ab = ab.Trim();
-            if (ab.Length == 0) return null;
+            string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            if (text == null) return null;
+            text = text.Trim();
+            if (text.Length == 0) return null;
 
             // Strip an enumeration suffix such as ".BEAM" or ".WALL" from the class value.
-            int abb = ab.IndexOf('.');
-            if (abb > 0) ab = ab.Substring(0, abb).Trim();
-            if (ab.Length == 0) return null;
+            int dot = text.IndexOf('.');
+            if (dot > 0) text = text.Substring(0, dot).Trim();
+            if (text.Length == 0) return null;
 
-            var abl = ab.ToUpperInvariant().Replace(StringTable.StringEntry417(), StringTable.StringEntry9()).Replace(StringTable.StringEntry676(), StringTable.StringEntry9()).Replace(StringTable.StringEntry74(), StringTable.StringEntry9());
-            if (ApartmentBuckets.CategoryMaps.KnownNames.Contains(abl)) return null;
-            if (!abl.StartsWith(StringTable.StringEntry1125(), StringComparison.Ordinal)) abl = StringTable.StringEntry1125() + abl;
+            var key = text.ToUpperInvariant().Replace(StringTable.StringEntry417(), StringTable.StringEntry9()).Replace(StringTable.StringEntry676(), StringTable.StringEntry9()).Replace(StringTable.StringEntry74(), StringTable.StringEntry9());
+            if (ApartmentBuckets.CategoryMaps.KnownNames.Contains(key)) return null;
+            if (!key.StartsWith(StringTable.StringEntry1125(), StringComparison.Ordinal)) key = StringTable.StringEntry1125() + key;
 
             // Remove trailing type suffixes, keeping more than three characters of the name.
-            foreach (var bam in ApartmentBuckets.CategoryMaps.PrimaryLabels)
+            foreach (var suffix in ApartmentBuckets.CategoryMaps.PrimaryLabels)
             {
-                if (abl.EndsWith(bam, StringComparison.Ordinal) && abl.Length > bam.Length + 3)
-                    abl = abl.Substring(0, abl.Length - bam.Length);
+                if (key.EndsWith(suffix, StringComparison.Ordinal) && key.Length > suffix.Length + 3)
+                    key = key.Substring(0, key.Length - suffix.Length);
             }
-            return abl.Length > 0 ? abl : null;
+            return key.Length > 0 ? key : null;
         }
 
-        public static bool ContainsEquivalent(string aa, IEnumerable<string> ab)
+        public static bool ContainsEquivalent(string fileClass, IEnumerable<string> names)
         {
-            string ac = NormalizeDomain(aa);
-            if (ac == null)
+            string fileKey = NormalizeDomain(fileClass);
+            if (fileKey == null)
                 return false;
 
-            foreach (string ag in ab)
+            foreach (string name in names)
             {
-                string ae = NormalizeDomain(ag);
-                if (ae != null && string.Equals(ac, ae, StringComparison.Ordinal))
+                string key = NormalizeDomain(name);
+                if (key != null && string.Equals(fileKey, key, StringComparison.Ordinal))
                     return true;
             }
 
             return false;
         }
 
-        public static Dictionary<string, string> BuildIndex(IEnumerable<string> aa)
+        public static Dictionary<string, string> BuildIndex(IEnumerable<string> values)
         {
-            Dictionary<string, string> ab = new Dictionary<string, string>(StringComparer.Ordinal);
-            foreach (string ad in aa)
+            Dictionary<string, string> classNames = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (string value in values)
             {
-                string ae = NormalizeDomain(ad);
-                if (ae != null)
-                    ab[ae] = ad.ToUpperInvariant();
+                string key = NormalizeDomain(value);
+                if (key != null)
+                    classNames[key] = value.ToUpperInvariant();
             }
 
-            return ab;
+            return classNames;
         }
 
-        public static string FindValue(string aa, Dictionary<string, string> ab)
+        public static string FindValue(string fileClass, Dictionary<string, string> classNames)
         {
-            string ac = NormalizeDomain(aa);
-            if (ac == null)
+            string fileKey = NormalizeDomain(fileClass);
+            if (fileKey == null)
                 return null;
 
-            if (ab.TryGetValue(ac, out string ad))
-                return ad;
+            if (classNames.TryGetValue(fileKey, out string exact))
+                return exact;
 
-            foreach (KeyValuePair<string, string> af in ab)
+            foreach (KeyValuePair<string, string> pair in classNames)
             {
-                if (ac.StartsWith(af.Key, StringComparison.Ordinal) || af.Key.StartsWith(ac, StringComparison.Ordinal))
-                    return af.Value;
+                if (fileKey.StartsWith(pair.Key, StringComparison.Ordinal) || pair.Key.StartsWith(fileKey, StringComparison.Ordinal))
+                    return pair.Value;
             }
 
             return null;
         }
 
-        public static string Truncate(string aa, int ab)
+        public static string Truncate(string value, int maxLength)
         {
-            if (string.IsNullOrEmpty(aa) || aa.Length <= ab)
-                return aa ?? StringTable.StringEntry9();
+            if (string.IsNullOrEmpty(value) || value.Length <= maxLength)
+                return value ?? StringTable.StringEntry9();
 
-            return aa.Substring(0, ab);
+            return value.Substring(0, maxLength);
         }
 
         /// <summary>
         /// Truncates to the given length, ending with an ellipsis marker.
         /// </summary>
-        public static string TruncateWithEllipsis(string aa, int ab)
+        public static string TruncateWithEllipsis(string value, int maxLength)
         {
-            if (string.IsNullOrEmpty(aa) || aa.Length <= ab)
-                return aa ?? StringTable.StringEntry9();
-            return aa.Substring(0, ab - 3) + StringTable.StringEntry1126();
+            if (string.IsNullOrEmpty(value) || value.Length <= maxLength)
+                return value ?? StringTable.StringEntry9();
+            return value.Substring(0, maxLength - 3) + StringTable.StringEntry1126();
         }
 
-        public static string JoinLines(IEnumerable<string> aa)
+        public static string JoinLines(IEnumerable<string> messages)
         {
-            var ab = new System.Text.StringBuilder();
-            foreach (var ad in aa)
+            var builder = new System.Text.StringBuilder();
+            foreach (var line in messages)
             {
-                if (ab.Length > 0) ab.Append(Environment.NewLine);
-                ab.Append(ad);
+                if (builder.Length > 0) builder.Append(Environment.NewLine);
+                builder.Append(line);
             }
 
-            return ab.ToString();
+            return builder.ToString();
         }
     }
 }
