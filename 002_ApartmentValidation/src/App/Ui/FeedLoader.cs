@@ -12,9 +12,9 @@ namespace App.Ui
     /// </summary>
     internal static class FeedLoader
     {
-        public static List<Filter> LoadFilters(string path)
+        public static List<Specification> LoadSpecifications(string path)
         {
-            List<Filter> specifications = new List<Filter>();
+            List<Specification> specifications = new List<Specification>();
             XDocument document = XDocument.Load(path);
             string fileName = Path.GetFileName(path);
 
@@ -26,7 +26,7 @@ namespace App.Ui
                 XElement requirements = spec.Element(IdsNamespace + StringTable.StringEntry1110());
 
                 List<string> entities = new List<string>();
-                List<FilterItem> applicabilityFacets = new List<FilterItem>();
+                List<PropertyFacet> applicabilityFacets = new List<PropertyFacet>();
                 if (applicability != null)
                 {
                     foreach (XElement item in applicability.Elements())
@@ -42,19 +42,19 @@ namespace App.Ui
                         }
                         else if (tag == StringTable.StringEntry1112())
                         {
-                            FilterItem facet = ReadFacet(item);
+                            PropertyFacet facet = ReadFacet(item);
                             if (facet != null)
                                 applicabilityFacets.Add(facet);
                         }
                     }
                 }
 
-                List<FilterItem> requiredFacets = new List<FilterItem>();
+                List<PropertyFacet> requiredFacets = new List<PropertyFacet>();
                 if (requirements != null)
                 {
                     foreach (XElement element in requirements.Elements(IdsNamespace + StringTable.StringEntry1112()))
                     {
-                        FilterItem facet = ReadFacet(element);
+                        PropertyFacet facet = ReadFacet(element);
                         if (facet != null)
                             requiredFacets.Add(facet);
                     }
@@ -71,13 +71,13 @@ namespace App.Ui
                         classKeys.Add(key);
                 }
 
-                foreach (FilterItem facet in requiredFacets)
+                foreach (PropertyFacet facet in requiredFacets)
                 {
                     if (facet.Values.Count > 0)
                         facet.CleanValues = facet.Values.Select(v => TextNormalizer.ToCleanString(v)).ToList();
                 }
 
-                specifications.Add(new Filter
+                specifications.Add(new Specification
                 {
                     SourceFile = fileName,
                     Name = title,
@@ -91,9 +91,9 @@ namespace App.Ui
             return specifications;
         }
 
-        public static Dictionary<string, List<Filter>> GroupByKey(IEnumerable<Filter> specs)
+        public static Dictionary<string, List<Specification>> GroupByKey(IEnumerable<Specification> specs)
         {
-            var index = new Dictionary<string, List<Filter>>(StringComparer.Ordinal);
+            var index = new Dictionary<string, List<Specification>>(StringComparer.Ordinal);
             foreach (var spec in specs)
             {
                 var classKeys = spec.IfcClasses;
@@ -111,10 +111,10 @@ namespace App.Ui
 
                 foreach (var classKey in classKeys)
                 {
-                    List<Filter> list;
+                    List<Specification> list;
                     if (!index.TryGetValue(classKey, out list))
                     {
-                        list = new List<Filter>();
+                        list = new List<Specification>();
                         index[classKey] = list;
                     }
                     list.Add(spec);
@@ -151,7 +151,7 @@ namespace App.Ui
             return names.Distinct().ToList();
         }
 
-        private static FilterItem ReadFacet(XElement element)
+        private static PropertyFacet ReadFacet(XElement element)
         {
             if (element == null)
                 return null;
@@ -161,7 +161,7 @@ namespace App.Ui
             if (string.IsNullOrEmpty(baseName))
                 return null;
 
-            return new FilterItem
+            return new PropertyFacet
             {
                 PropertySet = propertySet,
                 Name = baseName,

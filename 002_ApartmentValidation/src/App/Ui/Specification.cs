@@ -3,7 +3,7 @@
  */
 namespace App.Ui
 {
-    internal sealed class Filter
+    internal sealed class Specification
     {
         public string SourceFile { get; set; }
         public string Name { get; set; }
@@ -11,12 +11,12 @@ namespace App.Ui
         public List<string> Entities { get; set; } = new List<string>();
         /// <summary>Normalised class keys of the entities.</summary>
         public List<string> IfcClasses { get; set; } = new List<string>();
-        public List<FilterItem> Applicability { get; set; } = new List<FilterItem>();
-        public List<FilterItem> Requirements { get; set; } = new List<FilterItem>();
+        public List<PropertyFacet> Applicability { get; set; } = new List<PropertyFacet>();
+        public List<PropertyFacet> Requirements { get; set; } = new List<PropertyFacet>();
     }
 
     /// <summary>A property facet: set, name, data type, cardinality and allowed values.</summary>
-    internal sealed class FilterItem
+    internal sealed class PropertyFacet
     {
         public string PropertySet { get; set; }
         public string Name { get; set; }
