@@ -1,7 +1,7 @@
 /*
  * Fixed name lists for IFC classes and IFC export parameters, and the parser from category names
- * to built-in categories. Keys are compared upper-case without spaces, as ToRuleKey and
- * NormalizeDomain build them.
+ * to built-in categories. Keys are compared upper-case without spaces, as both TextNormalizer.ToRuleKey
+ * methods build them.
  */
 using Autodesk.Revit.DB;
 

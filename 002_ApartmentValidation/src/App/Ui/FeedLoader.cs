@@ -66,7 +66,7 @@ namespace App.Ui
                 List<string> classKeys = new List<string>();
                 foreach (string entity in entities)
                 {
-                    string key = TextNormalizer.NormalizeDomain(entity);
+                    string key = TextNormalizer.ToRuleKey(entity);
                     if (key != null && !classKeys.Contains(key))
                         classKeys.Add(key);
                 }
@@ -103,7 +103,7 @@ namespace App.Ui
                     // Derive classes from the applicability entities.
                     foreach (var entity in spec.Entities)
                     {
-                        var key = TextNormalizer.NormalizeDomain(entity);
+                        var key = TextNormalizer.ToRuleKey(entity);
                         if (key != null && !classKeys.Contains(key))
                             classKeys.Add(key);
                     }

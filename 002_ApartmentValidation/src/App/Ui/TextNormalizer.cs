@@ -28,7 +28,7 @@ namespace App.Ui
             return !string.IsNullOrEmpty(canonical) ? canonical : null;
         }
 
-        public static string NormalizeDomain(object value)
+        public static string ToRuleKey(object value)
         {
             if (value == null) return null;
 
@@ -57,13 +57,13 @@ namespace App.Ui
 
         public static bool ContainsEquivalent(string fileClass, IEnumerable<string> names)
         {
-            string fileKey = NormalizeDomain(fileClass);
+            string fileKey = ToRuleKey(fileClass);
             if (fileKey == null)
                 return false;
 
             foreach (string name in names)
             {
-                string key = NormalizeDomain(name);
+                string key = ToRuleKey(name);
                 if (key != null && string.Equals(fileKey, key, StringComparison.Ordinal))
                     return true;
             }
@@ -76,7 +76,7 @@ namespace App.Ui
             Dictionary<string, string> classNames = new Dictionary<string, string>(StringComparer.Ordinal);
             foreach (string value in values)
             {
-                string key = NormalizeDomain(value);
+                string key = ToRuleKey(value);
                 if (key != null)
                     classNames[key] = value.ToUpperInvariant();
             }
@@ -86,7 +86,7 @@ namespace App.Ui
 
         public static string FindValue(string fileClass, Dictionary<string, string> classNames)
         {
-            string fileKey = NormalizeDomain(fileClass);
+            string fileKey = ToRuleKey(fileClass);
             if (fileKey == null)
                 return null;
 
