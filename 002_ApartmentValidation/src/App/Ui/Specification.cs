@@ -1,5 +1,5 @@
 /*
- * One requirement specification of an IDS file, as FeedLoader and RuleXmlReader read it.
+ * One requirement specification of an IDS file, as IdsReader and RuleXmlReader read it.
  */
 namespace App.Ui
 {

@@ -10,7 +10,7 @@ namespace App.Ui
     /// <summary>
     /// Reads requirement specifications from buildingSMART IDS files.
     /// </summary>
-    internal static class FeedLoader
+    internal static class IdsReader
     {
         public static List<Specification> LoadSpecifications(string path)
         {
