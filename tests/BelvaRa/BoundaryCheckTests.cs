@@ -143,8 +143,8 @@ namespace IdsIfcValidator.Tests.BelvaRa
                 BcfTopic topic = Assert.Single(sel.Topics);
                 Assert.Equal(("Gap", 1), (topic.Title, topic.Count));
                 List<AreaRow> ticked = scan.Areas.Select(a => new AreaRow(a))
-                    .Where(r => BcfImporter.Matches(sel.Topics, r.D.IdValue, m.Doc.GetElement(r.D.AreaId).UniqueId)).ToList();
-                Assert.Equal(m.GapArea.Id, Assert.Single(ticked).D.AreaId);
+                    .Where(r => BcfImporter.Matches(sel.Topics, r.Diag.IdValue, m.Doc.GetElement(r.Diag.AreaId).UniqueId)).ToList();
+                Assert.Equal(m.GapArea.Id, Assert.Single(ticked).Diag.AreaId);
                 Assert.NotEqual("", BcfImporter.Read(bcf + ".missing").Error);
             }
             finally { File.Delete(bcf); }

@@ -120,8 +120,8 @@ namespace BelvaRa.UI
             bool showIssues = FilterIssuesCheckBox.IsChecked == true;
             bool showBroken = FilterBrokenCheckBox.IsChecked == true;
             IEnumerable<AreaRow> q = _areaRows;
-            if (showBroken) q = q.Where(r => r.D.Status == AreaStatus.Broken);
-            else if (showIssues) q = q.Where(r => r.D.Status != AreaStatus.Ok);
+            if (showBroken) q = q.Where(r => r.Diag.Status == AreaStatus.Broken);
+            else if (showIssues) q = q.Where(r => r.Diag.Status != AreaStatus.Ok);
             if (f.Length > 0)
                 q = q.Where(r => Contains(r.Name, f) || Contains(r.Number, f) ||
                                  Contains(r.Scheme, f) || Contains(r.Level, f) ||
@@ -141,7 +141,7 @@ namespace BelvaRa.UI
 
         private void SelectBroken_Click(object sender, RoutedEventArgs e)
         {
-            foreach (var r in _areaRows) r.IsChecked = r.D.Status != AreaStatus.Ok;
+            foreach (var r in _areaRows) r.IsChecked = r.Diag.Status != AreaStatus.Ok;
             foreach (var l in _lineRows) l.IsChecked = true;
             StatusText.Text = string.Format(StringTable.StringEntry619(), _areaRows.Count(r => r.IsChecked));
         }
@@ -180,7 +180,7 @@ namespace BelvaRa.UI
         private void LinesGrid_DoubleClick(object sender, MouseButtonEventArgs e)
         {
             var r = LineGrid.SelectedItem as LineRow;
-            if (r != null) ShowElements(new List<ElementId> { r.D.LineId });
+            if (r != null) ShowElements(new List<ElementId> { r.Diag.LineId });
         }
 
         private void Locate_Click(object sender, RoutedEventArgs e) { Locate(); }
@@ -191,7 +191,7 @@ namespace BelvaRa.UI
             if (ResultTabs.SelectedIndex == 1)
             {
                 var r = LineGrid.SelectedItem as LineRow;
-                if (r != null) ShowElements(new List<ElementId> { r.D.LineId });
+                if (r != null) ShowElements(new List<ElementId> { r.Diag.LineId });
                 return;
             }
             // Для зоны — виновные линии границ, иначе сама зона.
@@ -199,13 +199,13 @@ namespace BelvaRa.UI
             if (area == null) { StatusText.Text = StringTable.StringEntry621(); return; }
 
             var ids = new List<ElementId>();
-            foreach (var f in area.D.Findings)
+            foreach (var f in area.Diag.Findings)
                 foreach (var cid in f.Culprits)
                 {
                     Element ce = _doc.GetElement(cid);
                     if (ce is ModelCurve && !ids.Contains(cid)) ids.Add(cid);
                 }
-            if (ids.Count == 0) ids.Add(area.D.AreaId);
+            if (ids.Count == 0) ids.Add(area.Diag.AreaId);
             ShowElements(ids);
         }
 
@@ -258,8 +258,8 @@ namespace BelvaRa.UI
             int lineHits = 0;
             foreach (var r in _areaRows)
             {
-                Element el = _doc.GetElement(r.D.AreaId);
-                if (BcfImporter.Matches(topics, r.D.IdValue, el != null ? el.UniqueId : null))
+                Element el = _doc.GetElement(r.Diag.AreaId);
+                if (BcfImporter.Matches(topics, r.Diag.IdValue, el != null ? el.UniqueId : null))
                 {
                     r.IsChecked = true;
                     areaHits++;
@@ -267,8 +267,8 @@ namespace BelvaRa.UI
             }
             foreach (var l in _lineRows)
             {
-                Element el = _doc.GetElement(l.D.LineId);
-                if (BcfImporter.Matches(topics, l.D.IdValue, el != null ? el.UniqueId : null))
+                Element el = _doc.GetElement(l.Diag.LineId);
+                if (BcfImporter.Matches(topics, l.Diag.IdValue, el != null ? el.UniqueId : null))
                 {
                     l.IsChecked = true;
                     lineHits++;
@@ -326,8 +326,8 @@ namespace BelvaRa.UI
         private void Fix(bool dryRun)
         {
             ReadSettingsFromForm();
-            List<AreaDiag> sel = _areaRows.Where(r => r.IsChecked).Select(r => r.D).ToList();
-            List<LineDiag> selLines = _lineRows.Where(r => r.IsChecked).Select(r => r.D).ToList();
+            List<AreaDiag> sel = _areaRows.Where(r => r.IsChecked).Select(r => r.Diag).ToList();
+            List<LineDiag> selLines = _lineRows.Where(r => r.IsChecked).Select(r => r.Diag).ToList();
             if (sel.Count == 0 && selLines.Count == 0) { TaskDialog.Show(StringTable.StringEntry608(), StringTable.StringEntry635()); return; }
             if (!dryRun)
             {
@@ -365,13 +365,13 @@ namespace BelvaRa.UI
             if (rep == null) return;
 
             var repairedIds = new HashSet<long>(_areaRows.Where(r => r.IsChecked)
-                                           .Select(r => r.D.IdValue));
+                                           .Select(r => r.Diag.IdValue));
             int brokenBefore = _scan != null ? _scan.Areas.Count(a => a.Status == AreaStatus.Broken) : 0;
             if (!dryRun)
             {
                 // Пересканировать модель и восстановить отметки.
                 Scan();
-                foreach (var r in _areaRows) if (repairedIds.Contains(r.D.IdValue)) r.IsChecked = true;
+                foreach (var r in _areaRows) if (repairedIds.Contains(r.Diag.IdValue)) r.IsChecked = true;
             }
 
             int brokenAfter = _scan != null ? _scan.Areas.Count(a => a.Status == AreaStatus.Broken) : 0;

@@ -20,22 +20,22 @@ namespace BelvaRa.UI
 
     public sealed class AreaRow : RowBase
     {
-        public AreaDiag D { get; private set; }
-        public AreaRow(AreaDiag d) { D = d; }
-        public string IdText { get { return D.IdValue.ToString(); } }
-        public string Scheme { get { return D.SchemeName; } }
-        public string Level { get { return D.LevelName; } }
-        public string Number { get { return D.Number; } }
-        public string Name { get { return D.Name; } }
-        public string AreaText { get { return Units.SqM(D.AreaSqFt, 2); } }
-        public string Status { get { return D.StatusText; } }
-        public string Summary { get { return D.Summary; } }
-        public int Rank { get { return D.Status == AreaStatus.Broken ? 0 : (D.Status == AreaStatus.Warning ? 1 : 2); } }
+        public AreaDiag Diag { get; private set; }
+        public AreaRow(AreaDiag d) { Diag = d; }
+        public string IdText { get { return Diag.IdValue.ToString(); } }
+        public string Scheme { get { return Diag.SchemeName; } }
+        public string Level { get { return Diag.LevelName; } }
+        public string Number { get { return Diag.Number; } }
+        public string Name { get { return Diag.Name; } }
+        public string AreaText { get { return Units.SqM(Diag.AreaSqFt, 2); } }
+        public string Status { get { return Diag.StatusText; } }
+        public string Summary { get { return Diag.Summary; } }
+        public int Rank { get { return Diag.Status == AreaStatus.Broken ? 0 : (Diag.Status == AreaStatus.Warning ? 1 : 2); } }
         public System.Windows.Media.Brush StatusBrush
         {
             get
             {
-                switch (D.Status)
+                switch (Diag.Status)
                 {
                     case AreaStatus.Broken: return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xC0, 0x2A, 0x2A));
                     case AreaStatus.Warning: return new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xB5, 0x76, 0x00));
@@ -47,8 +47,8 @@ namespace BelvaRa.UI
         {
             get
             {
-                if (D.Findings.Count == 0) return new string[] { "Room, Solid, geometry complete." };
-                return D.Findings.Select(delegate(BelvaRa.Core.Finding f) { return "  • " + f.KindTitle + " — " + f.Message; });
+                if (Diag.Findings.Count == 0) return new string[] { "Room, Solid, geometry complete." };
+                return Diag.Findings.Select(delegate(Finding f) { return "  • " + f.KindTitle + " — " + f.Message; });
             }
         }
         public void Refresh() { Raise(StringTable.StringEntry337()); Raise(StringTable.StringEntry1882()); Raise(StringTable.StringEntry911()); Raise(StringTable.StringEntry1883()); Raise(StringTable.StringEntry341()); Raise(StringTable.StringEntry1884()); }
@@ -56,13 +56,13 @@ namespace BelvaRa.UI
 
     public sealed class LineRow : RowBase
     {
-        public LineDiag D { get; private set; }
-        public LineRow(LineDiag d) { D = d; }
-        public string IdText { get { return D.IdValue.ToString(); } }
-        public string Scheme { get { return D.SchemeName; } }
-        public string Level { get { return D.LevelName; } }
-        public string Kind { get { return D.KindTitle; } }
-        public string Message { get { return D.Message; } }
-        public string Where { get { return Units.Point(D.Location); } }
+        public LineDiag Diag { get; private set; }
+        public LineRow(LineDiag d) { Diag = d; }
+        public string IdText { get { return Diag.IdValue.ToString(); } }
+        public string Scheme { get { return Diag.SchemeName; } }
+        public string Level { get { return Diag.LevelName; } }
+        public string Kind { get { return Diag.KindTitle; } }
+        public string Message { get { return Diag.Message; } }
+        public string Where { get { return Units.Point(Diag.Location); } }
     }
 }
