@@ -43,14 +43,14 @@ namespace BelvaRa.Core
                     int eq = line.IndexOf('=');
                     if (eq > 0) kv[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                 }
-                o.SnapToleranceMm = D(kv, StringTable.StringEntry696(), o.SnapToleranceMm);
-                o.MaxGapMm = D(kv, StringTable.StringEntry697(), o.MaxGapMm);
-                o.SnapEndpoints = B(kv, StringTable.StringEntry698(), o.SnapEndpoints);
-                o.ProjectEndpoints = B(kv, StringTable.StringEntry699(), o.ProjectEndpoints);
-                o.RemoveOverlaps = B(kv, StringTable.StringEntry700(), o.RemoveOverlaps);
-                o.RemoveDegenerate = B(kv, StringTable.StringEntry701(), o.RemoveDegenerate);
-                o.CloseGaps = B(kv, StringTable.StringEntry702(), o.CloseGaps);
-                o.Unpin = B(kv, StringTable.StringEntry703(), o.Unpin);
+                o.SnapToleranceMm = ReadDouble(kv, StringTable.StringEntry696(), o.SnapToleranceMm);
+                o.MaxGapMm = ReadDouble(kv, StringTable.StringEntry697(), o.MaxGapMm);
+                o.SnapEndpoints = ReadBool(kv, StringTable.StringEntry698(), o.SnapEndpoints);
+                o.ProjectEndpoints = ReadBool(kv, StringTable.StringEntry699(), o.ProjectEndpoints);
+                o.RemoveOverlaps = ReadBool(kv, StringTable.StringEntry700(), o.RemoveOverlaps);
+                o.RemoveDegenerate = ReadBool(kv, StringTable.StringEntry701(), o.RemoveDegenerate);
+                o.CloseGaps = ReadBool(kv, StringTable.StringEntry702(), o.CloseGaps);
+                o.Unpin = ReadBool(kv, StringTable.StringEntry703(), o.Unpin);
             }
             catch { }
             return o;
@@ -77,12 +77,12 @@ namespace BelvaRa.Core
             catch { }
         }
 
-        static double D(Dictionary<string, string> d, string k, double def)
+        static double ReadDouble(Dictionary<string, string> d, string k, double def)
         {
             string v; double x;
             return d.TryGetValue(k, out v) && double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out x) ? x : def;
         }
-        static bool B(Dictionary<string, string> d, string k, bool def)
+        static bool ReadBool(Dictionary<string, string> d, string k, bool def)
         {
             string v; bool x;
             return d.TryGetValue(k, out v) && bool.TryParse(v, out x) ? x : def;
