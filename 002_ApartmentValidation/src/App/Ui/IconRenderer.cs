@@ -7,9 +7,9 @@ namespace App.Ui;
 
 internal static class IconRenderer
 {
-	private static readonly Color AccentBlue = Color.FromRgb((byte)62, (byte)134, (byte)220);
+	private static readonly Color AccentBlue = Color.FromRgb(62, 134, 220);
 
-	private static readonly Color DarkBlue = Color.FromRgb((byte)44, (byte)98, (byte)168);
+	private static readonly Color DarkBlue = Color.FromRgb(44, 98, 168);
 
 	/// <param name="size">Edge length in pixels.</param>
 	public static BitmapSource RenderCheckDocument(int size)
@@ -43,11 +43,11 @@ internal static class IconRenderer
 			double right = 0.78;
 			double bottom = 0.74;
 			double split = left + (right - left) * 0.38;
-			dc.DrawRectangle(new SolidColorBrush(Color.FromArgb((byte)136, byte.MaxValue, byte.MaxValue, byte.MaxValue)), null, R(scale, left, top, split - left, bottom - top));
+			dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(136, byte.MaxValue, byte.MaxValue, byte.MaxValue)), null, R(scale, left, top, split - left, bottom - top));
 			dc.DrawRectangle(null, pen, R(scale, left, top, right - left, bottom - top));
 			for (int row = 1; row <= 2; row++)
 			{
-				double y = top + (bottom - top) * (double)row / 3.0;
+				double y = top + (bottom - top) * row / 3.0;
 				dc.DrawLine(pen, P(scale, left, y), P(scale, right, y));
 			}
 			dc.DrawLine(pen, P(scale, split, top), P(scale, split, bottom));
@@ -99,16 +99,16 @@ internal static class IconRenderer
 		using (DrawingContext context = visual.RenderOpen())
 		{
 			double inset = (border.HasValue ? 0.5 : 0.0);
-			Rect bounds = new Rect(inset, inset, (double)size - 2.0 * inset, (double)size - 2.0 * inset);
+			Rect bounds = new Rect(inset, inset, size - 2.0 * inset, size - 2.0 * inset);
 			Pen borderPen = (border.HasValue ? new Pen(new SolidColorBrush(border.Value), 1.0) : null);
-			context.DrawRoundedRectangle(new SolidColorBrush(background), borderPen, bounds, (double)size * 0.22, (double)size * 0.22);
-			Pen linePen = new Pen(Brushes.White, Math.Max(1.4, (double)size * 0.075))
+			context.DrawRoundedRectangle(new SolidColorBrush(background), borderPen, bounds, size * 0.22, size * 0.22);
+			Pen linePen = new Pen(Brushes.White, Math.Max(1.4, size * 0.075))
 			{
 				StartLineCap = PenLineCap.Round,
 				EndLineCap = PenLineCap.Round,
 				LineJoin = PenLineJoin.Round
 			};
-			draw(context, (double)size, linePen);
+			draw(context, size, linePen);
 		}
 		RenderTargetBitmap bitmap = new RenderTargetBitmap(size, size, 96.0, 96.0, PixelFormats.Pbgra32);
 		bitmap.Render(visual);
