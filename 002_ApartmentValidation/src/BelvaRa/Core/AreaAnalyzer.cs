@@ -225,8 +225,8 @@ namespace BelvaRa.Core
                 if (l.Kind == IssueKind.DanglingLine) continue;
                 if (!d.BoundaryElements.Contains(l.LineId) && !l.Partners.Any(d.BoundaryElements.Contains)) continue;
                 if (d.Findings.Any(f => f.Kind == l.Kind && f.Culprits.Contains(l.LineId))) continue;
-                Finding f2 = Add(d, l.Kind, new[] { l.LineId }.Concat(l.Partners), l.ValueFt, l.Location, -1);
-                f2.Message = l.Message;
+                Finding lineFinding = Add(d, l.Kind, new[] { l.LineId }.Concat(l.Partners), l.ValueFt, l.Location, -1);
+                lineFinding.Message = l.Message;
             }
 
             // The solid an IFC export makes from the loops.
