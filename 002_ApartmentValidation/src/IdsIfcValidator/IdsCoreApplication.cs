@@ -50,7 +50,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         Step("close", Tep.TepCommand.CloseWindow);
         Step("close", Objects.ObjectsCommand.CloseWindow);
         Step("close", Utilities.SplitFloorsCommand.CloseWindow);
-        Step("close", ZonePlacer.ZonePlacerCommand.Close2);
+        Step("close", ZonePlacer.ZonePlacerCommand.CloseWindow);
         Step("close", RalveviaSchedules.RalveviaSchedulesCommand.CloseWindow);
         Step("close", RoomClassifier.ClassifierCommand.CloseWindow);
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);

@@ -1,8 +1,8 @@
 /*
  * Opens the zone placement window for a Revit command after a licence check, and cancels the
  * command if that check fails. One static field holds the only modeless window, so later runs
- * bring that window back instead of building a second one. Close2 closes the window through the
- * same field. Exceptions are logged, their text is handed back to Revit, and the command fails.
+ * bring that window back instead of building a second one. CloseWindow closes the window through
+ * the same field. Exceptions are logged, their text is handed back to Revit, and the command fails.
  */
 using System;
 using System.Windows.Interop;
@@ -13,7 +13,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using IdsIfcValidator.ZonePlacer;
 
 namespace IdsIfcValidator.ZonePlacer;
 
@@ -65,7 +64,7 @@ public sealed class ZonePlacerCommand : IExternalCommand
     /// <summary>
     ///     Ferme la fenêtre non modale ouverte ; une nouvelle fenêtre est créée à la prochaine exécution du bouton.
     /// </summary>
-    internal static void Close2()
+    internal static void CloseWindow()
     {
         try
         {
