@@ -31,7 +31,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
     /// Fixed at construction, so a group lacking the parameter stays unwritable whatever match it
     /// gets.
     /// </summary>
-    private readonly bool mAllFlagged;
+    private readonly bool mAllHaveZoneParameter;
     private bool mExactMatch;
     private readonly string mName;
     private readonly string mCurrentCode;
@@ -53,8 +53,8 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
         // One distinct code becomes the group's code. Two or more, for example A and B, give the
         // mixed-codes text, and so does an empty room list.
         mCurrentCode = codes.Count == 1 ? codes[0] : Messages.MixedCodes();
-        // All returns true for an empty list, so a group with no rooms counts as flagged.
-        mAllFlagged = rooms.All(room => room.HasZoneParameter);
+        // All returns true for an empty list, so a group with no rooms counts as having it.
+        mAllHaveZoneParameter = rooms.All(room => room.HasZoneParameter);
     }
 
     /// <summary>Идентификаторы помещений в строке.</summary>
@@ -100,9 +100,9 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
     }
 
     /// <summary>У всех помещений группы есть параметр для записи кода.</summary>
-    internal bool AllDacFlagged()
+    internal bool AllHaveZoneParameter()
     {
-        return mAllFlagged;
+        return mAllHaveZoneParameter;
     }
 
     /// <summary>Текущий код группы совпадает с предлагаемым.</summary>
@@ -131,7 +131,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
     }
 
     /// <summary>Код можно записать: позиция выбрана и у помещений есть параметр.</summary>
-    public bool CanWrite => GetMsskEntry() != null && AllDacFlagged();
+    public bool CanWrite => GetMsskEntry() != null && AllHaveZoneParameter();
 
     /// <summary>Имя помещений группы.</summary>
     public string Name => mName;
@@ -184,7 +184,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
     public bool IsFail
     {
         // The exact inverse of CanWrite.
-        get { return GetMsskEntry() == null || !AllDacFlagged(); }
+        get { return GetMsskEntry() == null || !AllHaveZoneParameter(); }
     }
 
     /// <summary>Код помещения — гипотеза, требующая проверки.</summary>
@@ -228,7 +228,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
         SetExactMatch(sameCode);
         // The branches are checked in order and the first that matches wins, so a missing
         // parameter outranks every other status.
-        if (!AllDacFlagged())
+        if (!AllHaveZoneParameter())
         {
             Status = Messages.StatusMissingParameter();
         }
@@ -272,7 +272,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
         IsChecked = CanWrite && !sameCode
                              && (source == MatchSource.Manual
                                  || (!HasWarning() && score >= 0.9 && (!hasCode || overwrite)));
-        string[] array = new string[9]
+        string[] propertyNames = new string[9]
         {
             Messages.RowProperty1(),
             Messages.RowProperty2(),
@@ -285,7 +285,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
             Messages.RowProperty9()
         };
         // Notifications go out only after all fields are set, so bindings read a consistent row.
-        foreach (string name in array) Notify(name);
+        foreach (string name in propertyNames) Notify(name);
     }
 
     private void Notify(string name)
