@@ -298,12 +298,12 @@ internal sealed class RoomMatcher
 
 	private bool TryExactMatch(MatchResult result, string key, string text, IdsIfcValidator.RoomClassifier.RoomScope scope, double score)
 	{
-		// Tries the full search name first and only then the normalized code; enabled entries are
+		// Tries the full search name first and only then the token key; enabled entries are
 		// preferred whenever at least one matches.
 		List<IdsIfcValidator.RoomClassifier.MsskEntry> list = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchName() == text).ToList();
 		if (list.Count == 0)
 		{
-			list = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchCode() == key).ToList();
+			list = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchKey() == key).ToList();
 		}
 		if (list.Any((IdsIfcValidator.RoomClassifier.MsskEntry x) => x.IsEnabled()))
 		{

@@ -25,7 +25,7 @@ namespace IdsIfcValidator.RoomClassifier
         /// <summary>
         /// Token-normalized form of the search name, built once at construction.
         /// </summary>
-        private readonly string _searchCode;
+        private readonly string _searchKey;
 
         /// <summary>
         /// Whether this entry is enabled; true by default.
@@ -43,7 +43,7 @@ namespace IdsIfcValidator.RoomClassifier
             // This line must run after the one above it, because GetSearchName reads _searchName,
             // which is still null until it is assigned. The token form is derived from the name,
             // not from Code.
-            _searchCode = RoomNameNormalizer.NormalizeTokens(GetSearchName());
+            _searchKey = RoomNameNormalizer.NormalizeTokens(GetSearchName());
         }
 
         public string Code { get; }
@@ -51,7 +51,7 @@ namespace IdsIfcValidator.RoomClassifier
 
         internal string GetSearchName() => _searchName;
 
-        internal string GetSearchCode() => _searchCode;
+        internal string GetSearchKey() => _searchKey;
 
         internal bool IsEnabled() => _enabled;
 
