@@ -22,7 +22,7 @@ internal enum FieldId
 
 internal sealed class ElementRecord
 {
-    public string Path { get; set; } = string.Empty;
+    public string Problem { get; set; } = string.Empty;
 
     public Dictionary<FieldId, (string Current, string Proposed)> Entries { get; } = new Dictionary<FieldId, (string Current, string Proposed)>();
 }

@@ -1,6 +1,6 @@
 /*
  * Turns a list of element records into one read-only preview row, and the constructor does all the
- * work once. It takes the record count, picks the first non-empty Path as the problem text, then
+ * work once. It takes the record count, picks the first non-empty problem text, then
  * walks the first record's entries. For each entry it compares the current and proposed values,
  * fills that field's cell value and tooltip, and counts how many differ. The properties only
  * expose those stored results, and GetFieldLabel maps a field to its localized column label.
@@ -19,10 +19,10 @@ namespace IdsIfcValidator.RoomParams;
 public sealed class PreviewRow
 {
     /// <summary>
-    /// Holds the same list instance the caller passed in, and GetRows hands that instance back out;
-    /// the count and problem text are still fixed when the row is built.
+    /// Holds the same list instance the caller passed in, and GetRecords hands that instance back
+    /// out; the count and problem text are still fixed when the row is built.
     /// </summary>
-    private readonly List<ElementRecord> _reportLines;
+    private readonly List<ElementRecord> _records;
     private readonly string _typeName;
     private readonly string _code;
     private readonly string _countText;
@@ -48,23 +48,23 @@ public sealed class PreviewRow
     private string _groundTip = string.Empty;
 
     /// <summary>
-    /// reportLines must hold at least one record, because reportLines[0] is read and an empty list
+    /// records must hold at least one record, because records[0] is read and an empty list
     /// throws. typeName must be non-null, since its Length is read. Only the first record's entries
     /// fill the cells; the other records add only to the count and the problem search.
     /// </summary>
-    internal PreviewRow(string typeName, string code, List<ElementRecord> reportLines)
+    internal PreviewRow(string typeName, string code, List<ElementRecord> records)
     {
-        _reportLines = reportLines;
+        _records = records;
         _typeName = typeName.Length > 0 ? typeName : Localization.Messages.RoomParams_NoType;
         _code = code;
-        _countText = reportLines.Count.ToString(System.Globalization.CultureInfo.CurrentCulture);
-        // When no record has a non-empty Path, FirstOrDefault gives null and the ?? turns it into
+        _countText = records.Count.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        // When no record has a non-empty Problem, FirstOrDefault gives null and the ?? turns it into
         // an empty string, so IsFail is false.
-        _problem = reportLines.FirstOrDefault(static line => line.Path.Length > 0)?.Path ?? string.Empty;
+        _problem = records.FirstOrDefault(static record => record.Problem.Length > 0)?.Problem ?? string.Empty;
 
         int changedFields = 0;
         foreach (KeyValuePair<FieldId, (string Current, string Proposed)> field
-                 in reportLines[0].Entries)
+                 in records[0].Entries)
         {
             // The comparison is ordinal, so a case-only difference such as "Office" against
             // "office" counts as a change.
@@ -123,7 +123,7 @@ public sealed class PreviewRow
         _hasChanges = changedFields > 0;
     }
 
-    internal List<ElementRecord> GetRows() => _reportLines;
+    internal List<ElementRecord> GetRecords() => _records;
 
     public string Name => _typeName;
     public string Code => _code;
