@@ -55,21 +55,21 @@ namespace ReportAdapter
             return null;
         }
 
-        private static List<IssueGroup> ParseStructured(string bim)
+        private static List<IssueGroup> ParseStructured(string data)
         {
             var groups = new List<IssueGroup>();
             var map = new Dictionary<string, IssueGroup>();
-            var schemas = JsonParser.GetList(JsonParser.Parse(bim), StringTable.StringEntry254());
+            var schemas = JsonParser.GetList(JsonParser.Parse(data), StringTable.StringEntry254());
             if (schemas == null) return groups;
             foreach (var schema in schemas)
             {
                 var reqs = JsonParser.GetList(schema, StringTable.StringEntry252());
                 if (reqs == null) continue;
-                string sheet = Meta(schema);
+                string sheet = GetTitle(schema);
                 foreach (var req in reqs)
                 {
-                    var entities = new List<string> { Meta(req, StringTable.StringEntry255()), Meta(req, StringTable.StringEntry256()), Meta(req, StringTable.StringEntry257()), Meta(req, StringTable.StringEntry258()), Meta(req, StringTable.StringEntry259()), Meta(req, StringTable.StringEntry260()), Meta(req, StringTable.StringEntry261()), Meta(req, StringTable.StringEntry262()), Meta(req, StringTable.StringEntry263()) };
-                    var issue = IssueFromProperties(Meta(req, StringTable.StringEntry264()), entities);
+                    var properties = new List<string> { GetText(req, StringTable.StringEntry255()), GetText(req, StringTable.StringEntry256()), GetText(req, StringTable.StringEntry257()), GetText(req, StringTable.StringEntry258()), GetText(req, StringTable.StringEntry259()), GetText(req, StringTable.StringEntry260()), GetText(req, StringTable.StringEntry261()), GetText(req, StringTable.StringEntry262()), GetText(req, StringTable.StringEntry263()) };
+                    var issue = IssueFromProperties(GetText(req, StringTable.StringEntry264()), properties);
                     if (issue == null) continue;
                     string view = issue.Kind == IssueKind.Duplicate ? sheet
                         : Combine(issue.A.Category, issue.B.Category, sheet);
@@ -83,7 +83,7 @@ namespace ReportAdapter
 
         // Title of a schema: a plain string, or a list of strings joined together; a
         // placeholder when it is missing or blank.
-        private static string Meta(object obj)
+        private static string GetTitle(object obj)
         {
             var v = JsonParser.GetValue(obj, StringTable.StringEntry266());
             var s = v as string;
@@ -102,7 +102,7 @@ namespace ReportAdapter
             return string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b) ? fallback : (a + StringTable.StringEntry161() + b);
         }
 
-        private static string Meta(object obj, string key)
+        private static string GetText(object obj, string key)
         {
             return JsonParser.GetString(obj, key);
         }
@@ -128,17 +128,17 @@ namespace ReportAdapter
             {
                 string body = sec.Groups[1].Value;
                 if (RowMarkerRx.Matches(body).Count != 9) continue;
-                string culprit = AreaFor(headings, sec.Index);
+                string heading = AreaFor(headings, sec.Index);
                 foreach (Match row in RowRx.Matches(body))
                 {
                     var cells = Enumerable.Cast<Match>(CellRx.Matches(row.Groups[2].Value)).Select(c => Clean(c.Groups[1].Value)).ToList();
                     if (cells.Count < 9) continue;
                     var issue = IssueFromProperties(row.Groups[1].Value, cells);
                     if (issue == null) continue;
-                    string key = issue.Kind + StringTable.StringEntry265() + culprit;
+                    string key = issue.Kind + StringTable.StringEntry265() + heading;
                     if (!map.TryGetValue(key, out var g))
                     {
-                        g = new IssueGroup { Name = culprit, Kind = issue.Kind };
+                        g = new IssueGroup { Name = heading, Kind = issue.Kind };
                         map[key] = g;
                         groups.Add(g);
                     }
@@ -163,10 +163,10 @@ namespace ReportAdapter
             return StringTable.StringEntry267();
         }
 
-        private static Issue IssueFromProperties(string report, List<string> props)
+        private static Issue IssueFromProperties(string issueId, List<string> props)
         {
-            string guid = props[0], elA = props[1], elB = props[2], status = props[3];
-            string cd = props[4], modelA = props[5], modelB = props[6], gst = props[7], gend = props[8];
+            string guid = props[0], nameA = props[1], nameB = props[2], status = props[3];
+            string distance = props[4], modelA = props[5], modelB = props[6], ifcGuidA = props[7], ifcGuidB = props[8];
             IssueKind kind;
             if (guid == StringTable.StringEntry269() || status.IndexOf(StringTable.StringEntry270(), StringComparison.Ordinal) >= 0) kind = IssueKind.Duplicate;
             else if (status.StartsWith(StringTable.StringEntry7(), StringComparison.Ordinal)) kind = IssueKind.Clash;
@@ -174,11 +174,11 @@ namespace ReportAdapter
             var revitIds = Enumerable.Cast<Match>(CulpritIdRx.Matches(status)).Select(m => m.Groups[2].Value).ToList();
             return new Issue
             {
-                Guid = report, Kind = kind, Description = status, Distance = cd,
-                A = BuildElement(elA, modelA, gst, revitIds.Count > 0 ? revitIds[0] : StringTable.StringEntry9()),
-                B = BuildElement(elB, modelB, gend, revitIds.Count > 1 ? revitIds[1] : StringTable.StringEntry9()),
+                Guid = issueId, Kind = kind, Description = status, Distance = distance,
+                A = BuildElement(nameA, modelA, ifcGuidA, revitIds.Count > 0 ? revitIds[0] : StringTable.StringEntry9()),
+                B = BuildElement(nameB, modelB, ifcGuidB, revitIds.Count > 1 ? revitIds[1] : StringTable.StringEntry9()),
                 ToleranceMeters = ParseTolerance(status, kind),
-                ImageName = report
+                ImageName = issueId
             };
         }
 
@@ -192,9 +192,9 @@ namespace ReportAdapter
             return double.Parse(m.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture) / 1000.0;
         }
 
-        private static IssueElement BuildElement(string rawName, string model, string gst, string schemaRevit)
+        private static IssueElement BuildElement(string rawName, string model, string ifcGuid, string schemaRevit)
         {
-            var e = new IssueElement { RawName = rawName, Model = model, IfcGuid = gst };
+            var e = new IssueElement { RawName = rawName, Model = model, IfcGuid = ifcGuid };
             var m = System.Text.RegularExpressions.Regex.Match(schemaRevit ?? StringTable.StringEntry9(), StringTable.StringEntry271());
             if (m.Success) { e.IfcClass = m.Groups[1].Value; e.Category = m.Groups[2].Value.Trim(); }
             e.RevitId = ExtractRevitId(rawName);
