@@ -41,8 +41,7 @@ namespace IfcParamFiller
                     return Result.Succeeded;
                 }
                 Logger.AppendLine(StringTable.StringEntry286() + (uidoc.Document.Title ?? StringTable.StringEntry287()) + StringTable.StringEntry288() + (uidoc.Document.ActiveView != null ? uidoc.Document.ActiveView.Name : StringTable.StringEntry289()));
-                var external = RevitDispatcher.Create();
-                window = new FillerWindow(commandData.Application, external);
+                window = new FillerWindow(commandData.Application, RevitDispatcher.Create());
                 window.Closed += (s, a) => window = null;
                 var helper = new WindowInteropHelper(window);
                 helper.Owner = commandData.Application.MainWindowHandle;

@@ -196,7 +196,7 @@ namespace IfcParamFiller
                     Logger.AppendException(Messages.Filler_RunFailed(), ex);
                     error = Messages.Filler_RunFailed() + ex.Message;
                 }
-                base.Dispatcher.Invoke((Action)delegate
+                base.Dispatcher.Invoke(delegate
                 {
                     if (result != null)
                     {
