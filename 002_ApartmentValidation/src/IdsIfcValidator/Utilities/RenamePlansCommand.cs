@@ -136,11 +136,11 @@ namespace IdsIfcValidator.Utilities
 			}
 			try
 			{
-				var idt = plan.LevelId;
+				var levelId = plan.LevelId;
 				// Only ids converting to a positive value are looked up, and the element is
 				// returned only if it is a Level.
-				if (idt != null && ElementIdConverter.ToLong(idt) > 0)
-					return doc.GetElement(idt) as Level;
+				if (levelId != null && ElementIdConverter.ToLong(levelId) > 0)
+					return doc.GetElement(levelId) as Level;
 			}
 			catch
 			{
