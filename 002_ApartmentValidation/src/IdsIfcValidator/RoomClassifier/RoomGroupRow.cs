@@ -254,10 +254,10 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
         {
             Status = Messages.StatusWarning();
         }
-        else if (score >= 0.9)
+        else if (score >= RoomMatcher.StrongSimilarity)
         {
-            // 0.9 is the threshold for an automatic match. A score of 0.874 falls to the low-score
-            // branch and is shown as 87 percent.
+            // StrongSimilarity, 0.9, is the threshold for an automatic match. A score of 0.874 falls
+            // to the low-score branch and is shown as 87 percent.
             Status = source == MatchSource.Fuzzy ? Messages.StatusFuzzyMatch() : Messages.StatusMatched();
         }
         else
@@ -271,7 +271,7 @@ public sealed class RoomGroupRow : INotifyPropertyChanged
         // overwrite is set.
         IsChecked = CanWrite && !sameCode
                              && (source == MatchSource.Manual
-                                 || (!HasWarning() && score >= 0.9 && (!hasCode || overwrite)));
+                                 || (!HasWarning() && score >= RoomMatcher.StrongSimilarity && (!hasCode || overwrite)));
         string[] propertyNames = new string[9]
         {
             Messages.RowProperty1(),
