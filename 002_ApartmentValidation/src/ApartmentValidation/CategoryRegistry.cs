@@ -95,14 +95,14 @@ internal static class CategoryRegistry
         new ScheduleConfig
         {
             Label = Messages.aft(),
-            Category = (BuiltInCategory)(-2000919L),
+            Category = BuiltInCategory.OST_StairsRuns,
             Name = Messages.aGV(),
             Alias = Messages.aGv()
         },
         new ScheduleConfig
         {
             Label = Messages.afW(),
-            Category = (BuiltInCategory)(-2000920L),
+            Category = BuiltInCategory.OST_StairsLandings,
             Name = Messages.aGW()
         },
         new ScheduleConfig
@@ -120,7 +120,7 @@ internal static class CategoryRegistry
         new ScheduleConfig
         {
             Label = Messages.afx(),
-            Category = (BuiltInCategory)(-2000090L),
+            Category = BuiltInCategory.OST_RoofSoffit,
             Name = Messages.aGx()
         },
         new ScheduleConfig
@@ -162,7 +162,7 @@ internal static class CategoryRegistry
             Label = Messages.afA(),
             Category = BuiltInCategory.OST_StairsRailing,
             Name = Messages.agb(),
-            FallbackCategory = (BuiltInCategory)(-2000175L),
+            FallbackCategory = BuiltInCategory.OST_RailingSystem,
             IncludeAll = true
         },
         new ScheduleConfig

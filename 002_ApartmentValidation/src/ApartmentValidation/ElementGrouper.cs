@@ -108,7 +108,7 @@ namespace ApartmentValidation
             // Sizes below 1 m are raised to 1 m, then converted to feet because bounding boxes
             // come in feet. Example: 5 m gives about 16.404 ft, so a box from X 10 ft to 40 ft
             // covers cells 0 to 2.
-            double cellSize = Math.Max(1d, cellSizeMeters) * 3.280839895;
+            double cellSize = Math.Max(1d, cellSizeMeters) * FeetPerMeter;
             Dictionary<ElementId, List<long>> cellsByElement = new Dictionary<ElementId, List<long>>();
             DisjointSet cells = new DisjointSet();
             foreach (Element element in elements)
@@ -129,7 +129,7 @@ namespace ApartmentValidation
                 // Elements covering more than 4096 cells are skipped rather than grouped. Example:
                 // with 1 m cells a 70 m by 70 m slab spans about 71 by 71 cells, which is 5041 and
                 // is skipped; the product is taken in long so large spans cannot overflow.
-                if ((long)(maxCellX - minCellX + 1) * (long)(maxCellY - minCellY + 1) > 4096L)
+                if ((long)(maxCellX - minCellX + 1) * (maxCellY - minCellY + 1) > 4096L)
                 {
                     result.SkippedIds.Add(element.Id);
                     continue;
@@ -205,10 +205,10 @@ namespace ApartmentValidation
                 if (box != null)
                 {
                     // Extents are converted from feet to metres for storage on the group.
-                    group.MinX = Math.Min(group.MinX, box.Min.X / 3.280839895);
-                    group.MinY = Math.Min(group.MinY, box.Min.Y / 3.280839895);
-                    group.MaxX = Math.Max(group.MaxX, box.Max.X / 3.280839895);
-                    group.MaxY = Math.Max(group.MaxY, box.Max.Y / 3.280839895);
+                    group.MinX = Math.Min(group.MinX, box.Min.X / FeetPerMeter);
+                    group.MinY = Math.Min(group.MinY, box.Min.Y / FeetPerMeter);
+                    group.MaxX = Math.Max(group.MaxX, box.Max.X / FeetPerMeter);
+                    group.MaxY = Math.Max(group.MaxY, box.Max.Y / FeetPerMeter);
                 }
             }
 
@@ -253,12 +253,12 @@ namespace ApartmentValidation
             BuiltInCategory.OST_Doors,
             BuiltInCategory.OST_Windows,
             BuiltInCategory.OST_Stairs,
-            (BuiltInCategory)(-2000919),
-            (BuiltInCategory)(-2000920),
+            BuiltInCategory.OST_StairsRuns,
+            BuiltInCategory.OST_StairsLandings,
             BuiltInCategory.OST_Ramps,
             BuiltInCategory.OST_StairsRailing,
-            (BuiltInCategory)(-2000175),
-            (BuiltInCategory)(-2000090),
+            BuiltInCategory.OST_RailingSystem,
+            BuiltInCategory.OST_RoofSoffit,
             BuiltInCategory.OST_CurtainWallPanels,
             BuiltInCategory.OST_CurtainWallMullions,
             BuiltInCategory.OST_GenericModel,
@@ -342,10 +342,10 @@ namespace ApartmentValidation
                 BoundingBoxXYZ box = GetBoundingBox(element);
                 if (box != null)
                 {
-                    group.MinX = Math.Min(group.MinX, box.Min.X / 3.280839895);
-                    group.MinY = Math.Min(group.MinY, box.Min.Y / 3.280839895);
-                    group.MaxX = Math.Max(group.MaxX, box.Max.X / 3.280839895);
-                    group.MaxY = Math.Max(group.MaxY, box.Max.Y / 3.280839895);
+                    group.MinX = Math.Min(group.MinX, box.Min.X / FeetPerMeter);
+                    group.MinY = Math.Min(group.MinY, box.Min.Y / FeetPerMeter);
+                    group.MaxX = Math.Max(group.MaxX, box.Max.X / FeetPerMeter);
+                    group.MaxY = Math.Max(group.MaxY, box.Max.Y / FeetPerMeter);
                 }
             }
 
@@ -473,8 +473,8 @@ namespace ApartmentValidation
                 double first = Cross(triangle[0], triangle[1], triangle[2], triangle[3], x, y);
                 double second = Cross(triangle[2], triangle[3], triangle[4], triangle[5], x, y);
                 double third = Cross(triangle[4], triangle[5], triangle[0], triangle[1], x, y);
-                bool hasNegative = first < -1e-09 || second < -1e-09 || third < -1e-09;
-                bool hasPositive = first > 1e-09 || second > 1e-09 || third > 1e-09;
+                bool hasNegative = first < -Epsilon || second < -Epsilon || third < -Epsilon;
+                bool hasPositive = first > Epsilon || second > Epsilon || third > Epsilon;
                 return !(hasNegative && hasPositive);
             }
 
@@ -587,7 +587,7 @@ namespace ApartmentValidation
                 // Values made only of spaces count as empty after Trim, so the element name is
                 // used.
                 string mark = (element
-                    .get_Parameter((BuiltInParameter)(-1001203))?.AsString()
+                    .get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString()
                     ?? Localization.Messages.e()).Trim();
                 return mark.Length > 0 ? mark : (element.Name ?? Localization.Messages.e()).Trim();
             }
