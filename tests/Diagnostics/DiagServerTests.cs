@@ -51,7 +51,7 @@ namespace IdsIfcValidator.Tests.Diagnostics
             Environment.SetEnvironmentVariable(Messages.DiagPortVariable, port.ToString(CultureInfo.InvariantCulture));
             var app = new UIApplication(new Document { Title = "Zones model" });
 
-            DiagServer.Start2();
+            DiagServer.Start();
             try
             {
                 string answer = Request(port, "token-for-tests", app);
@@ -65,7 +65,7 @@ namespace IdsIfcValidator.Tests.Diagnostics
             }
             finally
             {
-                DiagServer.Stop2();
+                DiagServer.Stop();
             }
         }
 

@@ -1,10 +1,10 @@
 /*
- * Runs a loopback-only HTTP service on a background thread. Start2 reads the token and an optional
+ * Runs a loopback-only HTTP service on a background thread. Start reads the token and an optional
  * port from the environment, opens the listener and starts ServerLoop, which accepts one
  * connection at a time and hands it to HandleClient. HandleClient parses the request line, headers
  * and body, and rejects any request whose auth header differs from the token. The rest go to
  * Route, which maps the path to a ReportExporter call. RunOnUiThread queues model work through the
- * shared _host and blocks until it finishes or times out. Stop2 clears _running and stops the
+ * shared _host and blocks until it finishes or times out. Stop clears _running and stops the
  * listener, which ends the accept loop.
  */
 using System;
@@ -36,7 +36,7 @@ namespace ApartmentValidation
         /// <summary>
         /// Passed to ManualResetEventSlim.Wait, which takes milliseconds, so 120000 is two minutes.
         /// </summary>
-        private const int MicrosToWaitForUi = 120000; // 2 min
+        private const int UiWaitMilliseconds = 120000; // 2 min
         /// <summary>
         /// When Content-Length exceeds this, ReadBody returns Messages.Empty and does not read the
         /// body.
@@ -46,18 +46,18 @@ namespace ApartmentValidation
         private static TcpListener _listener;
         private static string _token;
         /// <summary>
-        /// Created once in Start2 and shared by every request; RunOnUiThread depends on it being
+        /// Created once in Start and shared by every request; RunOnUiThread depends on it being
         /// set.
         /// </summary>
         private static App.Ui.RevitDispatcher _host;
         /// <summary>
-        /// Volatile so that ServerLoop, on its own thread, sees a change made by Stop2 without a
+        /// Volatile so that ServerLoop, on its own thread, sees a change made by Stop without a
         /// cached value.
         /// </summary>
         private static volatile bool _running;
 
         /// <summary>Starts the listener once, idempotently, if the token environment variable is set.</summary>
-        public static void Start2()
+        public static void Start()
         {
             // Repeated calls while running return here, so only one listener and one loop thread
             // ever exist.
@@ -68,12 +68,12 @@ namespace ApartmentValidation
             if (_token.Length < 8) return; // disabled: a non-authenticated port must never start
 
             int port = DefaultPort;
-            string sp = Environment.GetEnvironmentVariable(Messages.DiagPortVariable);
+            string portText = Environment.GetEnvironmentVariable(Messages.DiagPortVariable);
             // The override is used only when it parses as an invariant integer strictly between
             // 1024 and 65536; "80" or "70000" both fall back to DefaultPort 4777.
-            if (!string.IsNullOrWhiteSpace(sp) && int.TryParse(sp.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int p) && p > 1024 && p < 65536)
+            if (!string.IsNullOrWhiteSpace(portText) && int.TryParse(portText.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int customPort) && customPort > 1024 && customPort < 65536)
             {
-                port = p;
+                port = customPort;
             }
 
             try
@@ -95,14 +95,14 @@ namespace ApartmentValidation
             catch (Exception ex)
             {
                 // Any failure, such as the port already being in use, leaves the service off, and
-                // a later Start2 call can try again.
+                // a later Start call can try again.
                 _running = false;
                 Logger.AppendLine(Messages.StartFailedPrefix + ex.Message);
             }
         }
 
         /// <summary>Stops the listener.</summary>
-        public static void Stop2()
+        public static void Stop()
         {
             // Clearing the flag first means the exception AcceptTcpClient throws when the listener
             // stops is not logged, and the loop ends.
@@ -209,7 +209,7 @@ namespace ApartmentValidation
 
         private static string ReadBody(Stream stream, Dictionary<string, string> headers)
         {
-            if (!headers.TryGetValue(Messages.HeaderContentLength, out string cl) || !int.TryParse(cl, out int len) || len <= 0)
+            if (!headers.TryGetValue(Messages.HeaderContentLength, out string contentLength) || !int.TryParse(contentLength, out int len) || len <= 0)
             {
                 return Messages.Empty();
             }
@@ -309,7 +309,7 @@ namespace ApartmentValidation
 
                 // On timeout the client gets an error object; nothing here cancels the queued
                 // work.
-                if (!done.Wait(MicrosToWaitForUi))
+                if (!done.Wait(UiWaitMilliseconds))
                 {
                     return JsonWriter.Begin().Add(Messages.FieldError, Messages.ErrorDispatcherTimedOut).ToString();
                 }

@@ -39,7 +39,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         Step("startup", () => Logger.AppendStartup(application.ControlledApplication.VersionNumber));
         Step("licence", App.Ui.LicenseManager.StartBackgroundRefresh);
         Step("update", UpdateChecker.StartUpdateCheck);
-        Step("diagnostics", DiagServer.Start2);
+        Step("diagnostics", DiagServer.Start);
         Step("ribbon", () => CreateRibbon(application));
         Step("icons", AddIcons);
         return Result.Succeeded;
@@ -55,7 +55,7 @@ public sealed class IdsCoreApplication : IExternalApplication
         Step("close", RoomClassifier.ClassifierCommand.CloseWindow);
         Step("close", ReportAdapter.AdapterCommand.CloseWindow);
         Step("close", IfcParamFiller.FillerCommand.CloseWindow);
-        Step("diagnostics", DiagServer.Stop2);
+        Step("diagnostics", DiagServer.Stop);
         Step("update", () =>
         {
             if (UpdateChecker.IsDownloaded && !UpdateChecker.HasLaunched)
