@@ -1,7 +1,7 @@
 /*
  * Validates text parameters on a room element for a project identified by its normalised key.
  * ValidateParameter checks one field against the two allowed ReportLabels values and returns
- * either a single message or null. The field's name comes from the dde mapping or falls back to
+ * either a single message or null. The field's name comes from the mapping or falls back to
  * its default. CollectParameterErrors resolves each of AlternateNames through MappingLoader and
  * lists the ones that are missing or blank, unless the project is exempt. Both methods use
  * FindStringParameter, which accepts only string-stored parameters, and both compare project ids
@@ -18,7 +18,7 @@ internal static class ParameterChecker {
     private const string FnoSource = "RUS_FNO";
 
     // Проверка значения поля ФНО.
-    public static string ValidateParameter(Element room, ValueMap dde, string projectId) {
+    public static string ValidateParameter(Element room, ValueMap mapping, string projectId) {
         if (room == null) {
             return null;
         }
@@ -27,12 +27,12 @@ internal static class ParameterChecker {
             return null;
         }
 
-        var param = FindStringParameter(room, GetFnoCandidates(dde));
+        var param = FindStringParameter(room, GetFnoCandidates(mapping));
 
         if (param == null) {
             // GetFnoCandidates always includes Messages.FnoName(), so First() always has an entry;
-            // it is the mapped name when dde supplies one.
-            return string.Format(Messages.FnoParameterMissing(), GetFnoCandidates(dde).First());
+            // it is the mapped name when the mapping supplies one.
+            return string.Format(Messages.FnoParameterMissing(), GetFnoCandidates(mapping).First());
         }
 
         // A null value counts as empty, and surrounding whitespace is ignored.
@@ -59,7 +59,7 @@ internal static class ParameterChecker {
     }
 
     // Проверка заполненности обязательных параметров.
-    public static List<string> CollectParameterErrors(Element room, ValueMap dde, string projectId, ICollection<string> handledAcquired) {
+    public static List<string> CollectParameterErrors(Element room, ValueMap mapping, string projectId, ICollection<string> handledNames) {
         var errors = new List<string>();
 
         if (room == null) {
@@ -73,11 +73,11 @@ internal static class ParameterChecker {
         }
 
         foreach (var name in AlternateNames) {
-            if (handledAcquired != null && handledAcquired.Contains(name)) {
+            if (handledNames != null && handledNames.Contains(name)) {
                 continue;
             }
 
-            var paramName = MappingLoader.Lookup(name, dde, projId, Messages.IfcParameterColumn());
+            var paramName = MappingLoader.Lookup(name, mapping, projId, Messages.IfcParameterColumn());
 
             // When the mapping gives nothing usable, the field name itself is looked up on the
             // room.
@@ -103,11 +103,11 @@ internal static class ParameterChecker {
     }
 
     // Имена-кандидаты поля ФНО в нужном порядке.
-    private static List<string> GetFnoCandidates(ValueMap dde) {
+    private static List<string> GetFnoCandidates(ValueMap mapping) {
         var names = new List<string>();
 
-        if (dde != null
-            && dde.Nested.TryGetValue(Messages.FnoProject(), out var fieldsMap)
+        if (mapping != null
+            && mapping.Nested.TryGetValue(Messages.FnoProject(), out var fieldsMap)
             && fieldsMap.TryGetValue(Messages.FnoName(), out var paramInIfc)
             && !string.IsNullOrWhiteSpace(paramInIfc)) {
             names.Add(paramInIfc);
