@@ -28,7 +28,7 @@ namespace IdsIfcValidator.Tests.Objects
             var row = new ObjectRow(result.Groups[0]);
             Assert.Equal("2", row.ElementsText);
 
-            LabelBuilder counts;
+            ParameterWriteSummary counts;
             using (var transaction = new Transaction(doc, "write"))
             {
                 transaction.Start();
@@ -36,7 +36,7 @@ namespace IdsIfcValidator.Tests.Objects
                 transaction.Commit();
             }
 
-            Assert.Equal((2, 1, 0), (counts.Number, counts.SubNumber, counts.Revision));
+            Assert.Equal((2, 1, 0), (counts.Updated, counts.SkippedNoParameter, counts.SkippedReadOnly));
             Assert.Equal("2", second.LookupParameter(ParameterHelper.RusObjectSubName).AsString());
             Assert.Equal(2, ParameterHelper.CountParameterValues(doc, doc.Elements.Select(e => e.Id), ParameterHelper.RusObjectName)["House A"]);
             Assert.Equal("House A", first.LookupParameter(ParameterHelper.RusObjectName).AsString());

@@ -5,8 +5,8 @@
  * its groups, give each a 1-based index and label text, and log a summary. Group extents are
  * stored in metres, while grid cells, footprints and element centres stay in the model's internal
  * feet. Elements with no usable key, no bounds or too many cells are collected in the skipped list
- * instead of a group. LabelBuilder separately assembles a label from a number, an optional
- * sub-number and a revision.
+ * instead of a group. ParameterWriteSummary separately holds the counts of a parameter write
+ * and builds their summary text.
  */
 using System;
 using System.Collections.Generic;
@@ -866,40 +866,42 @@ namespace ApartmentValidation
     }
 
     /// <summary>
-    /// Baut eine Beschriftung aus Nummer, Unternummer und Revision.
+    /// Zählt geschriebene Elemente sowie fehlende und schreibgeschützte Parameter und baut daraus
+    /// die Zusammenfassung.
     /// </summary>
-    internal sealed class LabelBuilder
+    internal sealed class ParameterWriteSummary
     {
-        public int Number;
+        public int Updated;
 
-        public int SubNumber;
+        public int SkippedNoParameter;
 
-        public int Revision;
+        public int SkippedReadOnly;
 
         public string Override;
 
         /// <summary>
-        /// A non-empty Override replaces the whole label; otherwise the number always appears,
-        /// while sub-number and revision are added only when positive. Example: Number 3, SubNumber
-        /// 0, Revision 2 gives the number text followed by the revision part with 2.
+        /// A non-empty Override replaces the whole summary; otherwise the updated count always
+        /// appears, while the two skipped counts are added only when positive. Example: Updated 3,
+        /// SkippedNoParameter 0, SkippedReadOnly 2 gives the updated text followed by the read-only
+        /// part with 2.
         /// </summary>
-        public string BuildLabel(string subLabel, string extra)
+        public string BuildSummary(string parameterName, string sectionParameterName)
         {
             if (!string.IsNullOrEmpty(Override))
             {
                 return Override;
             }
-            string label = Localization.Messages.aDG() + Number.ToString();
-            if (SubNumber > 0)
+            string summary = Localization.Messages.aDG() + Updated.ToString();
+            if (SkippedNoParameter > 0)
             {
-                // The sub-label only appears together with a positive sub-number.
-                label = label + Localization.Messages.aDg() + subLabel + Localization.Messages.EK() + SubNumber.ToString() + Localization.Messages.aDH();
+                // The parameter name only appears together with a positive missing count.
+                summary = summary + Localization.Messages.aDg() + parameterName + Localization.Messages.EK() + SkippedNoParameter.ToString() + Localization.Messages.aDH();
             }
-            if (Revision > 0)
+            if (SkippedReadOnly > 0)
             {
-                label = label + Localization.Messages.aDh() + Revision.ToString();
+                summary = summary + Localization.Messages.aDh() + SkippedReadOnly.ToString();
             }
-            return label;
+            return summary;
         }
     }
 

@@ -47,7 +47,7 @@ internal static class ParameterHelper
         return fallback;
     }
 
-    public static LabelBuilder ApplyParameterValues(
+    public static ParameterWriteSummary ApplyParameterValues(
         Document document,
         IEnumerable<ElementId> elementIds,
         string section,
@@ -55,7 +55,7 @@ internal static class ParameterHelper
         string subSection,
         string subSectionValue)
     {
-        LabelBuilder result = new();
+        ParameterWriteSummary result = new();
         // The second parameter is written only when its name is non-blank and a value was given;
         // an empty-string value still counts as given.
         bool writeSubSection = !string.IsNullOrWhiteSpace(subSection) && subSectionValue != null;
@@ -78,41 +78,41 @@ internal static class ParameterHelper
 
             if (changed)
             {
-                result.Number++;
+                result.Updated++;
             }
         }
 
-        Logger.AppendLine(string.Format(Messages.ProfileWriteSummaryFormat(), result.Number, result.SubNumber, result.Revision));
+        Logger.AppendLine(string.Format(Messages.ProfileWriteSummaryFormat(), result.Updated, result.SkippedNoParameter, result.SkippedReadOnly));
         return result;
     }
 
-    private static bool WriteParameter(Element element, string name, string value, LabelBuilder result)
+    private static bool WriteParameter(Element element, string name, string value, ParameterWriteSummary result)
     {
         try
         {
             Parameter? parameter = element.LookupParameter(name);
             if (parameter == null)
             {
-                // SubNumber counts parameters missing on an element and Revision counts those that
-                // are read-only or not text, so one element can add to both.
-                result.SubNumber++;
+                // SkippedNoParameter counts parameters missing on an element and SkippedReadOnly
+                // counts those that are read-only or not text, so one element can add to both.
+                result.SkippedNoParameter++;
                 return false;
             }
 
             if (parameter.IsReadOnly)
             {
-                result.Revision++;
+                result.SkippedReadOnly++;
                 return false;
             }
 
             if (parameter.StorageType != StorageType.String)
             {
-                result.Revision++;
+                result.SkippedReadOnly++;
                 return false;
             }
 
             // A value that already matches reports true without calling Set, so that element still
-            // counts in Number.
+            // counts in Updated.
             if (string.Equals(parameter.AsString(), value, StringComparison.Ordinal))
             {
                 return true;

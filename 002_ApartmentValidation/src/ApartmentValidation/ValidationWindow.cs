@@ -890,7 +890,7 @@ internal sealed class ValidationWindow : Window
         SetBusy(flag: true, Localization.Messages.JK());
         _dataSource.Enqueue(delegate (UIApplication app)
         {
-            LabelBuilder labels = null;
+            ParameterWriteSummary summary = null;
             string message = Localization.Messages.e();
             try
             {
@@ -907,8 +907,8 @@ internal sealed class ValidationWindow : Window
                 {
                     using Transaction transaction = new Transaction(document, Localization.Messages.aSd());
                     transaction.Start();
-                    labels = new LabelBuilder();
-                    // The counts of each task are added into one LabelBuilder so the final report
+                    summary = new ParameterWriteSummary();
+                    // The counts of each task are added into one summary so the final report
                     // covers all tasks.
                     foreach (var task in tasks)
                     {
@@ -926,10 +926,10 @@ internal sealed class ValidationWindow : Window
                                 continue;
                             }
                         }
-                        LabelBuilder counts = ParameterHelper.ApplyParameterValues(document, list, mapped, task.Item2, mapped2, task.Item3);
-                        labels.Number += counts.Number;
-                        labels.SubNumber += counts.SubNumber;
-                        labels.Revision += counts.Revision;
+                        ParameterWriteSummary counts = ParameterHelper.ApplyParameterValues(document, list, mapped, task.Item2, mapped2, task.Item3);
+                        summary.Updated += counts.Updated;
+                        summary.SkippedNoParameter += counts.SkippedNoParameter;
+                        summary.SkippedReadOnly += counts.SkippedReadOnly;
                     }
                     transaction.Commit();
                 }
@@ -941,13 +941,13 @@ internal sealed class ValidationWindow : Window
             }
             base.Dispatcher.Invoke(delegate
             {
-                // The message is shown when nothing was built, or when the first count is zero and
-                // a message exists. Otherwise BuildLabel produces the summary for the two
+                // The message is shown when nothing was built, or when the updated count is zero
+                // and a message exists. Otherwise BuildSummary produces the summary for the two
                 // parameter names.
-                string text = ((labels == null || (labels.Number == 0 && message.Length > 0)) ? message : labels.BuildLabel(mapped, mapped2));
-                // The report changes only when a LabelBuilder was created. A missing document, a
+                string text = ((summary == null || (summary.Updated == 0 && message.Length > 0)) ? message : summary.BuildSummary(mapped, mapped2));
+                // The report changes only when a summary was created. A missing document, a
                 // read-only document or an early failure leaves it unchanged.
-                if (labels != null)
+                if (summary != null)
                 {
                     _reportBox.Text = text;
                 }
