@@ -50,15 +50,15 @@ internal static class ParameterHelper
     public static ParameterWriteSummary ApplyParameterValues(
         Document document,
         IEnumerable<ElementId> elementIds,
-        string section,
-        string sectionValue,
-        string subSection,
-        string subSectionValue)
+        string nameParameter,
+        string nameValue,
+        string sectionParameter,
+        string sectionValue)
     {
         ParameterWriteSummary result = new();
         // The second parameter is written only when its name is non-blank and a value was given;
         // an empty-string value still counts as given.
-        bool writeSubSection = !string.IsNullOrWhiteSpace(subSection) && subSectionValue != null;
+        bool writeSection = !string.IsNullOrWhiteSpace(sectionParameter) && sectionValue != null;
 
         foreach (ElementId id in elementIds)
         {
@@ -68,12 +68,12 @@ internal static class ParameterHelper
                 continue;
             }
 
-            bool changed = WriteParameter(element, section, sectionValue, result);
-            if (writeSubSection)
+            bool changed = WriteParameter(element, nameParameter, nameValue, result);
+            if (writeSection)
             {
-                // Non-short-circuit OR, so the sub parameter is still written when the first write
-                // returned false; the element counts once if either write reports true.
-                changed |= WriteParameter(element, subSection, subSectionValue!, result);
+                // Non-short-circuit OR, so the section parameter is still written when the first
+                // write returned false; the element counts once if either write reports true.
+                changed |= WriteParameter(element, sectionParameter, sectionValue!, result);
             }
 
             if (changed)
