@@ -1,7 +1,7 @@
 /*
  * Declares the fixed table of schedule configurations, one per Revit category, and resolves which
  * mapping entries apply to each one. A configuration's Label is also its lookup key into
- * ItemCatalog.Groups. GetCategories either uses that single label through GetCategoriesByKey or,
+ * ItemCatalog.Groups. GetEntries either uses that single label through GetEntriesByKey or,
  * when the configuration lists FieldNames, merges the groups for several keys into one list with
  * duplicates removed. Any key not found falls back to the group stored under Messages.afA(). That
  * fallback key must therefore exist in ItemCatalog.Groups, or the indexer lookup fails for every
@@ -186,17 +186,17 @@ internal static class CategoryRegistry
     /// The lookup never returns null for a missing key. A key absent from ItemCatalog.Groups yields
     /// the same list as the afA() key, so callers cannot tell a missing key from the fallback key.
     /// </summary>
-    public static IReadOnlyList<MappingEntry> GetCategoriesByKey(string key)
+    public static IReadOnlyList<MappingEntry> GetEntriesByKey(string key)
         => ItemCatalog.Groups.TryGetValue(key, out var entries)
             ? entries
             : ItemCatalog.Groups[Messages.afA()];
 
-    public static IReadOnlyList<MappingEntry> GetCategories(ScheduleConfig schedule)
+    public static IReadOnlyList<MappingEntry> GetEntries(ScheduleConfig schedule)
     {
         // Configurations without FieldNames, which is all but the generic model one, take the
         // single-key path and get the catalog's list back directly rather than a copy.
         if (schedule.FieldNames == null || schedule.FieldNames.Length == 0)
-            return GetCategoriesByKey(schedule.Label);
+            return GetEntriesByKey(schedule.Label);
 
         var result = new List<MappingEntry>();
         // Entry keys are compared exactly and case-sensitively. The first occurrence wins, so an
@@ -206,7 +206,7 @@ internal static class CategoryRegistry
         {
             // A FieldNames key missing from the catalog contributes the afA() fallback group,
             // whose entries are then deduplicated like any other group's.
-            foreach (var entry in GetCategoriesByKey(key))
+            foreach (var entry in GetEntriesByKey(key))
             {
                 if (seen.Add(entry.Key))
                     result.Add(entry);

@@ -40,7 +40,7 @@ namespace ApartmentValidation
 
             foreach (string idsSchedule in idsSchedules)
             {
-                foreach (MappingEntry entry in CategoryRegistry.GetCategoriesByKey(idsSchedule))
+                foreach (MappingEntry entry in CategoryRegistry.GetEntriesByKey(idsSchedule))
                 {
                     MappingResult candidate = ToCandidate(entry, idsSchedule, savedLinks);
                     // Entries are deduplicated by resolved code, ignoring case, across all
