@@ -42,7 +42,7 @@ namespace ApartmentValidation
             // carries the same Name, Options, Category and Label in all its groups, so the choice
             // of copy does not change the values yielded.
             foreach (MappingEntry[] group in Groups.Values)
-            foreach (MappingEntry p in group)
+            foreach (MappingEntry entry in group)
             {
                 // HashSet.Add returns false for a key already recorded, and it records a new key
                 // in the same step, so no separate Contains check is needed. Worked example,
@@ -50,11 +50,11 @@ namespace ApartmentValidation
                 // distinct strings: the first group gives 3 new keys and the second adds 5, making
                 // 8. The third group has 13 entries, skips the KR, jT and jU keys and adds 10, for
                 // 18 in total.
-                if (!seenKeys.Add(p.Key))
+                if (!seenKeys.Add(entry.Key))
                     continue;
                 // Each entry is handed out only when the caller asks for the next one, so a caller
                 // that stops early never visits the remaining groups.
-                yield return p;
+                yield return entry;
             }
         }
         /// <summary>
@@ -71,12 +71,12 @@ namespace ApartmentValidation
             // to a partly filled table. Groups are stored with the indexer rather than Add, so if
             // two group-name calls returned the same string, the later array would replace the
             // earlier one instead of throwing.
-            Dictionary<string, MappingEntry[]> profiles = new Dictionary<string, MappingEntry[]>();
+            Dictionary<string, MappingEntry[]> groups = new Dictionary<string, MappingEntry[]>();
             // Three entries, and the only group without the KR, jT and jU keys that every other
             // group carries. Its jH entry uses the same Category call as the Standard entries
             // elsewhere but has Options set to None. In every entry here, Name and Key come from
             // the same call.
-            profiles[Localization.Messages.aFW()] = new MappingEntry[]
+            groups[Localization.Messages.aFW()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.aFw(), Key = Localization.Messages.aFw(), Options = ValidationLevel.None, Category = Localization.Messages.aFX(), Label = Localization.Messages.aFx() },
                 new MappingEntry { Name = Localization.Messages.aFY(), Key = Localization.Messages.aFY(), Options = ValidationLevel.None, Category = Localization.Messages.aFX(), Label = Localization.Messages.aFy() },
@@ -85,7 +85,7 @@ namespace ApartmentValidation
             // Five entries: the afa, KR and afC keys under the afB category, then jT and jU under
             // afD. Most later groups open with the first part of this pattern and all of them
             // close with jT and jU.
-            profiles[Localization.Messages.afA()] = new MappingEntry[]
+            groups[Localization.Messages.afA()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -98,7 +98,7 @@ namespace ApartmentValidation
             // in entries with Options Basic and Category aFv, so matching on Name and matching on
             // Key can give different results for those entries. The group ends with three Standard
             // entries under aFZ.
-            profiles[Localization.Messages.afe()] = new MappingEntry[]
+            groups[Localization.Messages.afe()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.acu(), Key = Localization.Messages.acu(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afF() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -118,7 +118,7 @@ namespace ApartmentValidation
             // differ. The Qi, QJ, afH and afi entries are left out, and the group ends with Qj, QK
             // and a new afK entry, all Standard. Only afK adds a new key to the unique walk,
             // bringing the running count to 19.
-            profiles[Localization.Messages.afj()] = new MappingEntry[]
+            groups[Localization.Messages.afj()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.acu(), Key = Localization.Messages.acu(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afF() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -134,7 +134,7 @@ namespace ApartmentValidation
             // Eight entries: the afA list extended with afL and afM under afB and a Basic entry
             // keyed afn but named afN. Under insertion order, afL, afM and afn are new keys,
             // bringing the running count to 22.
-            profiles[Localization.Messages.afk()] = new MappingEntry[]
+            groups[Localization.Messages.afk()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -149,7 +149,7 @@ namespace ApartmentValidation
             // different call than its Key (afP/afp, afq/afR, afS/afs). The afs key appears in no
             // other group, so this is the only source of that entry, and the group lifts the
             // running count to 25.
-            profiles[Localization.Messages.afo()] = new MappingEntry[]
+            groups[Localization.Messages.afo()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -163,7 +163,7 @@ namespace ApartmentValidation
             // The same five entries, in the same order, as the afA group, so it adds no new key to
             // EnumerateUniqueItems. It is still a separate array object, so a change to one list
             // does not carry over to the other.
-            profiles[Localization.Messages.aft()] = new MappingEntry[]
+            groups[Localization.Messages.aft()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -173,7 +173,7 @@ namespace ApartmentValidation
             };
             // Six entries. The Basic entry keyed afV and named afu appears nowhere else, so under
             // insertion order it is the 26th and last new key EnumerateUniqueItems yields.
-            profiles[Localization.Messages.afU()] = new MappingEntry[]
+            groups[Localization.Messages.afU()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -184,7 +184,7 @@ namespace ApartmentValidation
             };
             // Six entries: the afk group without its afL and afM entries. Every key here has
             // already been seen, so the group adds nothing to the unique walk.
-            profiles[Localization.Messages.afW()] = new MappingEntry[]
+            groups[Localization.Messages.afW()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -197,7 +197,7 @@ namespace ApartmentValidation
             // entries of afo. afL is listed second here, before KR, so positions differ from group
             // to group, and an index into one group's array does not point to the same key in
             // another.
-            profiles[Localization.Messages.afw()] = new MappingEntry[]
+            groups[Localization.Messages.afw()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
@@ -211,7 +211,7 @@ namespace ApartmentValidation
             };
             // Identical, entry for entry and in the same order, to the afw group. The two arrays
             // are separate objects, so an edit to one is not reflected in the other.
-            profiles[Localization.Messages.afX()] = new MappingEntry[]
+            groups[Localization.Messages.afX()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
@@ -225,7 +225,7 @@ namespace ApartmentValidation
             };
             // Seven entries: like afW, but with afM inserted after KR and ahead of afC, and still
             // without afL.
-            profiles[Localization.Messages.afx()] = new MappingEntry[]
+            groups[Localization.Messages.afx()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
@@ -237,7 +237,7 @@ namespace ApartmentValidation
             };
             // Six entries with no afC key and no Basic entry: afa, afL, KR and afM under afB, then
             // jT and jU under afD.
-            profiles[Localization.Messages.afY()] = new MappingEntry[]
+            groups[Localization.Messages.afY()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
@@ -250,7 +250,7 @@ namespace ApartmentValidation
             // and every one of its keys has been seen earlier. Across the catalog, 102 entries in
             // 14 groups collapse to 26 distinct keys, a count that holds in any group order as
             // long as the Key calls return distinct strings.
-            profiles[Localization.Messages.afy()] = new MappingEntry[]
+            groups[Localization.Messages.afy()] = new MappingEntry[]
             {
                 new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
                 new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
@@ -263,7 +263,7 @@ namespace ApartmentValidation
             // Publishing the finished table is the last step, so Groups is assigned exactly once.
             // readonly stops any later reassignment of the field, but not changes to the
             // dictionary or its arrays.
-            Groups = profiles;
+            Groups = groups;
         }
     }
 }
