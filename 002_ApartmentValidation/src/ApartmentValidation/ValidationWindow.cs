@@ -195,17 +195,17 @@ internal sealed class ValidationWindow : Window
         {
             Height = GridLength.Auto
         });
-        Border border = Theme.Header(Localization.Messages.aDS(), Localization.Messages.aDs());
-        Grid.SetRow(border, 0);
-        grid.Children.Add(border);
-        Border border2 = ControlFactory.CreateBorder(BuildOptionsPanel());
-        Grid.SetRow(border2, 1);
-        grid.Children.Add(border2);
-        Border border3 = ControlFactory.CreateBorder(BuildTable(), new Thickness(12));
-        border3.Margin = new Thickness(0, 10, 0, 0);
-        Grid.SetRow(border3, 2);
-        grid.Children.Add(border3);
-        StackPanel stackPanel = new StackPanel
+        Border headerBorder = Theme.Header(Localization.Messages.aDS(), Localization.Messages.aDs());
+        Grid.SetRow(headerBorder, 0);
+        grid.Children.Add(headerBorder);
+        Border optionsBorder = ControlFactory.CreateBorder(BuildOptionsPanel());
+        Grid.SetRow(optionsBorder, 1);
+        grid.Children.Add(optionsBorder);
+        Border tableBorder = ControlFactory.CreateBorder(BuildTable(), new Thickness(12));
+        tableBorder.Margin = new Thickness(0, 10, 0, 0);
+        Grid.SetRow(tableBorder, 2);
+        grid.Children.Add(tableBorder);
+        StackPanel buttonPanel = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(2, 12, 0, 12)
@@ -213,21 +213,21 @@ internal sealed class ValidationWindow : Window
         // Apply and Show are enabled and disabled only by SetBusy, never by the radio mode.
         _applyButton.Click += OnApplyClick;
         _showButton.Click += OnShowClick;
-        stackPanel.Children.Add(_applyButton);
-        stackPanel.Children.Add(_showButton);
-        stackPanel.Children.Add(ControlFactory.CreateLinkButton(Localization.Messages.mN()));
-        Grid.SetRow(stackPanel, 3);
-        grid.Children.Add(stackPanel);
-        Border border4 = ControlFactory.CreateBorder(_reportBox, new Thickness(12));
-        Grid.SetRow(border4, 4);
-        grid.Children.Add(border4);
-        Border border5 = new Border
+        buttonPanel.Children.Add(_applyButton);
+        buttonPanel.Children.Add(_showButton);
+        buttonPanel.Children.Add(ControlFactory.CreateLinkButton(Localization.Messages.mN()));
+        Grid.SetRow(buttonPanel, 3);
+        grid.Children.Add(buttonPanel);
+        Border reportBorder = ControlFactory.CreateBorder(_reportBox, new Thickness(12));
+        Grid.SetRow(reportBorder, 4);
+        grid.Children.Add(reportBorder);
+        Border statusBorder = new Border
         {
             Margin = new Thickness(2, 10, 0, 0),
             Child = _statusText
         };
-        Grid.SetRow(border5, 5);
-        grid.Children.Add(border5);
+        Grid.SetRow(statusBorder, 5);
+        grid.Children.Add(statusBorder);
         return grid;
     }
 
@@ -246,11 +246,11 @@ internal sealed class ValidationWindow : Window
         {
             Width = new GridLength(1.0, GridUnitType.Star)
         });
-        StackPanel stackPanel = new StackPanel
+        StackPanel sourcePanel = new StackPanel
         {
             Margin = new Thickness(0.0, 0.0, 16.0, 0.0)
         };
-        stackPanel.Children.Add(Theme.Heading(Localization.Messages.aDT()));
+        sourcePanel.Children.Add(Theme.Heading(Localization.Messages.aDT()));
         // _manualRadio is already checked in its initializer, before this handler is attached, so
         // no Checked event fires for the initial state. The first UpdateControls call comes from
         // SetBusy in ScanModel.
@@ -258,52 +258,52 @@ internal sealed class ValidationWindow : Window
         _selectionRadio.Checked += OnSelectionChecked;
         _clusterRadio.Checked += OnClusterChecked;
         _extractRadio.Checked += OnExtractChecked;
-        stackPanel.Children.Add(_manualRadio);
+        sourcePanel.Children.Add(_manualRadio);
         // The 22-pixel left margin indents the sub-row under its radio button; CreateHint uses the
         // same indent.
-        StackPanel stackPanel2 = new StackPanel
+        StackPanel manualRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(22.0, 8.0, 0.0, 0.0)
         };
-        stackPanel2.Children.Add(new TextBlock
+        manualRow.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDt(),
             Foreground = Theme.Text,
             VerticalAlignment = VerticalAlignment.Center
         });
         _nameBox.Margin = new Thickness(8.0, 0.0, 16.0, 0.0);
-        stackPanel2.Children.Add(_nameBox);
-        stackPanel2.Children.Add(new TextBlock
+        manualRow.Children.Add(_nameBox);
+        manualRow.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDU(),
             Foreground = Theme.Text,
             VerticalAlignment = VerticalAlignment.Center
         });
         _sectionBox.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-        stackPanel2.Children.Add(_sectionBox);
-        stackPanel.Children.Add(stackPanel2);
-        stackPanel.Children.Add(_selectionRadio);
-        stackPanel.Children.Add(CreateHint(Localization.Messages.aDu()));
-        stackPanel.Children.Add(_clusterRadio);
-        StackPanel stackPanel3 = new StackPanel
+        manualRow.Children.Add(_sectionBox);
+        sourcePanel.Children.Add(manualRow);
+        sourcePanel.Children.Add(_selectionRadio);
+        sourcePanel.Children.Add(CreateHint(Localization.Messages.aDu()));
+        sourcePanel.Children.Add(_clusterRadio);
+        StackPanel clusterRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(22.0, 8.0, 0.0, 0.0)
         };
-        stackPanel3.Children.Add(new TextBlock
+        clusterRow.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDV(),
             Foreground = Theme.Text,
             VerticalAlignment = VerticalAlignment.Center
         });
         _gapBox.Margin = new Thickness(8.0, 0.0, 12.0, 0.0);
-        stackPanel3.Children.Add(_gapBox);
+        clusterRow.Children.Add(_gapBox);
         _clusterButton.Click += OnClusterClick;
-        stackPanel3.Children.Add(_clusterButton);
-        stackPanel.Children.Add(stackPanel3);
-        stackPanel.Children.Add(_extractRadio);
-        StackPanel stackPanel4 = new StackPanel
+        clusterRow.Children.Add(_clusterButton);
+        sourcePanel.Children.Add(clusterRow);
+        sourcePanel.Children.Add(_extractRadio);
+        StackPanel extractRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(22.0, 8.0, 0.0, 0.0)
@@ -318,18 +318,18 @@ internal sealed class ValidationWindow : Window
         };
         _modeCombo.SelectedIndex = 0;
         _modeCombo.Margin = new Thickness(0.0, 0.0, 12.0, 0.0);
-        stackPanel4.Children.Add(_modeCombo);
+        extractRow.Children.Add(_modeCombo);
         _extractButton.Click += OnExtractClick;
-        stackPanel4.Children.Add(_extractButton);
-        stackPanel.Children.Add(stackPanel4);
-        stackPanel.Children.Add(CreateHint(Localization.Messages.aDx()));
-        Grid.SetColumn(stackPanel, 0);
-        grid.Children.Add(stackPanel);
-        StackPanel stackPanel5 = new StackPanel();
-        stackPanel5.Children.Add(Theme.Heading(Localization.Messages.aDY()));
-        stackPanel5.Children.Add(CreateLabeledCombo(Localization.Messages.aDy(), _nameParamCombo));
-        stackPanel5.Children.Add(CreateLabeledCombo(Localization.Messages.aDZ(), _sectionParamCombo));
-        stackPanel5.Children.Add(new TextBlock
+        extractRow.Children.Add(_extractButton);
+        sourcePanel.Children.Add(extractRow);
+        sourcePanel.Children.Add(CreateHint(Localization.Messages.aDx()));
+        Grid.SetColumn(sourcePanel, 0);
+        grid.Children.Add(sourcePanel);
+        StackPanel parameterPanel = new StackPanel();
+        parameterPanel.Children.Add(Theme.Heading(Localization.Messages.aDY()));
+        parameterPanel.Children.Add(CreateLabeledCombo(Localization.Messages.aDy(), _nameParamCombo));
+        parameterPanel.Children.Add(CreateLabeledCombo(Localization.Messages.aDZ(), _sectionParamCombo));
+        parameterPanel.Children.Add(new TextBlock
         {
             Text = Localization.Messages.aDz(),
             Foreground = Theme.Text,
@@ -340,8 +340,8 @@ internal sealed class ValidationWindow : Window
         // Both handlers rescan, because the set of elements the scan collects depends on this box.
         _activeViewCheck.Checked += OnActiveViewChecked;
         _activeViewCheck.Unchecked += OnActiveViewUnchecked;
-        stackPanel5.Children.Add(_activeViewCheck);
-        stackPanel5.Children.Add(new TextBlock
+        parameterPanel.Children.Add(_activeViewCheck);
+        parameterPanel.Children.Add(new TextBlock
         {
             Text = Localization.Messages.adA(),
             Foreground = Theme.Text,
@@ -349,8 +349,8 @@ internal sealed class ValidationWindow : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(22.0, 2.0, 0.0, 0.0)
         });
-        Grid.SetColumn(stackPanel5, 1);
-        grid.Children.Add(stackPanel5);
+        Grid.SetColumn(parameterPanel, 1);
+        grid.Children.Add(parameterPanel);
         return grid;
     }
 
@@ -395,12 +395,12 @@ internal sealed class ValidationWindow : Window
     {
         _grid.IsReadOnly = false;
         _grid.SelectionMode = DataGridSelectionMode.Extended;
-        FrameworkElementFactory frameworkElementFactory = new FrameworkElementFactory(typeof(CheckBox));
-        frameworkElementFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-        frameworkElementFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        FrameworkElementFactory checkBoxFactory = new FrameworkElementFactory(typeof(CheckBox));
+        checkBoxFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        checkBoxFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         // The two-way binding with PropertyChanged pushes each tick into the row object at once,
         // so ApplyValues sees it without the cell losing focus.
-        frameworkElementFactory.SetBinding(ToggleButton.IsCheckedProperty, new Binding(Localization.Messages.x())
+        checkBoxFactory.SetBinding(ToggleButton.IsCheckedProperty, new Binding(Localization.Messages.x())
         {
             Mode = BindingMode.TwoWay,
             UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
@@ -411,7 +411,7 @@ internal sealed class ValidationWindow : Window
             Width = new DataGridLength(40.0),
             CellTemplate = new DataTemplate
             {
-                VisualTree = frameworkElementFactory
+                VisualTree = checkBoxFactory
             }
         });
         // User edits in this column and the next are written back into the row two-way as each key
@@ -452,9 +452,9 @@ internal sealed class ValidationWindow : Window
         // Show button.
         _grid.MouseDoubleClick += OnGridDoubleClick;
         DockPanel dockPanel = new DockPanel();
-        TextBlock textBlock = Theme.Heading(Localization.Messages.adD());
-        DockPanel.SetDock(textBlock, Dock.Top);
-        dockPanel.Children.Add(textBlock);
+        TextBlock heading = Theme.Heading(Localization.Messages.adD());
+        DockPanel.SetDock(heading, Dock.Top);
+        dockPanel.Children.Add(heading);
         dockPanel.Children.Add(_grid);
         return dockPanel;
     }
@@ -468,29 +468,29 @@ internal sealed class ValidationWindow : Window
     {
         if (_dataSource != null)
         {
-            SetBusy(flag: true, Localization.Messages.Oe());
+            SetBusy(busy: true, Localization.Messages.Oe());
             // The checkbox is read here, before the delegate, so the callback uses a plain bool.
-            bool flag = _activeViewCheck.IsChecked.GetValueOrDefault();
+            bool activeViewOnly = _activeViewCheck.IsChecked.GetValueOrDefault();
             _dataSource.Enqueue(delegate (UIApplication app)
             {
-                List<ElementId> list2 = new List<ElementId>();
-                Dictionary<string, int> dictionary = new Dictionary<string, int>();
-                List<string> list3 = new List<string>();
+                List<ElementId> ids = new List<ElementId>();
+                Dictionary<string, int> valueCounts = new Dictionary<string, int>();
+                List<string> parameterNames = new List<string>();
                 (string, string) fromMapping = (Localization.Messages.jT(), Localization.Messages.jU());
-                string text = Localization.Messages.e();
+                string error = Localization.Messages.e();
                 try
                 {
                     Document document = app.ActiveUIDocument?.Document;
                     if (document == null)
                     {
-                        text = Localization.Messages.Bg();
+                        error = Localization.Messages.Bg();
                     }
                     else
                     {
                         fromMapping = ParameterHelper.ResolveNamePair(LoadMapping());
                         // The five hint strings are passed along with the document to decide which
                         // bound parameter names the combos offer.
-                        list3 = ParameterHelper.CollectInstanceBindingNames(document, new string[5]
+                        parameterNames = ParameterHelper.CollectInstanceBindingNames(document, new string[5]
                         {
                             Localization.Messages.adE(),
                             Localization.Messages.add(),
@@ -499,36 +499,36 @@ internal sealed class ValidationWindow : Window
                             Localization.Messages.adF()
                         });
                         // A null view means the whole document is scanned.
-                        global::Autodesk.Revit.DB.View view = (flag ? app.ActiveUIDocument.ActiveView : null);
-                        list2 = (from element in ElementGrouper.CollectCategoryElements(document, view)
+                        View view = (activeViewOnly ? app.ActiveUIDocument.ActiveView : null);
+                        ids = (from element in ElementGrouper.CollectCategoryElements(document, view)
                                  select element.Id).ToList();
                         // The count is keyed on the name parameter: the combo's current choice if
                         // there is one, otherwise the mapping's name.
-                        dictionary = ParameterHelper.CountParameterValues(document, list2, ResolveNameParameter(fromMapping.Item1));
+                        valueCounts = ParameterHelper.CountParameterValues(document, ids, ResolveNameParameter(fromMapping.Item1));
                     }
                 }
                 catch (Exception ex)
                 {
                     Logger.AppendException(Localization.Messages.arU(), ex);
-                    text = ex.Message;
+                    error = ex.Message;
                 }
                 base.Dispatcher.Invoke(delegate
                 {
-                    // The ids are replaced even when the scan failed, in which case list2 is still
+                    // The ids are replaced even when the scan failed, in which case ids is still
                     // the empty list it started as.
-                    _collectedIds = list2;
-                    FillParameterCombos(list3, fromMapping);
+                    _collectedIds = ids;
+                    FillParameterCombos(parameterNames, fromMapping);
                     // The report changes only when some values were counted, otherwise it keeps
                     // its old text. Example: counts A=10, B=7, C=3, D=2, E=1 list A, B, C and D in
                     // descending order, then add the number of remaining values, 5 - 4 = 1.
-                    if (dictionary.Count > 0)
+                    if (valueCounts.Count > 0)
                     {
-                        IEnumerable<string> values = dictionary.OrderByDescending((KeyValuePair<string, int> pair) => pair.Value).Take(4).Select((KeyValuePair<string, int> pair) => pair.Key + Localization.Messages.dc() + pair.Value);
-                        _reportBox.Text = Localization.Messages.aru() + string.Join(Localization.Messages.eG(), values) + ((dictionary.Count > 4) ? (Localization.Messages.gu() + (dictionary.Count - 4)) : Localization.Messages.e());
+                        IEnumerable<string> values = valueCounts.OrderByDescending((KeyValuePair<string, int> pair) => pair.Value).Take(4).Select((KeyValuePair<string, int> pair) => pair.Key + Localization.Messages.dc() + pair.Value);
+                        _reportBox.Text = Localization.Messages.aru() + string.Join(Localization.Messages.eG(), values) + ((valueCounts.Count > 4) ? (Localization.Messages.gu() + (valueCounts.Count - 4)) : Localization.Messages.e());
                     }
                     // An empty error text means success, and the status then shows the number of
                     // collected ids. Otherwise it shows the error.
-                    SetBusy(flag: false, string.IsNullOrEmpty(text) ? (Localization.Messages.arV() + list2.Count) : text);
+                    SetBusy(busy: false, string.IsNullOrEmpty(error) ? (Localization.Messages.arV() + ids.Count) : error);
                 });
             });
         }
@@ -548,7 +548,7 @@ internal sealed class ValidationWindow : Window
     {
         // The current choice is read before ItemsSource is replaced, so a choice the user made
         // earlier survives a rescan.
-        string text = combo.SelectedItem as string;
+        string current = combo.SelectedItem as string;
         List<string> list = new List<string>(items);
         // The placeholder entry always comes first unless the model list already contains it.
         // GetSelectedParameter treats it as no choice.
@@ -558,17 +558,16 @@ internal sealed class ValidationWindow : Window
         }
         // The current choice and the preferred value are appended when the model list lacks them,
         // so a saved name stays selectable even if no element binds it now.
-        string[] array = new string[2] { text, preferred };
-        foreach (string text2 in array)
+        foreach (string candidate in new string[2] { current, preferred })
         {
-            if (!string.IsNullOrWhiteSpace(text2) && !list.Contains(text2, StringComparer.Ordinal))
+            if (!string.IsNullOrWhiteSpace(candidate) && !list.Contains(candidate, StringComparer.Ordinal))
             {
-                list.Add(text2);
+                list.Add(candidate);
             }
         }
         combo.ItemsSource = list;
         // Priority: the current choice, then the preferred value, then the placeholder.
-        combo.SelectedItem = ((!string.IsNullOrWhiteSpace(text)) ? text : ((!string.IsNullOrWhiteSpace(preferred)) ? preferred : Localization.Messages.adf()));
+        combo.SelectedItem = ((!string.IsNullOrWhiteSpace(current)) ? current : ((!string.IsNullOrWhiteSpace(preferred)) ? preferred : Localization.Messages.adf()));
     }
 
     /// <summary>
@@ -577,10 +576,10 @@ internal sealed class ValidationWindow : Window
     /// </summary>
     private static string GetSelectedParameter(ComboBox combo)
     {
-        string text = combo.SelectedItem as string;
-        if (!string.IsNullOrWhiteSpace(text) && !(text == Localization.Messages.adf()))
+        string selected = combo.SelectedItem as string;
+        if (!string.IsNullOrWhiteSpace(selected) && !(selected == Localization.Messages.adf()))
         {
-            return text;
+            return selected;
         }
         return Localization.Messages.e();
     }
@@ -609,12 +608,12 @@ internal sealed class ValidationWindow : Window
     /// </summary>
     private string ResolveNameParameter(string fallback)
     {
-        string text = GetSelectedParameter(_nameParamCombo);
-        if (text.Length <= 0)
+        string selected = GetSelectedParameter(_nameParamCombo);
+        if (selected.Length <= 0)
         {
             return fallback;
         }
-        return text;
+        return selected;
     }
 
     /// <summary>
@@ -652,7 +651,7 @@ internal sealed class ValidationWindow : Window
         {
             return;
         }
-        ((ToggleButton)_clusterRadio).IsChecked = true;
+        _clusterRadio.IsChecked = true;
         double tolerance = 6.0;
         // A comma is turned into a point so both decimal styles parse. Examples: "4,5" gives 4.5.
         // "abc" fails, TryParse leaves 0, and the check below restores 6. "-2" is also replaced by
@@ -662,29 +661,29 @@ internal sealed class ValidationWindow : Window
         {
             tolerance = 6.0;
         }
-        bool flag = _activeViewCheck.IsChecked.GetValueOrDefault();
-        SetBusy(flag: true, Localization.Messages.adG());
+        bool activeViewOnly = _activeViewCheck.IsChecked.GetValueOrDefault();
+        SetBusy(busy: true, Localization.Messages.adG());
         _dataSource.Enqueue(delegate (UIApplication app)
         {
             ElementGrouper.GroupingResult result = null;
-            string text = Localization.Messages.e();
+            string error = Localization.Messages.e();
             try
             {
                 Document document = app.ActiveUIDocument?.Document;
                 if (document == null)
                 {
-                    text = Localization.Messages.Bg();
+                    error = Localization.Messages.Bg();
                 }
                 else
                 {
                     // Passing null instead of a view groups across the whole document.
-                    result = ElementGrouper.BuildSpatialGroups(document, tolerance, flag ? app.ActiveUIDocument.ActiveView : null);
+                    result = ElementGrouper.BuildSpatialGroups(document, tolerance, activeViewOnly ? app.ActiveUIDocument.ActiveView : null);
                 }
             }
             catch (Exception ex)
             {
                 Logger.AppendException(Localization.Messages.arv(), ex);
-                text = ex.Message;
+                error = ex.Message;
             }
             base.Dispatcher.Invoke(delegate
             {
@@ -693,17 +692,17 @@ internal sealed class ValidationWindow : Window
                 _rows.Clear();
                 if (result != null)
                 {
-                    foreach (RoomBounds item in result.Groups)
+                    foreach (RoomBounds group in result.Groups)
                     {
-                        _rows.Add(new ObjectRow(item));
+                        _rows.Add(new ObjectRow(group));
                     }
                     StringBuilder stringBuilder = new StringBuilder();
                     // The first report line gives the group count and the tolerance actually used.
                     // One line per row follows, then a count of skipped ids if there were any.
                     stringBuilder.AppendLine(Localization.Messages.arW() + result.Groups.Count + Localization.Messages.arw() + tolerance + Localization.Messages.aDm());
-                    foreach (ObjectRow item2 in _rows)
+                    foreach (ObjectRow row in _rows)
                     {
-                        stringBuilder.AppendLine(Localization.Messages.en() + item2.Name + Localization.Messages.arX() + item2.ElementsText + Localization.Messages.eG() + item2.SizeText);
+                        stringBuilder.AppendLine(Localization.Messages.en() + row.Name + Localization.Messages.arX() + row.ElementsText + Localization.Messages.eG() + row.SizeText);
                     }
                     if (result.SkippedIds.Count > 0)
                     {
@@ -711,7 +710,7 @@ internal sealed class ValidationWindow : Window
                     }
                     _reportBox.Text = stringBuilder.ToString();
                 }
-                SetBusy(flag: false, string.IsNullOrEmpty(text) ? (Localization.Messages.ary() + _rows.Count + Localization.Messages.arZ()) : text);
+                SetBusy(busy: false, string.IsNullOrEmpty(error) ? (Localization.Messages.ary() + _rows.Count + Localization.Messages.arZ()) : error);
             });
         });
     }
@@ -726,7 +725,7 @@ internal sealed class ValidationWindow : Window
         {
             return;
         }
-        ((ToggleButton)_extractRadio).IsChecked = true;
+        _extractRadio.IsChecked = true;
         // When nothing is selected, SelectedIndex is -1; Max clamps it to the first mode.
         GroupingMode mode = (GroupingMode)Math.Max(0, _modeCombo.SelectedIndex);
         string sourceName = _modeCombo.SelectedItem as string ?? Localization.Messages.e();
@@ -737,28 +736,28 @@ internal sealed class ValidationWindow : Window
         {
             nameText = Localization.Messages.adg();
         }
-        bool flag = _activeViewCheck.IsChecked.GetValueOrDefault();
-        SetBusy(flag: true, Localization.Messages.adH());
+        bool activeViewOnly = _activeViewCheck.IsChecked.GetValueOrDefault();
+        SetBusy(busy: true, Localization.Messages.adH());
         _dataSource.Enqueue(delegate (UIApplication app)
         {
             ElementGrouper.GroupingResult result = null;
-            string text = Localization.Messages.e();
+            string error = Localization.Messages.e();
             try
             {
                 Document document = app.ActiveUIDocument?.Document;
                 if (document == null)
                 {
-                    text = Localization.Messages.Bg();
+                    error = Localization.Messages.Bg();
                 }
                 else
                 {
-                    result = ElementGrouper.BuildGroupsByMode(document, mode, flag ? app.ActiveUIDocument.ActiveView : null);
+                    result = ElementGrouper.BuildGroupsByMode(document, mode, activeViewOnly ? app.ActiveUIDocument.ActiveView : null);
                 }
             }
             catch (Exception ex)
             {
                 Logger.AppendException(Localization.Messages.arz(), ex);
-                text = ex.Message;
+                error = ex.Message;
             }
             base.Dispatcher.Invoke(delegate
             {
@@ -768,24 +767,24 @@ internal sealed class ValidationWindow : Window
                 if (result != null && result.Message.Length > 0)
                 {
                     _reportBox.Text = result.Message;
-                    SetBusy(flag: false, result.Message);
+                    SetBusy(busy: false, result.Message);
                 }
                 else
                 {
                     if (result != null)
                     {
-                        foreach (RoomBounds item in result.Groups)
+                        foreach (RoomBounds group in result.Groups)
                         {
                             // The name is set on each group before it is wrapped, so every row is
                             // built from a group that already carries the typed name.
-                            item.NameText = nameText;
-                            _rows.Add(new ObjectRow(item));
+                            group.NameText = nameText;
+                            _rows.Add(new ObjectRow(group));
                         }
                         StringBuilder stringBuilder = new StringBuilder();
                         stringBuilder.AppendLine(Localization.Messages.aSA() + sourceName + Localization.Messages.oZ() + result.Groups.Count);
-                        foreach (ObjectRow item2 in _rows)
+                        foreach (ObjectRow row in _rows)
                         {
-                            stringBuilder.AppendLine(Localization.Messages.en() + item2.SourceText + Localization.Messages.aSa() + item2.Section + Localization.Messages.aSB() + item2.ElementsText + Localization.Messages.eG() + item2.SizeText);
+                            stringBuilder.AppendLine(Localization.Messages.en() + row.SourceText + Localization.Messages.aSa() + row.Section + Localization.Messages.aSB() + row.ElementsText + Localization.Messages.eG() + row.SizeText);
                         }
                         if (result.SkippedIds.Count > 0)
                         {
@@ -793,7 +792,7 @@ internal sealed class ValidationWindow : Window
                         }
                         _reportBox.Text = stringBuilder.ToString();
                     }
-                    SetBusy(flag: false, string.IsNullOrEmpty(text) ? (Localization.Messages.aSc() + _rows.Count + Localization.Messages.aSD()) : text);
+                    SetBusy(busy: false, string.IsNullOrEmpty(error) ? (Localization.Messages.aSc() + _rows.Count + Localization.Messages.aSD()) : error);
                 }
             });
         });
@@ -841,31 +840,31 @@ internal sealed class ValidationWindow : Window
         }
         // Manual and selection modes use the text boxes. Cluster and extract modes use the ticked
         // table rows.
-        bool flag = ((ToggleButton)_manualRadio).IsChecked.GetValueOrDefault();
-        bool flag2 = ((ToggleButton)_selectionRadio).IsChecked.GetValueOrDefault();
+        bool manualMode = _manualRadio.IsChecked.GetValueOrDefault();
+        bool selectionMode = _selectionRadio.IsChecked.GetValueOrDefault();
         List<(List<ElementId>, string, string)> tasks = new List<(List<ElementId>, string, string)>();
-        if (flag || flag2)
+        if (manualMode || selectionMode)
         {
             // A blank name stops here with a status message; a blank section is allowed.
-            string text = (_nameBox.Text ?? Localization.Messages.e()).Trim();
-            if (text.Length == 0)
+            string name = (_nameBox.Text ?? Localization.Messages.e()).Trim();
+            if (name.Length == 0)
             {
                 _statusText.Text = Localization.Messages.adi();
                 return;
             }
             // A null id list marks selection mode, and the write step turns it into the Revit
             // selection. Manual mode uses the ids from the last scan.
-            tasks.Add((flag2 ? null : _collectedIds, text, (_sectionBox.Text ?? Localization.Messages.e()).Trim()));
+            tasks.Add((selectionMode ? null : _collectedIds, name, (_sectionBox.Text ?? Localization.Messages.e()).Trim()));
         }
         else
         {
-            foreach (ObjectRow item in _rows.Where((ObjectRow row) => row.IsChecked))
+            foreach (ObjectRow checkedRow in _rows.Where((ObjectRow row) => row.IsChecked))
             {
                 // Ticked rows whose name was cleared are skipped. If nothing remains, the status
                 // asks for input and no write happens.
-                if (item.Name.Length != 0)
+                if (checkedRow.Name.Length != 0)
                 {
-                    tasks.Add((item.GetSource().ElementIds.ToList(), item.Name, item.Section));
+                    tasks.Add((checkedRow.GetSource().ElementIds.ToList(), checkedRow.Name, checkedRow.Section));
                 }
             }
             if (tasks.Count == 0)
@@ -887,7 +886,7 @@ internal sealed class ValidationWindow : Window
         _settings.ValueM = mapped;
         _settings.ValueN = mapped2;
         _settings.Save();
-        SetBusy(flag: true, Localization.Messages.JK());
+        SetBusy(busy: true, Localization.Messages.JK());
         _dataSource.Enqueue(delegate (UIApplication app)
         {
             ParameterWriteSummary summary = null;
@@ -912,13 +911,13 @@ internal sealed class ValidationWindow : Window
                     // covers all tasks.
                     foreach (var task in tasks)
                     {
-                        List<ElementId> list = task.Item1;
-                        if (list == null)
+                        List<ElementId> ids = task.Item1;
+                        if (ids == null)
                         {
                             // The selection is read when the write runs, and only elements that
                             // IsGroupableElement accepts are kept.
-                            list = (app.ActiveUIDocument?.Selection?.GetElementIds() ?? new List<ElementId>()).Where((ElementId id) => ElementGrouper.IsGroupableElement(document.GetElement(id))).ToList();
-                            if (list.Count == 0)
+                            ids = (app.ActiveUIDocument?.Selection?.GetElementIds() ?? new List<ElementId>()).Where((ElementId id) => ElementGrouper.IsGroupableElement(document.GetElement(id))).ToList();
+                            if (ids.Count == 0)
                             {
                                 message = Localization.Messages.aSE();
                                 // An empty filtered selection records a message and skips just
@@ -926,7 +925,7 @@ internal sealed class ValidationWindow : Window
                                 continue;
                             }
                         }
-                        ParameterWriteSummary counts = ParameterHelper.ApplyParameterValues(document, list, mapped, task.Item2, mapped2, task.Item3);
+                        ParameterWriteSummary counts = ParameterHelper.ApplyParameterValues(document, ids, mapped, task.Item2, mapped2, task.Item3);
                         summary.Updated += counts.Updated;
                         summary.SkippedNoParameter += counts.SkippedNoParameter;
                         summary.SkippedReadOnly += counts.SkippedReadOnly;
@@ -951,7 +950,7 @@ internal sealed class ValidationWindow : Window
                 {
                     _reportBox.Text = text;
                 }
-                SetBusy(flag: false, text);
+                SetBusy(busy: false, text);
             });
         });
     }
@@ -963,28 +962,28 @@ internal sealed class ValidationWindow : Window
     /// </summary>
     private void UpdateControls()
     {
-        bool flag = ((ToggleButton)_manualRadio).IsChecked.GetValueOrDefault() || ((ToggleButton)_selectionRadio).IsChecked.GetValueOrDefault();
-        bool flag2 = ((ToggleButton)_clusterRadio).IsChecked.GetValueOrDefault();
-        bool flag3 = ((ToggleButton)_extractRadio).IsChecked.GetValueOrDefault();
-        _nameBox.IsEnabled = flag || flag3;
-        _sectionBox.IsEnabled = flag;
-        _gapBox.IsEnabled = flag2;
-        _clusterButton.IsEnabled = flag2 && !_busy;
-        _modeCombo.IsEnabled = flag3;
-        _extractButton.IsEnabled = flag3 && !_busy;
-        _grid.IsEnabled = (flag2 || flag3) && !_busy;
+        bool textMode = _manualRadio.IsChecked.GetValueOrDefault() || _selectionRadio.IsChecked.GetValueOrDefault();
+        bool clusterMode = _clusterRadio.IsChecked.GetValueOrDefault();
+        bool extractMode = _extractRadio.IsChecked.GetValueOrDefault();
+        _nameBox.IsEnabled = textMode || extractMode;
+        _sectionBox.IsEnabled = textMode;
+        _gapBox.IsEnabled = clusterMode;
+        _clusterButton.IsEnabled = clusterMode && !_busy;
+        _modeCombo.IsEnabled = extractMode;
+        _extractButton.IsEnabled = extractMode && !_busy;
+        _grid.IsEnabled = (clusterMode || extractMode) && !_busy;
     }
 
     /// <summary>
     /// _busy is set before UpdateControls reads it, so the cluster button, the extract button and
     /// the grid follow the new state.
     /// </summary>
-    private void SetBusy(bool flag, string text)
+    private void SetBusy(bool busy, string status)
     {
-        _busy = flag;
-        _applyButton.IsEnabled = !flag;
-        _showButton.IsEnabled = !flag;
-        _statusText.Text = text;
+        _busy = busy;
+        _applyButton.IsEnabled = !busy;
+        _showButton.IsEnabled = !busy;
+        _statusText.Text = status;
         UpdateControls();
     }
 
