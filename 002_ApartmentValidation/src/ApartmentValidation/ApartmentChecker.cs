@@ -98,67 +98,67 @@ namespace ApartmentValidation
 
             var issues = new Dictionary<long, List<string>>();
 
-            int nGroupSlash = 0, nGroupFix = 0, nGroupMiss = 0;
-            int nCompFix = 0, nPhase = 0;
-            int nLarge = 0;
+            int checkedGroups = 0, missingSpecificGroups = 0, tooFewRoomsGroups = 0;
+            int duplicateSpecificGroups = 0, noZoneGroups = 0;
+            int oversizedGroups = 0;
 
             // Grouping is ordinal, so keys are equal only when their characters match exactly; the
             // room-number part was already unified by ToUpperInvariant.
             foreach (var grp in entries.GroupBy(e => e.CompositeKey, StringComparer.Ordinal))
             {
-                var apts = grp.ToList();
+                var rooms = grp.ToList();
                 // Groups that do not look like apartments are skipped without being counted
                 // anywhere.
-                if (!HasApartment(apts)) continue;
+                if (!HasApartment(rooms)) continue;
 
                 // Oversized groups are skipped before any check, so they add no issues and are not
-                // counted in nGroupSlash.
-                if (apts.Count > MaxRoomsPerGroup) { nLarge++; continue; }
+                // counted in checkedGroups.
+                if (rooms.Count > MaxRoomsPerGroup) { oversizedGroups++; continue; }
 
-                nGroupSlash++;
-                var number = Label(apts);
+                checkedGroups++;
+                var number = Label(rooms);
 
-                var flatTypes = apts.Where(e => e.IsApartmentSpecific()).ToList();
+                var specificRooms = rooms.Where(e => e.IsApartmentSpecific()).ToList();
                 // Counts rooms with any zone value, specific or not; it decides whether a group
                 // with no specific zone gets a missing-zone message or is only counted as
                 // zone-less.
-                var zoneCount = apts.Count(e => e.ZoneName.Length > 0);
+                var zoneCount = rooms.Count(e => e.ZoneName.Length > 0);
 
                 // Exactly one apartment-specific room is the passing case. Two or more flag only
                 // the specific rooms, while none with other zones present flags every room; for
                 // example two specific rooms plus one other-zone room give a duplicate message,
                 // count 2, on the two specific rooms.
-                if (flatTypes.Count > 1)
+                if (specificRooms.Count > 1)
                 {
-                    nCompFix++;
+                    duplicateSpecificGroups++;
                     var msg = string.Format(
-                        CultureInfo.CurrentCulture, Messages.DuplicateSpecificFormat(), Messages.ApartmentTag(), number, flatTypes.Count);
-                    foreach (var entry in flatTypes)
+                        CultureInfo.CurrentCulture, Messages.DuplicateSpecificFormat(), Messages.ApartmentTag(), number, specificRooms.Count);
+                    foreach (var entry in specificRooms)
                         AddIssue(issues, entry.ElementId, msg);
                 }
-                else if (flatTypes.Count == 0 && zoneCount > 0)
+                else if (specificRooms.Count == 0 && zoneCount > 0)
                 {
-                    nGroupFix++;
+                    missingSpecificGroups++;
                     var msg = string.Format(
                         CultureInfo.CurrentCulture, Messages.MissingSpecificFormat(), Messages.ApartmentTag(), number, string.Join(Messages.ListSeparator(), ApartmentParameterNames));
-                    foreach (var entry in apts)
+                    foreach (var entry in rooms)
                         AddIssue(issues, entry.ElementId, msg);
                 }
                 else if (zoneCount == 0)
                 {
-                    nPhase++;
+                    noZoneGroups++;
                 }
 
                 // Runs independently of the zone checks, so one group can collect both kinds of
                 // message. With 4 rooms of which 2 have HasCustomNumber false, 2 < 3 flags all 4
                 // rooms, and the partial wording is inserted because 2 differs from 4.
-                var noPhEntries = apts.Count(e => !e.HasCustomNumber());
-                if (noPhEntries < MinRoomsPerApartment)
+                var countedRooms = rooms.Count(e => !e.HasCustomNumber());
+                if (countedRooms < MinRoomsPerApartment)
                 {
-                    nGroupMiss++;
+                    tooFewRoomsGroups++;
                     var msg = string.Format(
-                        CultureInfo.CurrentCulture, Messages.TooFewRoomsFormatStart() + (noPhEntries == apts.Count ? Messages.Empty() : Messages.TooFewRoomsPartial()) + Messages.TooFewRoomsFormatEnd(), Messages.ApartmentTag(), number, noPhEntries, MinRoomsPerApartment);
-                    foreach (var entry in apts)
+                        CultureInfo.CurrentCulture, Messages.TooFewRoomsFormatStart() + (countedRooms == rooms.Count ? Messages.Empty() : Messages.TooFewRoomsPartial()) + Messages.TooFewRoomsFormatEnd(), Messages.ApartmentTag(), number, countedRooms, MinRoomsPerApartment);
+                    foreach (var entry in rooms)
                         AddIssue(issues, entry.ElementId, msg);
                 }
             }
@@ -167,28 +167,28 @@ namespace ApartmentValidation
             // method returns.
             Merge(issues, entries, res, ref fromElements, ref fromReport);
 
-            res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.ApartmentSummaryFormat(), candidates[0], nGroupSlash, entries.Count));
-            if (nCompFix > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.DuplicateSpecificSummary(), nCompFix));
-            if (nGroupFix > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.MissingSpecificSummary(), nGroupFix));
-            if (nGroupMiss > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.TooFewRoomsSummary(), MinRoomsPerApartment, nGroupMiss));
-            if (nPhase > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.NoZoneSummary(), nPhase));
-            if (nLarge > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.OversizedGroupSummary(), MaxRoomsPerGroup, nLarge, candidates[0]));
+            res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.ApartmentSummaryFormat(), candidates[0], checkedGroups, entries.Count));
+            if (duplicateSpecificGroups > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.DuplicateSpecificSummary(), duplicateSpecificGroups));
+            if (missingSpecificGroups > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.MissingSpecificSummary(), missingSpecificGroups));
+            if (tooFewRoomsGroups > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.TooFewRoomsSummary(), MinRoomsPerApartment, tooFewRoomsGroups));
+            if (noZoneGroups > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.NoZoneSummary(), noZoneGroups));
+            if (oversizedGroups > 0) res.ApartmentLines.Add(string.Format(CultureInfo.CurrentCulture, Messages.OversizedGroupSummary(), MaxRoomsPerGroup, oversizedGroups, candidates[0]));
             // The all-clear line ignores the zone-less and oversized counts, so it can appear
             // alongside those summaries.
-            if (nCompFix == 0 && nGroupFix == 0 && nGroupMiss == 0)
+            if (duplicateSpecificGroups == 0 && missingSpecificGroups == 0 && tooFewRoomsGroups == 0)
                 res.ApartmentLines.Add(Messages.ApartmentsOk());
 
             // Invariant culture keeps the log line independent of the user's locale; issues.Count
             // is the number of distinct flagged rooms, not of messages.
             Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Messages.ApartmentLogFormat(),
-                candidates[0], nGroupSlash, nCompFix, nGroupFix, nGroupMiss, issues.Count));
+                candidates[0], checkedGroups, duplicateSpecificGroups, missingSpecificGroups, tooFewRoomsGroups, issues.Count));
         }
 
 
 
         /// <summary>
-        /// The order sets lookup priority in Txt: caller keyword, alternate parameter, mapped names
-        /// for the space and alternate classes, then the two fixed names.
+        /// The order sets lookup priority in ReadFirstValue: caller keyword, alternate parameter,
+        /// mapped names for the space and alternate classes, then the two fixed names.
         /// </summary>
         private static List<string> BuildCandidates(string keyword, ValueMap? map)
         {
@@ -214,13 +214,13 @@ namespace ApartmentValidation
                 list.Add(text);
         }
 
-        private static List<RoomRecord> CollectApartments(Document doc, ValueMap? map, List<string> cands)
+        private static List<RoomRecord> CollectApartments(Document doc, ValueMap? map, List<string> candidates)
         {
             // Each name array holds mapped parameter names first and the fixed keyword last, so
-            // Txt prefers mapped names.
-            var compPList = Names(map, Messages.ZoneParameter());
-            var phList = Names(map, Messages.UnitNumberParameter());
-            var phList2 = Names(map, Messages.RemarksParameter());
+            // ReadFirstValue prefers mapped names.
+            var zoneNames = Names(map, Messages.ZoneParameter());
+            var unitNumberNames = Names(map, Messages.UnitNumberParameter());
+            var remarksNames = Names(map, Messages.RemarksParameter());
             var groupFront = Names(map, Messages.GroupFrontParameter());
             var groupBack = Names(map, Messages.GroupBackParameter());
             var list = new List<RoomRecord>();
@@ -242,23 +242,23 @@ namespace ApartmentValidation
                 // properties throw when read.
                 try { if (sp.Area <= 1e-6 || sp.Location == null) continue; } catch { continue; }
 
-                var num = Txt(el, cands);
+                var roomNumber = ReadFirstValue(el, candidates);
                 // The first non-blank candidate value is the room number; rooms whose number
                 // ApartmentAggregator rejects never enter grouping.
-                if (!ApartmentAggregator.IsUsableRoomName(num)) continue;
+                if (!ApartmentAggregator.IsUsableRoomName(roomNumber)) continue;
 
                 var entry = new RoomRecord
                 {
                     ElementId = ElementIdConverter.ToLong(el.Id),
-                    RoomNumber = num.Trim(),
-                    ZoneName = Txt(el, compPList).Trim(),
-                    UnitNumber = Txt(el, phList).Trim(),
-                    Remarks = Txt(el, phList2).Trim(),
+                    RoomNumber = roomNumber.Trim(),
+                    ZoneName = ReadFirstValue(el, zoneNames).Trim(),
+                    UnitNumber = ReadFirstValue(el, unitNumberNames).Trim(),
+                    Remarks = ReadFirstValue(el, remarksNames).Trim(),
                     RoomName = Name(el),
-                    Category = CatN(el),
-                    TypeName = TypeN(el),
+                    Category = GetCategoryName(el),
+                    TypeName = GetTypeName(el),
                 };
-                entry.CompositeKey = TextNormalizer.Normalize(Txt(el, groupFront)) + Messages.KeySeparator() + TextNormalizer.Normalize(Txt(el, groupBack)) + Messages.KeySeparator() + entry.RoomNumber.ToUpperInvariant();
+                entry.CompositeKey = TextNormalizer.Normalize(ReadFirstValue(el, groupFront)) + Messages.KeySeparator() + TextNormalizer.Normalize(ReadFirstValue(el, groupBack)) + Messages.KeySeparator() + entry.RoomNumber.ToUpperInvariant();
                 list.Add(entry);
             }
             return list;
@@ -292,7 +292,7 @@ namespace ApartmentValidation
         /// others their formatted value string. Exceptions for one name are swallowed so the search
         /// moves on to the next.
         /// </summary>
-        private static string Txt(Element el, IEnumerable<string>? names)
+        private static string ReadFirstValue(Element el, IEnumerable<string>? names)
         {
             if (el == null || names == null) return Messages.Empty();
             foreach (var name in names)
@@ -336,8 +336,8 @@ namespace ApartmentValidation
         {
             // Members share the room number up to letter case, so this picks the most common
             // spelling, falling back to the first room's number when none is returned.
-            var num = TextNormalizer.MostFrequent(group.Select(e => e.RoomNumber));
-            return !string.IsNullOrEmpty(num) ? num : group[0].RoomNumber;
+            var number = TextNormalizer.MostFrequent(group.Select(e => e.RoomNumber));
+            return !string.IsNullOrEmpty(number) ? number : group[0].RoomNumber;
         }
 
 
@@ -346,9 +346,9 @@ namespace ApartmentValidation
         /// Creates the per-element list on first use and drops exact duplicate messages, so a room
         /// hit twice by the same rule keeps one copy.
         /// </summary>
-        private static void AddIssue(Dictionary<long, List<string>> d, long id, string text)
+        private static void AddIssue(Dictionary<long, List<string>> issues, long id, string text)
         {
-            if (!d.TryGetValue(id, out var list)) { list = new List<string>(); d[id] = list; }
+            if (!issues.TryGetValue(id, out var list)) { list = new List<string>(); issues[id] = list; }
             if (!list.Contains(text, StringComparer.Ordinal)) list.Add(text);
         }
 
@@ -415,13 +415,13 @@ namespace ApartmentValidation
             catch { return Messages.Empty(); }
         }
 
-        private static string CatN(Element el)
+        private static string GetCategoryName(Element el)
         {
             try { return el.Category != null ? el.Category.Name : Messages.UnknownCategory(); }
             catch { return Messages.UnknownCategory(); }
         }
 
-        private static string TypeN(Element el)
+        private static string GetTypeName(Element el)
         {
             try
             {
