@@ -26,11 +26,11 @@ internal static class IconRenderer
 	{
 		return Render(size, DarkBlue, delegate(DrawingContext dc, double scale, Pen pen)
 		{
-			dc.DrawLine(pen, P(scale, 0.22, 0.78), P(scale, 0.78, 0.78));
+			dc.DrawLine(pen, ScaledPoint(scale, 0.22, 0.78), ScaledPoint(scale, 0.78, 0.78));
 			SolidColorBrush fill = new SolidColorBrush(Colors.White);
-			dc.DrawRectangle(fill, null, R(scale, 0.28, 0.52, 0.12, 0.22));
-			dc.DrawRectangle(fill, null, R(scale, 0.45, 0.38, 0.12, 0.36));
-			dc.DrawRectangle(fill, null, R(scale, 0.62, 0.24, 0.12, 0.5));
+			dc.DrawRectangle(fill, null, ScaledRect(scale, 0.28, 0.52, 0.12, 0.22));
+			dc.DrawRectangle(fill, null, ScaledRect(scale, 0.45, 0.38, 0.12, 0.36));
+			dc.DrawRectangle(fill, null, ScaledRect(scale, 0.62, 0.24, 0.12, 0.5));
 		});
 	}
 
@@ -43,14 +43,14 @@ internal static class IconRenderer
 			double right = 0.78;
 			double bottom = 0.74;
 			double split = left + (right - left) * 0.38;
-			dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(136, byte.MaxValue, byte.MaxValue, byte.MaxValue)), null, R(scale, left, top, split - left, bottom - top));
-			dc.DrawRectangle(null, pen, R(scale, left, top, right - left, bottom - top));
+			dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(136, byte.MaxValue, byte.MaxValue, byte.MaxValue)), null, ScaledRect(scale, left, top, split - left, bottom - top));
+			dc.DrawRectangle(null, pen, ScaledRect(scale, left, top, right - left, bottom - top));
 			for (int row = 1; row <= 2; row++)
 			{
 				double y = top + (bottom - top) * row / 3.0;
-				dc.DrawLine(pen, P(scale, left, y), P(scale, right, y));
+				dc.DrawLine(pen, ScaledPoint(scale, left, y), ScaledPoint(scale, right, y));
 			}
-			dc.DrawLine(pen, P(scale, split, top), P(scale, split, bottom));
+			dc.DrawLine(pen, ScaledPoint(scale, split, top), ScaledPoint(scale, split, bottom));
 		});
 	}
 
@@ -59,7 +59,7 @@ internal static class IconRenderer
 		return Render(size, DarkBlue, delegate(DrawingContext dc, double scale, Pen pen)
 		{
 			dc.DrawGeometry(null, pen, Polyline(scale, 0.24, 0.3, 0.62, 0.22, 0.78, 0.46, 0.66, 0.78, 0.26, 0.72, 0.24, 0.3));
-			dc.DrawEllipse(Brushes.White, null, P(scale, 0.78, 0.46), scale * 0.075, scale * 0.075);
+			dc.DrawEllipse(Brushes.White, null, ScaledPoint(scale, 0.78, 0.46), scale * 0.075, scale * 0.075);
 		});
 	}
 
@@ -67,9 +67,9 @@ internal static class IconRenderer
 	{
 		return Render(size, DarkBlue, delegate(DrawingContext dc, double scale, Pen pen)
 		{
-			dc.DrawRectangle(null, pen, R(scale, 0.2, 0.24, 0.4, 0.34));
-			dc.DrawRectangle(null, pen, R(scale, 0.4, 0.42, 0.4, 0.34));
-			dc.DrawRectangle(Brushes.White, null, R(scale, 0.4, 0.42, 0.2, 0.16));
+			dc.DrawRectangle(null, pen, ScaledRect(scale, 0.2, 0.24, 0.4, 0.34));
+			dc.DrawRectangle(null, pen, ScaledRect(scale, 0.4, 0.42, 0.4, 0.34));
+			dc.DrawRectangle(Brushes.White, null, ScaledRect(scale, 0.4, 0.42, 0.2, 0.16));
 		});
 	}
 
@@ -86,7 +86,7 @@ internal static class IconRenderer
 				EndLineCap = PenLineCap.Round,
 				LineJoin = PenLineJoin.Round
 			};
-			dc.DrawEllipse(null, bluePen, P(scale, 0.37, 0.37), scale * 0.13, scale * 0.13);
+			dc.DrawEllipse(null, bluePen, ScaledPoint(scale, 0.37, 0.37), scale * 0.13, scale * 0.13);
 			dc.DrawGeometry(null, bluePen, Polyline(scale, 0.46, 0.46, 0.78, 0.78));
 			dc.DrawGeometry(null, bluePen, Polyline(scale, 0.64, 0.64, 0.76, 0.54));
 			dc.DrawGeometry(null, bluePen, Polyline(scale, 0.71, 0.71, 0.83, 0.61));
@@ -116,12 +116,12 @@ internal static class IconRenderer
 		return bitmap;
 	}
 
-	private static Point P(double scale, double x, double y)
+	private static Point ScaledPoint(double scale, double x, double y)
 	{
 		return new Point(scale * x, scale * y);
 	}
 
-	private static Rect R(double scale, double x, double y, double width, double height)
+	private static Rect ScaledRect(double scale, double x, double y, double width, double height)
 	{
 		return new Rect(scale * x, scale * y, scale * width, scale * height);
 	}
@@ -132,10 +132,10 @@ internal static class IconRenderer
 		StreamGeometry geometry = new StreamGeometry();
 		using (StreamGeometryContext context = geometry.Open())
 		{
-			context.BeginFigure(P(scale, xy[0], xy[1]), isFilled: false, isClosed: false);
+			context.BeginFigure(ScaledPoint(scale, xy[0], xy[1]), isFilled: false, isClosed: false);
 			for (int i = 2; i + 1 < xy.Length; i += 2)
 			{
-				context.LineTo(P(scale, xy[i], xy[i + 1]), isStroked: true, isSmoothJoin: true);
+				context.LineTo(ScaledPoint(scale, xy[i], xy[i + 1]), isStroked: true, isSmoothJoin: true);
 			}
 		}
 		geometry.Freeze();
