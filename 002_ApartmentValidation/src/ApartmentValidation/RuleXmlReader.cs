@@ -1,7 +1,7 @@
 /*
  * Reads rule specifications from an XML file that uses the namespaces given by
  * Messages.IdsNamespace() and Messages.SchemaNamespace(), turning each specification into a
- * Specification. LoadRules walks every specification element. It collects applicable class names
+ * Filter. LoadRules walks every specification element. It collects applicable class names
  * through ReadEntityNames and property facets through ReadFacet, which in turn uses ReadValue for
  * names and ReadOptions for allowed values. Class names become keys through
  * TextNormalizer.ToRuleKey. IndexByKey then groups the specifications by those keys, so all rules
@@ -21,8 +21,8 @@ internal static class RuleXmlReader {
     private static readonly XNamespace SchemaNs = (XNamespace)Messages.SchemaNamespace();
 
     // Спецификации из файла; без классов или без требований спецификация пропускается.
-    public static List<Specification> LoadRules(string path) {
-        var list = new List<Specification>();
+    public static List<Filter> LoadRules(string path) {
+        var list = new List<Filter>();
         // The DTD is ignored and no resolver is set, so no DTD or external entity is fetched. A
         // missing or malformed file throws to the caller.
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null, IgnoreWhitespace = true };
@@ -40,7 +40,7 @@ internal static class RuleXmlReader {
             var applicability = spec.Element(IdsNs + Messages.ApplicabilityTag());
             var requirements = spec.Element(IdsNs + Messages.RequirementsTag());
             var entities = new List<string>();
-            var applicabilityFacets = new List<PropertyFacet>();
+            var applicabilityFacets = new List<FilterItem>();
 
             if (applicability != null) {
                 // Only entity and property children are read; other applicability children are
@@ -70,7 +70,7 @@ internal static class RuleXmlReader {
                 }
             }
 
-            var required = new List<PropertyFacet>();
+            var required = new List<FilterItem>();
 
             if (requirements != null) {
                 foreach (var g in requirements.Elements(IdsNs + Messages.PropertyTag())) {
@@ -109,7 +109,7 @@ internal static class RuleXmlReader {
                 }
             }
 
-            list.Add(new Specification {
+            list.Add(new Filter {
                 SourceFile = fileName,
                 Name = title,
                 Entities = entities,
@@ -123,13 +123,13 @@ internal static class RuleXmlReader {
     }
 
     // Индекс: нормализованный ключ класса элемента → спецификации.
-    public static Dictionary<string, List<Specification>> IndexByKey(IEnumerable<Specification> specs) {
-        var index = new Dictionary<string, List<Specification>>(StringComparer.Ordinal);
+    public static Dictionary<string, List<Filter>> IndexByKey(IEnumerable<Filter> specs) {
+        var index = new Dictionary<string, List<Filter>>(StringComparer.Ordinal);
 
         foreach (var spec in specs) {
             var classKeys = spec.IfcClasses;
 
-            // For Specification objects whose IfcClasses were not filled, keys are rebuilt from
+            // For Filter objects whose IfcClasses were not filled, keys are rebuilt from
             // Entities using the same rule as LoadRules.
             if (classKeys == null || classKeys.Count == 0) {
                 classKeys = new List<string>();
@@ -145,7 +145,7 @@ internal static class RuleXmlReader {
 
             foreach (var ident in classKeys) {
                 if (!index.TryGetValue(ident, out var list)) {
-                    list = new List<Specification>();
+                    list = new List<Filter>();
                     index[ident] = list;
                 }
 
@@ -194,7 +194,7 @@ internal static class RuleXmlReader {
     /// type is stored uppercased in Entity and the cardinality lowercased in Pattern; both are
     /// empty when absent.
     /// </summary>
-    private static PropertyFacet ReadFacet(XElement element) {
+    private static FilterItem ReadFacet(XElement element) {
         if (element == null) {
             return null;
         }
@@ -206,7 +206,7 @@ internal static class RuleXmlReader {
             return null;
         }
 
-        var facet = new PropertyFacet();
+        var facet = new FilterItem();
 
         facet.PropertySet = propertySet;
         facet.Name = property;

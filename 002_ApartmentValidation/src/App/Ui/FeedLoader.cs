@@ -10,11 +10,11 @@ namespace App.Ui
     /// <summary>
     /// Reads requirement specifications from buildingSMART IDS files.
     /// </summary>
-    internal static class IdsReader
+    internal static class FeedLoader
     {
-        public static List<Specification> LoadSpecifications(string path)
+        public static List<Filter> LoadFilters(string path)
         {
-            List<Specification> specifications = new List<Specification>();
+            List<Filter> specifications = new List<Filter>();
             XDocument document = XDocument.Load(path);
             string fileName = Path.GetFileName(path);
 
@@ -26,7 +26,7 @@ namespace App.Ui
                 XElement requirements = spec.Element(IdsNamespace + StringTable.StringEntry1110());
 
                 List<string> entities = new List<string>();
-                List<PropertyFacet> applicabilityFacets = new List<PropertyFacet>();
+                List<FilterItem> applicabilityFacets = new List<FilterItem>();
                 if (applicability != null)
                 {
                     foreach (XElement item in applicability.Elements())
@@ -42,19 +42,19 @@ namespace App.Ui
                         }
                         else if (tag == StringTable.StringEntry1112())
                         {
-                            PropertyFacet facet = ReadFacet(item);
+                            FilterItem facet = ReadFacet(item);
                             if (facet != null)
                                 applicabilityFacets.Add(facet);
                         }
                     }
                 }
 
-                List<PropertyFacet> requiredFacets = new List<PropertyFacet>();
+                List<FilterItem> requiredFacets = new List<FilterItem>();
                 if (requirements != null)
                 {
                     foreach (XElement element in requirements.Elements(IdsNamespace + StringTable.StringEntry1112()))
                     {
-                        PropertyFacet facet = ReadFacet(element);
+                        FilterItem facet = ReadFacet(element);
                         if (facet != null)
                             requiredFacets.Add(facet);
                     }
@@ -71,13 +71,13 @@ namespace App.Ui
                         classKeys.Add(key);
                 }
 
-                foreach (PropertyFacet facet in requiredFacets)
+                foreach (FilterItem facet in requiredFacets)
                 {
                     if (facet.Values.Count > 0)
                         facet.CleanValues = facet.Values.Select(v => TextNormalizer.ToCleanString(v)).ToList();
                 }
 
-                specifications.Add(new Specification
+                specifications.Add(new Filter
                 {
                     SourceFile = fileName,
                     Name = title,
@@ -91,9 +91,9 @@ namespace App.Ui
             return specifications;
         }
 
-        public static Dictionary<string, List<Specification>> GroupByKey(IEnumerable<Specification> specs)
+        public static Dictionary<string, List<Filter>> GroupByKey(IEnumerable<Filter> specs)
         {
-            var index = new Dictionary<string, List<Specification>>(StringComparer.Ordinal);
+            var index = new Dictionary<string, List<Filter>>(StringComparer.Ordinal);
             foreach (var spec in specs)
             {
                 var classKeys = spec.IfcClasses;
@@ -111,10 +111,10 @@ namespace App.Ui
 
                 foreach (var classKey in classKeys)
                 {
-                    List<Specification> list;
+                    List<Filter> list;
                     if (!index.TryGetValue(classKey, out list))
                     {
-                        list = new List<Specification>();
+                        list = new List<Filter>();
                         index[classKey] = list;
                     }
                     list.Add(spec);
@@ -151,7 +151,7 @@ namespace App.Ui
             return names.Distinct().ToList();
         }
 
-        private static PropertyFacet ReadFacet(XElement element)
+        private static FilterItem ReadFacet(XElement element)
         {
             if (element == null)
                 return null;
@@ -161,7 +161,7 @@ namespace App.Ui
             if (string.IsNullOrEmpty(baseName))
                 return null;
 
-            return new PropertyFacet
+            return new FilterItem
             {
                 PropertySet = propertySet,
                 Name = baseName,

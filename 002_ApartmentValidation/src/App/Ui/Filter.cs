@@ -1,9 +1,9 @@
 /*
- * One requirement specification of an IDS file, as IdsReader and RuleXmlReader read it.
+ * One requirement specification of an IDS file, as FeedLoader and RuleXmlReader read it.
  */
 namespace App.Ui
 {
-    internal sealed class Specification
+    internal sealed class Filter
     {
         public string SourceFile { get; set; }
         public string Name { get; set; }
@@ -11,12 +11,12 @@ namespace App.Ui
         public List<string> Entities { get; set; } = new List<string>();
         /// <summary>Normalised class keys of the entities.</summary>
         public List<string> IfcClasses { get; set; } = new List<string>();
-        public List<PropertyFacet> Applicability { get; set; } = new List<PropertyFacet>();
-        public List<PropertyFacet> Requirements { get; set; } = new List<PropertyFacet>();
+        public List<FilterItem> Applicability { get; set; } = new List<FilterItem>();
+        public List<FilterItem> Requirements { get; set; } = new List<FilterItem>();
     }
 
     /// <summary>A property facet: set, name, data type, cardinality and allowed values.</summary>
-    internal sealed class PropertyFacet
+    internal sealed class FilterItem
     {
         public string PropertySet { get; set; }
         public string Name { get; set; }
