@@ -28,7 +28,7 @@ namespace IdsIfcValidator.Tests.Objects
             var row = new ObjectRow(result.Groups[0]);
             Assert.Equal("2", row.ElementsText);
 
-            ParameterWriteSummary counts;
+            LabelBuilder counts;
             using (var transaction = new Transaction(doc, "write"))
             {
                 transaction.Start();
@@ -54,15 +54,15 @@ namespace IdsIfcValidator.Tests.Objects
             outer.GroupId = apartment.Id;
             outside.GroupId = twin.Id;
 
-            var byGroup = ElementGrouper.BuildGroupsByMode(doc, GroupingMode.Group);
+            var byGroup = ElementGrouper.BuildGroupsByMode(doc, OpenIfcDocumentType.Group);
             // Same-named groups get their position as code; the others keep their trailing number.
             Assert.Equal(new[] { "1", "2", "7" }, byGroup.Groups.Select(g => g.CodeText));
 
-            Assert.Equal(ElementGrouper.BuildGroupsByMode(doc, GroupingMode.Workset).Message, Localization.Messages.aDc());
+            Assert.Equal(ElementGrouper.BuildGroupsByMode(doc, OpenIfcDocumentType.Workset).Message, Localization.Messages.aDc());
 
             doc.Add(new Element { Name = "A", BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(100, 100, 10) } }, BuiltInCategory.OST_VolumeOfInterest);
             doc.Add(new Element { Name = "B", BoundingBox = new BoundingBoxXYZ { Min = new XYZ(10, 10, 0), Max = new XYZ(20, 20, 10) } }, BuiltInCategory.OST_VolumeOfInterest);
-            var spatial = ElementGrouper.BuildGroupsByMode(doc, GroupingMode.ScopeBox);
+            var spatial = ElementGrouper.BuildGroupsByMode(doc, OpenIfcDocumentType.ScopeBox);
             Assert.Equal(new[] { inner.Id }, spatial.Groups.Single(g => g.GroupText == "B").ElementIds);
             Assert.Equal(new[] { outer.Id }, spatial.Groups.Single(g => g.GroupText == "A").ElementIds);
             Assert.Equal(new[] { outside.Id }, spatial.SkippedIds);

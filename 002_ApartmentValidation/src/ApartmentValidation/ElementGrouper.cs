@@ -5,7 +5,7 @@
  * its groups, give each a 1-based index and label text, and log a summary. Group extents are
  * stored in metres, while grid cells, footprints and element centres stay in the model's internal
  * feet. Elements with no usable key, no bounds or too many cells are collected in the skipped list
- * instead of a group. ParameterWriteSummary separately holds the counts of a parameter write
+ * instead of a group. LabelBuilder separately holds the counts of a parameter write
  * and builds their summary text.
  */
 using System;
@@ -270,7 +270,7 @@ namespace ApartmentValidation
         /// Gruppiert die Elemente nach Bearbeitungsbereich, Modellgruppe oder
         /// nach der Grundfläche, in der der Mittelpunkt ihrer Bounding Box liegt.
         /// </summary>
-        public static GroupingResult BuildGroupsByMode(Document document, GroupingMode mode, View view = null)
+        public static GroupingResult BuildGroupsByMode(Document document, OpenIfcDocumentType mode, View view = null)
         {
             // Depending on mode, elements go into groups by workset, model group or containing
             // footprint; others are skipped. Footprints are loaded before elements are collected,
@@ -278,15 +278,15 @@ namespace ApartmentValidation
             GroupingResult result = new GroupingResult();
 
             List<Footprint> footprints = null;
-            if (mode == GroupingMode.ScopeBox ||
-                mode == GroupingMode.Mass)
+            if (mode == OpenIfcDocumentType.ScopeBox ||
+                mode == OpenIfcDocumentType.Mass)
             {
                 // Scope-box mode uses the plan bounding boxes of the scope boxes; mass mode
                 // uses triangulated mass geometry.
-                footprints = mode == GroupingMode.ScopeBox ? LoadBoundingBoxFootprints(document) : LoadMassFootprints(document);
+                footprints = mode == OpenIfcDocumentType.ScopeBox ? LoadBoundingBoxFootprints(document) : LoadMassFootprints(document);
                 if (footprints.Count == 0)
                 {
-                    result.Message = mode == GroupingMode.ScopeBox
+                    result.Message = mode == OpenIfcDocumentType.ScopeBox
                         ? Localization.Messages.aDC()
                         : Localization.Messages.aDb();
                     return result;
@@ -299,7 +299,7 @@ namespace ApartmentValidation
 
             // Worksets only exist in workshared documents, so without them there is nothing to
             // group by.
-            if (mode == GroupingMode.Workset && !document.IsWorkshared)
+            if (mode == OpenIfcDocumentType.Workset && !document.IsWorkshared)
             {
                 result.Message = Localization.Messages.aDc();
                 return result;
@@ -671,7 +671,7 @@ namespace ApartmentValidation
         // --- Gruppierungsschlüssel bestimmen ---
 
         private static (string, string) ResolveGroupKey(
-            Document document, Element element, GroupingMode mode, List<Footprint> footprints)
+            Document document, Element element, OpenIfcDocumentType mode, List<Footprint> footprints)
         {
             // Returns a grouping key and a display label, or nulls when the element joins no
             // group. Any exception is logged and also yields nulls.
@@ -682,7 +682,7 @@ namespace ApartmentValidation
                 PointLocator locator = new PointLocator();
                 switch (mode)
                 {
-                    case GroupingMode.Workset:
+                    case OpenIfcDocumentType.Workset:
                         Workset workset = document.GetWorksetTable().GetWorkset(element.WorksetId);
                         // Only user worksets form groups; elements in system worksets are skipped.
                         if (workset == null || workset.Kind != WorksetKind.UserWorkset)
@@ -691,7 +691,7 @@ namespace ApartmentValidation
                         }
                         return (workset.Name, workset.Name);
 
-                    case GroupingMode.Group:
+                    case OpenIfcDocumentType.Group:
                         ElementId groupId = element.GroupId;
                         if (groupId == null || groupId == ElementId.InvalidElementId)
                         {
@@ -707,8 +707,8 @@ namespace ApartmentValidation
                             System.Globalization.CultureInfo.InvariantCulture),
                                 groupElement.Name ?? Localization.Messages.Ku());
 
-                    case GroupingMode.ScopeBox:
-                    case GroupingMode.Mass:
+                    case OpenIfcDocumentType.ScopeBox:
+                    case OpenIfcDocumentType.Mass:
                         BoundingBoxXYZ box = GetBoundingBox(element);
                         if (box == null)
                         {
@@ -869,7 +869,7 @@ namespace ApartmentValidation
     /// Zählt geschriebene Elemente sowie fehlende und schreibgeschützte Parameter und baut daraus
     /// die Zusammenfassung.
     /// </summary>
-    internal sealed class ParameterWriteSummary
+    internal sealed class LabelBuilder
     {
         public int Updated;
 
@@ -885,7 +885,7 @@ namespace ApartmentValidation
         /// SkippedNoParameter 0, SkippedReadOnly 2 gives the updated text followed by the read-only
         /// part with 2.
         /// </summary>
-        public string BuildSummary(string parameterName, string sectionParameterName)
+        public string BuildLabel(string parameterName, string sectionParameterName)
         {
             if (!string.IsNullOrEmpty(Override))
             {
@@ -908,7 +908,7 @@ namespace ApartmentValidation
     /// <summary>
     /// Grouping modes of BuildGroupsByMode, in the order of the window's mode combo (index 0 to 3).
     /// </summary>
-    internal enum GroupingMode
+    internal enum OpenIfcDocumentType
     {
         Workset,
         Group,

@@ -47,7 +47,7 @@ internal static class ParameterHelper
         return fallback;
     }
 
-    public static ParameterWriteSummary ApplyParameterValues(
+    public static LabelBuilder ApplyParameterValues(
         Document document,
         IEnumerable<ElementId> elementIds,
         string nameParameter,
@@ -55,7 +55,7 @@ internal static class ParameterHelper
         string sectionParameter,
         string sectionValue)
     {
-        ParameterWriteSummary result = new();
+        LabelBuilder result = new();
         // The second parameter is written only when its name is non-blank and a value was given;
         // an empty-string value still counts as given.
         bool writeSection = !string.IsNullOrWhiteSpace(sectionParameter) && sectionValue != null;
@@ -86,7 +86,7 @@ internal static class ParameterHelper
         return result;
     }
 
-    private static bool WriteParameter(Element element, string name, string value, ParameterWriteSummary result)
+    private static bool WriteParameter(Element element, string name, string value, LabelBuilder result)
     {
         try
         {

@@ -727,7 +727,7 @@ internal sealed class ValidationWindow : Window
         }
         _extractRadio.IsChecked = true;
         // When nothing is selected, SelectedIndex is -1; Max clamps it to the first mode.
-        GroupingMode mode = (GroupingMode)Math.Max(0, _modeCombo.SelectedIndex);
+        OpenIfcDocumentType mode = (OpenIfcDocumentType)Math.Max(0, _modeCombo.SelectedIndex);
         string sourceName = _modeCombo.SelectedItem as string ?? Localization.Messages.e();
         // The name is read from the text box here on the UI thread, so the callback only uses the
         // copied string.
@@ -889,7 +889,7 @@ internal sealed class ValidationWindow : Window
         SetBusy(busy: true, Localization.Messages.JK());
         _dataSource.Enqueue(delegate (UIApplication app)
         {
-            ParameterWriteSummary summary = null;
+            LabelBuilder summary = null;
             string message = Localization.Messages.e();
             try
             {
@@ -906,7 +906,7 @@ internal sealed class ValidationWindow : Window
                 {
                     using Transaction transaction = new Transaction(document, Localization.Messages.aSd());
                     transaction.Start();
-                    summary = new ParameterWriteSummary();
+                    summary = new LabelBuilder();
                     // The counts of each task are added into one summary so the final report
                     // covers all tasks.
                     foreach (var task in tasks)
@@ -925,7 +925,7 @@ internal sealed class ValidationWindow : Window
                                 continue;
                             }
                         }
-                        ParameterWriteSummary counts = ParameterHelper.ApplyParameterValues(document, ids, mapped, task.Item2, mapped2, task.Item3);
+                        LabelBuilder counts = ParameterHelper.ApplyParameterValues(document, ids, mapped, task.Item2, mapped2, task.Item3);
                         summary.Updated += counts.Updated;
                         summary.SkippedNoParameter += counts.SkippedNoParameter;
                         summary.SkippedReadOnly += counts.SkippedReadOnly;
@@ -941,9 +941,9 @@ internal sealed class ValidationWindow : Window
             base.Dispatcher.Invoke(delegate
             {
                 // The message is shown when nothing was built, or when the updated count is zero
-                // and a message exists. Otherwise BuildSummary produces the summary for the two
+                // and a message exists. Otherwise BuildLabel produces the summary for the two
                 // parameter names.
-                string text = ((summary == null || (summary.Updated == 0 && message.Length > 0)) ? message : summary.BuildSummary(mapped, mapped2));
+                string text = ((summary == null || (summary.Updated == 0 && message.Length > 0)) ? message : summary.BuildLabel(mapped, mapped2));
                 // The report changes only when a summary was created. A missing document, a
                 // read-only document or an early failure leaves it unchanged.
                 if (summary != null)
