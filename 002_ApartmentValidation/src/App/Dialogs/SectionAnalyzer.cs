@@ -140,7 +140,7 @@ namespace App.Dialogs
         /// The floor-plate outlines of the rooms whose height reaches the clearance, as point
         /// lists; count is the number of rooms taken. RoundValues rounds the points to millimetres.
         /// </summary>
-        public static List<List<XYZ>> A(Document doc, Level level, double clearanceFeet, TakeoffSettings settings, out int count)
+        public static List<List<XYZ>> FloorPlateOutlines(Document doc, Level level, double clearanceFeet, TakeoffSettings settings, out int count)
         {
             count = 0;
             settings = settings ?? new TakeoffSettings();
