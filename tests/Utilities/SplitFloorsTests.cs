@@ -31,9 +31,9 @@ namespace IdsIfcValidator.Tests.Utilities
 
             ZoneCounts counts = FloorHelper.RecreateFloors(doc, new List<long> { source.Id.Value }, true, log.Add);
 
-            Assert.Equal((1, 2, 1), (counts.Placed, counts.Merged, counts.Unchanged));
+            Assert.Equal((1, 2, 1), (counts.Split, counts.Created, counts.Deleted));
             Assert.False(source.IsValidObject);
-            var created = counts.Durations.Select(id => (Floor)doc.GetElement(new ElementId(id))).ToList();
+            var created = counts.CreatedIds.Select(id => (Floor)doc.GetElement(new ElementId(id))).ToList();
             Assert.Equal(new[] { "L1", "L1" }, created.Select(f => doc.GetElement(f.LevelId).Name));
             Assert.Equal(new[] { 1, 1 }, FloorHelper.GetFloorInfos(doc, created).Select(info => info.Boundaries.Count));
         }

@@ -135,9 +135,9 @@ namespace App.Dialogs
 
         /// <summary>
         /// Processes the ids in order inside one transaction, so all created floors and deletions
-        /// are committed together, and a failing floor never rolls back the others. Rooms counts
+        /// are committed together, and a failing floor never rolls back the others. Attempted counts
         /// every id attempted. For example, three ids where one is missing, one splits and one has
-        /// a single outline end as Rooms 3, Failed 1, Placed 1, Skipped 1.
+        /// a single outline end as Attempted 3, Failed 1, Split 1, Skipped 1.
         /// </summary>
         public static ZoneCounts RecreateFloors(Document doc, IList<long> floorIds, bool deleteSource, Action<string> log)
         {
@@ -152,7 +152,7 @@ namespace App.Dialogs
                 transaction.Start();
                 foreach (long floorId in floorIds)
                 {
-                    counts.Rooms++;
+                    counts.Attempted++;
                     Floor floor = doc.GetElement(ToElementId(floorId)) as Floor;
                     // Covers ids that no longer resolve to a live floor, such as a repeated id
                     // whose floor an earlier iteration deleted with deleteSource.
@@ -192,8 +192,8 @@ namespace App.Dialogs
         /// <summary>
         /// Re-reads the loops from the current sketch instead of reusing earlier GetFloorInfos
         /// results. No loops counts as Failed and one outline as Skipped. At least one created
-        /// floor adds 1 to Placed, adds the number of new floors to Merged, and appends their ids
-        /// to Durations.
+        /// floor adds 1 to Split, adds the number of new floors to Created, and appends their ids
+        /// to CreatedIds.
         /// </summary>
         private static void SplitFloor(Document doc, Floor sourceFloor, bool deleteSource, ZoneCounts counts, Action<string> log)
         {
@@ -242,14 +242,14 @@ namespace App.Dialogs
             bool deleted = false;
             // The source is deleted only when every outline produced a floor, so none of its area
             // is lost. For example, 3 outlines with 2 created keeps the source and logs a notice.
-            // Unchanged is incremented only on a successful deletion.
+            // Deleted is incremented only on a successful deletion.
             if (deleteSource && created.Count == components.Count)
             {
                 try
                 {
                     doc.Delete(sourceFloor.Id);
                     deleted = true;
-                    counts.Unchanged++;
+                    counts.Deleted++;
                 }
                 catch (System.Exception exceptions)
                 {
@@ -261,11 +261,11 @@ namespace App.Dialogs
                 log(Localization.Messages.oH() + sourceId + Localization.Messages.ol());
             }
 
-            // Placed counts the source floor once and Merged counts the new floors; a floor split
+            // Split counts the source floor once and Created counts the new floors; a floor split
             // into 3 adds 1 and 3.
-            counts.Placed++;
-            counts.Merged += created.Count;
-            counts.Durations.AddRange(created.Select(f => ToLong(f.Id)));
+            counts.Split++;
+            counts.Created += created.Count;
+            counts.CreatedIds.AddRange(created.Select(f => ToLong(f.Id)));
             // The summary format receives the source id, the outline count, the new ids joined
             // with a localized separator in invariant digits, and a marker for whether the source
             // was deleted.

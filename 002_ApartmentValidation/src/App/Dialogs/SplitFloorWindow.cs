@@ -226,13 +226,11 @@ internal sealed class SplitFloorWindow : Window
             {
                 if (counts != null)
                 {
-                    // Rooms = floors tried, Placed = floors split, Merged = new floors, Unchanged =
-                    // deleted sources, Durations = the new floor ids.
-                    text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.SplitFloorsSummary(), counts.Rooms, counts.Placed, counts.Merged, counts.Unchanged, counts.Skipped, counts.Failed);
+                    text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.SplitFloorsSummary(), counts.Attempted, counts.Split, counts.Created, counts.Deleted, counts.Skipped, counts.Failed);
                     StringBuilder report = new StringBuilder();
                     log.ForEach(line => report.AppendLine(line));
                     report.AppendLine(text);
-                    report.AppendLine(string.Join(Localization.Messages.eG(), counts.Durations.Select(id => id.ToString(CultureInfo.InvariantCulture))));
+                    report.AppendLine(string.Join(Localization.Messages.eG(), counts.CreatedIds.Select(id => id.ToString(CultureInfo.InvariantCulture))));
                     _reportBox.Text = report.ToString();
                 }
                 SetBusy(false, text);

@@ -1,20 +1,20 @@
 /*
- * Tallies the outcomes of one zone placement run and formats them as a single summary line.
+ * Tallies the outcomes of one floor split run and formats them as a single summary line.
  */
 using System.Collections.Generic;
 using System.Globalization;
 
 namespace App.Dialogs;
 
-/// <summary>Compteurs du résultat d’une pose de zones.</summary>
+/// <summary>Compteurs du résultat d’un découpage de sols.</summary>
 internal sealed class ZoneCounts
 {
-    public int Rooms;
-    public int Placed;
+    public int Attempted;
+    public int Split;
     public int Skipped;
     public int Failed;
-    public int Merged;
-    public int Unchanged;
+    public int Created;
+    public int Deleted;
 
     public string Summary()
     {
@@ -22,13 +22,13 @@ internal sealed class ZoneCounts
         // in that order.
         return string.Format(CultureInfo.CurrentCulture,
             Localization.Messages.oF(),
-            Rooms,
-            Placed,
+            Attempted,
+            Split,
             Skipped,
             Failed,
-            Merged,
-            Unchanged);
+            Created,
+            Deleted);
     }
 
-    public readonly List<long> Durations = new();
+    public readonly List<long> CreatedIds = new();
 }
