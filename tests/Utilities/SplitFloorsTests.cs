@@ -47,7 +47,7 @@ namespace IdsIfcValidator.Tests.Utilities
 
             ZoneGroup info = FloorHelper.GetFloorInfos(doc, FloorHelper.GetFloorsInView(doc, doc.ActiveView)).Single();
 
-            Assert.Equal((3, 2), (info.Level, info.Boundaries.Count));
+            Assert.Equal((3, 2), (info.LoopCount, info.Boundaries.Count));
             Assert.Equal(new[] { 1, 0 }, info.Boundaries.Select(b => b.Loops.Count));
             Assert.Equal((100 - 16 + 4) / FloorHelper.SquareMetersToSquareFeet, info.TotalArea, 6);
             var row = new SplitFloorRow(info);

@@ -75,7 +75,7 @@ namespace App.Dialogs
 
         /// <summary>
         /// Every input floor gets an entry. A floor whose analysis throws still appears, carrying
-        /// only the floor, its id and the error text in CustomName.
+        /// only the floor, its id and the error text in Error.
         /// </summary>
         public static System.Collections.Generic.List<ZoneGroup> GetFloorInfos(Document doc, System.Collections.Generic.IEnumerable<Floor> floors)
         {
@@ -95,7 +95,7 @@ namespace App.Dialogs
                     {
                         Floor = floor,
                         FloorId = ToLong(floor != null ? floor.Id : ElementId.InvalidElementId),
-                        CustomName = Localization.Messages.oG() + exceptions.Message
+                        Error = Localization.Messages.oG() + exceptions.Message
                     });
                 }
             }
@@ -105,8 +105,8 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Level receives the raw loop count, holes included, while Boundaries receives one entry
-        /// per outer outline. For example, two islands plus one hole give Level 3 and 2 boundaries.
+        /// LoopCount receives the raw loop count, holes included, while Boundaries receives one entry
+        /// per outer outline. For example, two islands plus one hole give LoopCount 3 and 2 boundaries.
         /// </summary>
         private static ZoneGroup BuildFloorInfo(Document doc, Floor floor)
         {
@@ -114,18 +114,18 @@ namespace App.Dialogs
             {
                 Floor = floor,
                 FloorId = ToLong(floor.Id),
-                Code = GetTypeName(doc, floor),
-                Category = GetLevelName(doc, floor)
+                TypeName = GetTypeName(doc, floor),
+                LevelName = GetLevelName(doc, floor)
             };
             string err;
             System.Collections.Generic.List<CurveLoop> loops = GetBoundaryLoops(doc, floor, out err);
-            info.Remarks = err;
-            info.Level = loops.Count;
+            info.LoopSource = err;
+            info.LoopCount = loops.Count;
             // With no loops there is nothing to group, so the reason reported by GetBoundaryLoops
-            // is also shown as CustomName.
+            // is also shown as Error.
             if (loops.Count == 0)
             {
-                info.CustomName = err;
+                info.Error = err;
                 return info;
             }
 
@@ -441,7 +441,7 @@ namespace App.Dialogs
 
         /// <summary>
         /// Always returns a list, possibly empty, and sets err on every path, including success;
-        /// BuildFloorInfo stores that status as Remarks.
+        /// BuildFloorInfo stores that status as LoopSource.
         /// </summary>
         private static System.Collections.Generic.List<CurveLoop> GetBoundaryLoops(Document doc, Floor floor, out string err)
         {

@@ -1,6 +1,6 @@
 /*
  * Gathers the outlines placed on one floor of a level, totals their area in square metres and
- * builds the group's display name.
+ * builds the group's status text.
  */
 using System;
 using System.Collections.Generic;
@@ -15,23 +15,23 @@ internal sealed class ZoneGroup
 {
     public Floor Floor;
     public long FloorId;
-    public int Level;
-    public string CustomName;
+    public int LoopCount;
+    public string Error;
 
     /// <summary>
-    /// This is true exactly when DisplayName would fall through to a name generated from the
+    /// This is true exactly when StatusText would fall through to a text generated from the
     /// counts.
     /// </summary>
-    public bool NeedsGeneratedName => CustomName == null && Boundaries.Count > 1;
+    public bool CanSplit => Error == null && Boundaries.Count > 1;
 
     /// <summary>Somme des surfaces des contours en m².</summary>
     public double TotalArea => Boundaries.Sum(boundary => boundary.AreaSquareMeters);
 
-    public string DisplayName()
+    public string StatusText()
     {
-        if (CustomName != null)
+        if (Error != null)
         {
-            return CustomName;
+            return Error;
         }
 
         if (Boundaries.Count <= 1)
@@ -50,9 +50,9 @@ internal sealed class ZoneGroup
         return string.Format(CultureInfo.CurrentCulture, Localization.Messages.oe(), Boundaries.Count, loopCount);
     }
 
-    public string Code = Localization.Messages.e();
-    public string Category = Localization.Messages.e();
-    public string Remarks = Localization.Messages.e();
+    public string TypeName = Localization.Messages.e();
+    public string LevelName = Localization.Messages.e();
+    public string LoopSource = Localization.Messages.e();
 
     public readonly List<RoomBoundary> Boundaries = new();
 }

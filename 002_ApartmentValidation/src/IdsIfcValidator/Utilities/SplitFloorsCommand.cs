@@ -85,20 +85,20 @@ namespace IdsIfcValidator.Utilities
 		internal SplitFloorRow(ZoneGroup candidate)
 		{
 			Id = candidate.FloorId;
-			// The initial tick and CanSplit both come from NeedsGeneratedName, so only rows that
+			// The initial tick and CanSplit both come from the group's CanSplit, so only rows that
 			// can be split start checked.
-			_isChecked = candidate.NeedsGeneratedName;
-			CanSplit = candidate.NeedsGeneratedName;
-			TypeName = candidate.Code;
-			LevelName = candidate.Category;
-			Loops = candidate.Level;
-			// When CustomName is set, regions and area show "-" and IsFail is true. Otherwise area
+			_isChecked = candidate.CanSplit;
+			CanSplit = candidate.CanSplit;
+			TypeName = candidate.TypeName;
+			LevelName = candidate.LevelName;
+			Loops = candidate.LoopCount;
+			// When Error is set, regions and area show "-" and IsFail is true. Otherwise area
 			// is formatted N2 in the current culture, e.g. 12.5 becomes "12.50" under en-US.
-			RegionsText = candidate.CustomName != null ? "-" : candidate.Boundaries.Count.ToString(CultureInfo.CurrentCulture);
-			AreaText = candidate.CustomName != null ? "-" : candidate.TotalArea.ToString("N2", CultureInfo.CurrentCulture);
-			Status = candidate.DisplayName();
-			Source = candidate.Remarks;
-			IsFail = candidate.CustomName != null;
+			RegionsText = candidate.Error != null ? "-" : candidate.Boundaries.Count.ToString(CultureInfo.CurrentCulture);
+			AreaText = candidate.Error != null ? "-" : candidate.TotalArea.ToString("N2", CultureInfo.CurrentCulture);
+			Status = candidate.StatusText();
+			Source = candidate.LoopSource;
+			IsFail = candidate.Error != null;
 		}
 
 		public long Id { get; }
