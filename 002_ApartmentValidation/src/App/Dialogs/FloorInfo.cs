@@ -11,7 +11,7 @@ using Autodesk.Revit.DB;
 namespace App.Dialogs;
 
 /// <summary>Groupe de contours posés sur un sol d’un niveau.</summary>
-internal sealed class ZoneGroup
+internal sealed class FloorInfo
 {
     public Floor Floor;
     public long FloorId;
