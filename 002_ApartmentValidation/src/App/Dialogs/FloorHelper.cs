@@ -47,9 +47,9 @@ namespace App.Dialogs
                 // floor category are left out.
                 list.AddRange(collector.OfType<Floor>());
             }
-            catch (Exception exceptions)
+            catch (Exception ex)
             {
-                Logger.AppendLine(Localization.Messages.of() + exceptions.Message);
+                Logger.AppendLine(Localization.Messages.of() + ex.Message);
             }
             return list;
         }
@@ -89,13 +89,13 @@ namespace App.Dialogs
                 {
                     list.Add(BuildFloorInfo(doc, floor));
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
                     list.Add(new FloorInfo
                     {
                         Floor = floor,
                         FloorId = ToLong(floor != null ? floor.Id : ElementId.InvalidElementId),
-                        Error = Localization.Messages.oG() + exceptions.Message
+                        Error = Localization.Messages.oG() + ex.Message
                     });
                 }
             }
@@ -167,11 +167,11 @@ namespace App.Dialogs
                     {
                         SplitFloor(doc, floor, deleteSource, counts, log);
                     }
-                    catch (Exception exceptions)
+                    catch (Exception ex)
                     {
                         counts.Failed++;
-                        log(Localization.Messages.oH() + floorId + Localization.Messages.oI() + exceptions.Message);
-                        Logger.AppendException(Localization.Messages.oi() + floorId, exceptions);
+                        log(Localization.Messages.oH() + floorId + Localization.Messages.oI() + ex.Message);
+                        Logger.AppendException(Localization.Messages.oi() + floorId, ex);
                     }
                 }
                 // Regenerate runs once, after all floors are handled. If it fails, the failure is
@@ -180,9 +180,9 @@ namespace App.Dialogs
                 {
                     doc.Regenerate();
                 }
-                catch (Exception exceptions)
+                catch (Exception ex)
                 {
-                    Logger.AppendLine(Localization.Messages.oJ() + exceptions.Message);
+                    Logger.AppendLine(Localization.Messages.oJ() + ex.Message);
                 }
                 transaction.Commit();
             }
@@ -226,9 +226,9 @@ namespace App.Dialogs
                     Floor createdFloor = CreateFloorFromBoundary(doc, sourceFloor, components[i]);
                     created.Add(createdFloor);
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oK() + (i + 1) + Localization.Messages.dc() + exceptions.Message);
+                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oK() + (i + 1) + Localization.Messages.dc() + ex.Message);
                 }
             }
 
@@ -251,9 +251,9 @@ namespace App.Dialogs
                     deleted = true;
                     counts.Deleted++;
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oL() + exceptions.Message);
+                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oL() + ex.Message);
                 }
             }
             else if (deleteSource)
@@ -311,9 +311,9 @@ namespace App.Dialogs
                 {
                     result = Floor.Create(doc, loops, typeId, targetLevelId, true, null, 0);
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    Logger.AppendLine(Localization.Messages.oO() + exceptions.Message);
+                    Logger.AppendLine(Localization.Messages.oO() + ex.Message);
                 }
             }
 
@@ -470,9 +470,9 @@ namespace App.Dialogs
                     }
                 }
             }
-            catch (System.Exception exceptions)
+            catch (System.Exception ex)
             {
-                Logger.AppendLine(Localization.Messages.oo() + exceptions.Message);
+                Logger.AppendLine(Localization.Messages.oo() + ex.Message);
             }
 
             if (loops.Count > 0)
