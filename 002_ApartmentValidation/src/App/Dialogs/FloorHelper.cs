@@ -375,9 +375,9 @@ namespace App.Dialogs
             HashSet<long> skipParameterIds = new HashSet<long>
             {
                 -1002050L,
-                -1001952L,
+                (long)BuiltInParameter.LEVEL_PARAM,
                 -1001380L,
-                -1012805L,
+                (long)BuiltInParameter.HOST_AREA_COMPUTED,
                 -1001953L,
                 -1012806L
             };
@@ -430,7 +430,7 @@ namespace App.Dialogs
         {
             try
             {
-                Parameter parameter = floor.get_Parameter((BuiltInParameter)(-1001954));
+                Parameter parameter = floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL);
                 return parameter != null && parameter.HasValue && parameter.StorageType == StorageType.Integer && parameter.AsInteger() == 1;
             }
             catch (System.Exception)
@@ -961,7 +961,7 @@ namespace App.Dialogs
 
             try
             {
-                Parameter parameter = source.get_Parameter((BuiltInParameter)(-1001952));
+                Parameter parameter = source.get_Parameter(BuiltInParameter.LEVEL_PARAM);
                 if (parameter != null && parameter.HasValue)
                     return parameter.AsElementId();
             }
