@@ -49,22 +49,18 @@ namespace App.Dialogs
             this.scopeBox.Items.Add(Localization.Messages.JG());
             // Selecting index 0 makes the whole project the starting scope.
             this.scopeBox.SelectedIndex = 0;
-            var rootPanel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(16) };
-            var root = rootPanel;
+            var root = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(16) };
             root.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.Jg(), double.NaN, false));
-            var parameterRowPanel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
-            var parameterRow = parameterRowPanel;
+            var parameterRow = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
             parameterRow.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.JH(), 90, true));
             parameterRow.Children.Add(this.parameterNameBox);
             root.Children.Add(parameterRow);
-            var scopeRowPanel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 8, 0, 0) };
-            var scopeRow = scopeRowPanel;
+            var scopeRow = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 8, 0, 0) };
             scopeRow.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.Jh(), 90, true));
             scopeRow.Children.Add(this.scopeBox);
             root.Children.Add(scopeRow);
             root.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.JI(), double.NaN, false));
-            var buttonRowPanel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
-            var buttonRow = buttonRowPanel;
+            var buttonRow = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new System.Windows.Thickness(0, 14, 0, 0) };
             buttonRow.Children.Add(this.previewButton);
             buttonRow.Children.Add(this.applyButton);
             root.Children.Add(buttonRow);
@@ -87,8 +83,6 @@ namespace App.Dialogs
             // maps to EntireProject.
             var request = new global::ApartmentValidation.ParameterFiller.UpdateRequest { ParameterName = this.parameterNameBox.Text, Scope = this.scopeBox.SelectedIndex == 1 ? global::ApartmentValidation.ParameterFiller.UpdateScope.Selection : this.scopeBox.SelectedIndex == 2 ? global::ApartmentValidation.ParameterFiller.UpdateScope.ActiveView : global::ApartmentValidation.ParameterFiller.UpdateScope.EntireProject, ApplyChanges = applyChanges };
 
-            var pendingRequest = request;
-
             // Both buttons are disabled before the handler runs so that a second click cannot
             // start an overlapping request. Only OnResult turns them back on.
             this.previewButton.IsEnabled = false;
@@ -97,7 +91,7 @@ namespace App.Dialogs
             this.outputBox.Text = applyChanges ? Localization.Messages.JK() : Localization.Messages.Jj();
             // OnResult is passed as the callback, so the result can arrive later and from another
             // thread.
-            this.requestHandler.Invoke(pendingRequest, this.OnResult);
+            this.requestHandler.Invoke(request, this.OnResult);
         }
         private static string FormatResult(global::ApartmentValidation.ParameterFiller.UpdateResult result)
         {
