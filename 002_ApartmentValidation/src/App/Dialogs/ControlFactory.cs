@@ -38,7 +38,7 @@ internal static class ControlFactory
     /// </summary>
     public static TextBlock CreateTextBlock(string text, double width = double.NaN, bool bold = false)
     {
-        TextBlock textBlock = new TextBlock
+        return new TextBlock
         {
             Text = text,
             Width = width,
@@ -48,21 +48,17 @@ internal static class ControlFactory
             Margin = new Thickness(0, 0, 8, 0),
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        
-        return textBlock;
     }
 
     public static TextBox CreateTextBox(string text, double width = double.NaN)
     {
-        TextBox textBox = new TextBox
+        return new TextBox
         {
             Text = text ?? Messages.e(),
             Width = width,
             MinHeight = 28,
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        
-        return textBox;
     }
 
     /// <summary>Read-only monospaced text box for a window's report or log, scrolling both ways.</summary>
@@ -220,9 +216,7 @@ internal static class ControlFactory
     {
         // A null padding becomes 14 on every side. An explicit Thickness, including zero, is used
         // as given.
-        Thickness valueOrDefault = padding ?? new Thickness(14);
-        Border result = Theme.CardPanel(child, valueOrDefault);
-        return result;
+        return Theme.CardPanel(child, padding ?? new Thickness(14));
     }
 
     public static StackPanel CreateStackPanel(params UIElement[] children)
