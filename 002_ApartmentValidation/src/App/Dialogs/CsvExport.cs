@@ -1,8 +1,8 @@
 /*
  * Writes three kinds of check results as semicolon-separated CSV files, and also writes plain text
- * files and builds output file names. Each public overload supplies a header and a lambda that
- * turns one row into cells. ProjectRows applies that lambda lazily, and Write escapes every cell
- * and writes the header and then the rows. All writers return null for a blank path and otherwise
+ * files and builds output file names. Each public export method supplies a header and a lambda
+ * that turns one row into cells. ProjectRows applies that lambda lazily, and Write escapes every
+ * cell and writes the header and then the rows. All writers return null for a blank path and otherwise
  * return the path written.
  */
 using System;
@@ -35,11 +35,7 @@ namespace App.Dialogs
                     r => new object[] { r.ElementId, r.Category, r.TypeName, r.Key, r.Status, r.Written, r.Details }));
         }
 
-        /// <summary>
-        /// These overloads share one name, and the compiler picks one by the element type of the
-        /// sequence passed in.
-        /// </summary>
-        public static string ExportElementRows(string path, IEnumerable<ParamStat> stats)
+        public static string ExportParameterStats(string path, IEnumerable<ParamStat> stats)
         {
             return Write(path,
                 new[] { "Name", "Scope", "Written", "Unchanged", "Missing", "ReadOnly", "Errors", "Skipped", "Note" },
@@ -48,7 +44,7 @@ namespace App.Dialogs
                                         s.Errors, s.Skipped, s.Note }));
         }
 
-        public static string ExportElementRows(string path, IEnumerable<UnmatchedRow> rows)
+        public static string ExportUnmatchedRows(string path, IEnumerable<UnmatchedRow> rows)
         {
             return Write(path,
                 new[] { "LineNumber", "Key", "Values" },

@@ -85,8 +85,8 @@ namespace IfcParamFiller.Core
             List<string> written = new List<string>
             {
                 CsvExport.ExportElementRows(path, report.MatchedElements),
-                CsvExport.ExportElementRows(CsvExport.GetSiblingPath(path, "_params"), report.ParameterStats),
-                CsvExport.ExportElementRows(CsvExport.GetSiblingPath(path, "_unmatched"), report.UnmatchedRows)
+                CsvExport.ExportParameterStats(CsvExport.GetSiblingPath(path, "_params"), report.ParameterStats),
+                CsvExport.ExportUnmatchedRows(CsvExport.GetSiblingPath(path, "_unmatched"), report.UnmatchedRows)
             };
             report.OutputPath = path;
             return written;
