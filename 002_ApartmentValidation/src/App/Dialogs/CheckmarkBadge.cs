@@ -17,7 +17,7 @@ namespace App.Dialogs;
 /// </summary>
 internal static class CheckmarkBadge
 {
-    private static readonly Color Ink = Color.FromRgb(220, 232, 248);
+    private static readonly Color TrackColor = Color.FromRgb(220, 232, 248);
     private static readonly Color AccentStrongLight = Color.FromRgb(42, 140, 249);
     private static readonly Color AccentStrongDeep = Color.FromRgb(20, 112, 245);
 
@@ -50,15 +50,15 @@ internal static class CheckmarkBadge
         var center = new Point(50, 50);
         var ringBrush = onAccent
             ? new SolidColorBrush(Color.FromArgb(0x55, 0xFF, 0xFF, 0xFF))
-            : new SolidColorBrush(Ink);
+            : new SolidColorBrush(TrackColor);
         // A 21-wide pen centred on radius 39.5 covers radii 29 to 50, so the track reaches the
         // edge of the grid.
         ctx.DrawEllipse(null, new Pen(ringBrush, 21), center, 39.5, 39.5);
 
         // Radius 29 meets the inner edge of the track; on accent the smaller 24 leaves an
         // uncovered band between disc and track.
-        var checkRadius = onAccent ? 24.0 : 29.0;
-        ctx.DrawEllipse(Brushes.White, null, center, checkRadius, checkRadius);
+        var discRadius = onAccent ? 24.0 : 29.0;
+        ctx.DrawEllipse(Brushes.White, null, center, discRadius, discRadius);
 
         var ringGeometry = BuildRingGeometry();
 

@@ -182,11 +182,11 @@ internal static class IconCatalog
         var right = 0.78;
         var bottom = 0.74;
         // The divider sits 38 percent across the frame: 0.22 + 0.56 * 0.38 = 0.4328 of the size.
-        var latch = left + ((right - left) * 0.38);
+        var divider = left + ((right - left) * 0.38);
 
         // Half-transparent white fills only the column left of the divider.
         var body = new SolidColorBrush(Color.FromArgb(0x88, 0xFF, 0xFF, 0xFF));
-        ctx.DrawRectangle(body, null, At(size, left, top, latch - left, bottom - top));
+        ctx.DrawRectangle(body, null, At(size, left, top, divider - left, bottom - top));
         ctx.DrawRectangle(null, stroke, At(size, left, top, right - left, bottom - top));
 
         for (var i = 1; i <= 2; i++)
@@ -196,7 +196,7 @@ internal static class IconCatalog
             ctx.DrawLine(stroke, At(size, left, y), At(size, right, y));
         }
 
-        ctx.DrawLine(stroke, At(size, latch, top), At(size, latch, bottom));
+        ctx.DrawLine(stroke, At(size, divider, top), At(size, divider, bottom));
     }
 
     private static void PaintTag(DrawingContext ctx, double size, Pen stroke)
