@@ -4,7 +4,6 @@
  * DescribeKey returns the string from Messages.gx unchanged.
  */
 using global::System;
-using global::System.Runtime.CompilerServices;
 using global::ApartmentBuckets;
 
 namespace App.Dialogs;
@@ -24,13 +23,11 @@ internal static class ElementIdMap
 	/// <summary>
 	/// Hands back the shared invalid sentinel instead of converting a number.
 	/// </summary>
-	[SpecialName]
 	public static global::Autodesk.Revit.DB.ElementId InvalidId()
 	{
 		return global::Autodesk.Revit.DB.ElementId.InvalidElementId;
 	}
 
-	[SpecialName]
 	public static string DescribeKey()
 	{
 		return global::Localization.Messages.gx();
