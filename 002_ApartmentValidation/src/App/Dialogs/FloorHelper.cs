@@ -677,7 +677,7 @@ namespace App.Dialogs
                     Loop = loop,
                     Points = sample,
                     Area = Math.Abs(SignedArea(sample)),
-                    Centroid = GetInteriorPoint(sample)
+                    InteriorPoint = GetInteriorPoint(sample)
                 });
             }
 
@@ -694,7 +694,7 @@ namespace App.Dialogs
                     {
                         continue;
                     }
-                    if (IsPointInPolygon(candidates[i].Centroid, candidates[j].Points) && candidates[j].Area < parentArea)
+                    if (IsPointInPolygon(candidates[i].InteriorPoint, candidates[j].Points) && candidates[j].Area < parentArea)
                     {
                         parent = j;
                         parentArea = candidates[j].Area;
@@ -1025,10 +1025,9 @@ namespace App.Dialogs
             public System.Collections.Generic.List<XYZ> Points;
             public double Area;
             /// <summary>
-            /// Holds the result of GetInteriorPoint, which is a point inside the loop and not
-            /// necessarily its geometric centroid.
+            /// Holds the result of GetInteriorPoint, a point inside the loop.
             /// </summary>
-            public XYZ Centroid;
+            public XYZ InteriorPoint;
             /// <summary>
             /// Number of containing ancestors: even means outer outline, odd means hole.
             /// </summary>
