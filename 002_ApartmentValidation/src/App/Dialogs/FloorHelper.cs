@@ -1,11 +1,11 @@
 /*
  * Collects floors from a view or from ids, reads each floor's sketch into closed curve loops, and
  * groups those loops by containment into outer outlines with their holes. GetFloorInfos turns that
- * grouping into one ZoneGroup per floor for listing. RecreateFloors runs one transaction and, per
+ * grouping into one FloorInfo per floor for listing. RecreateFloors runs one transaction and, per
  * floor, calls SplitFloor, which builds one new floor per outline through CreateFloorFromBoundary
  * and can delete the source. Loop reading uses the sketch profile first and falls back to chaining
  * the sketch's model curves only when the profile yields nothing. Errors are caught per floor and
- * per outline, logged, and tallied in a ZoneCounts, so one bad floor does not stop the batch.
+ * per outline, logged, and tallied in a FloorSplitCounts, so one bad floor does not stop the batch.
  */
 using System;
 using System.Collections.Generic;
@@ -47,9 +47,9 @@ namespace App.Dialogs
                 // floor category are left out.
                 list.AddRange(collector.OfType<Floor>());
             }
-            catch (Exception exceptions)
+            catch (Exception ex)
             {
-                Logger.AppendLine(Localization.Messages.of() + exceptions.Message);
+                Logger.AppendLine(Localization.Messages.of() + ex.Message);
             }
             return list;
         }
@@ -75,11 +75,11 @@ namespace App.Dialogs
 
         /// <summary>
         /// Every input floor gets an entry. A floor whose analysis throws still appears, carrying
-        /// only the floor, its id and the error text in CustomName.
+        /// only the floor, its id and the error text in Error.
         /// </summary>
-        public static System.Collections.Generic.List<ZoneGroup> GetFloorInfos(Document doc, System.Collections.Generic.IEnumerable<Floor> floors)
+        public static System.Collections.Generic.List<FloorInfo> GetFloorInfos(Document doc, System.Collections.Generic.IEnumerable<Floor> floors)
         {
-            System.Collections.Generic.List<ZoneGroup> list = new System.Collections.Generic.List<ZoneGroup>();
+            System.Collections.Generic.List<FloorInfo> list = new System.Collections.Generic.List<FloorInfo>();
             if (doc == null || floors == null)
                 return list;
 
@@ -89,13 +89,13 @@ namespace App.Dialogs
                 {
                     list.Add(BuildFloorInfo(doc, floor));
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    list.Add(new ZoneGroup
+                    list.Add(new FloorInfo
                     {
                         Floor = floor,
                         FloorId = ToLong(floor != null ? floor.Id : ElementId.InvalidElementId),
-                        CustomName = Localization.Messages.oG() + exceptions.Message
+                        Error = Localization.Messages.oG() + ex.Message
                     });
                 }
             }
@@ -105,27 +105,27 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Level receives the raw loop count, holes included, while Boundaries receives one entry
-        /// per outer outline. For example, two islands plus one hole give Level 3 and 2 boundaries.
+        /// LoopCount receives the raw loop count, holes included, while Boundaries receives one entry
+        /// per outer outline. For example, two islands plus one hole give LoopCount 3 and 2 boundaries.
         /// </summary>
-        private static ZoneGroup BuildFloorInfo(Document doc, Floor floor)
+        private static FloorInfo BuildFloorInfo(Document doc, Floor floor)
         {
-            ZoneGroup info = new ZoneGroup
+            FloorInfo info = new FloorInfo
             {
                 Floor = floor,
                 FloorId = ToLong(floor.Id),
-                Code = GetTypeName(doc, floor),
-                Category = GetLevelName(doc, floor)
+                TypeName = GetTypeName(doc, floor),
+                LevelName = GetLevelName(doc, floor)
             };
             string err;
             System.Collections.Generic.List<CurveLoop> loops = GetBoundaryLoops(doc, floor, out err);
-            info.Remarks = err;
-            info.Level = loops.Count;
+            info.LoopSource = err;
+            info.LoopCount = loops.Count;
             // With no loops there is nothing to group, so the reason reported by GetBoundaryLoops
-            // is also shown as CustomName.
+            // is also shown as Error.
             if (loops.Count == 0)
             {
-                info.CustomName = err;
+                info.Error = err;
                 return info;
             }
 
@@ -135,13 +135,13 @@ namespace App.Dialogs
 
         /// <summary>
         /// Processes the ids in order inside one transaction, so all created floors and deletions
-        /// are committed together, and a failing floor never rolls back the others. Rooms counts
+        /// are committed together, and a failing floor never rolls back the others. Attempted counts
         /// every id attempted. For example, three ids where one is missing, one splits and one has
-        /// a single outline end as Rooms 3, Failed 1, Placed 1, Skipped 1.
+        /// a single outline end as Attempted 3, Failed 1, Split 1, Skipped 1.
         /// </summary>
-        public static ZoneCounts RecreateFloors(Document doc, IList<long> floorIds, bool deleteSource, Action<string> log)
+        public static FloorSplitCounts RecreateFloors(Document doc, IList<long> floorIds, bool deleteSource, Action<string> log)
         {
-            ZoneCounts counts = new ZoneCounts();
+            FloorSplitCounts counts = new FloorSplitCounts();
             if (doc == null || floorIds == null || floorIds.Count == 0)
                 return counts;
 
@@ -152,7 +152,7 @@ namespace App.Dialogs
                 transaction.Start();
                 foreach (long floorId in floorIds)
                 {
-                    counts.Rooms++;
+                    counts.Attempted++;
                     Floor floor = doc.GetElement(ToElementId(floorId)) as Floor;
                     // Covers ids that no longer resolve to a live floor, such as a repeated id
                     // whose floor an earlier iteration deleted with deleteSource.
@@ -167,11 +167,11 @@ namespace App.Dialogs
                     {
                         SplitFloor(doc, floor, deleteSource, counts, log);
                     }
-                    catch (Exception exceptions)
+                    catch (Exception ex)
                     {
                         counts.Failed++;
-                        log(Localization.Messages.oH() + floorId + Localization.Messages.oI() + exceptions.Message);
-                        Logger.AppendException(Localization.Messages.oi() + floorId, exceptions);
+                        log(Localization.Messages.oH() + floorId + Localization.Messages.oI() + ex.Message);
+                        Logger.AppendException(Localization.Messages.oi() + floorId, ex);
                     }
                 }
                 // Regenerate runs once, after all floors are handled. If it fails, the failure is
@@ -180,9 +180,9 @@ namespace App.Dialogs
                 {
                     doc.Regenerate();
                 }
-                catch (Exception exceptions)
+                catch (Exception ex)
                 {
-                    Logger.AppendLine(Localization.Messages.oJ() + exceptions.Message);
+                    Logger.AppendLine(Localization.Messages.oJ() + ex.Message);
                 }
                 transaction.Commit();
             }
@@ -192,10 +192,10 @@ namespace App.Dialogs
         /// <summary>
         /// Re-reads the loops from the current sketch instead of reusing earlier GetFloorInfos
         /// results. No loops counts as Failed and one outline as Skipped. At least one created
-        /// floor adds 1 to Placed, adds the number of new floors to Merged, and appends their ids
-        /// to Durations.
+        /// floor adds 1 to Split, adds the number of new floors to Created, and appends their ids
+        /// to CreatedIds.
         /// </summary>
-        private static void SplitFloor(Document doc, Floor sourceFloor, bool deleteSource, ZoneCounts counts, Action<string> log)
+        private static void SplitFloor(Document doc, Floor sourceFloor, bool deleteSource, FloorSplitCounts counts, Action<string> log)
         {
             long sourceId = ToLong(sourceFloor.Id);
             string err;
@@ -226,9 +226,9 @@ namespace App.Dialogs
                     Floor createdFloor = CreateFloorFromBoundary(doc, sourceFloor, components[i]);
                     created.Add(createdFloor);
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oK() + (i + 1) + Localization.Messages.dc() + exceptions.Message);
+                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oK() + (i + 1) + Localization.Messages.dc() + ex.Message);
                 }
             }
 
@@ -242,18 +242,18 @@ namespace App.Dialogs
             bool deleted = false;
             // The source is deleted only when every outline produced a floor, so none of its area
             // is lost. For example, 3 outlines with 2 created keeps the source and logs a notice.
-            // Unchanged is incremented only on a successful deletion.
+            // Deleted is incremented only on a successful deletion.
             if (deleteSource && created.Count == components.Count)
             {
                 try
                 {
                     doc.Delete(sourceFloor.Id);
                     deleted = true;
-                    counts.Unchanged++;
+                    counts.Deleted++;
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oL() + exceptions.Message);
+                    log(Localization.Messages.oH() + sourceId + Localization.Messages.oL() + ex.Message);
                 }
             }
             else if (deleteSource)
@@ -261,11 +261,11 @@ namespace App.Dialogs
                 log(Localization.Messages.oH() + sourceId + Localization.Messages.ol());
             }
 
-            // Placed counts the source floor once and Merged counts the new floors; a floor split
+            // Split counts the source floor once and Created counts the new floors; a floor split
             // into 3 adds 1 and 3.
-            counts.Placed++;
-            counts.Merged += created.Count;
-            counts.Durations.AddRange(created.Select(f => ToLong(f.Id)));
+            counts.Split++;
+            counts.Created += created.Count;
+            counts.CreatedIds.AddRange(created.Select(f => ToLong(f.Id)));
             // The summary format receives the source id, the outline count, the new ids joined
             // with a localized separator in invariant digits, and a marker for whether the source
             // was deleted.
@@ -311,9 +311,9 @@ namespace App.Dialogs
                 {
                     result = Floor.Create(doc, loops, typeId, targetLevelId, true, null, 0);
                 }
-                catch (System.Exception exceptions)
+                catch (System.Exception ex)
                 {
-                    Logger.AppendLine(Localization.Messages.oO() + exceptions.Message);
+                    Logger.AppendLine(Localization.Messages.oO() + ex.Message);
                 }
             }
 
@@ -375,9 +375,9 @@ namespace App.Dialogs
             HashSet<long> skipParameterIds = new HashSet<long>
             {
                 -1002050L,
-                -1001952L,
+                (long)BuiltInParameter.LEVEL_PARAM,
                 -1001380L,
-                -1012805L,
+                (long)BuiltInParameter.HOST_AREA_COMPUTED,
                 -1001953L,
                 -1012806L
             };
@@ -430,7 +430,7 @@ namespace App.Dialogs
         {
             try
             {
-                Parameter parameter = floor.get_Parameter((BuiltInParameter)(-1001954));
+                Parameter parameter = floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL);
                 return parameter != null && parameter.HasValue && parameter.StorageType == StorageType.Integer && parameter.AsInteger() == 1;
             }
             catch (System.Exception)
@@ -441,7 +441,7 @@ namespace App.Dialogs
 
         /// <summary>
         /// Always returns a list, possibly empty, and sets err on every path, including success;
-        /// BuildFloorInfo stores that status as Remarks.
+        /// BuildFloorInfo stores that status as LoopSource.
         /// </summary>
         private static System.Collections.Generic.List<CurveLoop> GetBoundaryLoops(Document doc, Floor floor, out string err)
         {
@@ -470,9 +470,9 @@ namespace App.Dialogs
                     }
                 }
             }
-            catch (System.Exception exceptions)
+            catch (System.Exception ex)
             {
-                Logger.AppendLine(Localization.Messages.oo() + exceptions.Message);
+                Logger.AppendLine(Localization.Messages.oo() + ex.Message);
             }
 
             if (loops.Count > 0)
@@ -677,7 +677,7 @@ namespace App.Dialogs
                     Loop = loop,
                     Points = sample,
                     Area = Math.Abs(SignedArea(sample)),
-                    Centroid = GetInteriorPoint(sample)
+                    InteriorPoint = GetInteriorPoint(sample)
                 });
             }
 
@@ -694,7 +694,7 @@ namespace App.Dialogs
                     {
                         continue;
                     }
-                    if (IsPointInPolygon(candidates[i].Centroid, candidates[j].Points) && candidates[j].Area < parentArea)
+                    if (IsPointInPolygon(candidates[i].InteriorPoint, candidates[j].Points) && candidates[j].Area < parentArea)
                     {
                         parent = j;
                         parentArea = candidates[j].Area;
@@ -961,7 +961,7 @@ namespace App.Dialogs
 
             try
             {
-                Parameter parameter = source.get_Parameter((BuiltInParameter)(-1001952));
+                Parameter parameter = source.get_Parameter(BuiltInParameter.LEVEL_PARAM);
                 if (parameter != null && parameter.HasValue)
                     return parameter.AsElementId();
             }
@@ -1005,8 +1005,8 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Ids stored in ZoneGroup and ZoneCounts go through this pair, so RecreateFloors can turn
-        /// them back into ElementId with ToElementId.
+        /// Ids stored in FloorInfo and FloorSplitCounts go through this pair, so RecreateFloors can
+        /// turn them back into ElementId with ToElementId.
         /// </summary>
         private static long ToLong(ElementId id)
         {
@@ -1025,10 +1025,9 @@ namespace App.Dialogs
             public System.Collections.Generic.List<XYZ> Points;
             public double Area;
             /// <summary>
-            /// Holds the result of GetInteriorPoint, which is a point inside the loop and not
-            /// necessarily its geometric centroid.
+            /// Holds the result of GetInteriorPoint, a point inside the loop.
             /// </summary>
-            public XYZ Centroid;
+            public XYZ InteriorPoint;
             /// <summary>
             /// Number of containing ancestors: even means outer outline, odd means hole.
             /// </summary>

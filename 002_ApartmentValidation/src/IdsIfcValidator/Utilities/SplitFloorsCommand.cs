@@ -2,7 +2,7 @@
  * Opens a single modeless window for splitting floors, built from RevitDispatcher.Create(), and
  * brings the existing window forward instead of opening a second one. A static reference tracks
  * the window and is cleared when it closes, so the next run builds a fresh one. SplitFloorRow
- * turns each ZoneGroup into display values for one row of that window.
+ * turns each FloorInfo into display values for one row of that window.
  */
 using System;
 using System.ComponentModel;
@@ -82,23 +82,23 @@ namespace IdsIfcValidator.Utilities
 	public sealed class SplitFloorRow : INotifyPropertyChanged
 	{
 		private bool _isChecked;
-		internal SplitFloorRow(ZoneGroup candidate)
+		internal SplitFloorRow(FloorInfo candidate)
 		{
 			Id = candidate.FloorId;
-			// The initial tick and CanSplit both come from NeedsGeneratedName, so only rows that
+			// The initial tick and CanSplit both come from the group's CanSplit, so only rows that
 			// can be split start checked.
-			_isChecked = candidate.NeedsGeneratedName;
-			CanSplit = candidate.NeedsGeneratedName;
-			TypeName = candidate.Code;
-			LevelName = candidate.Category;
-			Loops = candidate.Level;
-			// When CustomName is set, regions and area show "-" and IsFail is true. Otherwise area
+			_isChecked = candidate.CanSplit;
+			CanSplit = candidate.CanSplit;
+			TypeName = candidate.TypeName;
+			LevelName = candidate.LevelName;
+			Loops = candidate.LoopCount;
+			// When Error is set, regions and area show "-" and IsFail is true. Otherwise area
 			// is formatted N2 in the current culture, e.g. 12.5 becomes "12.50" under en-US.
-			RegionsText = candidate.CustomName != null ? "-" : candidate.Boundaries.Count.ToString(CultureInfo.CurrentCulture);
-			AreaText = candidate.CustomName != null ? "-" : candidate.TotalArea.ToString("N2", CultureInfo.CurrentCulture);
-			Status = candidate.DisplayName();
-			Source = candidate.Remarks;
-			IsFail = candidate.CustomName != null;
+			RegionsText = candidate.Error != null ? "-" : candidate.Boundaries.Count.ToString(CultureInfo.CurrentCulture);
+			AreaText = candidate.Error != null ? "-" : candidate.TotalArea.ToString("N2", CultureInfo.CurrentCulture);
+			Status = candidate.StatusText();
+			Source = candidate.LoopSource;
+			IsFail = candidate.Error != null;
 		}
 
 		public long Id { get; }
