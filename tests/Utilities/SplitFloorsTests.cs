@@ -29,7 +29,7 @@ namespace IdsIfcValidator.Tests.Utilities
             Floor source = AddFloor(doc, Square(0, 0, 10), Square(20, 0, 5));
             var log = new List<string>();
 
-            FloorSplitCounts counts = FloorHelper.RecreateFloors(doc, new List<long> { source.Id.Value }, true, log.Add);
+            ZoneCounts counts = FloorHelper.RecreateFloors(doc, new List<long> { source.Id.Value }, true, log.Add);
 
             Assert.Equal((1, 2, 1), (counts.Split, counts.Created, counts.Deleted));
             Assert.False(source.IsValidObject);
@@ -45,7 +45,7 @@ namespace IdsIfcValidator.Tests.Utilities
             Floor floor = AddFloor(doc, Square(0, 0, 10), Square(3, 3, 4), Square(20, 0, 2));
             doc.ActiveView = doc.Add(new ViewPlan { Name = "Plan" });
 
-            FloorInfo info = FloorHelper.GetFloorInfos(doc, FloorHelper.GetFloorsInView(doc, doc.ActiveView)).Single();
+            ZoneGroup info = FloorHelper.GetFloorInfos(doc, FloorHelper.GetFloorsInView(doc, doc.ActiveView)).Single();
 
             Assert.Equal((3, 2), (info.LoopCount, info.Boundaries.Count));
             Assert.Equal(new[] { 1, 0 }, info.Boundaries.Select(b => b.Loops.Count));

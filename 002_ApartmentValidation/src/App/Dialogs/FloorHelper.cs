@@ -1,11 +1,11 @@
 /*
  * Collects floors from a view or from ids, reads each floor's sketch into closed curve loops, and
  * groups those loops by containment into outer outlines with their holes. GetFloorInfos turns that
- * grouping into one FloorInfo per floor for listing. RecreateFloors runs one transaction and, per
+ * grouping into one ZoneGroup per floor for listing. RecreateFloors runs one transaction and, per
  * floor, calls SplitFloor, which builds one new floor per outline through CreateFloorFromBoundary
  * and can delete the source. Loop reading uses the sketch profile first and falls back to chaining
  * the sketch's model curves only when the profile yields nothing. Errors are caught per floor and
- * per outline, logged, and tallied in a FloorSplitCounts, so one bad floor does not stop the batch.
+ * per outline, logged, and tallied in a ZoneCounts, so one bad floor does not stop the batch.
  */
 using System;
 using System.Collections.Generic;
@@ -77,9 +77,9 @@ namespace App.Dialogs
         /// Every input floor gets an entry. A floor whose analysis throws still appears, carrying
         /// only the floor, its id and the error text in Error.
         /// </summary>
-        public static System.Collections.Generic.List<FloorInfo> GetFloorInfos(Document doc, System.Collections.Generic.IEnumerable<Floor> floors)
+        public static System.Collections.Generic.List<ZoneGroup> GetFloorInfos(Document doc, System.Collections.Generic.IEnumerable<Floor> floors)
         {
-            System.Collections.Generic.List<FloorInfo> list = new System.Collections.Generic.List<FloorInfo>();
+            System.Collections.Generic.List<ZoneGroup> list = new System.Collections.Generic.List<ZoneGroup>();
             if (doc == null || floors == null)
                 return list;
 
@@ -91,7 +91,7 @@ namespace App.Dialogs
                 }
                 catch (System.Exception ex)
                 {
-                    list.Add(new FloorInfo
+                    list.Add(new ZoneGroup
                     {
                         Floor = floor,
                         FloorId = ToLong(floor != null ? floor.Id : ElementId.InvalidElementId),
@@ -108,9 +108,9 @@ namespace App.Dialogs
         /// LoopCount receives the raw loop count, holes included, while Boundaries receives one entry
         /// per outer outline. For example, two islands plus one hole give LoopCount 3 and 2 boundaries.
         /// </summary>
-        private static FloorInfo BuildFloorInfo(Document doc, Floor floor)
+        private static ZoneGroup BuildFloorInfo(Document doc, Floor floor)
         {
-            FloorInfo info = new FloorInfo
+            ZoneGroup info = new ZoneGroup
             {
                 Floor = floor,
                 FloorId = ToLong(floor.Id),
@@ -139,9 +139,9 @@ namespace App.Dialogs
         /// every id attempted. For example, three ids where one is missing, one splits and one has
         /// a single outline end as Attempted 3, Failed 1, Split 1, Skipped 1.
         /// </summary>
-        public static FloorSplitCounts RecreateFloors(Document doc, IList<long> floorIds, bool deleteSource, Action<string> log)
+        public static ZoneCounts RecreateFloors(Document doc, IList<long> floorIds, bool deleteSource, Action<string> log)
         {
-            FloorSplitCounts counts = new FloorSplitCounts();
+            ZoneCounts counts = new ZoneCounts();
             if (doc == null || floorIds == null || floorIds.Count == 0)
                 return counts;
 
@@ -195,7 +195,7 @@ namespace App.Dialogs
         /// floor adds 1 to Split, adds the number of new floors to Created, and appends their ids
         /// to CreatedIds.
         /// </summary>
-        private static void SplitFloor(Document doc, Floor sourceFloor, bool deleteSource, FloorSplitCounts counts, Action<string> log)
+        private static void SplitFloor(Document doc, Floor sourceFloor, bool deleteSource, ZoneCounts counts, Action<string> log)
         {
             long sourceId = ToLong(sourceFloor.Id);
             string err;
@@ -1005,8 +1005,8 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Ids stored in FloorInfo and FloorSplitCounts go through this pair, so RecreateFloors can
-        /// turn them back into ElementId with ToElementId.
+        /// Ids stored in ZoneGroup and ZoneCounts go through this pair, so RecreateFloors can turn
+        /// them back into ElementId with ToElementId.
         /// </summary>
         private static long ToLong(ElementId id)
         {

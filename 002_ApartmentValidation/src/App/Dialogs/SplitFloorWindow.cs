@@ -203,7 +203,7 @@ internal sealed class SplitFloorWindow : Window
         _dataSource.Enqueue(delegate (UIApplication app)
         {
             List<string> log = new List<string>();
-            FloorSplitCounts counts = null;
+            ZoneCounts counts = null;
             string text = Localization.Messages.e();
             try
             {

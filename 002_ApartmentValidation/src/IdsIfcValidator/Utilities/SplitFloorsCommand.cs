@@ -2,7 +2,7 @@
  * Opens a single modeless window for splitting floors, built from RevitDispatcher.Create(), and
  * brings the existing window forward instead of opening a second one. A static reference tracks
  * the window and is cleared when it closes, so the next run builds a fresh one. SplitFloorRow
- * turns each FloorInfo into display values for one row of that window.
+ * turns each ZoneGroup into display values for one row of that window.
  */
 using System;
 using System.ComponentModel;
@@ -82,7 +82,7 @@ namespace IdsIfcValidator.Utilities
 	public sealed class SplitFloorRow : INotifyPropertyChanged
 	{
 		private bool _isChecked;
-		internal SplitFloorRow(FloorInfo candidate)
+		internal SplitFloorRow(ZoneGroup candidate)
 		{
 			Id = candidate.FloorId;
 			// The initial tick and CanSplit both come from the group's CanSplit, so only rows that

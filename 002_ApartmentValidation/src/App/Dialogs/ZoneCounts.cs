@@ -7,7 +7,7 @@ using System.Globalization;
 namespace App.Dialogs;
 
 /// <summary>Compteurs du résultat d’un découpage de sols.</summary>
-internal sealed class FloorSplitCounts
+internal sealed class ZoneCounts
 {
     public int Attempted;
     public int Split;

@@ -11,7 +11,7 @@ using Autodesk.Revit.DB;
 namespace App.Dialogs;
 
 /// <summary>Groupe de contours posés sur un sol d’un niveau.</summary>
-internal sealed class FloorInfo
+internal sealed class ZoneGroup
 {
     public Floor Floor;
     public long FloorId;
