@@ -17,8 +17,8 @@ namespace ApartmentValidation;
 
 // Чтение спецификаций правил из XML: применимость (классы и свойства) и требования к свойствам.
 internal static class RuleXmlReader {
-    private static readonly XNamespace IdsNs = (XNamespace)Messages.IdsNamespace();
-    private static readonly XNamespace SchemaNs = (XNamespace)Messages.SchemaNamespace();
+    private static readonly XNamespace IdsNs = Messages.IdsNamespace();
+    private static readonly XNamespace SchemaNs = Messages.SchemaNamespace();
 
     // Спецификации из файла; без классов или без требований спецификация пропускается.
     public static List<Filter> LoadRules(string path) {
@@ -36,7 +36,7 @@ internal static class RuleXmlReader {
 
         foreach (var spec in doc.Descendants(IdsNs + Messages.SpecificationTag())) {
             // A specification without a name attribute is titled with the file name.
-            var title = (string)spec.Attribute((XName)Messages.NameTag()) ?? fileName;
+            var title = (string)spec.Attribute(Messages.NameTag()) ?? fileName;
             var applicability = spec.Element(IdsNs + Messages.ApplicabilityTag());
             var requirements = spec.Element(IdsNs + Messages.RequirementsTag());
             var entities = new List<string>();
@@ -73,8 +73,8 @@ internal static class RuleXmlReader {
             var required = new List<FilterItem>();
 
             if (requirements != null) {
-                foreach (var g in requirements.Elements(IdsNs + Messages.PropertyTag())) {
-                    var facet = ReadFacet(g);
+                foreach (var property in requirements.Elements(IdsNs + Messages.PropertyTag())) {
+                    var facet = ReadFacet(property);
 
                     if (facet != null) {
                         required.Add(facet);
@@ -90,8 +90,8 @@ internal static class RuleXmlReader {
 
             var classKeys = new List<string>();
 
-            foreach (var ident in entities) {
-                var key = TextNormalizer.ToRuleKey(ident);
+            foreach (var entity in entities) {
+                var key = TextNormalizer.ToRuleKey(entity);
 
                 // ToRuleKey returns null for blank names and for names in CategoryMaps.KnownNames,
                 // so such classes get no key. Several names that normalise to the same key are
@@ -135,18 +135,18 @@ internal static class RuleXmlReader {
                 classKeys = new List<string>();
 
                 foreach (var raw in spec.Entities) {
-                    var n = TextNormalizer.ToRuleKey(raw);
+                    var key = TextNormalizer.ToRuleKey(raw);
 
-                    if (n != null && !classKeys.Contains(n)) {
-                        classKeys.Add(n);
+                    if (key != null && !classKeys.Contains(key)) {
+                        classKeys.Add(key);
                     }
                 }
             }
 
-            foreach (var ident in classKeys) {
-                if (!index.TryGetValue(ident, out var list)) {
+            foreach (var key in classKeys) {
+                if (!index.TryGetValue(key, out var list)) {
                     list = new List<Filter>();
-                    index[ident] = list;
+                    index[key] = list;
                 }
 
                 list.Add(spec);
@@ -177,10 +177,10 @@ internal static class RuleXmlReader {
 
         if (restriction != null) {
             foreach (var item in restriction.Elements(SchemaNs + Messages.EnumerationTag())) {
-                var class_ = (string)item.Attribute((XName)Messages.ValueTag());
+                var className = (string)item.Attribute(Messages.ValueTag());
 
-                if (!string.IsNullOrWhiteSpace(class_)) {
-                    items.Add(class_.Trim().ToUpperInvariant());
+                if (!string.IsNullOrWhiteSpace(className)) {
+                    items.Add(className.Trim().ToUpperInvariant());
                 }
             }
         }
@@ -190,9 +190,9 @@ internal static class RuleXmlReader {
 
     /// <summary>
     /// Returns null when there is no base name, which drops the property from both applicability
-    /// and requirements. The property set goes into Name and the property name into Value. The data
-    /// type is stored uppercased in Entity and the cardinality lowercased in Pattern; both are
-    /// empty when absent.
+    /// and requirements. The property set goes into PropertySet and the property name into Name. The
+    /// data type is stored uppercased in DataType and the cardinality lowercased in Cardinality; both
+    /// are empty when absent.
     /// </summary>
     private static FilterItem ReadFacet(XElement element) {
         if (element == null) {
@@ -211,8 +211,8 @@ internal static class RuleXmlReader {
         facet.PropertySet = propertySet;
         facet.Name = property;
 
-        facet.DataType = ((string)element.Attribute((XName)Messages.DataTypeAttribute()) ?? Messages.Empty()).ToUpperInvariant();
-        facet.Cardinality = ((string)element.Attribute((XName)Messages.CardinalityAttribute()) ?? Messages.Empty()).ToLowerInvariant();
+        facet.DataType = ((string)element.Attribute(Messages.DataTypeAttribute()) ?? Messages.Empty()).ToUpperInvariant();
+        facet.Cardinality = ((string)element.Attribute(Messages.CardinalityAttribute()) ?? Messages.Empty()).ToLowerInvariant();
         facet.Values = ReadOptions(element);
 
         return facet;
@@ -278,10 +278,10 @@ internal static class RuleXmlReader {
 
         if (restriction != null) {
             foreach (var item in restriction.Elements(SchemaNs + Messages.EnumerationTag())) {
-                var class_ = (string)item.Attribute((XName)Messages.ValueTag());
+                var option = (string)item.Attribute(Messages.ValueTag());
 
-                if (!string.IsNullOrWhiteSpace(class_)) {
-                    items.Add(class_.Trim());
+                if (!string.IsNullOrWhiteSpace(option)) {
+                    items.Add(option.Trim());
                 }
             }
         }
