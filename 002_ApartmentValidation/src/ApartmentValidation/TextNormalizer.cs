@@ -102,7 +102,7 @@ internal static class TextNormalizer {
     }
 
     // Совпадение имени класса файла с любым из имён: по ключу сравнения.
-    public static bool MatchesAnyKey(string fileClass, IEnumerable<string> ddeIdNames) {
+    public static bool MatchesAnyKey(string fileClass, IEnumerable<string> names) {
         var fileKey = ToRuleKey(fileClass);
 
         // Returns false when the file class has no key; names that have no key are ignored.
@@ -110,10 +110,10 @@ internal static class TextNormalizer {
             return false;
         }
 
-        foreach (var it in ddeIdNames) {
-            var d = ToRuleKey(it);
+        foreach (var name in names) {
+            var nameKey = ToRuleKey(name);
 
-            if (d != null && string.Equals(fileKey, d, StringComparison.Ordinal)) {
+            if (nameKey != null && string.Equals(fileKey, nameKey, StringComparison.Ordinal)) {
                 return true;
             }
         }
