@@ -150,8 +150,8 @@ namespace IdsIfcValidator.Tests.Tep
             List<TepSpaceRow> spaces = Spaces();
             List<TepBreakdownRow> breakdown = TepBreakdownBuilder.BuildBreakdown(spaces, TepBreakdownMode.SectionAndFloor);
 
-            string fieldsCsv = TableExporter.ExportBreakdownRows(Path.Combine(dir, "tep.csv"), fields);
-            TableExporter.ExportBreakdownRows(Path.Combine(dir, "tep-spaces.csv"), spaces);
+            string fieldsCsv = TableExporter.ExportFieldRows(Path.Combine(dir, "tep.csv"), fields);
+            TableExporter.ExportSpaceRows(Path.Combine(dir, "tep-spaces.csv"), spaces);
             TableExporter.ExportBreakdownRows(Path.Combine(dir, "tep-floors.csv"), breakdown);
             string[] lines = File.ReadAllLines(fieldsCsv);
             Assert.Equal(fields.Count + 1, lines.Length);

@@ -18,22 +18,22 @@ internal static class TableExporter {
     private static readonly Encoding Utf8WithBom = new UTF8Encoding(encoderShouldEmitUTF8Identifier: true);
 
     // Таблица полей: код, наименование, тег, значения, разница, количество, правило, статус.
-    public static string ExportBreakdownRows(string path, IEnumerable<IdsIfcValidator.Core.TepFieldRow> rows) {
+    public static string ExportFieldRows(string path, IEnumerable<IdsIfcValidator.Core.TepFieldRow> rows) {
         // Cells are matched to header columns only by position, so the column array and the
         // projected array must keep the same order and length.
         return WriteCsv(path,
         [Messages.ColCode(), Messages.ColName(), Messages.ColXmlTag(), Messages.ColXmlValue(), Messages.ColValue(), Messages.ColDelta(), Messages.ColCount(), Messages.ColRule(), Messages.ColStatus()],
-            Project(rows, err => new object[] { err.Code, err.Name, err.XmlTag, err.XmlValue, err.Value, err.Delta, err.CountText, err.Rule, err.Status }));
+            Project(rows, row => new object[] { row.Code, row.Name, row.XmlTag, row.XmlValue, row.Value, row.Delta, row.CountText, row.Rule, row.Status }));
     }
 
     // Таблица помещений.
-    public static string ExportBreakdownRows(string path, IEnumerable<IdsIfcValidator.Core.TepSpaceRow> rows) {
-        return WriteCsv(path, [Messages.ColElementId(), Messages.ColSource(), Messages.ColKind(), Messages.ColIfcClass(), Messages.ColCategory(), Messages.ColName(), Messages.RusName(), Messages.FnoName(), Messages.ColObject(), Messages.ColSubobject(), Messages.ColFloor(), Messages.ColBasement(), Messages.ColResRoom(), Messages.ColGroupType(), Messages.ColGroupNumber(), Messages.ColMsskName(), Messages.ColMsskCode(), Messages.ColArea(), Messages.ColHits(), Messages.ColNote()], Project(rows, err => new object[] { err.ElementId, err.Source, err.Kind, err.IfcClass, err.Category, err.Name, err.RusName, err.Fno, err.Object, err.Subobject, err.Floor, err.Basement, err.ResRoom, err.GroupType, err.GroupNumber, err.MsskName, err.MsskCode, err.AreaText, err.Hits, err.Note }));
+    public static string ExportSpaceRows(string path, IEnumerable<IdsIfcValidator.Core.TepSpaceRow> rows) {
+        return WriteCsv(path, [Messages.ColElementId(), Messages.ColSource(), Messages.ColKind(), Messages.ColIfcClass(), Messages.ColCategory(), Messages.ColName(), Messages.RusName(), Messages.FnoName(), Messages.ColObject(), Messages.ColSubobject(), Messages.ColFloor(), Messages.ColBasement(), Messages.ColResRoom(), Messages.ColGroupType(), Messages.ColGroupNumber(), Messages.ColMsskName(), Messages.ColMsskCode(), Messages.ColArea(), Messages.ColHits(), Messages.ColNote()], Project(rows, row => new object[] { row.ElementId, row.Source, row.Kind, row.IfcClass, row.Category, row.Name, row.RusName, row.Fno, row.Object, row.Subobject, row.Floor, row.Basement, row.ResRoom, row.GroupType, row.GroupNumber, row.MsskName, row.MsskCode, row.AreaText, row.Hits, row.Note }));
     }
 
     // Таблица разбивки: площади и количество по объектам и этажам.
     public static string ExportBreakdownRows(string path, IEnumerable<IdsIfcValidator.Core.TepBreakdownRow> rows) {
-        return WriteCsv(path, [Messages.ColSource(), Messages.ColObject(), Messages.ColSubobject(), Messages.ColFloor(), Messages.ColSpp11(), Messages.ColSpp12(), Messages.ColSpp2(), Messages.ColSn(), Messages.ColSp(), Messages.ColS1(), Messages.ColS2(), Messages.ColS3(), Messages.ColS4(), Messages.ColS5(), Messages.ColL1(), Messages.ColApartments(), Messages.ColCount()], Project(rows, err => new object[] { err.Source, err.Object, err.Subobject, err.Floor, err.Spp11, err.Spp12, err.Spp2, err.Sn, err.Sp, err.S1, err.S2, err.S3, err.S4, err.S5, err.L1, err.Apartments, err.Elements }));
+        return WriteCsv(path, [Messages.ColSource(), Messages.ColObject(), Messages.ColSubobject(), Messages.ColFloor(), Messages.ColSpp11(), Messages.ColSpp12(), Messages.ColSpp2(), Messages.ColSn(), Messages.ColSp(), Messages.ColS1(), Messages.ColS2(), Messages.ColS3(), Messages.ColS4(), Messages.ColS5(), Messages.ColL1(), Messages.ColApartments(), Messages.ColCount()], Project(rows, row => new object[] { row.Source, row.Object, row.Subobject, row.Floor, row.Spp11, row.Spp12, row.Spp2, row.Sn, row.Sp, row.S1, row.S2, row.S3, row.S4, row.S5, row.L1, row.Apartments, row.Elements }));
     }
 
     // Построчная проекция строк таблицы; отсутствующий источник — пустая таблица.
@@ -48,7 +48,7 @@ internal static class TableExporter {
     }
 
     // Общая сборка CSV: строки пишутся в поток без материализации всего набора.
-    private static string WriteCsv(string path, string[] columns, IEnumerable<object[]> groups) {
+    private static string WriteCsv(string path, string[] columns, IEnumerable<object[]> rows) {
         // Returns null without touching the disk, which lets a caller tell that nothing was
         // exported.
         if (string.IsNullOrWhiteSpace(path)) {
@@ -65,11 +65,11 @@ internal static class TableExporter {
         using (var stream = new StreamWriter(path, append: false, Utf8WithBom)) {
             stream.WriteLine(string.Join(Messages.CsvSeparator(), columns));
 
-            foreach (var group in groups) {
-                var fields = new string[group.Length];
+            foreach (var row in rows) {
+                var fields = new string[row.Length];
 
-                for (var i = 0; i < group.Length; i++) {
-                    fields[i] = FormatCell(group[i]);
+                for (var i = 0; i < row.Length; i++) {
+                    fields[i] = FormatCell(row[i]);
                 }
 
                 stream.WriteLine(string.Join(Messages.CsvSeparator(), fields));

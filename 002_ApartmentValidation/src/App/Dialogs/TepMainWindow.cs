@@ -1482,8 +1482,8 @@ namespace App.Dialogs
 
                 // The full spaces collection is exported, not the filtered view, so the file
                 // always holds every space of the last run.
-                TableExporter.ExportBreakdownRows(saveFileDialog.FileName, fields);
-                TableExporter.ExportBreakdownRows(Path.Combine(folder, baseName + Localization.Messages.LA() + extension), spaces);
+                TableExporter.ExportFieldRows(saveFileDialog.FileName, fields);
+                TableExporter.ExportSpaceRows(Path.Combine(folder, baseName + Localization.Messages.LA() + extension), spaces);
                 TableExporter.ExportBreakdownRows(Path.Combine(folder, baseName + Localization.Messages.La() + extension), breakdownRows);
                 string text = Localization.Messages.LB() + saveFileDialog.FileName;
                 // The section report is written only when the checkbox is ticked, and its file
