@@ -54,9 +54,9 @@ internal sealed class RoomMatcher
 	public const double MinimumFuzzyScore = 0.62;
 
 	/// <summary>
-	/// Despite the name, this weights TokenSimilarity, and one minus it weights the trigram cosine.
+	/// Weights TokenSimilarity, and one minus it weights the trigram cosine.
 	/// </summary>
-	internal static double TrigramWeight = 0.55;
+	internal static double TokenSimilarityWeight = 0.55;
 
 	private readonly RoomCodeIndex codeIndex;
 
@@ -129,7 +129,7 @@ internal sealed class RoomMatcher
 		{
 			// IDF is ln(1 + N/df); with 100 entries and a trigram found in 4 of them this is ln
 			// 26, about 3.26, so rare trigrams dominate.
-			idf[posting.Key] = Math.Log(1.0 + (double)count / (double)posting.Value.Count);
+			idf[posting.Key] = Math.Log(1.0 + (double)count / posting.Value.Count);
 		}
 		foreach (EntryVector entry in entries)
 		{
@@ -219,19 +219,19 @@ internal sealed class RoomMatcher
 
 	private bool IsAmbiguous(string name, MatchResult result)
 	{
-		string token = RoomNameNormalizer.NormalizeTokens(RoomNameNormalizer.Normalize(name));
-		string token2 = RoomNameNormalizer.NormalizeTokens(RoomNameNormalizer.NormalizeWithFallback(name));
+		string normalizedKey = RoomNameNormalizer.NormalizeTokens(RoomNameNormalizer.Normalize(name));
+		string fallbackKey = RoomNameNormalizer.NormalizeTokens(RoomNameNormalizer.NormalizeWithFallback(name));
 		// Both the primary and fallback token keys are checked against the scope table.
-		if (this.scopeTable.HasConflictingScopes(token) || this.scopeTable.HasConflictingScopes(token2))
+		if (this.scopeTable.HasConflictingScopes(normalizedKey) || this.scopeTable.HasConflictingScopes(fallbackKey))
 		{
 			return true;
 		}
-		List<IdsIfcValidator.RoomClassifier.MatchCandidate> list = result.Candidates.Take(2).ToList();
-		if (list.Count == 2)
+		List<IdsIfcValidator.RoomClassifier.MatchCandidate> topTwo = result.Candidates.Take(2).ToList();
+		if (topTwo.Count == 2)
 		{
 			// Ambiguous when the top two candidates sit on opposite sides of the apartment prefix
 			// and are within 0.04 of each other, for example 0.80 and 0.77.
-			return list[0].Entry.HasMsskPrefix() != list[1].Entry.HasMsskPrefix() && list[0].Score - list[1].Score < 0.04;
+			return topTwo[0].Entry.HasMsskPrefix() != topTwo[1].Entry.HasMsskPrefix() && topTwo[0].Score - topTwo[1].Score < 0.04;
 		}
 		return false;
 	}
@@ -279,8 +279,7 @@ internal sealed class RoomMatcher
 			return result;
 		}
 		IdsIfcValidator.RoomClassifier.MatchCandidate best = result.Candidates.FirstOrDefault();
-		// The threshold is the same value as MinimumFuzzyScore.
-		if (best != null && best.Score >= 0.62)
+		if (best != null && best.Score >= MinimumFuzzyScore)
 		{
 			result.Entry = best.Entry;
 			result.Score = best.Score;
@@ -300,20 +299,20 @@ internal sealed class RoomMatcher
 	{
 		// Tries the full search name first and only then the normalized code; enabled entries are
 		// preferred whenever at least one matches.
-		List<IdsIfcValidator.RoomClassifier.MsskEntry> list = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchName() == text).ToList();
-		if (list.Count == 0)
+		List<IdsIfcValidator.RoomClassifier.MsskEntry> matches = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchName() == text).ToList();
+		if (matches.Count == 0)
 		{
-			list = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchCode() == key).ToList();
+			matches = codeIndex.GetEligible().Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => entry.GetSearchCode() == key).ToList();
 		}
-		if (list.Any((IdsIfcValidator.RoomClassifier.MsskEntry x) => x.IsEnabled()))
+		if (matches.Any((IdsIfcValidator.RoomClassifier.MsskEntry x) => x.IsEnabled()))
 		{
-			list = list.Where((IdsIfcValidator.RoomClassifier.MsskEntry x) => x.IsEnabled()).ToList();
+			matches = matches.Where((IdsIfcValidator.RoomClassifier.MsskEntry x) => x.IsEnabled()).ToList();
 		}
-		List<IdsIfcValidator.RoomClassifier.MsskEntry> inScope = list.Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => MatchesScope(entry, scope)).ToList();
+		List<IdsIfcValidator.RoomClassifier.MsskEntry> inScope = matches.Where((IdsIfcValidator.RoomClassifier.MsskEntry entry) => MatchesScope(entry, scope)).ToList();
 		if (inScope.Count == 0)
 		{
 			// If no candidate fits the requested scope, out-of-scope entries are still considered.
-			inScope = list;
+			inScope = matches;
 		}
 		// More than one remaining entry counts as no catalogue match.
 		IdsIfcValidator.RoomClassifier.MsskEntry catalogEntry = ((inScope.Count == 1) ? inScope[0] : null);
@@ -342,7 +341,7 @@ internal sealed class RoomMatcher
 	{
 		string[] tokens = RoomNameNormalizer.Tokenize(text);
 		HashSet<string> qGrams = BuildTrigrams(text);
-		Dictionary<string, IdsIfcValidator.RoomClassifier.MatchCandidate> dictionary = new Dictionary<string, IdsIfcValidator.RoomClassifier.MatchCandidate>(StringComparer.Ordinal);
+		Dictionary<string, IdsIfcValidator.RoomClassifier.MatchCandidate> bestByCode = new Dictionary<string, IdsIfcValidator.RoomClassifier.MatchCandidate>(StringComparer.Ordinal);
 		double qMagnitude = Magnitude(qGrams);
 		foreach (ValueTuple<EntryVector, double> item in FindOverlaps(qGrams))
 		{
@@ -351,7 +350,7 @@ internal sealed class RoomMatcher
 			double cosine = Math.Min(1.0, dot / (qMagnitude * vector.Norm));
 			// Example: token similarity 0.8 and cosine 0.6 give 0.55·0.8 + 0.45·0.6 = 0.71, which
 			// becomes 0.6816 at weight 0.96.
-			double score = (TrigramWeight * TokenSimilarity(tokens, vector.Words) + (1.0 - TrigramWeight) * cosine) * vector.Weight;
+			double score = (TokenSimilarityWeight * TokenSimilarity(tokens, vector.Words) + (1.0 - TokenSimilarityWeight) * cosine) * vector.Weight;
 			if (scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown && vector.Scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown && vector.Scope != scope)
 			{
 				// An entry from the other scope is penalised rather than excluded, so 0.6816
@@ -359,12 +358,12 @@ internal sealed class RoomMatcher
 				score *= 0.8;
 			}
 			// Keeps one candidate per code; on a tie the first vector seen stays.
-			if (!dictionary.TryGetValue(vector.Entry.Code, out var existing) || !(existing.Score >= score))
+			if (!bestByCode.TryGetValue(vector.Entry.Code, out var existing) || !(existing.Score >= score))
 			{
-				dictionary[vector.Entry.Code] = new IdsIfcValidator.RoomClassifier.MatchCandidate(vector.Entry, score, vector.Text);
+				bestByCode[vector.Entry.Code] = new IdsIfcValidator.RoomClassifier.MatchCandidate(vector.Entry, score, vector.Text);
 			}
 		}
-		return dictionary.Values.OrderByDescending((IdsIfcValidator.RoomClassifier.MatchCandidate candidate) => candidate.Score).ThenBy((IdsIfcValidator.RoomClassifier.MatchCandidate candidate) => candidate.Entry.Code, StringComparer.Ordinal).Take(limit)
+		return bestByCode.Values.OrderByDescending((IdsIfcValidator.RoomClassifier.MatchCandidate candidate) => candidate.Score).ThenBy((IdsIfcValidator.RoomClassifier.MatchCandidate candidate) => candidate.Entry.Code, StringComparer.Ordinal).Take(limit)
 			.ToList();
 	}
 
@@ -447,7 +446,7 @@ internal sealed class RoomMatcher
 		}
 		// Coverage averages, over the entry's words, the best similarity to any query word. For
 		// query "bed room" against "bedroom" it is 0.8, since bed scores 0.8 and room about 0.571.
-		double coverage = entryWords.Sum((string t) => queryWords.Max((string s) => NameSimilarity(s, t))) / (double)entryWords.Length;
+		double coverage = entryWords.Sum((string t) => queryWords.Max((string s) => NameSimilarity(s, t))) / entryWords.Length;
 		double weightSum = 0.0;
 		double weightedScore = 0.0;
 		for (int i = 0; i < queryWords.Length; i++)
@@ -489,7 +488,7 @@ internal sealed class RoomMatcher
 			return 0.8;
 		}
 		int distance = Levenshtein(first, second);
-		double similarity = 1.0 - (double)distance / (double)Math.Max(first.Length, second.Length);
+		double similarity = 1.0 - (double)distance / Math.Max(first.Length, second.Length);
 		// Otherwise the score is normalized edit distance: "store" against "stove" is 1 - 1/5 =
 		// 0.8. Results below 0.5 become 0.
 		if (!(similarity < 0.5))
@@ -526,14 +525,14 @@ internal sealed class RoomMatcher
 
 	private static HashSet<string> BuildTrigrams(string text)
 	{
-		HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
+		HashSet<string> trigrams = new HashSet<string>(StringComparer.Ordinal);
 		// The text is padded before the 3-character windows are taken, so word starts and ends
 		// form their own trigrams; repeats collapse in the set.
 		string padded = Localization.Messages.en() + text + Localization.Messages.dw();
 		for (int i = 0; i + 3 <= padded.Length; i++)
 		{
-			hashSet.Add(padded.Substring(i, 3));
+			trigrams.Add(padded.Substring(i, 3));
 		}
-		return hashSet;
+		return trigrams;
 	}
 }
