@@ -51,12 +51,12 @@ namespace IdsIfcValidator.Tests.RoomClassifier
             string[] loaded = { "dwхоллdw|pE.2|", "dwхоллdw|XX.9|" };
 
             RoomScopeTable table = RoomScopeTable.Load(path, baseRules, loaded);
-            Assert.Equal("PE.2", table.FindRule("dwхоллdw", RoomScope.Unknown).Label);
+            Assert.Equal("PE.2", table.FindRule("dwхоллdw", RoomScope.Unknown).Code);
             Assert.Equal(1, table.GetLoadedCount());
 
             File.WriteAllLines(path, new[] { "холл\tPE.3", "no separator" });
             table = RoomScopeTable.Load(path, baseRules, loaded);
-            Assert.Equal("PE.3", table.FindRule("dwхоллdw", RoomScope.Unknown).Label);
+            Assert.Equal("PE.3", table.FindRule("dwхоллdw", RoomScope.Unknown).Code);
             Assert.Equal(1, table.CountUserRules());
         }
     }

@@ -371,13 +371,13 @@ namespace ApartmentValidation
     }
 
     /// <summary>
-    /// Key is a normalized name and Label a normalized code. Wildcard rules only affect replacement
+    /// Key is a normalized name and Code a normalized code. Wildcard rules only affect replacement
     /// in AddRules and are ignored by FindRule and HasConflictingScopes.
     /// </summary>
     internal sealed class RoomRule
     {
         public string Key;
-        public string Label;
+        public string Code;
         public RoomScope Scope;
         public bool IsBuiltIn;
         public bool IsWildcard;
@@ -559,7 +559,7 @@ namespace ApartmentValidation
                 var rule = new RoomRule
                 {
                     Key = parts[0],
-                    Label = RoomCodeIndex.NormalizeCode(parts[1]),
+                    Code = RoomCodeIndex.NormalizeCode(parts[1]),
                     Scope = RoomNameNormalizer.ParseScope(parts[2]),
                     IsBuiltIn = true,
                     IsWildcard = parts.Length > 3 && parts[3] == Messages.cj(),
@@ -567,14 +567,14 @@ namespace ApartmentValidation
                 // Новая запись заменяет прежние записи того же ключа без области,
                 // а запись не по шаблону — и прежние записи той же области.
                 RoomScope effectiveScope = rule.Scope != RoomScope.Unknown ? rule.Scope
-                    : (rule.Label.StartsWith(Messages.aBq(), StringComparison.Ordinal) ? RoomScope.Common : RoomScope.Apartment);
+                    : (rule.Code.StartsWith(Messages.aBq(), StringComparison.Ordinal) ? RoomScope.Common : RoomScope.Apartment);
                 for (int index = existing - 1; index >= 0; index--)
                 {
                     RoomRule previous = rules[index];
                     if (previous.Key != rule.Key) continue;
                     // An earlier Unknown-scope rule for the key is always removed. One whose scope
                     // equals the effective scope is removed only by a non-wildcard rule. For
-                    // example, an Unknown rule whose label lacks the Messages.aBq() prefix counts
+                    // example, an Unknown rule whose code lacks the Messages.aBq() prefix counts
                     // as Apartment and removes an earlier Apartment rule.
                     if (previous.Scope == RoomScope.Unknown || (!rule.IsWildcard && previous.Scope == effectiveScope))
                     {
@@ -602,7 +602,7 @@ namespace ApartmentValidation
             rules.Add(new RoomRule
             {
                 Key = key,
-                Label = code,
+                Code = code,
                 Scope = scope,
                 IsBuiltIn = builtIn,
             });
@@ -628,7 +628,7 @@ namespace ApartmentValidation
             // Без заданной области запись годится, только если все записи ключа дают один код
             if (scope == RoomScope.Unknown && scoped != null &&
                 rules.Where(rule => rule.Key == key && !rule.IsWildcard)
-                   .Select(rule => rule.Label).Distinct().Count() == 1)
+                   .Select(rule => rule.Code).Distinct().Count() == 1)
             {
                 return scoped;
             }
@@ -637,11 +637,11 @@ namespace ApartmentValidation
 
         public bool HasConflictingScopes(string key)
         {
-            // Takes the earliest rule's label for each known scope and reports a conflict when
-            // those labels differ. Unknown-scope rules are ignored.
+            // Takes the earliest rule's code for each known scope and reports a conflict when
+            // those codes differ. Unknown-scope rules are ignored.
             return rules.Where(rule => rule.Key == key && !rule.IsWildcard && rule.Scope != RoomScope.Unknown)
                 .GroupBy(rule => rule.Scope)
-                .Select(group => group.First().Label)
+                .Select(group => group.First().Code)
                 .Distinct()
                 .Count() > 1;
         }
@@ -659,7 +659,7 @@ namespace ApartmentValidation
             string directory = Path.GetDirectoryName(GetFilePath());
             if (!String.IsNullOrEmpty(directory) && !Directory.Exists(directory)) Directory.CreateDirectory(directory);
 
-            // Two header lines come first, then one line per user rule: key, label and scope text
+            // Two header lines come first, then one line per user rule: key, code and scope text
             // joined by Messages.Nz(). Load reads these lines back by splitting on tab.
             var lines = new List<string> { Messages.RF(), Messages.aCh() };
             // Sorted by key with ordinal comparison, so the file order does not follow the order
@@ -667,7 +667,7 @@ namespace ApartmentValidation
             lines.AddRange(rules
                 .Where(rule => !rule.IsBuiltIn)
                 .OrderBy(rule => rule.Key, StringComparer.Ordinal)
-                .Select(rule => rule.Key + Messages.Nz() + rule.Label + Messages.Nz() + RoomNameNormalizer.ScopeToText(rule.Scope)));
+                .Select(rule => rule.Key + Messages.Nz() + rule.Code + Messages.Nz() + RoomNameNormalizer.ScopeToText(rule.Scope)));
 
             // Overwrites the whole file each time, as UTF-8 without a byte-order mark.
             File.WriteAllLines(GetFilePath(), lines, new UTF8Encoding(false));

@@ -1,7 +1,7 @@
 /*
  * Scores typed room names against catalogue entries and phrase rules: exact lookup comes first,
  * then an IDF-weighted trigram index blended with word-level edit similarity. The constructor
- * loads every eligible catalogue entry and every rule whose label resolves. BuildIndex then fills
+ * loads every eligible catalogue entry and every rule whose code resolves. BuildIndex then fills
  * the postings, IDF table and per-entry norms that FindOverlaps and GetCandidates read.
  * ResolveRoom goes through ResolveCore, which caches one result per scope and key pair and accepts
  * the best fuzzy candidate at 0.62 or above. AddAlias extends the index later and clears the
@@ -97,9 +97,9 @@ internal sealed class RoomMatcher
 		}
 		foreach (RoomRule rule in rules.GetRules())
 		{
-			IdsIfcValidator.RoomClassifier.MsskEntry msskEntry = catalog.FindEntry(rule.Label);
+			IdsIfcValidator.RoomClassifier.MsskEntry msskEntry = catalog.FindEntry(rule.Code);
 			// An explicit rule scope wins; with Unknown the scope follows the target entry's
-			// prefix, and rules whose label resolves to no entry are skipped below.
+			// prefix, and rules whose code resolves to no entry are skipped below.
 			IdsIfcValidator.RoomClassifier.RoomScope roomScope = ((rule.Scope != IdsIfcValidator.RoomClassifier.RoomScope.Unknown) ? rule.Scope : ((msskEntry?.HasMsskPrefix() ?? false) ? IdsIfcValidator.RoomClassifier.RoomScope.Apartment : IdsIfcValidator.RoomClassifier.RoomScope.Common));
 			if (msskEntry != null)
 			{
@@ -317,7 +317,7 @@ internal sealed class RoomMatcher
 		// More than one remaining entry counts as no catalogue match.
 		IdsIfcValidator.RoomClassifier.MsskEntry catalogEntry = ((inScope.Count == 1) ? inScope[0] : null);
 		RoomRule rule = scopeTable.FindRule(key, scope);
-		IdsIfcValidator.RoomClassifier.MsskEntry ruleEntry = ((rule != null) ? codeIndex.FindEntry(rule.Label) : null);
+		IdsIfcValidator.RoomClassifier.MsskEntry ruleEntry = ((rule != null) ? codeIndex.FindEntry(rule.Code) : null);
 		// A phrase rule overrides the catalogue lookup; the source stays Catalog only when both
 		// point at the same code.
 		if (ruleEntry != null)
