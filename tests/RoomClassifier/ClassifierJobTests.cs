@@ -73,7 +73,7 @@ namespace IdsIfcValidator.Tests.RoomClassifier
         {
             string path = Path.Combine(_dir, "rules.txt");
             RoomMatcher matcher = RoomGroups.CreateMatcher(path, out RoomScopeTable table);
-            var rooms = new List<RoomRecord> { new RoomRecord { ElementKey = 5, RoomNumber = "Холл", ZoneCode = string.Empty, HasZoneParameter = true } };
+            var rooms = new List<RoomRecord> { new RoomRecord { ElementKey = 5, RoomName = "Холл", ZoneCode = string.Empty, HasZoneParameter = true } };
             RoomGroupRow row = RoomGroups.Build(rooms, matcher, false).Single();
             Assert.Null(row.GetMsskEntry());
 

@@ -63,7 +63,7 @@ internal static class RoomCollector
 			records.Add(new RoomRecord
 			{
 				ElementKey = key,
-				RoomNumber = (element.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? Localization.Messages.e()).Trim(),
+				RoomName = (element.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? Localization.Messages.e()).Trim(),
 				Scope = ClassifyScope(ReadText(element.LookupParameter(config.GroupLabel))),
 				ZoneCode = ReadText(codeParam),
 				HasZoneParameter = codeParam != null

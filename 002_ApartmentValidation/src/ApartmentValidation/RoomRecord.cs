@@ -9,7 +9,7 @@ namespace ApartmentValidation;
 internal sealed class RoomRecord
 {
 	public long ElementKey;
-	public string RoomNumber;
+	public string RoomName;
 	/// <summary>Значение параметра кода (пусто, если параметра нет или он не заполнен).</summary>
 	public string ZoneCode;
 	public RoomScope Scope;

@@ -300,10 +300,10 @@ internal static class RoomGroups
     internal static List<RoomGroupRow> Build(IEnumerable<RoomRecord> records, RoomMatcher? matcher, bool overwrite)
     {
         List<RoomGroupRow> result = records
-            .GroupBy(record => (record.RoomNumber, record.Scope))
-            .OrderBy(group => group.Key.RoomNumber, StringComparer.CurrentCulture)
+            .GroupBy(record => (record.RoomName, record.Scope))
+            .OrderBy(group => group.Key.RoomName, StringComparer.CurrentCulture)
             .ThenBy(group => group.Key.Scope)
-            .Select(group => new RoomGroupRow(group.Key.RoomNumber, group.Key.Scope, group.ToList()))
+            .Select(group => new RoomGroupRow(group.Key.RoomName, group.Key.Scope, group.ToList()))
             .ToList();
         if (matcher != null)
         {
