@@ -134,7 +134,7 @@ internal static class RoomCollector
 					// written, and the flag records this; the code is still compared and written.
 					if (IsBuiltInRoomParameter(nameParam))
 					{
-						result.LegacyCodeCleared = true;
+						result.BuiltInNameSkipped = true;
 						nameParam = null;
 					}
 
@@ -178,7 +178,7 @@ internal static class RoomCollector
 		public int UnchangedCount;
 		public int MissingCount;
 		public int SkippedCount;
-		public bool LegacyCodeCleared;
+		public bool BuiltInNameSkipped;
 		public List<string> Messages = new List<string>();
 	}
 
