@@ -30,11 +30,11 @@ internal static class RoomCacheStore
 	private static string PendingPath => Path.Combine(CacheDirectory, Localization.Messages.acy());
 
 	/// <summary>
-	/// Reads the code file, not the pending queue. An optional first line carrying the version
-	/// prefix supplies the version, and blank lines and comment-prefixed lines are dropped. Any
-	/// read error is logged and yields an empty list.
+	/// Reads the code file and the extras file. An optional first line carrying the version prefix
+	/// supplies the version, and blank lines and comment-prefixed lines are dropped. Any read error
+	/// is logged and yields an empty list.
 	/// </summary>
-	public static List<string> ReadPendingMappings(out List<string> extras, out string version)
+	public static List<string> ReadCachedCodes(out List<string> extras, out string version)
 	{
 		version = Localization.Messages.e();
 		extras = new List<string>();
@@ -70,7 +70,7 @@ internal static class RoomCacheStore
 		{
 			try
 			{
-				ReadPendingMappings(out _, out string cachedVersion);
+				ReadCachedCodes(out _, out string cachedVersion);
 				List<string> codes = LicenseClient.FetchEntitlements(out List<string> extras, out string version);
 				// A null result means the fetch failed, and an unchanged version leaves the files
 				// alone and skips the callback.

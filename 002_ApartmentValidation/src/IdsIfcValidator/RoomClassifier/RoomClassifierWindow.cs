@@ -291,7 +291,7 @@ internal static class RoomGroups
     /// </summary>
     internal static RoomMatcher CreateMatcher(string rulesPath, out RoomScopeTable table)
     {
-        List<string> loaded = RoomCacheStore.ReadPendingMappings(out List<string> extras, out _);
+        List<string> loaded = RoomCacheStore.ReadCachedCodes(out List<string> extras, out _);
         table = RoomScopeTable.Load(rulesPath, null, loaded, extras);
         return new RoomMatcher(RoomCodeIndex.GetInstance(), table);
     }
