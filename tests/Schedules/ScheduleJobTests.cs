@@ -98,7 +98,7 @@ namespace IdsIfcValidator.Tests.Schedules
                 ScheduleExporter.ExportResult result = ScheduleExporter.ExportSchedules(doc, new[] { schedule, empty }, path);
 
                 Assert.Equal(1, result.TableCount);
-                Assert.Equal(1, result.SkippedRows);
+                Assert.Equal(1, result.RowCount);
                 Assert.Single(result.Problems);
                 using (var zip = new ZipArchive(File.OpenRead(path)))
                 {

@@ -28,7 +28,7 @@ namespace ApartmentValidation
             /// <summary>
             /// Sum of the row counts that Extract returns for each exported schedule.
             /// </summary>
-            public int SkippedRows;
+            public int RowCount;
             public string Error = Messages.Empty();
             public List<string> Problems = new List<string>();
         }
@@ -52,7 +52,7 @@ namespace ApartmentValidation
                         continue;
                     }
                     sheets.Add(sheet);
-                    info.SkippedRows += rows;
+                    info.RowCount += rows;
                 }
                 catch (System.Exception ex)
                 {
@@ -74,7 +74,7 @@ namespace ApartmentValidation
             {
                 Sheet.SaveWorkbook(snapshotPath, sheets);
                 info.TableCount = sheets.Count;
-                Logger.AppendLine(string.Format(Messages.SngWrittenFmt, snapshotPath, info.TableCount, info.SkippedRows));
+                Logger.AppendLine(string.Format(Messages.SngWrittenFmt, snapshotPath, info.TableCount, info.RowCount));
             }
             catch (System.Exception ex)
             {
