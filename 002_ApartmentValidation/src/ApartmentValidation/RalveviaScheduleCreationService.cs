@@ -32,7 +32,7 @@ namespace ApartmentValidation
     }
 
     /// <summary>
-    /// Every name list is applied through HarmonizeOneParameter, and its shared "added" set keeps a
+    /// Every name list is applied through TryAddField, and its shared "added" set keeps a
     /// name that appears in several lists from being added twice.
     /// </summary>
     internal static class ScheduleFieldPopulator
@@ -105,12 +105,12 @@ namespace ApartmentValidation
         /// Entries tied to an area scheme use the overload that takes the scheme id, which limits
         /// the schedule to that scheme's areas.
         /// </summary>
-        private static ViewSchedule CreateSchedule(Document document, ScheduleEntry definition)
+        private static ViewSchedule CreateSchedule(Document document, ScheduleEntry entry)
         {
-            var categoryId = new ElementId(definition.Category);
-            if (definition.AreaSchemeId != ElementId.InvalidElementId)
+            var categoryId = new ElementId(entry.Category);
+            if (entry.AreaSchemeId != ElementId.InvalidElementId)
             {
-                return ViewSchedule.CreateSchedule(document, categoryId, definition.AreaSchemeId);
+                return ViewSchedule.CreateSchedule(document, categoryId, entry.AreaSchemeId);
             }
             return ViewSchedule.CreateSchedule(document, categoryId);
         }
@@ -121,23 +121,23 @@ namespace ApartmentValidation
         /// name cannot be read all fall under the empty key. Columns are then added in a fixed
         /// order, and the result is either itemized or grouped.
         /// </summary>
-        private static void ConfigureSchedule(Document document, ViewSchedule view, ScheduleEntry definition, ScheduleOutcome result)
+        private static void ConfigureSchedule(Document document, ViewSchedule view, ScheduleEntry entry, ScheduleOutcome result)
         {
             var scheduleDefinition = view.Definition;
             var fieldsByName = scheduleDefinition.GetSchedulableFields()
                 .GroupBy(field => GetParameterName(document, field), StringComparer.CurrentCultureIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.First(), StringComparer.CurrentCultureIgnoreCase);
             var added = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
-            var isRoomOrArea = definition.Category == BuiltInCategory.OST_Rooms || definition.Category == BuiltInCategory.OST_Areas;
+            var isRoomOrArea = entry.Category == BuiltInCategory.OST_Rooms || entry.Category == BuiltInCategory.OST_Areas;
 
             // Rooms and areas take their full preferred column order. Every other category takes
             // sort columns chosen by priority.
             if (isRoomOrArea)
             {
-                var preferredOrder = definition.Category == BuiltInCategory.OST_Rooms ? RoomFieldOrder : AreaFieldOrder;
+                var preferredOrder = entry.Category == BuiltInCategory.OST_Rooms ? RoomFieldOrder : AreaFieldOrder;
                 foreach (string name in preferredOrder)
                 {
-                    HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result);
+                    TryAddField(scheduleDefinition, fieldsByName, added, name, result);
                 }
             }
             else
@@ -145,30 +145,30 @@ namespace ApartmentValidation
                 // The primary and additional lists each add at most their first available name,
                 // and both run. The secondary list is consulted only if neither of them added a
                 // field.
-                bool addedPrimarySort = false;
+                bool addedSortField = false;
                 foreach (string name in PrimarySortParameterPriority)
                 {
-                    if (HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result))
+                    if (TryAddField(scheduleDefinition, fieldsByName, added, name, result))
                     {
-                        addedPrimarySort = true;
+                        addedSortField = true;
                         break;
                     }
                 }
 
                 foreach (string name in AdditionalSortParameterPriority)
                 {
-                    if (HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result))
+                    if (TryAddField(scheduleDefinition, fieldsByName, added, name, result))
                     {
-                        addedPrimarySort = true;
+                        addedSortField = true;
                         break;
                     }
                 }
 
-                if (!addedPrimarySort)
+                if (!addedSortField)
                 {
                     foreach (string name in SecondarySortParameterPriority)
                     {
-                        if (HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result))
+                        if (TryAddField(scheduleDefinition, fieldsByName, added, name, result))
                         {
                             break;
                         }
@@ -178,9 +178,9 @@ namespace ApartmentValidation
 
             // Required parameters come next. Any that are not schedulable are recorded as missing
             // with a suffix, and they do not cause an exception.
-            foreach (var requirement in definition.Parameters)
+            foreach (var requirement in entry.Parameters)
             {
-                if (!HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, requirement.ResolvedCode, result))
+                if (!TryAddField(scheduleDefinition, fieldsByName, added, requirement.ResolvedCode, result))
                 {
                     result.MissingFields.Add(requirement.ResolvedCode + Localization.Messages.FieldNotFoundSuffix());
                 }
@@ -188,22 +188,22 @@ namespace ApartmentValidation
 
             // Categories in these lists get at most one extra field each: the first available name
             // from the list.
-            if (Array.IndexOf(MaterialGeometryCategories, definition.Category) >= 0)
+            if (Array.IndexOf(MaterialGeometryCategories, entry.Category) >= 0)
             {
                 foreach (var name in MaterialGeometryNames)
                 {
-                    if (HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result))
+                    if (TryAddField(scheduleDefinition, fieldsByName, added, name, result))
                     {
                         break;
                     }
                 }
             }
 
-            if (Array.IndexOf(SpatialElementCategories, definition.Category) >= 0)
+            if (Array.IndexOf(SpatialElementCategories, entry.Category) >= 0)
             {
                 foreach (var name in AreaFloorSortNames)
                 {
-                    if (HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result))
+                    if (TryAddField(scheduleDefinition, fieldsByName, added, name, result))
                     {
                         break;
                     }
@@ -211,7 +211,7 @@ namespace ApartmentValidation
 
                 foreach (var name in AreaOptionalExtensionNames)
                 {
-                    if (HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, name, result))
+                    if (TryAddField(scheduleDefinition, fieldsByName, added, name, result))
                     {
                         break;
                     }
@@ -222,7 +222,7 @@ namespace ApartmentValidation
             // skipped.
             foreach (var optionalName in OptionalNames)
             {
-                HarmonizeOneParameter(scheduleDefinition, fieldsByName, added, optionalName, result);
+                TryAddField(scheduleDefinition, fieldsByName, added, optionalName, result);
             }
 
             // Rooms and areas list one row per element. Other categories are grouped instead, and
@@ -272,7 +272,7 @@ namespace ApartmentValidation
         /// name that succeeds. For example, with list [A, B] and only B available: A gives false, B
         /// is added and the loop breaks.
         /// </summary>
-        private static bool HarmonizeOneParameter(ScheduleDefinition definition, IDictionary<string, SchedulableField> allFields, HashSet<string> added, string name, ScheduleOutcome result)
+        private static bool TryAddField(ScheduleDefinition definition, IDictionary<string, SchedulableField> allFields, HashSet<string> added, string name, ScheduleOutcome result)
         {
             if (string.IsNullOrWhiteSpace(name) || added.Contains(name))
             {
@@ -289,7 +289,7 @@ namespace ApartmentValidation
         }
 
         /// <summary>
-        /// Unreadable names become the empty string, and HarmonizeOneParameter rejects blank names,
+        /// Unreadable names become the empty string, and TryAddField rejects blank names,
         /// so such fields are never added.
         /// </summary>
         private static string GetParameterName(Document document, SchedulableField field)
