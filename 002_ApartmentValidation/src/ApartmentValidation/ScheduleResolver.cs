@@ -29,22 +29,22 @@ namespace ApartmentValidation
 
     internal static class ScheduleMapper
     {
-        public static List<MappingResult> MapAll(ScheduleConfig structure, ValueMap savedLinks)
+        public static List<MappingResult> MapAll(ScheduleConfig config, ValueMap savedLinks)
         {
             // Falls back to the single label when FieldNames is null or empty.
-            string[] idsSchedules = structure.FieldNames != null && structure.FieldNames.Length > 0
-                ? structure.FieldNames
-                : new[] { structure.Label };
+            string[] keys = config.FieldNames != null && config.FieldNames.Length > 0
+                ? config.FieldNames
+                : new[] { config.Label };
             HashSet<string> seen = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
             List<MappingResult> items = new List<MappingResult>();
 
-            foreach (string idsSchedule in idsSchedules)
+            foreach (string key in keys)
             {
-                foreach (MappingEntry entry in CategoryRegistry.GetCategoriesByKey(idsSchedule))
+                foreach (MappingEntry entry in CategoryRegistry.GetCategoriesByKey(key))
                 {
-                    MappingResult candidate = ToCandidate(entry, idsSchedule, savedLinks);
+                    MappingResult candidate = ToCandidate(entry, key, savedLinks);
                     // Entries are deduplicated by resolved code, ignoring case, across all
-                    // schedules, and the first wins: codes "ab" then "AB" keep only the first.
+                    // keys, and the first wins: codes "ab" then "AB" keep only the first.
                     if (seen.Add(candidate.ResolvedCode)) items.Add(candidate);
                 }
             }
@@ -52,7 +52,7 @@ namespace ApartmentValidation
             return items;
         }
 
-        private static MappingResult ToCandidate(MappingEntry entry, string idsSchedule, ValueMap savedLinks)
+        private static MappingResult ToCandidate(MappingEntry entry, string key, ValueMap savedLinks)
         {
             MappingResult candidate = new MappingResult();
             candidate.Source = entry;
@@ -60,9 +60,9 @@ namespace ApartmentValidation
             candidate.MatchKind = Messages.MatchDefault;
             if (savedLinks == null) return candidate;
 
-            // When ToRuleKey returns null, the upper-cased raw schedule name is used as the key
+            // When ToRuleKey returns null, the upper-cased raw key is used as the rule key
             // instead.
-            string ruleKey = TextNormalizer.ToRuleKey(idsSchedule.Replace(Messages.RuleKeyStrip, Messages.Empty())) ?? idsSchedule.ToUpperInvariant();
+            string ruleKey = TextNormalizer.ToRuleKey(key.Replace(Messages.RuleKeyStrip, Messages.Empty())) ?? key.ToUpperInvariant();
             string name = entry.Name.ToUpperInvariant();
             string category = (entry.Category ?? Messages.Empty()).ToUpperInvariant();
 
