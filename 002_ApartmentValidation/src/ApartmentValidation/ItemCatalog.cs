@@ -39,7 +39,7 @@ namespace ApartmentValidation
             // The outer order is whatever Dictionary.Values yields, and the library does not
             // promise insertion order, so the order of the result and which copy of a repeated key
             // comes first both rest on that enumeration. In the shown data every repeated key
-            // carries the same Name, Options, Category and Label in all its groups, so the choice
+            // carries the same Name, Level, Category and Label in all its groups, so the choice
             // of copy does not change the values yielded.
             foreach (MappingEntry[] group in Groups.Values)
             foreach (MappingEntry p in group)
@@ -74,45 +74,45 @@ namespace ApartmentValidation
             Dictionary<string, MappingEntry[]> profiles = new Dictionary<string, MappingEntry[]>();
             // Three entries, and the only group without the KR, jT and jU keys that every other
             // group carries. Its jH entry uses the same Category call as the Standard entries
-            // elsewhere but has Options set to None. In every entry here, Name and Key come from
+            // elsewhere but has Level set to None. In every entry here, Name and Key come from
             // the same call.
             profiles[Localization.Messages.aFW()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.aFw(), Key = Localization.Messages.aFw(), Options = ValidationLevel.None, Category = Localization.Messages.aFX(), Label = Localization.Messages.aFx() },
-                new MappingEntry { Name = Localization.Messages.aFY(), Key = Localization.Messages.aFY(), Options = ValidationLevel.None, Category = Localization.Messages.aFX(), Label = Localization.Messages.aFy() },
-                new MappingEntry { Name = Localization.Messages.jH(), Key = Localization.Messages.jH(), Options = ValidationLevel.None, Category = Localization.Messages.aFZ(), Label = Localization.Messages.aFz() },
+                new MappingEntry { Name = Localization.Messages.aFw(), Key = Localization.Messages.aFw(), Level = ValidationLevel.None, Category = Localization.Messages.aFX(), Label = Localization.Messages.aFx() },
+                new MappingEntry { Name = Localization.Messages.aFY(), Key = Localization.Messages.aFY(), Level = ValidationLevel.None, Category = Localization.Messages.aFX(), Label = Localization.Messages.aFy() },
+                new MappingEntry { Name = Localization.Messages.jH(), Key = Localization.Messages.jH(), Level = ValidationLevel.None, Category = Localization.Messages.aFZ(), Label = Localization.Messages.aFz() },
             };
             // Five entries: the afa, KR and afC keys under the afB category, then jT and jU under
             // afD. Most later groups open with the first part of this pattern and all of them
             // close with jT and jU.
             profiles[Localization.Messages.afA()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Thirteen entries, the largest group, and the first with entries whose Name and Key
             // come from different calls (GU and afG). In all shown entries this split happens only
-            // in entries with Options Basic and Category aFv, so matching on Name and matching on
+            // in entries with Level Basic and Category aFv, so matching on Name and matching on
             // Key can give different results for those entries. The group ends with three Standard
             // entries under aFZ.
             profiles[Localization.Messages.afe()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.acu(), Key = Localization.Messages.acu(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afF() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.acV(), Key = Localization.Messages.acV(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.aff() },
-                new MappingEntry { Name = Localization.Messages.GU(), Key = Localization.Messages.afG(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.KJ() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
-                new MappingEntry { Name = Localization.Messages.QI(), Key = Localization.Messages.QI(), Options = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.Qk() },
-                new MappingEntry { Name = Localization.Messages.Qi(), Key = Localization.Messages.Qi(), Options = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.QL() },
-                new MappingEntry { Name = Localization.Messages.QJ(), Key = Localization.Messages.QJ(), Options = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.Ql() },
-                new MappingEntry { Name = Localization.Messages.afH(), Key = Localization.Messages.afH(), Options = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.afh() },
-                new MappingEntry { Name = Localization.Messages.Qj(), Key = Localization.Messages.Qj(), Options = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.QM() },
-                new MappingEntry { Name = Localization.Messages.QK(), Key = Localization.Messages.QK(), Options = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.afI() },
-                new MappingEntry { Name = Localization.Messages.afi(), Key = Localization.Messages.afi(), Options = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.afJ() },
+                new MappingEntry { Name = Localization.Messages.acu(), Key = Localization.Messages.acu(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afF() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.acV(), Key = Localization.Messages.acV(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.aff() },
+                new MappingEntry { Name = Localization.Messages.GU(), Key = Localization.Messages.afG(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.KJ() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.QI(), Key = Localization.Messages.QI(), Level = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.Qk() },
+                new MappingEntry { Name = Localization.Messages.Qi(), Key = Localization.Messages.Qi(), Level = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.QL() },
+                new MappingEntry { Name = Localization.Messages.QJ(), Key = Localization.Messages.QJ(), Level = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.Ql() },
+                new MappingEntry { Name = Localization.Messages.afH(), Key = Localization.Messages.afH(), Level = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.afh() },
+                new MappingEntry { Name = Localization.Messages.Qj(), Key = Localization.Messages.Qj(), Level = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.QM() },
+                new MappingEntry { Name = Localization.Messages.QK(), Key = Localization.Messages.QK(), Level = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.afI() },
+                new MappingEntry { Name = Localization.Messages.afi(), Key = Localization.Messages.afi(), Level = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.afJ() },
             };
             // Ten entries that share their first seven, in order, with the previous group and then
             // differ. The Qi, QJ, afH and afi entries are left out, and the group ends with Qj, QK
@@ -120,30 +120,30 @@ namespace ApartmentValidation
             // bringing the running count to 19.
             profiles[Localization.Messages.afj()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.acu(), Key = Localization.Messages.acu(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afF() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.acV(), Key = Localization.Messages.acV(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.aff() },
-                new MappingEntry { Name = Localization.Messages.GU(), Key = Localization.Messages.afG(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.KJ() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
-                new MappingEntry { Name = Localization.Messages.QI(), Key = Localization.Messages.QI(), Options = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.Qk() },
-                new MappingEntry { Name = Localization.Messages.Qj(), Key = Localization.Messages.Qj(), Options = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.QM() },
-                new MappingEntry { Name = Localization.Messages.QK(), Key = Localization.Messages.QK(), Options = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.afI() },
-                new MappingEntry { Name = Localization.Messages.afK(), Key = Localization.Messages.afK(), Options = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.pC() },
+                new MappingEntry { Name = Localization.Messages.acu(), Key = Localization.Messages.acu(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afF() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.acV(), Key = Localization.Messages.acV(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.aff() },
+                new MappingEntry { Name = Localization.Messages.GU(), Key = Localization.Messages.afG(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.KJ() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.QI(), Key = Localization.Messages.QI(), Level = ValidationLevel.None, Category = Localization.Messages.afg(), Label = Localization.Messages.Qk() },
+                new MappingEntry { Name = Localization.Messages.Qj(), Key = Localization.Messages.Qj(), Level = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.QM() },
+                new MappingEntry { Name = Localization.Messages.QK(), Key = Localization.Messages.QK(), Level = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.afI() },
+                new MappingEntry { Name = Localization.Messages.afK(), Key = Localization.Messages.afK(), Level = ValidationLevel.Standard, Category = Localization.Messages.aFZ(), Label = Localization.Messages.pC() },
             };
             // Eight entries: the afA list extended with afL and afM under afB and a Basic entry
             // keyed afn but named afN. Under insertion order, afL, afM and afn are new keys,
             // bringing the running count to 22.
             profiles[Localization.Messages.afk()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
-                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
-                new MappingEntry { Name = Localization.Messages.afN(), Key = Localization.Messages.afn(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afO() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
+                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
+                new MappingEntry { Name = Localization.Messages.afN(), Key = Localization.Messages.afn(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afO() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Eight entries with three Basic entries under aFv, each taking its Name from a
             // different call than its Key (afP/afp, afq/afR, afS/afs). The afs key appears in no
@@ -151,47 +151,47 @@ namespace ApartmentValidation
             // running count to 25.
             profiles[Localization.Messages.afo()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afP(), Key = Localization.Messages.afp(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afQ() },
-                new MappingEntry { Name = Localization.Messages.afq(), Key = Localization.Messages.afR(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afr() },
-                new MappingEntry { Name = Localization.Messages.afS(), Key = Localization.Messages.afs(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afT() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afP(), Key = Localization.Messages.afp(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afQ() },
+                new MappingEntry { Name = Localization.Messages.afq(), Key = Localization.Messages.afR(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afr() },
+                new MappingEntry { Name = Localization.Messages.afS(), Key = Localization.Messages.afs(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afT() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // The same five entries, in the same order, as the afA group, so it adds no new key to
             // EnumerateUniqueItems. It is still a separate array object, so a change to one list
             // does not carry over to the other.
             profiles[Localization.Messages.aft()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Six entries. The Basic entry keyed afV and named afu appears nowhere else, so under
             // insertion order it is the 26th and last new key EnumerateUniqueItems yields.
             profiles[Localization.Messages.afU()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afu(), Key = Localization.Messages.afV(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afv() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afu(), Key = Localization.Messages.afV(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afv() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Six entries: the afk group without its afL and afM entries. Every key here has
             // already been seen, so the group adds nothing to the unique walk.
             profiles[Localization.Messages.afW()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afN(), Key = Localization.Messages.afn(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afO() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afN(), Key = Localization.Messages.afn(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afO() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Nine entries that combine the afL and afM entries of afk with the afp and afR Basic
             // entries of afo. afL is listed second here, before KR, so positions differ from group
@@ -199,52 +199,52 @@ namespace ApartmentValidation
             // another.
             profiles[Localization.Messages.afw()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
-                new MappingEntry { Name = Localization.Messages.afP(), Key = Localization.Messages.afp(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afQ() },
-                new MappingEntry { Name = Localization.Messages.afq(), Key = Localization.Messages.afR(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afr() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
+                new MappingEntry { Name = Localization.Messages.afP(), Key = Localization.Messages.afp(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afQ() },
+                new MappingEntry { Name = Localization.Messages.afq(), Key = Localization.Messages.afR(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afr() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Identical, entry for entry and in the same order, to the afw group. The two arrays
             // are separate objects, so an edit to one is not reflected in the other.
             profiles[Localization.Messages.afX()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
-                new MappingEntry { Name = Localization.Messages.afP(), Key = Localization.Messages.afp(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afQ() },
-                new MappingEntry { Name = Localization.Messages.afq(), Key = Localization.Messages.afR(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afr() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
+                new MappingEntry { Name = Localization.Messages.afP(), Key = Localization.Messages.afp(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afQ() },
+                new MappingEntry { Name = Localization.Messages.afq(), Key = Localization.Messages.afR(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afr() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Seven entries: like afW, but with afM inserted after KR and ahead of afC, and still
             // without afL.
             profiles[Localization.Messages.afx()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.afN(), Key = Localization.Messages.afn(), Options = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afO() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.afN(), Key = Localization.Messages.afn(), Level = ValidationLevel.Basic, Category = Localization.Messages.aFv(), Label = Localization.Messages.afO() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Six entries with no afC key and no Basic entry: afa, afL, KR and afM under afB, then
             // jT and jU under afD.
             profiles[Localization.Messages.afY()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() },
             };
             // Seven entries: the afY list with afC added after afM. It is the last group inserted,
             // and every one of its keys has been seen earlier. Across the catalog, 102 entries in
@@ -252,13 +252,13 @@ namespace ApartmentValidation
             // long as the Key calls return distinct strings.
             profiles[Localization.Messages.afy()] = new MappingEntry[]
             {
-                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
-                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
-                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
-                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
-                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Options = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
-                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
-                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Options = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() }
+                new MappingEntry { Name = Localization.Messages.afa(), Key = Localization.Messages.afa(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afb() },
+                new MappingEntry { Name = Localization.Messages.afL(), Key = Localization.Messages.afL(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afl() },
+                new MappingEntry { Name = Localization.Messages.KR(), Key = Localization.Messages.KR(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.pk() },
+                new MappingEntry { Name = Localization.Messages.afM(), Key = Localization.Messages.afM(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afm() },
+                new MappingEntry { Name = Localization.Messages.afC(), Key = Localization.Messages.afC(), Level = ValidationLevel.None, Category = Localization.Messages.afB(), Label = Localization.Messages.afc() },
+                new MappingEntry { Name = Localization.Messages.jT(), Key = Localization.Messages.jT(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afd() },
+                new MappingEntry { Name = Localization.Messages.jU(), Key = Localization.Messages.jU(), Level = ValidationLevel.None, Category = Localization.Messages.afD(), Label = Localization.Messages.afE() }
             };
             // Publishing the finished table is the last step, so Groups is assigned exactly once.
             // readonly stops any later reassignment of the field, but not changes to the

@@ -13,7 +13,7 @@ namespace ApartmentValidation
     {
         public string Name;
         public string Key;
-        public ValidationLevel Options;
+        public ValidationLevel Level;
         public string Category;
         public string Label;
 
