@@ -42,7 +42,7 @@ namespace IdsIfcValidator.Tests.ZonePlacer
             Assert.Equal(new[] { "A", "B" }, rooms.Rooms.Select(r => r.Name));
             Assert.Equal(new[] { 20.0, 15.0 }, rooms.Rooms.Select(r => System.Math.Round(r.AreaSqFt, 6)));
             Assert.All(rooms.Rooms, r => Assert.Equal(4, SectionAnalyzer.TessellateLoopPoints(r.Boundary).Count));
-            Assert.Equal(2, rooms.FirstCount);
+            Assert.Equal(2, rooms.RoomCount);
             Assert.Equal(2, rooms.PrimaryIds.Count);
             Assert.Equal(35 * 0.09290304, rooms.TotalArea(), 9);
 
@@ -50,7 +50,7 @@ namespace IdsIfcValidator.Tests.ZonePlacer
             TakeoffReport plate = SectionAnalyzer.AnalyzeLevelSection(doc, level, AreaMode.Exterior, Settings());
             LoopArea outline = Assert.Single(plate.Rooms);
             Assert.Equal(35.0, outline.AreaSqFt, 6);
-            Assert.False(plate.IsDirty);
+            Assert.False(plate.HasOpenEdges);
         }
 
         [Fact]
@@ -97,13 +97,13 @@ namespace IdsIfcValidator.Tests.ZonePlacer
             doc.ActiveView.HiddenElementIds.Add(hidden.Id);
 
             TakeoffReport exterior = SectionAnalyzer.AnalyzeLevelSection(doc, level, AreaMode.Exterior, Settings());
-            Assert.Equal((1, 1, 1), (exterior.SecondCount, exterior.FourthCount, exterior.NinthCount));
+            Assert.Equal((1, 1, 1), (exterior.WallCount, exterior.OpeningCount, exterior.BelowToleranceCount));
             Assert.Equal(ElementIdConverter.ToLong(front.Id), exterior.ElementIds[0]);
             TakeoffReport interior = SectionAnalyzer.AnalyzeLevelSection(doc, level, AreaMode.Interior, new TakeoffSettings { IncludeOpenings = true, IncludeHidden = false });
-            Assert.Equal((1, 0, 1), (interior.SecondCount, interior.FourthCount, interior.EighthCount));
+            Assert.Equal((1, 0, 1), (interior.WallCount, interior.OpeningCount, interior.HiddenCount));
             Assert.Equal(ElementIdConverter.ToLong(middle.Id), interior.ElementIds[0]);
             TakeoffReport all = SectionAnalyzer.AnalyzeLevelSection(doc, level, AreaMode.All, new TakeoffSettings { IncludeOpenings = false });
-            Assert.Equal((3, 0), (all.SecondCount, all.FourthCount));
+            Assert.Equal((3, 0), (all.WallCount, all.OpeningCount));
         }
     }
 }

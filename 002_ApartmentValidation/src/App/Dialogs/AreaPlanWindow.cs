@@ -550,24 +550,24 @@ namespace App.Dialogs
 						{
 							StringBuilder stringBuilder = new StringBuilder();
 							stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRq(), report.Rooms.Count, report.TotalArea()));
-							stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRR(), report.FirstCount, report.SecondCount, report.FourthCount, report.FifthCount, report.SixthCount));
-							stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRr(), report.SeventhCount));
-							if (report.NinthCount > 0)
+							stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRR(), report.RoomCount, report.WallCount, report.OpeningCount, report.OutlineCount, report.HoleCount));
+							stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRr(), report.UnenclosedRoomCount));
+							if (report.BelowToleranceCount > 0)
 							{
-								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRS(), report.NinthCount));
+								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRS(), report.BelowToleranceCount));
 							}
-							if (report.EighthCount > 0)
+							if (report.HiddenCount > 0)
 							{
-								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRs(), report.EighthCount));
+								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRs(), report.HiddenCount));
 							}
 							if (mode == AreaMode.Exterior)
 							{
 								// This status line is written only for exterior mode.
-								stringBuilder.AppendLine(report.IsDirty ? Messages.aRt() : Messages.aRT());
+								stringBuilder.AppendLine(report.HasOpenEdges ? Messages.aRt() : Messages.aRT());
 							}
-							if (report.ThirdCount > 0)
+							if (report.UnreadableRoomCount > 0)
 							{
-								stringBuilder.AppendLine(Messages.aRU() + report.ThirdCount);
+								stringBuilder.AppendLine(Messages.aRU() + report.UnreadableRoomCount);
 							}
 							foreach (string item in report.Notes)
 							{

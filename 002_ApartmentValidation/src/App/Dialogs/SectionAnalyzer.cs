@@ -53,16 +53,17 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Counters: First rooms read, Second walls of the mode, Third elements whose boundary could
-        /// not be read, Fourth openings in those walls, Fifth outlines, Sixth holes, Seventh rooms
-        /// not placed or not enclosed, Eighth hidden elements left out, Ninth walls and openings
-        /// reaching into the section by less than the tolerance share.
+        /// Counters: RoomCount rooms read, WallCount walls of the mode, UnreadableRoomCount rooms
+        /// whose boundary could not be read, OpeningCount openings in those walls, OutlineCount
+        /// outlines, HoleCount holes, UnenclosedRoomCount rooms not placed or not enclosed,
+        /// HiddenCount hidden elements left out, BelowToleranceCount walls and openings reaching
+        /// into the section by less than the tolerance share.
         /// </summary>
         public static TakeoffReport AnalyzeLevelSection(Document doc, Level level, AreaMode mode, TakeoffSettings settings)
         {
             if (doc == null || level == null) throw new ArgumentNullException(doc == null ? nameof(doc) : nameof(level));
             settings = settings ?? new TakeoffSettings();
-            TakeoffReport report = new TakeoffReport { Title = level.Name ?? Messages.e(), Scale = settings.Tolerance };
+            TakeoffReport report = new TakeoffReport { Title = level.Name ?? Messages.e(), Tolerance = settings.Tolerance };
             View view = doc.ActiveView;
             double top = NextLevelElevation(doc, level);
             // Exterior outlines run along the wall centre lines, where neighbouring rooms meet;
@@ -71,10 +72,10 @@ namespace App.Dialogs
             List<CurveLoop> allLoops = new List<CurveLoop>();
             foreach (SpatialElement room in RoomsOnLevel(doc, level))
             {
-                if (IsLeftOutAsHidden(room, view, settings)) { report.EighthCount++; continue; }
+                if (IsLeftOutAsHidden(room, view, settings)) { report.HiddenCount++; continue; }
                 List<CurveLoop> loops = ReadRoomLoops(room, location, level.Elevation, report);
                 if (loops == null) continue;
-                report.FirstCount++;
+                report.RoomCount++;
                 report.PrimaryIds.Add(ElementIdConverter.ToLong(room.Id));
                 report.CountPrimary(room.Name ?? Messages.e());
                 allLoops.AddRange(loops);
@@ -88,7 +89,7 @@ namespace App.Dialogs
                 foreach (RoomBoundary component in FloorHelper.GroupLoops(outlines))
                     report.Rooms.Add(ToLoopArea(component, Messages.e(), settings.RoundValues));
                 // Edges that could not be closed into an outline leave the plate's outline open.
-                report.IsDirty = open > 0;
+                report.HasOpenEdges = open > 0;
                 if (open > 0) report.Notes.Add(Messages.SectionOpenEdgesPrefix() + open.ToString(CultureInfo.InvariantCulture));
             }
 
@@ -98,7 +99,7 @@ namespace App.Dialogs
                 if (!TakeForSection(wall, level, top, view, settings, report)) continue;
                 WallType type = doc.GetElement(wall.GetTypeId()) as WallType;
                 if (!MatchesMode(type, mode)) continue;
-                report.SecondCount++;
+                report.WallCount++;
                 wallIds.Add(ElementIdConverter.ToLong(wall.Id));
                 report.ElementIds.Add(ElementIdConverter.ToLong(wall.Id));
                 report.CountSecondary(type?.Name ?? wall.Name ?? Messages.e());
@@ -110,14 +111,14 @@ namespace App.Dialogs
                     // Openings follow their host wall, so the mode's wall filter applies to them.
                     if (!IsOpening(opening) || opening.Host == null || !wallIds.Contains(ElementIdConverter.ToLong(opening.Host.Id))) continue;
                     if (!TakeForSection(opening, level, top, view, settings, report)) continue;
-                    report.FourthCount++;
+                    report.OpeningCount++;
                     report.ElementIds.Add(ElementIdConverter.ToLong(opening.Id));
                     report.CountSecondary(opening.Category?.Name ?? Messages.e());
                 }
             }
 
-            report.FifthCount = report.Rooms.Count;
-            report.SixthCount = report.Rooms.Sum(room => room.Loops.Count);
+            report.OutlineCount = report.Rooms.Count;
+            report.HoleCount = report.Rooms.Sum(room => room.Loops.Count);
             for (int i = 0; i < report.Rooms.Count; i++)
             {
                 LoopArea room = report.Rooms[i];
@@ -281,7 +282,8 @@ namespace App.Dialogs
 
         /// <summary>
         /// The room's boundary loops flattened to the elevation, or null when the room is not placed
-        /// or not enclosed (Seventh) or its boundary cannot be read (Third, with a note).
+        /// or not enclosed (UnenclosedRoomCount) or its boundary cannot be read (UnreadableRoomCount,
+        /// with a note).
         /// </summary>
         private static List<CurveLoop> ReadRoomLoops(SpatialElement room, SpatialElementBoundaryLocation location, double elevation, TakeoffReport report)
         {
@@ -306,11 +308,11 @@ namespace App.Dialogs
             }
             catch (Exception ex)
             {
-                report.ThirdCount++;
+                report.UnreadableRoomCount++;
                 report.Notes.Add(Messages.SectionReadFailedPrefix() + ElementIdConverter.ToLong(room.Id).ToString(CultureInfo.InvariantCulture) + Messages.eG() + ex.Message);
                 return null;
             }
-            if (loops.Count == 0) { report.SeventhCount++; return null; }
+            if (loops.Count == 0) { report.UnenclosedRoomCount++; return null; }
             return loops;
         }
 
@@ -364,8 +366,9 @@ namespace App.Dialogs
         }
 
         /// <summary>
-        /// Whether an element belongs to the section: hidden ones are left out (Eighth) unless
-        /// IncludeHidden, ones reaching in by less than the tolerance share are counted (Ninth).
+        /// Whether an element belongs to the section: hidden ones are left out (HiddenCount) unless
+        /// IncludeHidden, ones reaching in by less than the tolerance share are counted
+        /// (BelowToleranceCount).
         /// Without a bounding box the element's own level decides.
         /// </summary>
         private static bool TakeForSection(Element element, Level level, double top, View view, TakeoffSettings settings, TakeoffReport report)
@@ -375,8 +378,8 @@ namespace App.Dialogs
                 ? (ElementIdConverter.ToLong(element.LevelId) == ElementIdConverter.ToLong(level.Id) ? 1.0 : 0.0)
                 : Share(box.Min.Z, box.Max.Z, level.Elevation, top);
             if (share <= 0.0) return false;
-            if (share < settings.Tolerance) { report.NinthCount++; return false; }
-            if (IsLeftOutAsHidden(element, view, settings)) { report.EighthCount++; return false; }
+            if (share < settings.Tolerance) { report.BelowToleranceCount++; return false; }
+            if (IsLeftOutAsHidden(element, view, settings)) { report.HiddenCount++; return false; }
             return true;
         }
 

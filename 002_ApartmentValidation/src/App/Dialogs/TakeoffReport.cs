@@ -10,20 +10,20 @@ namespace App.Dialogs
 {
     internal sealed class TakeoffReport
     {
-        public int FirstCount;
-        public int SecondCount;
-        public int ThirdCount;
-        public int FourthCount;
-        public int FifthCount;
-        public int SixthCount;
-        public int SeventhCount;
-        public int EighthCount;
-        public int NinthCount;
+        public int RoomCount;
+        public int WallCount;
+        public int UnreadableRoomCount;
+        public int OpeningCount;
+        public int OutlineCount;
+        public int HoleCount;
+        public int UnenclosedRoomCount;
+        public int HiddenCount;
+        public int BelowToleranceCount;
 
 		public readonly List<LoopArea> Rooms = new List<LoopArea>();
         public readonly List<string> Notes = new List<string>();
 
-        public double Scale = 0.5;
+        public double Tolerance = 0.5;
         public string Title = Localization.Messages.e();
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace App.Dialogs
         public readonly List<long> ElementIds = new List<long>();
         public readonly List<string> Tags = new List<string>();
 
-        public bool IsDirty;
+        public bool HasOpenEdges;
 
         public void CountPrimary(string key)
         {
