@@ -289,41 +289,40 @@ namespace App.Dialogs
 			{
 				Height = GridLength.Auto
 			});
-			Border border = Theme.Header(Messages.Of(), Messages.OG());
-			Grid.SetRow(border, 0);
-			grid.Children.Add(border);
-			Border border2 = ControlFactory.CreateBorder(BuildOptionsPanel());
-			Grid.SetRow(border2, 1);
-			grid.Children.Add(border2);
-			Border border3 = ControlFactory.CreateBorder(planCanvas, new Thickness(10.0));
-			border3.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
-			Grid.SetRow(border3, 2);
-			grid.Children.Add(border3);
-			Border border4 = ControlFactory.CreateBorder(reportBox, new Thickness(12.0));
-			border4.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
-			Grid.SetRow(border4, 3);
-			grid.Children.Add(border4);
-			Grid grid2 = new Grid();
-			grid2.Margin = new Thickness(2.0, 10.0, 0.0, 0.0);
-			Grid grid3 = grid2;
-			grid3.ColumnDefinitions.Add(new ColumnDefinition
+			Border header = Theme.Header(Messages.Of(), Messages.OG());
+			Grid.SetRow(header, 0);
+			grid.Children.Add(header);
+			Border optionsBorder = ControlFactory.CreateBorder(BuildOptionsPanel());
+			Grid.SetRow(optionsBorder, 1);
+			grid.Children.Add(optionsBorder);
+			Border canvasBorder = ControlFactory.CreateBorder(planCanvas, new Thickness(10.0));
+			canvasBorder.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
+			Grid.SetRow(canvasBorder, 2);
+			grid.Children.Add(canvasBorder);
+			Border reportBorder = ControlFactory.CreateBorder(reportBox, new Thickness(12.0));
+			reportBorder.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
+			Grid.SetRow(reportBorder, 3);
+			grid.Children.Add(reportBorder);
+			Grid statusBar = new Grid();
+			statusBar.Margin = new Thickness(2.0, 10.0, 0.0, 0.0);
+			statusBar.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
-			grid3.ColumnDefinitions.Add(new ColumnDefinition
+			statusBar.ColumnDefinitions.Add(new ColumnDefinition
 			{
 				Width = GridLength.Auto
 			});
 			Grid.SetColumn(statusText, 0);
-			grid3.Children.Add(statusText);
-			string text = GetRevitYearFolder();
+			statusBar.Children.Add(statusText);
+			string yearFolder = GetRevitYearFolder();
 			// The year-folder part is appended only when GetRevitYearFolder found such a folder;
 			// otherwise the fallback text is appended instead.
-			versionText.Text = Messages.Og() + UpdateChecker.CurrentVersion + ((text.Length > 0) ? (Messages.OH() + text) : Messages.e());
+			versionText.Text = Messages.Og() + UpdateChecker.CurrentVersion + ((yearFolder.Length > 0) ? (Messages.OH() + yearFolder) : Messages.e());
 			Grid.SetColumn(versionText, 1);
-			grid3.Children.Add(versionText);
-			Grid.SetRow(grid3, 4);
-			grid.Children.Add(grid3);
+			statusBar.Children.Add(versionText);
+			Grid.SetRow(statusBar, 4);
+			grid.Children.Add(statusBar);
 			// Redraws on resize because the fit scale depends on ActualWidth and ActualHeight.
 			// These stay zero until layout, and RedrawPlan skips drawing while they are that
 			// small.
@@ -354,96 +353,90 @@ namespace App.Dialogs
 			{
 				Width = new GridLength(1.0, GridUnitType.Star)
 			});
-			StackPanel stackPanel = new StackPanel();
-			stackPanel.Margin = new Thickness(0.0, 0.0, 16.0, 0.0);
-			StackPanel stackPanel2 = stackPanel;
-			stackPanel2.Children.Add(Theme.Heading(Messages.Oh()));
-			stackPanel2.Children.Add(exteriorRadio);
-			stackPanel2.Children.Add(interiorRadio);
-			stackPanel2.Children.Add(includeOpeningsCheck);
-			stackPanel2.Children.Add(roundValuesCheck);
-			stackPanel2.Children.Add(extraOptionCheck);
-			StackPanel stackPanel3 = new StackPanel
+			StackPanel leftColumn = new StackPanel();
+			leftColumn.Margin = new Thickness(0.0, 0.0, 16.0, 0.0);
+			leftColumn.Children.Add(Theme.Heading(Messages.Oh()));
+			leftColumn.Children.Add(exteriorRadio);
+			leftColumn.Children.Add(interiorRadio);
+			leftColumn.Children.Add(includeOpeningsCheck);
+			leftColumn.Children.Add(roundValuesCheck);
+			leftColumn.Children.Add(extraOptionCheck);
+			StackPanel toleranceRow = new StackPanel
 			{
 				Orientation = Orientation.Horizontal
 			};
-			stackPanel3.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
-			StackPanel stackPanel4 = stackPanel3;
-			stackPanel4.Children.Add(new TextBlock
+			toleranceRow.Margin = new Thickness(0.0, 10.0, 0.0, 0.0);
+			toleranceRow.Children.Add(new TextBlock
 			{
 				Text = Messages.OI(),
 				Foreground = Theme.Text,
 				VerticalAlignment = VerticalAlignment.Center,
 				Margin = new Thickness(0.0, 0.0, 8.0, 0.0)
 			});
-			stackPanel4.Children.Add(toleranceBox);
-			stackPanel4.Children.Add(new TextBlock
+			toleranceRow.Children.Add(toleranceBox);
+			toleranceRow.Children.Add(new TextBlock
 			{
                 Text = Messages.Oi(), Foreground = Theme.Text, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8.0, 0.0, 0.0, 0.0)
             });
-			stackPanel2.Children.Add(stackPanel4);
-			Grid.SetColumn(stackPanel, 0);
-			grid.Children.Add(stackPanel);
-			StackPanel stackPanel5 = new StackPanel();
-			stackPanel5.Children.Add(Theme.Heading(Messages.OJ()));
-			StackPanel stackPanel6 = new StackPanel
+			leftColumn.Children.Add(toleranceRow);
+			Grid.SetColumn(leftColumn, 0);
+			grid.Children.Add(leftColumn);
+			StackPanel rightColumn = new StackPanel();
+			rightColumn.Children.Add(Theme.Heading(Messages.OJ()));
+			StackPanel schemeRow = new StackPanel
 			{
 				Orientation = Orientation.Horizontal
 			};
-			stackPanel6.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-			StackPanel stackPanel7 = stackPanel6;
-			stackPanel7.Children.Add(ControlFactory.CreateTextBlock(Messages.Oj(), 150.0));
-			stackPanel7.Children.Add(schemeCombo);
-			stackPanel5.Children.Add(stackPanel7);
-			StackPanel stackPanel8 = new StackPanel
+			schemeRow.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
+			schemeRow.Children.Add(ControlFactory.CreateTextBlock(Messages.Oj(), 150.0));
+			schemeRow.Children.Add(schemeCombo);
+			rightColumn.Children.Add(schemeRow);
+			StackPanel levelRow = new StackPanel
 			{
 				Orientation = Orientation.Horizontal
 			};
-			stackPanel8.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
-			StackPanel stackPanel9 = stackPanel8;
-			stackPanel9.Children.Add(ControlFactory.CreateTextBlock(Messages.jV(), 150.0));
-			stackPanel9.Children.Add(levelCombo);
-			stackPanel5.Children.Add(stackPanel9);
-			StackPanel stackPanel10 = new StackPanel
+			levelRow.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
+			levelRow.Children.Add(ControlFactory.CreateTextBlock(Messages.jV(), 150.0));
+			levelRow.Children.Add(levelCombo);
+			rightColumn.Children.Add(levelRow);
+			StackPanel analyzeRow = new StackPanel
 			{
 				Orientation = Orientation.Horizontal
 			};
-			stackPanel10.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
-			StackPanel stackPanel11 = stackPanel10;
+			analyzeRow.Margin = new Thickness(0.0, 14.0, 0.0, 0.0);
 			this.analyzeButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
             this.analyzeButton.Click += OnAnalyzeClick;
-			stackPanel11.Children.Add(this.analyzeButton);
+			analyzeRow.Children.Add(this.analyzeButton);
 			this.createAreasButton.Margin = new Thickness(0.0);
 			// Every action button starts disabled. SetBusy turns each one on only once its result
 			// list has data.
 			createAreasButton.IsEnabled = false;
 			createAreasButton.ToolTip = Messages.OK();
             this.createAreasButton.Click += OnCreateAreasClick;
-			stackPanel11.Children.Add(this.createAreasButton);
-			stackPanel5.Children.Add(stackPanel11);
-			StackPanel stackPanel12 = new StackPanel
+			analyzeRow.Children.Add(this.createAreasButton);
+			rightColumn.Children.Add(analyzeRow);
+			StackPanel selectRow = new StackPanel
 			{
 				Orientation = Orientation.Horizontal
 			};
-			stackPanel12.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
-			StackPanel stackPanel13 = stackPanel12;
+			selectRow.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
 			this.selectPrimaryButton.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
 			selectPrimaryButton.IsEnabled = false;
 			selectPrimaryButton.ToolTip = Messages.Ok();
             this.selectPrimaryButton.Click += OnSelectPrimaryClick;
-			stackPanel13.Children.Add(this.selectPrimaryButton);
+			selectRow.Children.Add(this.selectPrimaryButton);
 			this.selectElementsButton.Margin = new Thickness(0.0);
 			selectElementsButton.IsEnabled = false;
 			selectElementsButton.ToolTip = Messages.OL();
             this.selectElementsButton.Click += OnSelectElementsClick;
-			stackPanel13.Children.Add(this.selectElementsButton);
-			stackPanel5.Children.Add(stackPanel13);
+			selectRow.Children.Add(this.selectElementsButton);
+			rightColumn.Children.Add(selectRow);
 			this.exportButton.Margin = new Thickness(0.0, 8.0, 0.0, 0.0);
 			exportButton.IsEnabled = false;
 			exportButton.ToolTip = Messages.Ol();
             this.exportButton.Click += OnExportClick;
-			stackPanel5.Children.Add(this.exportButton);
-			stackPanel5.Children.Add(new TextBlock
+			rightColumn.Children.Add(this.exportButton);
+			rightColumn.Children.Add(new TextBlock
 			{
 				Text = Messages.OM(),
 				Foreground = Theme.Text,
@@ -451,8 +444,8 @@ namespace App.Dialogs
 				TextWrapping = TextWrapping.Wrap,
 				Margin = new Thickness(0.0, 10.0, 0.0, 0.0)
 			});
-			Grid.SetColumn(stackPanel5, 1);
-			grid.Children.Add(stackPanel5);
+			Grid.SetColumn(rightColumn, 1);
+			grid.Children.Add(rightColumn);
 			return grid;
 		}
 
@@ -492,7 +485,7 @@ namespace App.Dialogs
 				{
 					IncludeOpenings = (includeOpeningsCheck.IsChecked == true),
 					IncludeHidden = (extraOptionCheck.IsChecked == true),
-					Tolerance = (double)GetTolerancePercent() / 100.0,
+					Tolerance = GetTolerancePercent() / 100.0,
 					RoundValues = (roundValuesCheck.IsChecked == true)
 				};
 				// Options are saved before the request, so they persist even if the analysis
@@ -569,18 +562,18 @@ namespace App.Dialogs
 							{
 								stringBuilder.AppendLine(Messages.aRU() + report.UnreadableRoomCount);
 							}
-							foreach (string item in report.Notes)
+							foreach (string note in report.Notes)
 							{
-								stringBuilder.AppendLine(item);
+								stringBuilder.AppendLine(note);
 							}
 							AreaPlanWindow.AppendTopCounts(stringBuilder, Messages.aRu(), report.PrimaryCounts);
 							AreaPlanWindow.AppendTopCounts(stringBuilder, Messages.aRV(), report.SecondaryCounts);
-							foreach (LoopArea item2 in report.Rooms)
+							foreach (LoopArea room in report.Rooms)
 							{
 								// Multiplying AreaSqFt by 0.09290304 converts square feet to
 								// square metres, so a 100 sq ft loop is formatted from 9.290304.
 								// The second value is the loop's hole count.
-								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRv(), item2.AreaSqFt * 0.09290304, item2.Loops.Count, string.IsNullOrEmpty(item2.Name) ? Messages.e() : (Messages.aRW() + item2.Name)));
+								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRv(), room.AreaSqFt * 0.09290304, room.Loops.Count, string.IsNullOrEmpty(room.Name) ? Messages.e() : (Messages.aRW() + room.Name)));
 							}
 							reportBox.Text = stringBuilder.ToString();
 						}
@@ -621,14 +614,14 @@ namespace App.Dialogs
 			double minY = double.MaxValue;
 			double maxX = double.MinValue;
 			double maxY = double.MinValue;
-			foreach (LoopArea item in loopAreas)
+			foreach (LoopArea area in loopAreas)
 			{
-				foreach (XYZ item2 in SectionAnalyzer.TessellateLoopPoints(item.Boundary))
+				foreach (XYZ point in SectionAnalyzer.TessellateLoopPoints(area.Boundary))
 				{
-					minX = Math.Min(minX, item2.X);
-					maxX = Math.Max(maxX, item2.X);
-                    minY = Math.Min(minY, item2.Y);
-                    maxY = Math.Max(maxY, item2.Y);
+					minX = Math.Min(minX, point.X);
+					maxX = Math.Max(maxX, point.X);
+                    minY = Math.Min(minY, point.Y);
+                    maxY = Math.Max(maxY, point.Y);
 				}
 			}
 			// minX is still greater than maxX only when no boundary produced any point.
@@ -649,10 +642,10 @@ namespace App.Dialogs
 			// highest at 64.
 			double offsetX = (actualWidth - spanX * scale) / 2.0 + panOffset.X;
 			double offsetY = (viewHeight - spanY * scale) / 2.0 - panOffset.Y;
-			foreach (LoopArea item3 in loopAreas)
+			foreach (LoopArea area in loopAreas)
 			{
-				DrawLoop(item3.Boundary, isHole: false, minX, minY, scale, offsetX, offsetY, viewHeight);
-				foreach (CurveLoop loop in item3.Loops)
+				DrawLoop(area.Boundary, isHole: false, minX, minY, scale, offsetX, offsetY, viewHeight);
+				foreach (CurveLoop loop in area.Loops)
 				{
 					// Holes are drawn after their boundary so their white fill covers the
 					// boundary's fill. Drawing them first would hide the holes.
@@ -675,15 +668,15 @@ namespace App.Dialogs
 			}
 			if (id > 0)
 			{
-				int num = items.FindIndex((((long Id, string Name) i) => i.Id == id));
-				if (num >= 0)
+				int index = items.FindIndex((((long Id, string Name) i) => i.Id == id));
+				if (index >= 0)
 				{
-					combo.SelectedIndex = num;
+					combo.SelectedIndex = index;
 					return true;
 				}
 			}
-			int num2 = (string.IsNullOrWhiteSpace(name) ? (-1) : items.FindIndex((((long Id, string Name) i) => string.Equals(i.Name, name.Trim(), StringComparison.Ordinal))));
-			combo.SelectedIndex = ((num2 >= 0) ? num2 : 0);
+			int nameIndex = (string.IsNullOrWhiteSpace(name) ? (-1) : items.FindIndex((((long Id, string Name) i) => string.Equals(i.Name, name.Trim(), StringComparison.Ordinal))));
+			combo.SelectedIndex = ((nameIndex >= 0) ? nameIndex : 0);
 			return false;
 		}
 
@@ -695,12 +688,12 @@ namespace App.Dialogs
 		/// </summary>
 		private static bool? GuessMode(string schemeName, string viewName)
 		{
-			string text = (schemeName + Messages.dw() + viewName).ToLowerInvariant();
-			if (text.Contains(Messages.On()) || text.Contains(Messages.OO()))
+			string names = (schemeName + Messages.dw() + viewName).ToLowerInvariant();
+			if (names.Contains(Messages.On()) || names.Contains(Messages.OO()))
 			{
 				return true;
 			}
-			if (text.Contains(Messages.Oo()) || text.Contains(Messages.OP()))
+			if (names.Contains(Messages.Oo()) || names.Contains(Messages.OP()))
 			{
 				return false;
 			}
@@ -740,16 +733,16 @@ namespace App.Dialogs
 		/// </summary>
 		private void ZoomAt(double factor, Point anchor)
 		{
-			double num = Math.Max(0.4, Math.Min(zoom * factor, 40.0));
-			if (Math.Abs(num - zoom) < 1E-09)
+			double newZoom = Math.Max(0.4, Math.Min(zoom * factor, 40.0));
+			if (Math.Abs(newZoom - zoom) < 1E-09)
 			{
 				return;
 			}
-			double num2 = planCanvas.ActualWidth / 2.0;
-			double num3 = planCanvas.ActualHeight / 2.0;
-			double num4 = num / zoom;
-			panOffset = new Point((panOffset.X + num2 - anchor.X) * num4 - num2 + anchor.X, (panOffset.Y + num3 - anchor.Y) * num4 - num3 + anchor.Y);
-			zoom = num;
+			double centerX = planCanvas.ActualWidth / 2.0;
+			double centerY = planCanvas.ActualHeight / 2.0;
+			double ratio = newZoom / zoom;
+			panOffset = new Point((panOffset.X + centerX - anchor.X) * ratio - centerX + anchor.X, (panOffset.Y + centerY - anchor.Y) * ratio - centerY + anchor.Y);
+			zoom = newZoom;
 			RedrawPlan();
 		}
 
@@ -810,15 +803,15 @@ namespace App.Dialogs
 		{
 			try
 			{
-				string text = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location ?? Messages.e());
-				while (!string.IsNullOrEmpty(text))
+				string folder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location ?? Messages.e());
+				while (!string.IsNullOrEmpty(folder))
 				{
-					string fileName = Path.GetFileName(text);
+					string fileName = Path.GetFileName(folder);
 					if (fileName.Length == 4 && fileName.StartsWith(Messages.Or(), StringComparison.Ordinal) && fileName.All(char.IsDigit))
 					{
 						return fileName;
 					}
-					text = Path.GetDirectoryName(text);
+					folder = Path.GetDirectoryName(folder);
 				}
 			}
 			catch
@@ -841,15 +834,15 @@ namespace App.Dialogs
 				}
 				// FirstOrDefault on a tuple list returns a default tuple with a null Name when the
 				// id is not listed, and the ?? operator covers that case.
-				string text = schemeEntries.FirstOrDefault(((long Id, string Name) s) => s.Id == resultSchemeId).Name ?? Messages.e();
-				string text2 = levelEntries.FirstOrDefault(((long Id, string Name) l) => l.Id == resultLevelId).Name ?? Messages.e();
-				if (MessageBox.Show(this, string.Format(CultureInfo.CurrentCulture, Messages.Os(), text, text2, loopAreas.Count), Messages.OT(), MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+				string schemeName = schemeEntries.FirstOrDefault(((long Id, string Name) s) => s.Id == resultSchemeId).Name ?? Messages.e();
+				string levelName = levelEntries.FirstOrDefault(((long Id, string Name) l) => l.Id == resultLevelId).Name ?? Messages.e();
+				if (MessageBox.Show(this, string.Format(CultureInfo.CurrentCulture, Messages.Os(), schemeName, levelName, loopAreas.Count), Messages.OT(), MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
 				{
 					return;
 				}
 				// The loops and the analysed ids are copied into locals, so the delegate reads
 				// these fixed values and never the window's fields.
-				List<LoopArea> items = loopAreas.ToList();
+				List<LoopArea> regions = loopAreas.ToList();
 				long schemeId = resultSchemeId;
 				long levelId = resultLevelId;
 				AreaMode mode = resultMode;
@@ -877,7 +870,7 @@ namespace App.Dialogs
 							else
 							{
 								Level level = document.GetElement(ElementIdConverter.ToElementId(levelId)) as Level;
-								result = AreaUtils.BuildAreas(document, viewPlan, level, mode, items);
+								result = AreaUtils.BuildAreas(document, viewPlan, level, mode, regions);
 							}
 						}
 					}
@@ -898,9 +891,9 @@ namespace App.Dialogs
 								stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture, Messages.aRx(), result.SkippedLines));
 							}
 							stringBuilder.AppendLine(result.Succeeded ? string.Format(CultureInfo.CurrentCulture, Messages.aRy(), result.DeletedCount, result.LinesCreated, result.ExistingAreas, result.CreatedAreas) : (Messages.aRY() + result.ErrorMessage));
-							foreach (string item in result.Messages)
+							foreach (string message in result.Messages)
 							{
-								stringBuilder.AppendLine(item);
+								stringBuilder.AppendLine(message);
 							}
 							reportBox.Text = stringBuilder.ToString();
 							// A failed result that threw no exception still puts its error message
@@ -927,16 +920,15 @@ namespace App.Dialogs
 			{
 				return;
 			}
-			string text = (levelCombo.SelectedItem as string) ?? Messages.OU();
+			string levelName = (levelCombo.SelectedItem as string) ?? Messages.OU();
 			SaveFileDialog saveFileDialog = new SaveFileDialog();
 			saveFileDialog.Title = Messages.Ou();
 			saveFileDialog.Filter = Messages.OV();
 			// The level name goes through SanitizeFileName so characters that are invalid in file
 			// names become hyphens. A timestamp keeps repeated exports from colliding.
-			saveFileDialog.FileName = Messages.Ov() + SanitizeFileName(text) + Messages.gj() + DateTime.Now.ToString(Messages.OW(), CultureInfo.InvariantCulture) + Messages.dr();
+			saveFileDialog.FileName = Messages.Ov() + SanitizeFileName(levelName) + Messages.gj() + DateTime.Now.ToString(Messages.OW(), CultureInfo.InvariantCulture) + Messages.dr();
 			saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-			SaveFileDialog saveFileDialog2 = saveFileDialog;
-			if (!saveFileDialog2.ShowDialog(this).GetValueOrDefault())
+			if (!saveFileDialog.ShowDialog(this).GetValueOrDefault())
 			{
 				return;
 			}
@@ -954,16 +946,16 @@ namespace App.Dialogs
 				stringBuilder.AppendLine();
 				stringBuilder.AppendLine(Messages.OY());
 				stringBuilder.AppendLine(Messages.Oy());
-				foreach (string item in reportTags)
+				foreach (string tag in reportTags)
 				{
-					stringBuilder.AppendLine(item);
+					stringBuilder.AppendLine(tag);
 				}
 				// Writes UTF-8 with a byte-order mark and replaces any existing file at that path.
-				File.WriteAllText(saveFileDialog2.FileName, stringBuilder.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
-				statusText.Text = Messages.OZ() + saveFileDialog2.FileName;
+				File.WriteAllText(saveFileDialog.FileName, stringBuilder.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+				statusText.Text = Messages.OZ() + saveFileDialog.FileName;
 				// Runs only after the write succeeded. Failures from either step land in the
 				// catch, which logs them and shows the message in the status bar.
-				PathOpener.RevealPath(saveFileDialog2.FileName);
+				PathOpener.RevealPath(saveFileDialog.FileName);
 			}
 			catch (Exception ex)
 			{
@@ -1000,7 +992,6 @@ namespace App.Dialogs
 				return;
 			}
 			List<long> idsCopy = ids.ToList();
-			string objectCategory = label;
 			SetBusy(busy: true, Messages.oa());
 			dataSource.Enqueue(delegate(UIApplication uiApp)
 			{
@@ -1014,19 +1005,19 @@ namespace App.Dialogs
 					}
 					else
 					{
-						List<ElementId> list = new List<ElementId>();
-						foreach (long item in idsCopy)
+						List<ElementId> found = new List<ElementId>();
+						foreach (long id in idsCopy)
 						{
-							ElementId elementId = ElementIdConverter.ToElementId(item);
+							ElementId elementId = ElementIdConverter.ToElementId(id);
 							if (activeUIDocument.Document.GetElement(elementId) != null)
 							{
-								list.Add(elementId);
+								found.Add(elementId);
 							}
 						}
 						// SetElementIds replaces the current selection with the ids found. An
 						// empty list clears the selection.
-						activeUIDocument.Selection.SetElementIds(list);
-						message = string.Format(CultureInfo.CurrentCulture, Messages.aRz(), list.Count, objectCategory);
+						activeUIDocument.Selection.SetElementIds(found);
+						message = string.Format(CultureInfo.CurrentCulture, Messages.aRz(), found.Count, label);
 					}
 				}
 				catch (Exception ex)
@@ -1157,17 +1148,17 @@ namespace App.Dialogs
 				}
 				else
 				{
-					foreach (Level item in from Level l in new FilteredElementCollector(document).OfClass(typeof(Level))
+					foreach (Level level in from Level l in new FilteredElementCollector(document).OfClass(typeof(Level))
 						orderby l.Elevation
 						select l)
 					{
-						levels.Add((ElementIdConverter.ToLong(item.Id), item.Name));
+						levels.Add((ElementIdConverter.ToLong(level.Id), level.Name));
 					}
-					foreach (AreaScheme item2 in from AreaScheme s in new FilteredElementCollector(document).OfClass(typeof(AreaScheme))
+					foreach (AreaScheme scheme in from AreaScheme s in new FilteredElementCollector(document).OfClass(typeof(AreaScheme))
 						orderby s.Name
 						select s)
 					{
-						schemes.Add((ElementIdConverter.ToLong(item2.Id), item2.Name));
+						schemes.Add((ElementIdConverter.ToLong(scheme.Id), scheme.Name));
 					}
 					ViewPlan activeView = document.ActiveView as ViewPlan;
 					if (activeView != null && activeView.AreaScheme != null)
@@ -1215,8 +1206,8 @@ namespace App.Dialogs
 		/// </summary>
 		private void DrawLoop(CurveLoop loop, bool isHole, double minX, double minY, double scale, double offsetX, double offsetY, double viewHeight)
 		{
-			List<XYZ> list = SectionAnalyzer.TessellateLoopPoints(loop);
-			if (list.Count < 3)
+			List<XYZ> points = SectionAnalyzer.TessellateLoopPoints(loop);
+			if (points.Count < 3)
 			{
 				return;
 			}
@@ -1224,16 +1215,15 @@ namespace App.Dialogs
 			polygon.StrokeThickness = (isHole ? 1.2 : 1.8);
 			polygon.Fill = (isHole ? Brushes.White : new SolidColorBrush(Color.FromRgb(230, 241, 251)));
 			polygon.Stroke = (isHole ? new SolidColorBrush(Color.FromRgb(136, 135, 128)) : new SolidColorBrush(Color.FromRgb(24, 95, 165)));
-			Polygon polygon2 = polygon;
 			PointCollection pointCollection = new PointCollection();
-			foreach (XYZ item in list)
+			foreach (XYZ point in points)
 			{
 				// Canvas y grows downward, so the plan's Y is subtracted from viewHeight - offsetY
 				// to flip it. Higher plan Y therefore appears nearer the top of the canvas.
-				pointCollection.Add(new Point(offsetX + (item.X - minX) * scale, viewHeight - offsetY - (item.Y - minY) * scale));
+				pointCollection.Add(new Point(offsetX + (point.X - minX) * scale, viewHeight - offsetY - (point.Y - minY) * scale));
 			}
-			polygon2.Points = pointCollection;
-			planCanvas.Children.Add(polygon2);
+			polygon.Points = pointCollection;
+			planCanvas.Children.Add(polygon);
 		}
     }
 }
