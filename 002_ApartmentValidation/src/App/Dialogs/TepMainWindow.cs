@@ -198,7 +198,7 @@ namespace App.Dialogs
             MinWidth = 960d;
             MinHeight = 620d;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            // O.a receives the window before the content is built.
+            // Theme.Apply receives the window before the content is built.
             Theme.Apply(this);
             Content = BuildLayout();
 
@@ -226,30 +226,30 @@ namespace App.Dialogs
             grid.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
             grid.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
 
-            Border border = Theme.Header(Localization.Messages.JZ(), Localization.Messages.Jz());
-            System.Windows.Controls.Grid.SetRow(border, 0);
-            grid.Children.Add(border);
+            Border header = Theme.Header(Localization.Messages.JZ(), Localization.Messages.Jz());
+            System.Windows.Controls.Grid.SetRow(header, 0);
+            grid.Children.Add(header);
 
-            Border border2 = ControlFactory.CreateBorder(BuildPathsPanel(), null);
-            System.Windows.Controls.Grid.SetRow(border2, 1);
-            grid.Children.Add(border2);
+            Border pathsBorder = ControlFactory.CreateBorder(BuildPathsPanel(), null);
+            System.Windows.Controls.Grid.SetRow(pathsBorder, 1);
+            grid.Children.Add(pathsBorder);
 
-            Border border3 = ControlFactory.CreateBorder(BuildSourcesPanel(), null);
-            border3.Margin = new Thickness(0d, 10d, 0d, 0d);
-            System.Windows.Controls.Grid.SetRow(border3, 2);
-            grid.Children.Add(border3);
+            Border sourcesBorder = ControlFactory.CreateBorder(BuildSourcesPanel(), null);
+            sourcesBorder.Margin = new Thickness(0d, 10d, 0d, 0d);
+            System.Windows.Controls.Grid.SetRow(sourcesBorder, 2);
+            grid.Children.Add(sourcesBorder);
 
-            UIElement uIElement = BuildActionsPanel();
-            System.Windows.Controls.Grid.SetRow(uIElement, 3);
-            grid.Children.Add(uIElement);
+            UIElement actionsPanel = BuildActionsPanel();
+            System.Windows.Controls.Grid.SetRow(actionsPanel, 3);
+            grid.Children.Add(actionsPanel);
 
             BuildTabs();
             System.Windows.Controls.Grid.SetRow(tabs, 4);
             grid.Children.Add(tabs);
 
-            UIElement uIElement2 = BuildStatusBar();
-            System.Windows.Controls.Grid.SetRow(uIElement2, 5);
-            grid.Children.Add(uIElement2);
+            UIElement statusBar = BuildStatusBar();
+            System.Windows.Controls.Grid.SetRow(statusBar, 5);
+            grid.Children.Add(statusBar);
 
             return grid;
         }
@@ -264,24 +264,24 @@ namespace App.Dialogs
             stackPanel.Children.Add(CreatePathRow(Localization.Messages.jA(), xmlPathBox, BrowseRulesFile));
             stackPanel.Children.Add(CreatePathRow(Localization.Messages.ja(), mappingPathBox, BrowseMappingFile));
 
-            StackPanel child = ControlFactory.CreateStackPanel(new UIElement[4]
+            StackPanel zoneOptionsRow = ControlFactory.CreateStackPanel(new UIElement[4]
             {
                 ControlFactory.CreateTextBlock(Localization.Messages.jB(), 175d, true),
                 includeZonesCheck,
                 includeCivilCheck,
                 strictZoneKindCheck
             });
-            stackPanel.Children.Add(child);
+            stackPanel.Children.Add(zoneOptionsRow);
 
-            StackPanel child2 = ControlFactory.CreateStackPanel(new UIElement[4]
+            StackPanel areaOptionsRow = ControlFactory.CreateStackPanel(new UIElement[4]
             {
                 ControlFactory.CreateTextBlock(Localization.Messages.jb(), 175d, true),
                 skipNotExportedCheck,
                 useRevitAreaCheck,
                 summerAreaCheck
             });
-            child2.Margin = new Thickness(0d);
-            stackPanel.Children.Add(child2);
+            areaOptionsRow.Margin = new Thickness(0d);
+            stackPanel.Children.Add(areaOptionsRow);
 
             return stackPanel;
         }
@@ -301,26 +301,25 @@ namespace App.Dialogs
             sourcesGrid.MinHeight = 96d;
             sourcesGrid.MaxHeight = 280d;
 
-            StackPanel stackPanel = new StackPanel
+            StackPanel headerPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0d, 0d, 0d, 6d)
             };
-            StackPanel stackPanel2 = stackPanel;
-            stackPanel2.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.jC(), 175d, true));
+            headerPanel.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.jC(), 175d, true));
             loadSourcesButton.Height = 24d;
-            stackPanel2.Children.Add(loadSourcesButton);
-            System.Windows.Controls.Button button = ControlFactory.CreateButton(Localization.Messages.jc(), 120d, false);
-            System.Windows.Controls.Button button2 = ControlFactory.CreateButton(Localization.Messages.jD(), 110d, false);
+            headerPanel.Children.Add(loadSourcesButton);
+            System.Windows.Controls.Button includeAllButton = ControlFactory.CreateButton(Localization.Messages.jc(), 120d, false);
+            System.Windows.Controls.Button excludeAllButton = ControlFactory.CreateButton(Localization.Messages.jD(), 110d, false);
             // The two buttons get the same 24 height as loadSourcesButton so the header row lines
             // up.
-            button.Height = (button2.Height = 24d);
-            button.Click += OnIncludeAllClick;
-            button2.Click += OnExcludeAllClick;
-            stackPanel2.Children.Add(button);
-            stackPanel2.Children.Add(button2);
-            System.Windows.Controls.Grid.SetRow(stackPanel2, 0);
-            grid.Children.Add(stackPanel2);
+            includeAllButton.Height = (excludeAllButton.Height = 24d);
+            includeAllButton.Click += OnIncludeAllClick;
+            excludeAllButton.Click += OnExcludeAllClick;
+            headerPanel.Children.Add(includeAllButton);
+            headerPanel.Children.Add(excludeAllButton);
+            System.Windows.Controls.Grid.SetRow(headerPanel, 0);
+            grid.Children.Add(headerPanel);
 
             // The first column is a checkbox bound two-way to one row property, with IsEnabled
             // bound to another, so rows that cannot be included show a disabled box.
@@ -395,7 +394,7 @@ namespace App.Dialogs
             tabs.Items.Add(new System.Windows.Controls.TabItem
             {
                 Header = Localization.Messages.Ir(),
-                Content = ControlFactory.CreateBorder(fieldsGrid, new Thickness?(new Thickness(8d)))
+                Content = ControlFactory.CreateBorder(fieldsGrid, new Thickness(8d))
             });
             #endregion
 
@@ -429,28 +428,27 @@ namespace App.Dialogs
             // assignment does not call RefreshBreakdown.
             breakdownModeCombo.SelectedIndex = 2;
 
-            StackPanel stackPanel = new StackPanel
+            StackPanel breakdownHeader = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0d, 0d, 0d, 6d)
             };
-            StackPanel stackPanel2 = stackPanel;
-            stackPanel2.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.KG(), 70d, true));
-            stackPanel2.Children.Add(breakdownModeCombo);
-            stackPanel2.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.Kg(), double.NaN, false));
+            breakdownHeader.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.KG(), 70d, true));
+            breakdownHeader.Children.Add(breakdownModeCombo);
+            breakdownHeader.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.Kg(), double.NaN, false));
 
-            Grid grid = new Grid();
-            grid.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
-            grid.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
-            System.Windows.Controls.Grid.SetRow(stackPanel2, 0);
-            grid.Children.Add(stackPanel2);
+            Grid breakdownPanel = new Grid();
+            breakdownPanel.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+            breakdownPanel.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
+            System.Windows.Controls.Grid.SetRow(breakdownHeader, 0);
+            breakdownPanel.Children.Add(breakdownHeader);
             System.Windows.Controls.Grid.SetRow(breakdownGrid, 1);
-            grid.Children.Add(breakdownGrid);
+            breakdownPanel.Children.Add(breakdownGrid);
 
             tabs.Items.Add(new System.Windows.Controls.TabItem
             {
                 Header = Localization.Messages.KH(),
-                Content = ControlFactory.CreateBorder(grid, new Thickness?(new Thickness(8d)))
+                Content = ControlFactory.CreateBorder(breakdownPanel, new Thickness(8d))
             });
             #endregion
 
@@ -478,32 +476,31 @@ namespace App.Dialogs
             // this default.
             apartmentAreaModeCombo.SelectedIndex = 0;
 
-            StackPanel stackPanel3 = new StackPanel
+            StackPanel apartmentHeader = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0d, 0d, 0d, 6d)
             };
-            StackPanel stackPanel4 = stackPanel3;
-            stackPanel4.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.KO(), 115d, true));
-            stackPanel4.Children.Add(apartmentParamCombo);
-            stackPanel4.Children.Add(apartmentAreaModeCombo);
-            stackPanel4.Children.Add(apartmentHintText);
+            apartmentHeader.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.KO(), 115d, true));
+            apartmentHeader.Children.Add(apartmentParamCombo);
+            apartmentHeader.Children.Add(apartmentAreaModeCombo);
+            apartmentHeader.Children.Add(apartmentHintText);
 
-            Grid grid2 = new Grid();
-            grid2.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
-            grid2.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
-            grid2.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
-            System.Windows.Controls.Grid.SetRow(stackPanel4, 0);
-            grid2.Children.Add(stackPanel4);
+            Grid apartmentsPanel = new Grid();
+            apartmentsPanel.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+            apartmentsPanel.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+            apartmentsPanel.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
+            System.Windows.Controls.Grid.SetRow(apartmentHeader, 0);
+            apartmentsPanel.Children.Add(apartmentHeader);
             System.Windows.Controls.Grid.SetRow(apartmentSummaryText, 1);
-            grid2.Children.Add(apartmentSummaryText);
+            apartmentsPanel.Children.Add(apartmentSummaryText);
             System.Windows.Controls.Grid.SetRow(apartmentsGrid, 2);
-            grid2.Children.Add(apartmentsGrid);
+            apartmentsPanel.Children.Add(apartmentsGrid);
 
             tabs.Items.Add(new System.Windows.Controls.TabItem
             {
                 Header = Localization.Messages.Ko(),
-                Content = ControlFactory.CreateBorder(grid2, new Thickness?(new Thickness(8d)))
+                Content = ControlFactory.CreateBorder(apartmentsPanel, new Thickness(8d))
             });
             #endregion
 
@@ -543,28 +540,27 @@ namespace App.Dialogs
             // 3 only rows with a non-empty Note. ApplySpaceFilter tests these exact indexes.
             spaceFilterCombo.SelectedIndex = 0;
 
-            StackPanel stackPanel5 = new StackPanel
+            StackPanel spaceFilterRow = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0d, 0d, 0d, 6d)
             };
-            StackPanel stackPanel6 = stackPanel5;
-            stackPanel6.Children.Add(spaceFilterCombo);
-            stackPanel6.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.Dl(), double.NaN, false));
-            stackPanel6.Children.Add(spaceSearchBox);
+            spaceFilterRow.Children.Add(spaceFilterCombo);
+            spaceFilterRow.Children.Add(ControlFactory.CreateTextBlock(Localization.Messages.Dl(), double.NaN, false));
+            spaceFilterRow.Children.Add(spaceSearchBox);
 
-            Grid grid3 = new Grid();
-            grid3.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
-            grid3.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
-            System.Windows.Controls.Grid.SetRow(stackPanel6, 0);
-            grid3.Children.Add(stackPanel6);
+            Grid spacesPanel = new Grid();
+            spacesPanel.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
+            spacesPanel.RowDefinitions.Add(new RowDefinition { Height = new System.Windows.GridLength(1d, GridUnitType.Star) });
+            System.Windows.Controls.Grid.SetRow(spaceFilterRow, 0);
+            spacesPanel.Children.Add(spaceFilterRow);
             System.Windows.Controls.Grid.SetRow(spacesGrid, 1);
-            grid3.Children.Add(spacesGrid);
+            spacesPanel.Children.Add(spacesGrid);
 
             tabs.Items.Add(new System.Windows.Controls.TabItem
             {
                 Header = Localization.Messages.kb(),
-                Content = ControlFactory.CreateBorder(grid3, new Thickness?(new Thickness(8d)))
+                Content = ControlFactory.CreateBorder(spacesPanel, new Thickness(8d))
             });
             #endregion
 
@@ -572,7 +568,7 @@ namespace App.Dialogs
             tabs.Items.Add(new System.Windows.Controls.TabItem
             {
                 Header = Localization.Messages.kC(),
-                Content = ControlFactory.CreateBorder(logBox, new Thickness?(new Thickness(8d)))
+                Content = ControlFactory.CreateBorder(logBox, new Thickness(8d))
             });
             #endregion
         }
@@ -584,10 +580,10 @@ namespace App.Dialogs
         private static void ApplyAggregateRowStyle(System.Windows.Controls.DataGrid grid)
         {
             System.Windows.Style style = new System.Windows.Style(typeof(System.Windows.Controls.DataGridRow));
-            System.Windows.DataTrigger item = new System.Windows.DataTrigger { Binding = new System.Windows.Data.Binding(Localization.Messages.kc()), Value = true };
-            item.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.FontWeightProperty, FontWeights.SemiBold));
-            item.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.BackgroundProperty, ControlFactory.SurfaceBrush));
-            style.Triggers.Add(item);
+            System.Windows.DataTrigger trigger = new System.Windows.DataTrigger { Binding = new System.Windows.Data.Binding(Localization.Messages.kc()), Value = true };
+            trigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.FontWeightProperty, FontWeights.SemiBold));
+            trigger.Setters.Add(new System.Windows.Setter(System.Windows.Controls.Control.BackgroundProperty, ControlFactory.SurfaceBrush));
+            style.Triggers.Add(trigger);
             grid.RowStyle = style;
         }
 
@@ -601,17 +597,17 @@ namespace App.Dialogs
             frameworkElementFactory.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             frameworkElementFactory.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 
-            System.Windows.Data.Binding binding = new System.Windows.Data.Binding(checkedPath);
+            System.Windows.Data.Binding checkedBinding = new System.Windows.Data.Binding(checkedPath);
             // TwoWay with the PropertyChanged trigger writes each click to the row at once, rather
             // than when the cell loses focus. Without it, a click followed straight away by Run or
             // Write could be missed.
-            binding.Mode = BindingMode.TwoWay;
-            binding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
-            frameworkElementFactory.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, binding);
+            checkedBinding.Mode = BindingMode.TwoWay;
+            checkedBinding.UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged;
+            frameworkElementFactory.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, checkedBinding);
 
             // One-way binding, so a row property decides whether the box can be clicked at all.
-            System.Windows.Data.Binding binding2 = new System.Windows.Data.Binding(enabledPath);
-            frameworkElementFactory.SetBinding(System.Windows.UIElement.IsEnabledProperty, binding2);
+            System.Windows.Data.Binding enabledBinding = new System.Windows.Data.Binding(enabledPath);
+            frameworkElementFactory.SetBinding(System.Windows.UIElement.IsEnabledProperty, enabledBinding);
 
             return new System.Windows.Controls.DataGridTemplateColumn
             {
@@ -637,13 +633,13 @@ namespace App.Dialogs
             style.Setters.Add(new System.Windows.Setter(System.Windows.FrameworkElement.ToolTipProperty, new System.Windows.Data.Binding(path)));
             // When the bound value equals Localization.Messages.e(), the trigger sets the tooltip
             // to null so no tooltip shows for that value.
-            System.Windows.DataTrigger item = new System.Windows.DataTrigger
+            System.Windows.DataTrigger trigger = new System.Windows.DataTrigger
             {
                 Binding = new System.Windows.Data.Binding(path),
                 Value = Localization.Messages.e()
             };
-            item.Setters.Add(new System.Windows.Setter(System.Windows.FrameworkElement.ToolTipProperty, null));
-            style.Triggers.Add(item);
+            trigger.Setters.Add(new System.Windows.Setter(System.Windows.FrameworkElement.ToolTipProperty, null));
+            style.Triggers.Add(trigger);
             dataGridTextColumn.ElementStyle = style;
             grid.Columns.Add(dataGridTextColumn);
         }
@@ -735,11 +731,11 @@ namespace App.Dialogs
 
             // A saved apartment parameter is first added to the combo list and then selected,
             // because SelectedItem can only take a value that is already among the items.
-            string text = (settings.ValueF ?? Localization.Messages.e()).Trim();
-            if (text.Length > 0)
+            string apartmentParam = (settings.ValueF ?? Localization.Messages.e()).Trim();
+            if (apartmentParam.Length > 0)
             {
-                FillApartmentParams(new System.Collections.Generic.List<string> { text });
-                apartmentParamCombo.SelectedItem = text;
+                FillApartmentParams(new System.Collections.Generic.List<string> { apartmentParam });
+                apartmentParamCombo.SelectedItem = apartmentParam;
             }
             // Loading of the rules file is put off until the window is shown. OnLoaded does it
             // then, so any error box gets this window as its owner.
@@ -838,20 +834,20 @@ namespace App.Dialogs
                 {
                     documentTitle = title;
                     sources.Clear();
-                    foreach (TepSource item in loaded)
+                    foreach (TepSource source in loaded)
                     {
                         // Sources in the exclusion set are unticked.
-                        if (excludedKeys.Contains(item.Key))
+                        if (excludedKeys.Contains(source.Key))
                         {
-                            item.Include = false;
+                            source.Include = false;
                         }
                         // Unavailable sources are always unticked, whatever was saved, because
                         // RunCalculation only uses sources that are both included and available.
-                        if (!item.Available)
+                        if (!source.Available)
                         {
-                            item.Include = false;
+                            source.Include = false;
                         }
-                        sources.Add(item);
+                        sources.Add(source);
                     }
                     statusText.Text = string.Format(CultureInfo.CurrentCulture,
                         Localization.Messages.aRE(),
@@ -866,9 +862,9 @@ namespace App.Dialogs
         /// </summary>
         private void SetAllSourcesIncluded(bool include)
         {
-            foreach (TepSource item in sources)
+            foreach (TepSource source in sources)
             {
-                item.Include = (include && item.Available);
+                source.Include = (include && source.Available);
             }
             // The items were changed in place, so the grid is redrawn explicitly to show the new
             // checkbox states.
@@ -886,13 +882,13 @@ namespace App.Dialogs
             try
             {
                 projectFile = ProjectFile.Load(path);
-                List<string> source = projectFile.GetElementNames();
-                rulesInfoText.Text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.kE(), Path.GetFileName(path), source.Count);
+                List<string> elementNames = projectFile.GetElementNames();
+                rulesInfoText.Text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.kE(), Path.GetFileName(path), elementNames.Count);
                 if (!string.Equals(projectFile.RootElementName, Localization.Messages.ke(), StringComparison.Ordinal))
                 {
                     ShowMessage(Localization.Messages.kF() + projectFile.RootElementName + Localization.Messages.kf());
                 }
-                Logger.AppendLine(Localization.Messages.kG() + path + Localization.Messages.kg() + source.Count);
+                Logger.AppendLine(Localization.Messages.kG() + path + Localization.Messages.kg() + elementNames.Count);
             }
             catch (System.Exception ex)
             {
@@ -918,38 +914,38 @@ namespace App.Dialogs
             {
                 return;
             }
-            string text = xmlPathBox.Text.Trim();
+            string xmlPath = xmlPathBox.Text.Trim();
             // The rules file is reloaded only when the path changed. The comparison ignores case,
             // so "C:\A.xml" and "c:\a.xml" count as the same loaded file.
-            if (text.Length > 0 && (projectFile == null || !string.Equals(projectFile.FilePath, text, StringComparison.OrdinalIgnoreCase)))
+            if (xmlPath.Length > 0 && (projectFile == null || !string.Equals(projectFile.FilePath, xmlPath, StringComparison.OrdinalIgnoreCase)))
             {
-                if (!File.Exists(text))
+                if (!File.Exists(xmlPath))
                 {
-                    ShowMessage(Localization.Messages.kI() + text);
+                    ShowMessage(Localization.Messages.kI() + xmlPath);
                     return;
                 }
-                LoadProjectFile(text);
+                LoadProjectFile(xmlPath);
             }
             // An empty path clears projectFile, so the calculation runs without a rules file and
             // writing becomes impossible.
-            if (text.Length == 0)
+            if (xmlPath.Length == 0)
             {
                 projectFile = null;
             }
             // Only sources that are both ticked and available go into the calculation. With none,
             // the run stops before the window becomes busy.
-            System.Collections.Generic.List<string> list = sources.Where(source => source.Include && source.Available).Select(source => source.Key).ToList();
-            if (list.Count == 0)
+            System.Collections.Generic.List<string> sourceKeys = sources.Where(source => source.Include && source.Available).Select(source => source.Key).ToList();
+            if (sourceKeys.Count == 0)
             {
                 ShowMessage(Localization.Messages.ki());
                 return;
             }
 
-            string text2 = mappingPathBox.Text.Trim();
+            string mappingPath = mappingPathBox.Text.Trim();
             // A mapping path is optional, but when one is given the file must exist.
-            if (text2.Length > 0 && !File.Exists(text2))
+            if (mappingPath.Length > 0 && !File.Exists(mappingPath))
             {
-                ShowMessage(Localization.Messages.kJ() + text2);
+                ShowMessage(Localization.Messages.kJ() + mappingPath);
                 return;
             }
 
@@ -957,9 +953,9 @@ namespace App.Dialogs
             // this snapshot and never reads the controls.
             TepOptions options = new TepOptions
             {
-                XmlPath = text,
-                MappingPath = text2,
-                Sources = new System.Collections.Generic.HashSet<string>(list, System.StringComparer.OrdinalIgnoreCase),
+                XmlPath = xmlPath,
+                MappingPath = mappingPath,
+                Sources = new System.Collections.Generic.HashSet<string>(sourceKeys, System.StringComparer.OrdinalIgnoreCase),
                 IncludeZones = (includeZonesCheck.IsChecked ?? false),
                 IncludeCivil = (includeCivilCheck.IsChecked ?? false),
                 StrictZoneKind = (strictZoneKindCheck.IsChecked ?? false),
@@ -972,7 +968,7 @@ namespace App.Dialogs
             // The window turns busy before the delegate is queued. ShowResult always turns it
             // back, for errors too, so every path out of the delegate must reach ShowResult.
             SetBusy(true, Localization.Messages.kj());
-            Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Localization.Messages.kK(), list.Count, text2, text));
+            Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Localization.Messages.kK(), sourceKeys.Count, mappingPath, xmlPath));
             // Copied into a local so the delegate uses the file that was loaded at launch, even if
             // projectFile is reassigned meanwhile.
             ProjectFile targetFile = projectFile;
@@ -1073,13 +1069,13 @@ namespace App.Dialogs
                 statusText.Foreground = ControlFactory.SelectedForegroundBrush;
                 return;
             }
-            foreach (TepFieldRow item in result.Fields)
+            foreach (TepFieldRow field in result.Fields)
             {
-                fields.Add(item);
+                fields.Add(field);
             }
-            foreach (TepSpaceRow item2 in result.Spaces)
+            foreach (TepSpaceRow space in result.Spaces)
             {
-                spaces.Add(item2);
+                spaces.Add(space);
             }
             // These three read from the spaces collection, so they must run after it is filled.
             ApplySpaceFilter();
@@ -1088,14 +1084,14 @@ namespace App.Dialogs
             // Matches each result source to an existing row by key, ignoring case. The per-source
             // counts and status are copied onto the rows already in the grid, so the user's
             // Include ticks are kept.
-            foreach (TepSource item3 in sources)
+            foreach (TepSource row in sources)
             {
-                TepSource match = result.Sources.FirstOrDefault(source => string.Equals(source.Key, item3.Key, StringComparison.OrdinalIgnoreCase));
+                TepSource match = result.Sources.FirstOrDefault(source => string.Equals(source.Key, row.Key, StringComparison.OrdinalIgnoreCase));
                 if (match != null)
                 {
-                    item3.SpaceCount = match.SpaceCount;
-                    item3.Fno = match.Fno;
-                    item3.Status = match.Status;
+                    row.SpaceCount = match.SpaceCount;
+                    row.Fno = match.Fno;
+                    row.Status = match.Status;
                 }
             }
             sourcesGrid.Items.Refresh();
@@ -1154,15 +1150,15 @@ namespace App.Dialogs
             apartments.Clear();
             // Apartments are built from result.Spaces, not from the filtered view, so the space
             // filter never changes the apartment table.
-            List<TepApartmentRow> apartmentRows = ApartmentAggregator.BuildApartments((System.Collections.Generic.IEnumerable<TepSpaceRow>)result.Spaces, apartmentAreaModeCombo.SelectedIndex == 1);
-            foreach (TepApartmentRow item in apartmentRows)
+            List<TepApartmentRow> apartmentRows = ApartmentAggregator.BuildApartments(result.Spaces, apartmentAreaModeCombo.SelectedIndex == 1);
+            foreach (TepApartmentRow apartment in apartmentRows)
             {
-                apartments.Add(item);
+                apartments.Add(apartment);
             }
             // The bucket counts feed the summary, which shows their total and then each of the
             // first three buckets with its name.
-            int[] array = ApartmentAggregator.CountByAreaBucket((System.Collections.Generic.IEnumerable<TepApartmentRow>)apartmentRows);
-            apartmentSummaryText.Text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.kN(), array.Sum(), ApartmentAggregator.BucketNames[0], array[0], ApartmentAggregator.BucketNames[1], array[1], ApartmentAggregator.BucketNames[2], array[2]);
+            int[] bucketCounts = ApartmentAggregator.CountByAreaBucket(apartmentRows);
+            apartmentSummaryText.Text = string.Format(CultureInfo.CurrentCulture, Localization.Messages.kN(), bucketCounts.Sum(), ApartmentAggregator.BucketNames[0], bucketCounts[0], ApartmentAggregator.BucketNames[1], bucketCounts[1], ApartmentAggregator.BucketNames[2], bucketCounts[2]);
             int count = ApartmentAggregator.CountUnassignedSpaces(result.Spaces);
             // With no apartments built, the hint shows one message. Otherwise it shows a message
             // plus the space-based count when that count is positive, and is left blank when it is
@@ -1178,23 +1174,23 @@ namespace App.Dialogs
             string selected = apartmentParamCombo.SelectedItem as string; // запоминается выбранное значение
             // The fixed entry from KM() always comes first. GetApartmentParam treats it as "no
             // specific parameter".
-            List<string> list = new List<string> { Localization.Messages.KM() };
+            List<string> items = new List<string> { Localization.Messages.KM() };
             // Blank names and exact duplicates are skipped. For example, ["A", "A", " "] adds only
             // "A".
             foreach (string name in names ?? new System.Collections.Generic.List<string>())
             {
-                if (!string.IsNullOrWhiteSpace(name) && !list.Contains(name, StringComparer.Ordinal))
+                if (!string.IsNullOrWhiteSpace(name) && !items.Contains(name, StringComparer.Ordinal))
                 {
-                    list.Add(name);
+                    items.Add(name);
                 }
             }
             // A previous choice that the new names lack is appended so it stays selectable. For
             // example, with "X" selected and names ["A"], the list becomes [KM(), "A", "X"].
-            if (!string.IsNullOrEmpty(selected) && !list.Contains(selected, StringComparer.Ordinal))
+            if (!string.IsNullOrEmpty(selected) && !items.Contains(selected, StringComparer.Ordinal))
             {
-                list.Add(selected);
+                items.Add(selected);
             }
-            apartmentParamCombo.ItemsSource = list;
+            apartmentParamCombo.ItemsSource = items;
             // Setting SelectedItem raises SelectionChanged once wired, which calls
             // ShowApartmentHint.
             apartmentParamCombo.SelectedItem = string.IsNullOrEmpty(selected) ? Localization.Messages.KM() : selected;
@@ -1240,9 +1236,9 @@ namespace App.Dialogs
             // The combo index is cast straight to TepBreakdownMode, so the item order in BuildTabs
             // must follow the enum order. Max(0) turns the -1 of an empty selection into mode 0.
             TepBreakdownMode mode = (TepBreakdownMode)System.Math.Max(0, breakdownModeCombo.SelectedIndex);
-            foreach (TepBreakdownRow item in TepBreakdownBuilder.BuildBreakdown(spaces, mode))
+            foreach (TepBreakdownRow row in TepBreakdownBuilder.BuildBreakdown(spaces, mode))
             {
-                breakdownRows.Add(item);
+                breakdownRows.Add(row);
             }
         }
 
@@ -1277,8 +1273,8 @@ namespace App.Dialogs
             }
 
             // Fields without a numeric value are skipped even when ticked.
-            List<TepFieldRow> list = fields.Where(field => field.Write && field.CanWrite && field.Numeric.HasValue).ToList();
-            if (list.Count == 0)
+            List<TepFieldRow> fieldsToWrite = fields.Where(field => field.Write && field.CanWrite && field.Numeric.HasValue).ToList();
+            if (fieldsToWrite.Count == 0)
             {
                 ShowMessage(Localization.Messages.kQ());
                 return;
@@ -1290,11 +1286,11 @@ namespace App.Dialogs
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine(Localization.Messages.kq());
             stringBuilder.AppendLine();
-            foreach (TepFieldRow item in list)
+            foreach (TepFieldRow field in fieldsToWrite)
             {
                 stringBuilder.AppendLine(string.Format(CultureInfo.CurrentCulture,
                 Localization.Messages.kR(),
-                item.XmlTag, (string.IsNullOrEmpty(item.XmlValue) ? Localization.Messages.kr() : item.XmlValue), ReportFields.FormatNumber(item.Numeric.Value, item.Decimals)));
+                field.XmlTag, (string.IsNullOrEmpty(field.XmlValue) ? Localization.Messages.kr() : field.XmlValue), ReportFields.FormatNumber(field.Numeric.Value, field.Decimals)));
             }
             stringBuilder.AppendLine();
             stringBuilder.AppendLine(Localization.Messages.kS() + projectFile.FilePath);
@@ -1320,10 +1316,10 @@ namespace App.Dialogs
                     Filter = Localization.Messages.ku(),
                     FileName = Path.GetFileNameWithoutExtension(projectFile.FilePath) + Localization.Messages.kV()
                 };
-                string text2 = GetExistingDirectory(projectFile.FilePath);
-                if (text2 != null)
+                string folder = GetExistingDirectory(projectFile.FilePath);
+                if (folder != null)
                 {
-                    saveFileDialog.InitialDirectory = text2;
+                    saveFileDialog.InitialDirectory = folder;
                 }
                 // A null or false dialog result both count as a refusal: `!null ?? true` gives
                 // true, `!false` gives true, and only a true result goes on.
@@ -1342,20 +1338,20 @@ namespace App.Dialogs
                 {
                     backupPath = projectFile.Backup();
                 }
-                foreach (TepFieldRow item2 in list)
+                foreach (TepFieldRow field in fieldsToWrite)
                 {
-                    string text3 = ReportFields.FormatNumber(item2.Numeric.Value, item2.Decimals);
+                    string value = ReportFields.FormatNumber(field.Numeric.Value, field.Decimals);
                     // A tag that SetValue rejects gets a failure status and keeps its old
                     // XmlValue. The remaining fields are still written and the file is still
                     // saved.
-                    if (!projectFile.SetValue(item2.XmlTag, text3))
+                    if (!projectFile.SetValue(field.XmlTag, value))
                     {
-                        item2.Status = Localization.Messages.kv();
+                        field.Status = Localization.Messages.kv();
                         continue;
                     }
-                    item2.XmlValue = text3;
-                    item2.Delta = Localization.Messages.BD();
-                    item2.Status = Localization.Messages.dL();
+                    field.XmlValue = value;
+                    field.Delta = Localization.Messages.BD();
+                    field.Status = Localization.Messages.dL();
                 }
                 // Values are set in memory first and written to disk once, to targetPath.
                 projectFile.Save(targetPath);
@@ -1366,8 +1362,8 @@ namespace App.Dialogs
                 statusText.Foreground = ControlFactory.HoverBrush;
                 statusText.Text = string.Format(CultureInfo.CurrentCulture,
                 Localization.Messages.kW(),
-                list.Count, targetPath, (backupPath != null) ? (Localization.Messages.kw() + Path.GetFileName(backupPath)) : Localization.Messages.e());
-                Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Localization.Messages.kX(), list.Count, targetPath, backupPath ?? Localization.Messages.ck()));
+                fieldsToWrite.Count, targetPath, (backupPath != null) ? (Localization.Messages.kw() + Path.GetFileName(backupPath)) : Localization.Messages.e());
+                Logger.AppendLine(string.Format(CultureInfo.InvariantCulture, Localization.Messages.kX(), fieldsToWrite.Count, targetPath, backupPath ?? Localization.Messages.ck()));
             }
             catch (System.Exception ex)
             {
@@ -1384,18 +1380,18 @@ namespace App.Dialogs
         /// </summary>
         private void SelectInRevit()
         {
-            List<TepSpaceRow> list = spacesGrid.SelectedItems.Cast<TepSpaceRow>().ToList();
-            if (list.Count == 0)
+            List<TepSpaceRow> selectedRows = spacesGrid.SelectedItems.Cast<TepSpaceRow>().ToList();
+            if (selectedRows.Count == 0)
             {
                 return;
             }
             // A row counts as another source's when its Source differs ordinally from
             // documentTitle. Their number is shown in the status text.
-            List<TepSpaceRow> otherSourceRows = list
+            List<TepSpaceRow> otherSourceRows = selectedRows
                 .Where(row => !string.Equals(row.Source, documentTitle, StringComparison.Ordinal))
                 .ToList();
             // Distinct collapses rows that share an element id, so each element is selected once.
-            List<long> elementIds = list.Except(otherSourceRows).Select(row => row.ElementId).Distinct().ToList();
+            List<long> elementIds = selectedRows.Except(otherSourceRows).Select(row => row.ElementId).Distinct().ToList();
             if (elementIds.Count == 0)
             {
                 statusText.Text = Localization.Messages.ky();
@@ -1411,13 +1407,13 @@ namespace App.Dialogs
                     return;
                 }
                 List<Autodesk.Revit.DB.ElementId> found = new List<Autodesk.Revit.DB.ElementId>();
-                foreach (long item in elementIds)
+                foreach (long id in elementIds)
                 {
                     Autodesk.Revit.DB.ElementId elementId;
-                    // An id that LongToElementId cannot convert is skipped silently.
+                    // An id that ElementIdConverter.ToElementId cannot convert is skipped silently.
                     try
                     {
-                        elementId = ElementIdConverter.ToElementId(item);
+                        elementId = ElementIdConverter.ToElementId(id);
                     }
                     catch
                     {
@@ -1485,17 +1481,17 @@ namespace App.Dialogs
                 TableExporter.ExportBreakdownRows(saveFileDialog.FileName, fields);
                 TableExporter.ExportBreakdownRows(Path.Combine(folder, baseName + Localization.Messages.LA() + extension), spaces);
                 TableExporter.ExportBreakdownRows(Path.Combine(folder, baseName + Localization.Messages.La() + extension), breakdownRows);
-                string text = Localization.Messages.LB() + saveFileDialog.FileName;
+                string status = Localization.Messages.LB() + saveFileDialog.FileName;
                 // The section report is written only when the checkbox is ticked, and its file
                 // name is added to the status message.
                 if (sectionReportCheck.IsChecked ?? false)
                 {
-                    string text2 = Path.Combine(folder, baseName + Localization.Messages.Lb());
-                    WriteSectionReport(text2);
-                    text = text + Localization.Messages.LC() + Path.GetFileName(text2);
+                    string sectionReportPath = Path.Combine(folder, baseName + Localization.Messages.Lb());
+                    WriteSectionReport(sectionReportPath);
+                    status = status + Localization.Messages.LC() + Path.GetFileName(sectionReportPath);
                 }
                 statusText.Foreground = ControlFactory.TextBrush;
-                statusText.Text = text;
+                statusText.Text = status;
             }
             catch (System.Exception ex)
             {
@@ -1530,15 +1526,15 @@ namespace App.Dialogs
             try
             {
                 ParameterExporter.WriteReport(saveFileDialog.FileName, fields);
-                List<string> list = ParameterExporter.GetMissingNames(ParameterExporter.FillNumericValues(fields));
-                string text = Localization.Messages.LF() + saveFileDialog.FileName;
+                List<string> missingNames = ParameterExporter.GetMissingNames(ParameterExporter.FillNumericValues(fields));
+                string status = Localization.Messages.LF() + saveFileDialog.FileName;
                 // The returned names are joined into the status message only when there are any.
-                if (list.Count > 0)
+                if (missingNames.Count > 0)
                 {
-                    text = text + Localization.Messages.Lf() + string.Join(Localization.Messages.eG(), list);
+                    status = status + Localization.Messages.Lf() + string.Join(Localization.Messages.eG(), missingNames);
                 }
                 statusText.Foreground = ControlFactory.TextBrush;
-                statusText.Text = text;
+                statusText.Text = status;
             }
             catch (System.Exception ex)
             {
@@ -1565,17 +1561,17 @@ namespace App.Dialogs
         private void OpenRulesFolder()
         {
             // Shows an error and returns when the path box is empty or the file does not exist.
-            string text = xmlPathBox.Text.Trim();
-            if (text.Length == 0 || !File.Exists(text))
+            string rulesPath = xmlPathBox.Text.Trim();
+            if (rulesPath.Length == 0 || !File.Exists(rulesPath))
             {
                 ShowMessage(Localization.Messages.Lh());
                 return;
             }
             // A non-null return is an error text from PathOpener, which is shown to the user.
-            string text2 = PathOpener.OpenContainingFolder(text);
-            if (text2 != null)
+            string error = PathOpener.OpenContainingFolder(rulesPath);
+            if (error != null)
             {
-                ShowMessage(Localization.Messages.LI() + text2);
+                ShowMessage(Localization.Messages.LI() + error);
             }
         }
 
@@ -1584,16 +1580,16 @@ namespace App.Dialogs
         {
             // The log folder is opened only when the log file already exists. Otherwise its
             // expected path is shown.
-            string text = Logger.GetLogPath();
-            if (!File.Exists(text))
+            string logPath = Logger.GetLogPath();
+            if (!File.Exists(logPath))
             {
-                ShowMessage(Localization.Messages.Li() + text);
+                ShowMessage(Localization.Messages.Li() + logPath);
                 return;
             }
-            string text2 = PathOpener.OpenContainingFolder(text);
-            if (text2 != null)
+            string error = PathOpener.OpenContainingFolder(logPath);
+            if (error != null)
             {
-                ShowMessage(Localization.Messages.du() + text2);
+                ShowMessage(Localization.Messages.du() + error);
             }
         }
 
@@ -1635,8 +1631,8 @@ namespace App.Dialogs
                 if (mappingPath.Length > 0 && File.Exists(mappingPath))
                 {
                     ValueMap map = MappingLoader.Load(mappingPath);
-                    string[] array = new string[2] { Localization.Messages.Gu(), Localization.Messages.LJ() };
-                    foreach (string key in array)
+                    string[] keys = new string[2] { Localization.Messages.Gu(), Localization.Messages.LJ() };
+                    foreach (string key in keys)
                     {
                         string value = MappingLoader.Lookup(Localization.Messages.GU(), map, key, null);
                         if (!string.IsNullOrWhiteSpace(value))
@@ -1800,10 +1796,10 @@ namespace App.Dialogs
         private string BrowseForFile(string filter, string currentPath)
         {
             Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog { Filter = filter };
-            string text = GetExistingDirectory(currentPath);
-            if (text != null)
+            string folder = GetExistingDirectory(currentPath);
+            if (folder != null)
             {
-                openFileDialog.InitialDirectory = text;
+                openFileDialog.InitialDirectory = folder;
             }
             if (!openFileDialog.ShowDialog(this) ?? true)
             {
@@ -1827,8 +1823,8 @@ namespace App.Dialogs
                 }
                 // For a file path "C:\a\b.xml" this tries "C:\a". For an existing folder "C:\a" it
                 // returns that folder itself.
-                string text = (Directory.Exists(path) ? path : Path.GetDirectoryName(path));
-                return Directory.Exists(text) ? text : null;
+                string folder = (Directory.Exists(path) ? path : Path.GetDirectoryName(path));
+                return Directory.Exists(folder) ? folder : null;
             }
             catch
             {
@@ -1863,11 +1859,11 @@ namespace App.Dialogs
         /// </summary>
         private void BrowseRulesFile()
         {
-            string text = BrowseForFile(Localization.Messages.LK(), xmlPathBox.Text);
-            if (text != null)
+            string path = BrowseForFile(Localization.Messages.LK(), xmlPathBox.Text);
+            if (path != null)
             {
-                xmlPathBox.Text = text;
-                LoadProjectFile(text);
+                xmlPathBox.Text = path;
+                LoadProjectFile(path);
             }
         }
 
@@ -1877,10 +1873,10 @@ namespace App.Dialogs
         /// </summary>
         private void BrowseMappingFile()
         {
-            string text = BrowseForFile(Localization.Messages.Lk(), mappingPathBox.Text);
-            if (text != null)
+            string path = BrowseForFile(Localization.Messages.Lk(), mappingPathBox.Text);
+            if (path != null)
             {
-                mappingPathBox.Text = text;
+                mappingPathBox.Text = path;
             }
         }
         #endregion
