@@ -265,13 +265,13 @@ namespace IdsIfcValidator.Tests.Tep
                     Messages.aJq() + "=" + Messages.ay(), Messages.ajA() + "=Квартира", Messages.aJP() + "=/models/a.rvt|HOST",
                 });
                 SettingsStore store = SettingsStore.Load();
-                Assert.Equal("/rules/tep.xml", store.ValueD);
-                Assert.Equal("Квартира", store.ValueF);
-                Assert.False(store.OptionI);
-                Assert.True(store.FlagM);
-                Assert.Equal(new[] { "/models/a.rvt", "HOST" }, store.PatternList);
+                Assert.Equal("/rules/tep.xml", store.TepRulesPath);
+                Assert.Equal("Квартира", store.ApartmentParam);
+                Assert.False(store.IncludeZones);
+                Assert.True(store.ApartmentAreaWithSummer);
+                Assert.Equal(new[] { "/models/a.rvt", "HOST" }, store.ExcludedSourceKeys);
 
-                store.OptionN = true;
+                store.TotalFloorAreaAsSummer = true;
                 store.Save();
                 string[] saved = File.ReadAllLines(path);
                 Assert.Contains(Messages.ajS() + "/rules/tep.xml", saved);

@@ -32,7 +32,7 @@ namespace ApartmentBuckets
         /// </summary>
         public List<string> ExcludedItems { get => excludedItems; set => excludedItems = value; }
 
-        public string Label { get => label; set => label = value; }
+        public string MappingPath { get => mappingPath; set => mappingPath = value; }
 
         public string FolderPath { get => folderPath; set => folderPath = value; }
 
@@ -46,23 +46,23 @@ namespace ApartmentBuckets
 
         public string ValueA { get => valueA; set => valueA = value; }
 
-        public string ValueB { get => valueB; set => valueB = value; }
+        public string AreaSchemeName { get => areaSchemeName; set => areaSchemeName = value; }
 
-        public string ValueC { get => valueC; set => valueC = value; }
+        public string LevelName { get => levelName; set => levelName = value; }
 
-        public bool OptionE { get => optionE; set => optionE = value; }
+        public bool ExteriorMode { get => exteriorMode; set => exteriorMode = value; }
 
-        public bool OptionF { get => optionF; set => optionF = value; }
+        public bool IncludeOpenings { get => includeOpenings; set => includeOpenings = value; }
 
-        public bool OptionG { get => optionG; set => optionG = value; }
+        public bool IncludeHidden { get => includeHidden; set => includeHidden = value; }
 
         /// <summary>
         /// No range check is made: zero or negative values are kept, written and read back
         /// unchanged, as long as they parse as an int.
         /// </summary>
-        public int Limit { get => limit; set => limit = value; }
+        public int TolerancePercent { get => tolerancePercent; set => tolerancePercent = value; }
 
-        public bool OptionH { get => optionH; set => optionH = value; }
+        public bool RoundValues { get => roundValues; set => roundValues = value; }
 
         public bool OptionQ { get => optionQ; set => optionQ = value; }
 
@@ -80,29 +80,29 @@ namespace ApartmentBuckets
         /// </summary>
         public string OutputName { get => outputName; set => outputName = value; }
 
-        public string ValueD { get => valueD; set => valueD = value; }
+        public string TepRulesPath { get => tepRulesPath; set => tepRulesPath = value; }
 
-        public string ValueE { get => valueE; set => valueE = value; }
+        public string TepMappingPath { get => tepMappingPath; set => tepMappingPath = value; }
 
-        public bool OptionI { get => optionI; set => optionI = value; }
+        public bool IncludeZones { get => includeZones; set => includeZones = value; }
 
-        public bool OptionJ { get => optionJ; set => optionJ = value; }
+        public bool IncludeCivil { get => includeCivil; set => includeCivil = value; }
 
-        public bool OptionK { get => optionK; set => optionK = value; }
+        public bool StrictZoneKind { get => strictZoneKind; set => strictZoneKind = value; }
 
-        public bool OptionL { get => optionL; set => optionL = value; }
+        public bool SkipNotExported { get => skipNotExported; set => skipNotExported = value; }
 
-        public bool OptionM { get => optionM; set => optionM = value; }
+        public bool UseRevitArea { get => useRevitArea; set => useRevitArea = value; }
 
-        public bool OptionN { get => optionN; set => optionN = value; }
+        public bool TotalFloorAreaAsSummer { get => totalFloorAreaAsSummer; set => totalFloorAreaAsSummer = value; }
 
-        public string ValueF { get => valueF; set => valueF = value; }
+        public string ApartmentParam { get => apartmentParam; set => apartmentParam = value; }
 
-        public bool FlagM { get => flagM; set => flagM = value; }
+        public bool ApartmentAreaWithSummer { get => apartmentAreaWithSummer; set => apartmentAreaWithSummer = value; }
 
-        public bool OptionO { get => optionO; set => optionO = value; }
+        public bool IncludeSectionReport { get => includeSectionReport; set => includeSectionReport = value; }
 
-        public List<string> PatternList { get => patternList; set => patternList = value; }
+        public List<string> ExcludedSourceKeys { get => excludedSourceKeys; set => excludedSourceKeys = value; }
 
         public string ValueG { get => valueG; set => valueG = value; }
 
@@ -122,11 +122,11 @@ namespace ApartmentBuckets
 
         public string ValueK { get => valueK; set => valueK = value; }
 
-        public string ValueL { get => valueL; set => valueL = value; }
+        public string ValidationMappingPath { get => validationMappingPath; set => validationMappingPath = value; }
 
-        public string ValueM { get => valueM; set => valueM = value; }
+        public string NameParameter { get => nameParameter; set => nameParameter = value; }
 
-        public string ValueN { get => valueN; set => valueN = value; }
+        public string SectionParameter { get => sectionParameter; set => sectionParameter = value; }
 
         public string ValueO { get => valueO; set => valueO = value; }
 
@@ -194,7 +194,7 @@ namespace ApartmentBuckets
                                 .ToList();
                             break;
                         case var _ when key == Messages.aJM():
-                            settings.Label = value;
+                            settings.MappingPath = value;
                             break;
                         case var _ when key == Messages.aJN():
                             settings.FolderPath = value;
@@ -218,28 +218,28 @@ namespace ApartmentBuckets
                             settings.ValueA = value;
                             break;
                         case var _ when key == Messages.aJu():
-                            settings.ValueB = value;
+                            settings.AreaSchemeName = value;
                             break;
                         case var _ when key == Messages.aJx():
-                            settings.ValueC = value;
+                            settings.LevelName = value;
                             break;
                         case var _ when key == Messages.aJm():
-                            settings.OptionE = value == Messages.ay();
+                            settings.ExteriorMode = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJV():
-                            settings.OptionF = value == Messages.ay();
+                            settings.IncludeOpenings = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJn():
-                            settings.OptionG = value == Messages.ay();
+                            settings.IncludeHidden = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJY():
-                            // A value that fails int.TryParse leaves the current limit, 50 on a
+                            // A value that fails int.TryParse leaves the current tolerance, 50 on a
                             // fresh instance, instead of setting 0.
-                            if (int.TryParse(value, out var parsedLimit))
-                                settings.Limit = parsedLimit;
+                            if (int.TryParse(value, out var parsedTolerance))
+                                settings.TolerancePercent = parsedTolerance;
                             break;
                         case var _ when key == Messages.aJv():
-                            settings.OptionH = value == Messages.ay();
+                            settings.RoundValues = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJW():
                             settings.OptionQ = value == Messages.ay();
@@ -266,42 +266,42 @@ namespace ApartmentBuckets
                                 settings.OutputName = value;
                             break;
                         case var _ when key == Messages.ajC():
-                            settings.ValueD = value;
+                            settings.TepRulesPath = value;
                             break;
                         case var _ when key == Messages.aJw():
-                            settings.ValueE = value;
+                            settings.TepMappingPath = value;
                             break;
                         case var _ when key == Messages.ajd():
-                            settings.OptionI = value == Messages.ay();
+                            settings.IncludeZones = value == Messages.ay();
                             break;
                         case var _ when key == Messages.ajE():
-                            settings.OptionJ = value == Messages.ay();
+                            settings.IncludeCivil = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJQ():
-                            settings.OptionK = value == Messages.ay();
+                            settings.StrictZoneKind = value == Messages.ay();
                             break;
                         case var _ when key == Messages.ajf():
-                            settings.OptionL = value == Messages.ay();
+                            settings.SkipNotExported = value == Messages.ay();
                             break;
                         case var _ when key == Messages.ajg():
-                            settings.OptionM = value == Messages.ay();
+                            settings.UseRevitArea = value == Messages.ay();
                             break;
                         case var _ when key == Messages.ajG():
-                            settings.OptionN = value == Messages.ay();
+                            settings.TotalFloorAreaAsSummer = value == Messages.ay();
                             break;
                         case var _ when key == Messages.ajA():
-                            settings.ValueF = value;
+                            settings.ApartmentParam = value;
                             break;
                         case var _ when key == Messages.aJq():
-                            settings.FlagM = value == Messages.ay();
+                            settings.ApartmentAreaWithSummer = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJR():
-                            settings.OptionO = value == Messages.ay();
+                            settings.IncludeSectionReport = value == Messages.ay();
                             break;
                         case var _ when key == Messages.aJP():
                             // Same splitting rule as the other lists: '|' separates items and
                             // empty items are dropped.
-                            settings.PatternList = value.Split('|')
+                            settings.ExcludedSourceKeys = value.Split('|')
                                 .Where(item => item.Length > 0)
                                 .ToList();
                             break;
@@ -336,13 +336,13 @@ namespace ApartmentBuckets
                             settings.ValueK = value;
                             break;
                         case var _ when key == Messages.aJX():
-                            settings.ValueL = value;
+                            settings.ValidationMappingPath = value;
                             break;
                         case var _ when key == Messages.aje():
-                            settings.ValueM = value;
+                            settings.NameParameter = value;
                             break;
                         case var _ when key == Messages.aJo():
-                            settings.ValueN = value;
+                            settings.SectionParameter = value;
                             break;
                         case var _ when key == Messages.ajF():
                             settings.ValueO = value;
@@ -386,36 +386,36 @@ namespace ApartmentBuckets
                 var lines = new[]
                 {
                     Messages.ajI() + string.Join(Messages.Cy(), excludedItems ?? new List<string>()),
-                    Messages.aji() + label,
+                    Messages.aji() + mappingPath,
                     Messages.ajJ() + folderPath,
                     Messages.ajj() + (optionA ? Messages.ay() : Messages.BD()),
                     Messages.ajK() + (optionB ? Messages.ay() : Messages.BD()),
                     Messages.ajk() + (optionC ? Messages.ay() : Messages.BD()),
                     Messages.ajL() + (optionD ? Messages.ay() : Messages.BD()),
                     Messages.ajl() + valueA,
-                    Messages.ajM() + valueB,
-                    Messages.ajm() + valueC,
-                    Messages.ajN() + (optionE ? Messages.ay() : Messages.BD()),
-                    Messages.ajn() + (optionF ? Messages.ay() : Messages.BD()),
-                    Messages.ajO() + (optionG ? Messages.ay() : Messages.BD()),
-                    Messages.ajo() + limit,
-                    Messages.ajP() + (optionH ? Messages.ay() : Messages.BD()),
+                    Messages.ajM() + areaSchemeName,
+                    Messages.ajm() + levelName,
+                    Messages.ajN() + (exteriorMode ? Messages.ay() : Messages.BD()),
+                    Messages.ajn() + (includeOpenings ? Messages.ay() : Messages.BD()),
+                    Messages.ajO() + (includeHidden ? Messages.ay() : Messages.BD()),
+                    Messages.ajo() + tolerancePercent,
+                    Messages.ajP() + (roundValues ? Messages.ay() : Messages.BD()),
                     Messages.ajp() + (optionQ ? Messages.ay() : Messages.BD()),
                     Messages.ajQ() + string.Join(Messages.Cy(), selectedItems ?? new List<string>()),
                     Messages.ajq() + (exportScheme == ExportScheme.SingleIfcExportAs ? Messages.ajh() : Messages.ajR()),
                     Messages.ajr() + outputName,
-                    Messages.ajS() + valueD,
-                    Messages.ajs() + valueE,
-                    Messages.ajT() + (optionI ? Messages.ay() : Messages.BD()),
-                    Messages.ajt() + (optionJ ? Messages.ay() : Messages.BD()),
-                    Messages.ajU() + (optionK ? Messages.ay() : Messages.BD()),
-                    Messages.aju() + (optionL ? Messages.ay() : Messages.BD()),
-                    Messages.ajV() + (optionM ? Messages.ay() : Messages.BD()),
-                    Messages.ajv() + (optionN ? Messages.ay() : Messages.BD()),
-                    Messages.ajW() + valueF,
-                    Messages.ajw() + (flagM ? Messages.ay() : Messages.BD()),
-                    Messages.ajX() + (optionO ? Messages.ay() : Messages.BD()),
-                    Messages.ajx() + string.Join(Messages.Cy(), patternList ?? new List<string>()),
+                    Messages.ajS() + tepRulesPath,
+                    Messages.ajs() + tepMappingPath,
+                    Messages.ajT() + (includeZones ? Messages.ay() : Messages.BD()),
+                    Messages.ajt() + (includeCivil ? Messages.ay() : Messages.BD()),
+                    Messages.ajU() + (strictZoneKind ? Messages.ay() : Messages.BD()),
+                    Messages.aju() + (skipNotExported ? Messages.ay() : Messages.BD()),
+                    Messages.ajV() + (useRevitArea ? Messages.ay() : Messages.BD()),
+                    Messages.ajv() + (totalFloorAreaAsSummer ? Messages.ay() : Messages.BD()),
+                    Messages.ajW() + apartmentParam,
+                    Messages.ajw() + (apartmentAreaWithSummer ? Messages.ay() : Messages.BD()),
+                    Messages.ajX() + (includeSectionReport ? Messages.ay() : Messages.BD()),
+                    Messages.ajx() + string.Join(Messages.Cy(), excludedSourceKeys ?? new List<string>()),
                     Messages.ajY() + valueG,
                     Messages.ajy() + valueH,
                     Messages.ajZ() + valueI,
@@ -425,9 +425,9 @@ namespace ApartmentBuckets
                     Messages.aKB() + valueJ,
                     Messages.aKb() + retryCount,
                     Messages.aKC() + valueK,
-                    Messages.aKc() + valueL,
-                    Messages.aKD() + valueM,
-                    Messages.aKd() + valueN,
+                    Messages.aKc() + validationMappingPath,
+                    Messages.aKD() + nameParameter,
+                    Messages.aKd() + sectionParameter,
                     Messages.aKE() + valueO,
                     Messages.aKe() + (flagS ? Messages.ay() : Messages.BD())
                 };
@@ -449,27 +449,27 @@ namespace ApartmentBuckets
         /// String defaults come from Messages calls. A stored empty value replaces them for every
         /// string except outputName.
         /// </summary>
-        private string label = Messages.e();
+        private string mappingPath = Messages.e();
         private string folderPath = Messages.aGJ();
         /// <summary>
-        /// Bool fields with an initializer start true. Those without one, such as optionQ, optionN
-        /// and the flags other than flagS, start false.
+        /// Bool fields with an initializer start true. Those without one, such as optionQ,
+        /// totalFloorAreaAsSummer and the flags other than flagS, start false.
         /// </summary>
         private bool optionA = true;
         private bool optionB = true;
         private bool optionC = true;
         private bool optionD = true;
         private string valueA = Messages.e();
-        private string valueB = Messages.e();
-        private string valueC = Messages.e();
-        private bool optionE = true;
-        private bool optionF = true;
-        private bool optionG = true;
+        private string areaSchemeName = Messages.e();
+        private string levelName = Messages.e();
+        private bool exteriorMode = true;
+        private bool includeOpenings = true;
+        private bool includeHidden = true;
         /// <summary>
         /// Used when the file lacks the key or its value does not parse as an int.
         /// </summary>
-        private int limit = 50;
-        private bool optionH = true;
+        private int tolerancePercent = 50;
+        private bool roundValues = true;
         private bool optionQ;
         private List<string> selectedItems = new List<string>();
         /// <summary>
@@ -482,18 +482,18 @@ namespace ApartmentBuckets
         /// an empty name is saved.
         /// </summary>
         private string outputName = Messages.aGl();
-        private string valueD = Messages.e();
-        private string valueE = Messages.e();
-        private bool optionI = true;
-        private bool optionJ = true;
-        private bool optionK = true;
-        private bool optionL = true;
-        private bool optionM = true;
-        private bool optionN;
-        private string valueF = Messages.e();
-        private bool flagM;
-        private bool optionO = true;
-        private List<string> patternList = new List<string>();
+        private string tepRulesPath = Messages.e();
+        private string tepMappingPath = Messages.e();
+        private bool includeZones = true;
+        private bool includeCivil = true;
+        private bool strictZoneKind = true;
+        private bool skipNotExported = true;
+        private bool useRevitArea = true;
+        private bool totalFloorAreaAsSummer;
+        private string apartmentParam = Messages.e();
+        private bool apartmentAreaWithSummer;
+        private bool includeSectionReport = true;
+        private List<string> excludedSourceKeys = new List<string>();
         private string valueG = Messages.e();
         private string valueH = Messages.e();
         private string valueI = Messages.e();
@@ -506,9 +506,9 @@ namespace ApartmentBuckets
         private bool flagR;
         private string valueJ = Messages.e();
         private string valueK = Messages.e();
-        private string valueL = Messages.e();
-        private string valueM = Messages.e();
-        private string valueN = Messages.e();
+        private string validationMappingPath = Messages.e();
+        private string nameParameter = Messages.e();
+        private string sectionParameter = Messages.e();
         private string valueO = Messages.e();
         private bool flagS = true;
     }

@@ -535,13 +535,13 @@ internal sealed class ValidationWindow : Window
     }
 
     /// <summary>
-    /// The name combo prefers the saved ValueM and the section combo the saved ValueN, each falling
-    /// back to the mapping and then to the hint strings.
+    /// The name combo prefers the saved NameParameter and the section combo the saved
+    /// SectionParameter, each falling back to the mapping and then to the hint strings.
     /// </summary>
     private void FillParameterCombos(List<string> names, (string, string) fromMapping)
     {
-        FillCombo(_nameParamCombo, names, ChooseDefault(_settings.ValueM, fromMapping.Item1, names, Localization.Messages.add(), Localization.Messages.adE()));
-        FillCombo(_sectionParamCombo, names, ChooseDefault(_settings.ValueN, fromMapping.Item2, names, Localization.Messages.ade(), Localization.Messages.adF()));
+        FillCombo(_nameParamCombo, names, ChooseDefault(_settings.NameParameter, fromMapping.Item1, names, Localization.Messages.add(), Localization.Messages.adE()));
+        FillCombo(_sectionParamCombo, names, ChooseDefault(_settings.SectionParameter, fromMapping.Item2, names, Localization.Messages.ade(), Localization.Messages.adF()));
     }
 
     private static void FillCombo(ComboBox combo, List<string> items, string preferred)
@@ -618,15 +618,16 @@ internal sealed class ValidationWindow : Window
     }
 
     /// <summary>
-    /// Takes the path from ValueL, or from Label when ValueL is blank. It returns null for a blank
-    /// path, a missing file, or any exception thrown by MappingLoader.Load.
+    /// Takes the path from ValidationMappingPath, or from MappingPath when ValidationMappingPath
+    /// is blank. It returns null for a blank path, a missing file, or any exception thrown by
+    /// MappingLoader.Load.
     /// </summary>
     private ValueMap LoadMapping()
     {
-        string text = _settings.ValueL;
+        string text = _settings.ValidationMappingPath;
         if (string.IsNullOrWhiteSpace(text))
         {
-            text = _settings.Label;
+            text = _settings.MappingPath;
         }
         if (string.IsNullOrWhiteSpace(text) || !File.Exists(text))
         {
@@ -884,8 +885,8 @@ internal sealed class ValidationWindow : Window
         }
         // The choices are stored and saved before the model write starts, so they are kept even if
         // the write fails.
-        _settings.ValueM = mapped;
-        _settings.ValueN = mapped2;
+        _settings.NameParameter = mapped;
+        _settings.SectionParameter = mapped2;
         _settings.Save();
         SetBusy(flag: true, Localization.Messages.JK());
         _dataSource.Enqueue(delegate (UIApplication app)

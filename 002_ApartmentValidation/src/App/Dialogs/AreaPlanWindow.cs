@@ -246,14 +246,14 @@ namespace App.Dialogs
 			// level names from this instance, while SaveSettings always loads a fresh store to
 			// write into.
 			this.settings = SettingsStore.Load();
-			this.exteriorRadio.IsChecked = this.settings.OptionE;
-			this.interiorRadio.IsChecked = !this.settings.OptionE;
-			this.includeOpeningsCheck.IsChecked = this.settings.OptionF;
-			this.extraOptionCheck.IsChecked = this.settings.OptionG;
+			this.exteriorRadio.IsChecked = this.settings.ExteriorMode;
+			this.interiorRadio.IsChecked = !this.settings.ExteriorMode;
+			this.includeOpeningsCheck.IsChecked = this.settings.IncludeOpenings;
+			this.extraOptionCheck.IsChecked = this.settings.IncludeHidden;
 			// A stored tolerance of zero or less falls back to 50. A stored value above 100 is
 			// shown as it is and replaced only when GetTolerancePercent next reads the box.
-			this.toleranceBox.Text = ((this.settings.Limit > 0) ? this.settings.Limit : 50).ToString(CultureInfo.InvariantCulture);
-			this.roundValuesCheck.IsChecked = this.settings.OptionH;
+			this.toleranceBox.Text = ((this.settings.TolerancePercent > 0) ? this.settings.TolerancePercent : 50).ToString(CultureInfo.InvariantCulture);
+			this.roundValuesCheck.IsChecked = this.settings.RoundValues;
 			// Model loading waits for Loaded, so the window appears before the query starts.
 			// Closed saves the options once more.
 			base.Loaded += OnWindowLoaded;
@@ -717,13 +717,13 @@ namespace App.Dialogs
 			try
 			{
 				SettingsStore store = SettingsStore.Load();
-				store.ValueB = (schemeCombo.SelectedItem as string) ?? Messages.e();
-				store.ValueC = (levelCombo.SelectedItem as string) ?? Messages.e();
-				store.OptionE = exteriorRadio.IsChecked == true;
-				store.OptionF = includeOpeningsCheck.IsChecked == true;
-				store.OptionG = extraOptionCheck.IsChecked == true;
-				store.Limit = GetTolerancePercent();
-				store.OptionH = roundValuesCheck.IsChecked == true;
+				store.AreaSchemeName = (schemeCombo.SelectedItem as string) ?? Messages.e();
+				store.LevelName = (levelCombo.SelectedItem as string) ?? Messages.e();
+				store.ExteriorMode = exteriorRadio.IsChecked == true;
+				store.IncludeOpenings = includeOpeningsCheck.IsChecked == true;
+				store.IncludeHidden = extraOptionCheck.IsChecked == true;
+				store.TolerancePercent = GetTolerancePercent();
+				store.RoundValues = roundValuesCheck.IsChecked == true;
 				store.Save();
 			}
 			catch (Exception ex)
@@ -1196,7 +1196,7 @@ namespace App.Dialogs
 				schemeCombo.ItemsSource = schemes.Select((((long Id, string Name) s) => s.Name)).ToList();
 				// The non-short-circuit | makes sure both combos get a selection even when the
 				// scheme already matched by id. The result is true when either one matched by id.
-				bool matched = SelectEntry(schemeCombo, schemes, activeSchemeId, settings.ValueB) | SelectEntry(levelCombo, levels, activeLevelId, settings.ValueC);
+				bool matched = SelectEntry(schemeCombo, schemes, activeSchemeId, settings.AreaSchemeName) | SelectEntry(levelCombo, levels, activeLevelId, settings.LevelName);
 				// The mode radios change only when the active view's names gave a hint; otherwise
 				// the stored setting stays.
 				if (guessedMode.HasValue)

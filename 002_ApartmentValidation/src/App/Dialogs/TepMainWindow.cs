@@ -719,23 +719,23 @@ namespace App.Dialogs
 
         private void LoadSettings()
         {
-            xmlPathBox.Text = settings.ValueD;
-            // When no mapping path is saved, the box falls back to the store's Label value.
-            mappingPathBox.Text = (string.IsNullOrWhiteSpace(settings.ValueE) ? settings.Label : settings.ValueE);
-            includeZonesCheck.IsChecked = settings.OptionI;
-            includeCivilCheck.IsChecked = settings.OptionJ;
-            strictZoneKindCheck.IsChecked = settings.OptionK;
-            skipNotExportedCheck.IsChecked = settings.OptionL;
-            useRevitAreaCheck.IsChecked = settings.OptionM;
-            summerAreaCheck.IsChecked = settings.OptionN;
-            sectionReportCheck.IsChecked = settings.OptionO;
+            xmlPathBox.Text = settings.TepRulesPath;
+            // When no mapping path is saved, the box falls back to the store's MappingPath value.
+            mappingPathBox.Text = (string.IsNullOrWhiteSpace(settings.TepMappingPath) ? settings.MappingPath : settings.TepMappingPath);
+            includeZonesCheck.IsChecked = settings.IncludeZones;
+            includeCivilCheck.IsChecked = settings.IncludeCivil;
+            strictZoneKindCheck.IsChecked = settings.StrictZoneKind;
+            skipNotExportedCheck.IsChecked = settings.SkipNotExported;
+            useRevitAreaCheck.IsChecked = settings.UseRevitArea;
+            summerAreaCheck.IsChecked = settings.TotalFloorAreaAsSummer;
+            sectionReportCheck.IsChecked = settings.IncludeSectionReport;
             // A saved true selects the second area mode (index 1). Otherwise the first mode is
             // selected.
-            apartmentAreaModeCombo.SelectedIndex = (settings.FlagM ? 1 : 0);
+            apartmentAreaModeCombo.SelectedIndex = (settings.ApartmentAreaWithSummer ? 1 : 0);
 
             // A saved apartment parameter is first added to the combo list and then selected,
             // because SelectedItem can only take a value that is already among the items.
-            string text = (settings.ValueF ?? Localization.Messages.e()).Trim();
+            string text = (settings.ApartmentParam ?? Localization.Messages.e()).Trim();
             if (text.Length > 0)
             {
                 FillApartmentParams(new System.Collections.Generic.List<string> { text });
@@ -755,20 +755,20 @@ namespace App.Dialogs
         private void SaveSettings()
         {
             SettingsStore store = SettingsStore.Load();
-            store.ValueD = xmlPathBox.Text;
-            store.ValueE = mappingPathBox.Text;
-            store.OptionI = includeZonesCheck.IsChecked ?? false;
-            store.OptionJ = includeCivilCheck.IsChecked ?? false;
-            store.OptionK = strictZoneKindCheck.IsChecked ?? false;
-            store.OptionL = skipNotExportedCheck.IsChecked ?? false;
-            store.OptionM = useRevitAreaCheck.IsChecked ?? false;
-            store.OptionN = summerAreaCheck.IsChecked ?? false;
-            store.OptionO = sectionReportCheck.IsChecked ?? false;
-            store.ValueF = GetApartmentParam();
-            store.FlagM = apartmentAreaModeCombo.SelectedIndex == 1;
+            store.TepRulesPath = xmlPathBox.Text;
+            store.TepMappingPath = mappingPathBox.Text;
+            store.IncludeZones = includeZonesCheck.IsChecked ?? false;
+            store.IncludeCivil = includeCivilCheck.IsChecked ?? false;
+            store.StrictZoneKind = strictZoneKindCheck.IsChecked ?? false;
+            store.SkipNotExported = skipNotExportedCheck.IsChecked ?? false;
+            store.UseRevitArea = useRevitAreaCheck.IsChecked ?? false;
+            store.TotalFloorAreaAsSummer = summerAreaCheck.IsChecked ?? false;
+            store.IncludeSectionReport = sectionReportCheck.IsChecked ?? false;
+            store.ApartmentParam = GetApartmentParam();
+            store.ApartmentAreaWithSummer = apartmentAreaModeCombo.SelectedIndex == 1;
             // Only the keys of excluded sources are stored. Sources that appear later are
             // therefore included by default.
-            store.PatternList = sources
+            store.ExcludedSourceKeys = sources
                 .Where(source => !source.Include)
                 .Select(source => source.Key)
                 .ToList();
@@ -793,7 +793,7 @@ namespace App.Dialogs
             // Exclusions come from the current grid once it has rows, otherwise from settings.
             // They are compared case-insensitively, so "Key" and "KEY" count as the same source.
             System.Collections.Generic.HashSet<string> excludedKeys = new System.Collections.Generic.HashSet<string>(
-                (sources.Count > 0 ? sources.Where(source => !source.Include).Select(source => source.Key) : settings.PatternList) ?? new System.Collections.Generic.List<string>(),
+                (sources.Count > 0 ? sources.Where(source => !source.Include).Select(source => source.Key) : settings.ExcludedSourceKeys) ?? new System.Collections.Generic.List<string>(),
                 System.StringComparer.OrdinalIgnoreCase);
             statusText.Text = Localization.Messages.kd();
             // The delegate works on the document only through app. Every control update inside it
