@@ -146,76 +146,76 @@ namespace ApartmentBuckets
 
         /// <summary>
         /// Returns every code the room falls into, and the result may hold several codes or none.
-        /// When t is false, both residential and non-residential rooms pass every gate. When t is
-        /// true, the branches that use flag accept only non-residential rooms, and the final branch
-        /// accepts only residential rooms.
+        /// When strictZoneKind is false, both residential and non-residential rooms pass every
+        /// gate. When it is true, the branches that use groupBranchesAllowed accept only
+        /// non-residential rooms, and the final branch accepts only residential rooms.
         /// </summary>
-        public static List<string> CollectRoomCodes(ApartmentInput s, bool t)
+        public static List<string> CollectRoomCodes(ApartmentInput room, bool strictZoneKind)
         {
-            var list = new List<string>();
-            // flag gates the branches that depend on group type; flag2 gates only the last,
-            // special-room branch.
-            var flag = !t || !s.IsResidential;
-            var flag2 = !t || s.IsResidential;
+            var codes = new List<string>();
+            // groupBranchesAllowed gates the branches that depend on group type;
+            // specialBranchAllowed gates only the last, special-room branch.
+            var groupBranchesAllowed = !strictZoneKind || !room.IsResidential;
+            var specialBranchAllowed = !strictZoneKind || room.IsResidential;
             // A GroupType that equals neither ms() nor mS() ordinally leaves both flags false, so
             // only the last branch can add a code.
-            var flag3 = flag && string.Equals(s.GroupType, Localization.Messages.ms(), StringComparison.Ordinal);
-            var flag4 = flag && string.Equals(s.GroupType, Localization.Messages.mS(), StringComparison.Ordinal);
+            var isFirstGroupType = groupBranchesAllowed && string.Equals(room.GroupType, Localization.Messages.ms(), StringComparison.Ordinal);
+            var isSecondGroupType = groupBranchesAllowed && string.Equals(room.GroupType, Localization.Messages.mS(), StringComparison.Ordinal);
             // IsFirstFloor and IsSummerRoom are nullable, and "== false" or "== true" is false for
             // null. A room whose floor or summer state is unknown therefore gets none of the codes
             // that need that state. For example, a loggia with IsSummerRoom null gets neither jW()
             // nor jX().
-            if ((flag3 && s.IsLoggiaType) && s.IsFirstFloor == false && s.IsSummerRoom == true)
+            if ((isFirstGroupType && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSummerRoom == true)
             {
-                list.Add(Localization.Messages.jW());
+                codes.Add(Localization.Messages.jW());
             }
 
-            if ((flag3 && s.IsLoggiaType) && s.IsFirstFloor == false && s.IsSummerRoom == false)
+            if ((isFirstGroupType && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSummerRoom == false)
             {
-                list.Add(Localization.Messages.jX());
+                codes.Add(Localization.Messages.jX());
             }
 
-            if ((flag3 && s.IsTerraceType) && s.IsFirstFloor == false && s.IsSummerRoom == false)
+            if ((isFirstGroupType && room.IsTerraceType) && room.IsFirstFloor == false && room.IsSummerRoom == false)
             {
-                list.Add(Localization.Messages.jY());
+                codes.Add(Localization.Messages.jY());
             }
 
-            // With flag4 set, a room with a known floor always gets exactly one of jZ() or jz(),
+            // With isSecondGroupType set, a room with a known floor always gets exactly one of jZ() or jz(),
             // and the loggia and terrace branches below can add more codes. For example, a
             // non-first-floor loggia that is not a summer room yields jZ() and KB().
-            if (flag4 && s.IsFirstFloor == false)
+            if (isSecondGroupType && room.IsFirstFloor == false)
             {
-                list.Add(Localization.Messages.jZ());
+                codes.Add(Localization.Messages.jZ());
             }
 
-            if (flag4 && s.IsFirstFloor == true)
+            if (isSecondGroupType && room.IsFirstFloor == true)
             {
-                list.Add(Localization.Messages.jz());
+                codes.Add(Localization.Messages.jz());
             }
 
-            if ((flag4 && s.IsLoggiaType) && s.IsFirstFloor == false && s.IsSummerRoom == false)
+            if ((isSecondGroupType && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSummerRoom == false)
             {
-                list.Add(Localization.Messages.KB());
+                codes.Add(Localization.Messages.KB());
             }
 
-            if ((flag4 && s.IsTerraceType) && s.IsFirstFloor == false && s.IsSummerRoom == false)
+            if ((isSecondGroupType && room.IsTerraceType) && room.IsFirstFloor == false && room.IsSummerRoom == false)
             {
-                list.Add(Localization.Messages.Kb());
+                codes.Add(Localization.Messages.Kb());
             }
 
-            if ((flag4 && s.IsLoggiaType) && s.IsFirstFloor == false && s.IsSummerRoom == true)
+            if ((isSecondGroupType && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSummerRoom == true)
             {
-                list.Add(Localization.Messages.KC());
+                codes.Add(Localization.Messages.KC());
             }
 
             // This branch ignores GroupType, so the room can get this code on top of codes added
             // above. IsAdultArea chooses between Ka() and KA().
-            if ((flag2 && s.IsLoggiaType) && s.IsFirstFloor == false && s.IsSpecialRoom)
+            if ((specialBranchAllowed && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSpecialRoom)
             {
-                list.Add(s.IsAdultArea ? Localization.Messages.Ka() : Localization.Messages.KA());
+                codes.Add(room.IsAdultArea ? Localization.Messages.Ka() : Localization.Messages.KA());
             }
 
-            return list;
+            return codes;
         }
 
         /// <summary>
@@ -223,21 +223,21 @@ namespace ApartmentBuckets
         /// adult area. Otherwise the text matches if it equals an entry of AdultAreaNames or
         /// contains any entry of AdultAreaKeywords, both compared ordinally.
         /// </summary>
-        public static bool IsAdultAreaName(string s)
+        public static bool IsAdultAreaName(string name)
         {
-            var str = (s ?? Localization.Messages.e()).ToLowerInvariant().Trim();
-            if (str.Length == 0)
+            var normalized = (name ?? Localization.Messages.e()).ToLowerInvariant().Trim();
+            if (normalized.Length == 0)
             {
                 return false;
             }
 
-            if (AdultAreaNames.Contains(str, StringComparer.Ordinal))
+            if (AdultAreaNames.Contains(normalized, StringComparer.Ordinal))
             {
                 return true;
             }
 
             // Substring test, so a longer name that merely contains a keyword also counts.
-            return AdultAreaKeywords.Any(x => str.IndexOf(x, StringComparison.Ordinal) >= 0);
+            return AdultAreaKeywords.Any(x => normalized.IndexOf(x, StringComparison.Ordinal) >= 0);
         }
 
         /// <summary>
@@ -245,49 +245,49 @@ namespace ApartmentBuckets
         /// include Kc(), and two of them also add aNP() or aNQ(). Any other text adds aNR() only if
         /// it carries the group marker, and otherwise the list is empty.
         /// </summary>
-        public static List<string> GetGroupCodes(string s)
+        public static List<string> GetGroupCodes(string text)
         {
-            var list = new List<string>();
-            var str = (s ?? Localization.Messages.e()).ToLowerInvariant().Trim();
+            var codes = new List<string>();
+            var normalized = (text ?? Localization.Messages.e()).ToLowerInvariant().Trim();
             // The checks run in order and each exact match returns early, so a text that matches
             // exactly never reaches the marker test and never adds aNR().
-            if (str == Localization.Messages.ang())
+            if (normalized == Localization.Messages.ang())
             {
-                list.Add(Localization.Messages.Kc());
-                return list;
+                codes.Add(Localization.Messages.Kc());
+                return codes;
             }
 
-            if (str == Localization.Messages.anH())
+            if (normalized == Localization.Messages.anH())
             {
-                list.Add(Localization.Messages.Kc());
-                list.Add(Localization.Messages.aNP());
-                return list;
+                codes.Add(Localization.Messages.Kc());
+                codes.Add(Localization.Messages.aNP());
+                return codes;
             }
 
-            if (str == Localization.Messages.anh())
+            if (normalized == Localization.Messages.anh())
             {
-                list.Add(Localization.Messages.Kc());
-                list.Add(Localization.Messages.aNQ());
-                return list;
+                codes.Add(Localization.Messages.Kc());
+                codes.Add(Localization.Messages.aNQ());
+                return codes;
             }
 
-            // str is already lowercased and trimmed here, so the marker must be found in that
+            // normalized is already lowercased and trimmed here, so the marker must be found in that
             // normalized form.
-            if (ContainsGroupMarker(str))
+            if (ContainsGroupMarker(normalized))
             {
-                list.Add(Localization.Messages.aNR());
+                codes.Add(Localization.Messages.aNR());
             }
 
-            return list;
+            return codes;
         }
 
         /// <summary>
         /// Replaces every anI() with dw() before searching for ani(), so the two spellings are
         /// treated alike; the search is ordinal.
         /// </summary>
-        private static bool ContainsGroupMarker(string s)
+        private static bool ContainsGroupMarker(string text)
         {
-            return (s ?? Localization.Messages.e())
+            return (text ?? Localization.Messages.e())
                 .Replace(Localization.Messages.anI(), Localization.Messages.dw()).IndexOf(Localization.Messages.ani(), StringComparison.Ordinal) >= 0;
         }
 
@@ -295,9 +295,9 @@ namespace ApartmentBuckets
         /// Unlike the other checks, this one neither trims nor lowercases, so the input must match
         /// an entry of GroupTypeNames exactly.
         /// </summary>
-        public static bool IsKnownGroupType(string s)
+        public static bool IsKnownGroupType(string groupType)
         {
-            return GroupTypeNames.Contains(s ?? Localization.Messages.e(), StringComparer.Ordinal);
+            return GroupTypeNames.Contains(groupType ?? Localization.Messages.e(), StringComparer.Ordinal);
         }
 
         #endregion
@@ -305,20 +305,20 @@ namespace ApartmentBuckets
         #region Сводная таблица РУС-БСШ
 
         /// <summary>
-        /// s supplies the totals, t is optional (null behaves as all options off), and u maps an
-        /// XML tag to the value already stored for it, with null meaning the tag was not found. u
-        /// is called only for rows with a non-empty tag. The rows come out in list order: the fixed
+        /// totals supplies the sums, options is optional (null behaves as all options off), and
+        /// getStoredValue maps an XML tag to the value already stored for it, with null meaning the
+        /// tag was not found. getStoredValue is called only for rows with a non-empty tag. The rows come out in list order: the fixed
         /// fields, six histogram rows, one row per apartment bucket, and five summary rows.
         /// </summary>
-        public static List<TepFieldRow> BuildTepRows(AreaAccumulator s, TepOptions t, Func<string, string> u)
+        public static List<TepFieldRow> BuildTepRows(AreaAccumulator totals, TepOptions options, Func<string, string> getStoredValue)
         {
             // When set, the anP() tag moves from the combined anO() row to the Ka() row, and the
             // other row gets e() in its place, so the same tag is never given to both rows.
-            var areaDivisionBySummer = t != null && t.TotalFloorAreaAsSummer;
+            var areaDivisionBySummer = options != null && options.TotalFloorAreaAsSummer;
             // The histogram is computed once here, and the histogram rows' lambdas read this array
             // instead of their argument.
-            var histogram = s.BuildFloorHistogram();
-            var list = new List<FieldDefinition>
+            var histogram = totals.BuildFloorHistogram();
+            var definitions = new List<FieldDefinition>
             {
                 new()
                 {
@@ -467,7 +467,7 @@ namespace ApartmentBuckets
                 // lambda would read histogram[7] after the loop ends and throw.
                 var level = i;
                 var levelText = level.ToString(CultureInfo.InvariantCulture);
-                list.Add(new FieldDefinition
+                definitions.Add(new FieldDefinition
                 {
                     Code = Localization.Messages.aDa() + levelText,
                     Name = (level < 6) ? levelText + Localization.Messages.aOD() : Localization.Messages.aOc(),
@@ -481,22 +481,23 @@ namespace ApartmentBuckets
 
             // FloorCounts has a public setter and can be null, so the bucket rows fall back to an
             // array of three zeros.
-            var defaultFloorCounts = s.FloorCounts ?? new int[3];
-            // One rule text shared by every bucket row. It names the apartment parameter from t
-            // (trimmed, or QJ() when missing or blank) and picks aNX() or aNw() by
+            var defaultFloorCounts = totals.FloorCounts ?? new int[3];
+            // One rule text shared by every bucket row. It names the apartment parameter from
+            // options (trimmed, or QJ() when missing or blank) and picks aNX() or aNw() by
             // ApartmentAreaWithSummer.
-            var str = Localization.Messages.aOF() + (string.IsNullOrWhiteSpace(t?.ApartmentParam) ? Localization.Messages.QJ() : t.ApartmentParam.Trim()) + Localization.Messages.aNW() + (((t != null) && t.ApartmentAreaWithSummer) ? Localization.Messages.aNX() : Localization.Messages.aNw());
+
+            var bucketRule = Localization.Messages.aOF() + (string.IsNullOrWhiteSpace(options?.ApartmentParam) ? Localization.Messages.QJ() : options.ApartmentParam.Trim()) + Localization.Messages.aNW() + (((options != null) && options.ApartmentAreaWithSummer) ? Localization.Messages.aNX() : Localization.Messages.aNw());
             for (var j = 0; j < ApartmentAggregator.BucketNames.Length; j++)
             {
                 // Per-iteration copy of the loop index so each bucket lambda reads its own slot;
                 // without it, they would all read index BucketNames.Length.
                 var rooms = j;
-                list.Add(new FieldDefinition
+                definitions.Add(new FieldDefinition
                 {
                     Code = Localization.Messages.aOf() + (j + 1).ToString(CultureInfo.InvariantCulture),
                     Name = Localization.Messages.aOG() + ApartmentAggregator.BucketNames[j],
                     XmlTag = Localization.Messages.e(),
-                    Rule = str,
+                    Rule = bucketRule,
                     NumericGetter = x => (x.FloorCounts ?? defaultFloorCounts)[rooms],
                     CountGetter = x => (x.FloorCounts ?? defaultFloorCounts)[rooms],
                     Decimals = 0
@@ -505,7 +506,7 @@ namespace ApartmentBuckets
 
             // The stored sum is divided by 10000 and shown with four decimals. For example, an
             // accumulated 25000 becomes 2.5 and is displayed as FormatNumber(2.5, 4).
-            list.Add(new FieldDefinition
+            definitions.Add(new FieldDefinition
             {
                 Code = Localization.Messages.amS(),
                 Name = Localization.Messages.aOg(),
@@ -515,7 +516,7 @@ namespace ApartmentBuckets
                 CountGetter = x => x.GetCount(Localization.Messages.amS()),
                 Decimals = 4
             });
-            list.Add(new FieldDefinition
+            definitions.Add(new FieldDefinition
             {
                 Code = Localization.Messages.Kc(),
                 Name = Localization.Messages.aOh(),
@@ -524,7 +525,7 @@ namespace ApartmentBuckets
                 NumericGetter = x => x.GetArea(Localization.Messages.Kc()),
                 CountGetter = x => x.GetCount(Localization.Messages.Kc())
             });
-            list.Add(new FieldDefinition
+            definitions.Add(new FieldDefinition
             {
                 Code = Localization.Messages.aNP(),
                 Name = Localization.Messages.aOJ(),
@@ -533,7 +534,7 @@ namespace ApartmentBuckets
                 NumericGetter = x => x.GetArea(Localization.Messages.aNP()),
                 CountGetter = x => x.GetCount(Localization.Messages.aNP())
             });
-            list.Add(new FieldDefinition
+            definitions.Add(new FieldDefinition
             {
                 Code = Localization.Messages.aNQ(),
                 Name = Localization.Messages.aOk(),
@@ -542,9 +543,9 @@ namespace ApartmentBuckets
                 NumericGetter = x => x.GetArea(Localization.Messages.aNQ()),
                 CountGetter = x => x.GetCount(Localization.Messages.aNQ())
             });
-            // The aNR() row has the e() tag, so it gets no u lookup, its CanWrite is false, and it
+            // The aNR() row has the e() tag, so it gets no getStoredValue lookup, its CanWrite is false, and it
             // is never written.
-            list.Add(new FieldDefinition
+            definitions.Add(new FieldDefinition
             {
                 Code = Localization.Messages.aNR(),
                 Name = Localization.Messages.aOM(),
@@ -556,36 +557,36 @@ namespace ApartmentBuckets
 
             // Turns every definition into a row. Numeric drives the displayed value and the delta,
             // while the count alone decides whether anything was found.
-            var list2 = new List<TepFieldRow>();
-            foreach (var item in list)
+            var rows = new List<TepFieldRow>();
+            foreach (var definition in definitions)
             {
-                var num = item.NumericGetter(s);
-                var num2 = item.CountGetter(s);
-                // u is called only for non-empty tags. A null result marks the tag as missing and
+                var numeric = definition.NumericGetter(totals);
+                var count = definition.CountGetter(totals);
+                // getStoredValue is called only for non-empty tags. A null result marks the tag as missing and
                 // also leaves the delta blank, because TryParseNumber rejects an empty value.
-                var text = string.IsNullOrEmpty(item.XmlTag) ? null : u(item.XmlTag);
-                var tagMissing = !string.IsNullOrEmpty(item.XmlTag) && text == null;
+                var storedValue = string.IsNullOrEmpty(definition.XmlTag) ? null : getStoredValue(definition.XmlTag);
+                var tagMissing = !string.IsNullOrEmpty(definition.XmlTag) && storedValue == null;
                 // Only a row whose tag was found is writable. Write also needs a non-zero count
                 // and no SkipWrite flag, so a found tag with zero sources stays unchecked.
-                var canWrite = !string.IsNullOrEmpty(item.XmlTag) && !tagMissing;
+                var canWrite = !string.IsNullOrEmpty(definition.XmlTag) && !tagMissing;
                 var row = new TepFieldRow
                 {
-                    Code = item.Code,
-                    Name = item.Name,
-                    XmlTag = string.IsNullOrEmpty(item.XmlTag) ? Localization.Messages.aON() : item.XmlTag,
-                    Rule = item.Rule,
-                    XmlValue = text ?? Localization.Messages.e(),
-                    Numeric = num,
-                    Decimals = item.Decimals,
-                    Value = FormatNumber(num, item.Decimals),
-                    CountText = num2.ToString(CultureInfo.InvariantCulture),
+                    Code = definition.Code,
+                    Name = definition.Name,
+                    XmlTag = string.IsNullOrEmpty(definition.XmlTag) ? Localization.Messages.aON() : definition.XmlTag,
+                    Rule = definition.Rule,
+                    XmlValue = storedValue ?? Localization.Messages.e(),
+                    Numeric = numeric,
+                    Decimals = definition.Decimals,
+                    Value = FormatNumber(numeric, definition.Decimals),
+                    CountText = count.ToString(CultureInfo.InvariantCulture),
                     TagMissing = tagMissing,
                     CanWrite = canWrite,
-                    Write = canWrite && !item.SkipWrite && (num2 > 0)
+                    Write = canWrite && !definition.SkipWrite && (count > 0)
                 };
                 // Statuses are checked in order of importance: no tag, then tag not found, then
                 // zero count, then skipped. A row that passes all four gets e().
-                if (string.IsNullOrEmpty(item.XmlTag))
+                if (string.IsNullOrEmpty(definition.XmlTag))
                 {
                     row.Status = Localization.Messages.aOn();
                 }
@@ -593,11 +594,11 @@ namespace ApartmentBuckets
                 {
                     row.Status = Localization.Messages.aOO();
                 }
-                else if (num2 == 0)
+                else if (count == 0)
                 {
                     row.Status = Localization.Messages.aOo();
                 }
-                else if (item.SkipWrite)
+                else if (definition.SkipWrite)
                 {
                     row.Status = Localization.Messages.aOP();
                 }
@@ -608,65 +609,64 @@ namespace ApartmentBuckets
 
                 // Computed by subtracting the stored value from the computed one and rounding to
                 // the row's own number of decimals.
-                row.Delta = FormatDelta(text, num, item.Decimals);
-                list2.Add(row);
+                row.Delta = FormatDelta(storedValue, numeric, definition.Decimals);
+                rows.Add(row);
             }
 
-            return list2;
+            return rows;
         }
 
         /// <summary>
-        /// t is the number of decimals. For t of 0 or less, the value is first rounded half away
-        /// from zero (2.5 gives 3, -2.5 gives -3) and then formatted with BD(). Otherwise the
-        /// format is aOp() followed by t '0' characters, always in invariant culture.
+        /// For decimals of 0 or less, the value is first rounded half away from zero (2.5 gives 3,
+        /// -2.5 gives -3) and then formatted with BD(). Otherwise the format is aOp() followed by
+        /// decimals '0' characters, always in invariant culture.
         /// </summary>
-        public static string FormatNumber(double s, int t)
+        public static string FormatNumber(double value, int decimals)
         {
-            if (t <= 0)
+            if (decimals <= 0)
             {
-                return Math.Round(s, MidpointRounding.AwayFromZero).ToString(Localization.Messages.BD(), CultureInfo.InvariantCulture);
+                return Math.Round(value, MidpointRounding.AwayFromZero).ToString(Localization.Messages.BD(), CultureInfo.InvariantCulture);
             }
 
-            return s.ToString(Localization.Messages.aOp() + new string('0', t), CultureInfo.InvariantCulture);
+            return value.ToString(Localization.Messages.aOp() + new string('0', decimals), CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// s is the stored text, t the computed value and u the number of decimals. Returns e()
-        /// when the stored text does not parse, BD() when the two values agree within half a unit
-        /// of the last shown decimal, and otherwise the signed difference.
+        /// Returns e() when the stored text does not parse, BD() when the two values agree within
+        /// half a unit of the last shown decimal, and otherwise the signed difference.
         /// </summary>
-        private static string FormatDelta(string s, double t, int u)
+        private static string FormatDelta(string storedText, double computed, int decimals)
         {
-            if (!TryParseNumber(s, out var num))
+            if (!TryParseNumber(storedText, out var stored))
             {
                 return Localization.Messages.e();
             }
 
-            var num2 = t - num;
+            var difference = computed - stored;
             // The tolerance is half of the smallest displayed step. With two decimals it is 0.005,
             // so 12.346 against a stored "12.34" (a difference of 0.006) counts as a change, while
             // 12.344 does not.
-            var num3 = (u <= 0) ? 0.5 : Math.Pow(10d, -u) / 2.0;
-            if (Math.Abs(num2) < num3)
+            var tolerance = (decimals <= 0) ? 0.5 : Math.Pow(10d, -decimals) / 2.0;
+            if (Math.Abs(difference) < tolerance)
             {
                 return Localization.Messages.BD();
             }
 
             // Only a positive difference gets the Hu() prefix; a negative difference keeps the
             // sign that FormatNumber produces.
-            return ((num2 > 0.0) ? Localization.Messages.Hu() : Localization.Messages.e()) + FormatNumber(num2, u);
+            return ((difference > 0.0) ? Localization.Messages.Hu() : Localization.Messages.e()) + FormatNumber(difference, decimals);
         }
 
         /// <summary>
-        /// Sets t to 0 first, so a failed parse always leaves 0. Blank or null text fails without
+        /// Sets value to 0 first, so a failed parse always leaves 0. Blank or null text fails without
         /// parsing.
         /// </summary>
-        public static bool TryParseNumber(string s, out double t)
+        public static bool TryParseNumber(string text, out double value)
         {
-            t = 0.0;
+            value = 0.0;
             // Commas become dots before parsing, so both "3,5" and "3.5" read as 3.5. Parsing uses
             // NumberStyles.Float in invariant culture, so thousands separators are not accepted.
-            return !string.IsNullOrWhiteSpace(s) && double.TryParse(s.Trim().Replace(',', '.').Replace(Localization.Messages.dw(), Localization.Messages.e()).Replace(Localization.Messages.dw(), Localization.Messages.e()), NumberStyles.Float, CultureInfo.InvariantCulture, out t);
+            return !string.IsNullOrWhiteSpace(text) && double.TryParse(text.Trim().Replace(',', '.').Replace(Localization.Messages.dw(), Localization.Messages.e()).Replace(Localization.Messages.dw(), Localization.Messages.e()), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>
@@ -786,24 +786,26 @@ namespace ApartmentBuckets
             }
 
             /// <summary>
-            /// A missing key reads as 0 through TryGetValue, so the first call sets area t and
-            /// count 1. Each later call adds t and one more to the count, even when t is 0.
+            /// A missing key reads as 0 through TryGetValue, so the first call sets the sum to area
+            /// and the count to 1. Each later call adds area and one more to the count, even when
+            /// area is 0.
+
             /// </summary>
-            public void AddArea(string s, double t)
+            public void AddArea(string code, double area)
             {
-                areas.TryGetValue(s, out var value);
-                areas[s] = value + t;
-                counts.TryGetValue(s, out var value2);
-                counts[s] = value2 + 1;
+                areas.TryGetValue(code, out var sum);
+                areas[code] = sum + area;
+                counts.TryGetValue(code, out var count);
+                counts[code] = count + 1;
             }
 
             /// <summary>
             /// Unknown codes give 0, so a row whose codes were never added shows 0 rather than
             /// failing.
             /// </summary>
-            public double GetArea(string s)
+            public double GetArea(string code)
             {
-                if (!areas.TryGetValue(s, out var value))
+                if (!areas.TryGetValue(code, out var value))
                 {
                     return 0.0;
                 }
@@ -811,9 +813,9 @@ namespace ApartmentBuckets
                 return value;
             }
 
-            public int GetCount(string s)
+            public int GetCount(string code)
             {
-                if (!counts.TryGetValue(s, out var value))
+                if (!counts.TryGetValue(code, out var value))
                 {
                     return 0;
                 }
@@ -828,13 +830,13 @@ namespace ApartmentBuckets
             /// </summary>
             public int[] BuildFloorHistogram()
             {
-                var array = new int[7];
+                var histogram = new int[7];
                 foreach (var item in RoomCounts.Values.Where(x => x > 0))
                 {
-                    array[(item >= 6) ? 6 : item]++;
+                    histogram[(item >= 6) ? 6 : item]++;
                 }
 
-                return array;
+                return histogram;
             }
 
             /// <summary>
