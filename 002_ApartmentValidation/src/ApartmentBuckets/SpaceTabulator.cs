@@ -608,9 +608,10 @@ internal sealed class SpaceTabulator {
 	///     Класс экспорта IFC элемента, иначе — его типа; не задан — null.
 	/// </summary>
 	private static string GetIfcExportClass(Element element) {
-		// Labels in CategoryMaps.ExtraLabels are read on the element first and win; the type is
-		// read only with the separate list CategoryMaps.AltLabels.
-		foreach (string name in CategoryMaps.ExtraLabels) {
+		// Parameters in CategoryMaps.InstanceExportClassParameters are read on the element first
+		// and win; the type is read only with the separate list
+		// CategoryMaps.TypeExportClassParameters.
+		foreach (string name in CategoryMaps.InstanceExportClassParameters) {
 			string value = ApartmentValidation.TextNormalizer.ToRuleKey(ReadParameter(element, name));
 			if (value != null) {
 				return value;
@@ -633,7 +634,7 @@ internal sealed class SpaceTabulator {
 			return null;
 		}
 
-		foreach (string name in CategoryMaps.AltLabels) {
+		foreach (string name in CategoryMaps.TypeExportClassParameters) {
 			string value = ApartmentValidation.TextNormalizer.ToRuleKey(ReadParameter(type, name));
 			if (value != null) {
 				return value;
@@ -1080,8 +1081,9 @@ internal sealed class SpaceTabulator {
 	private static bool IsExcludedFromExport(Element element) {
 		// In this list an integer of exactly 2 excludes and any other integer goes to the next
 		// name without a text check; text is uppercased and matched against
-		// CategoryMaps.ViewNames.
-		foreach (string name in CategoryMaps.SecondaryLabels) {
+		// CategoryMaps.NotExportedValues.
+
+		foreach (string name in CategoryMaps.ExportSwitchParameters) {
 			Parameter parameter = null;
 			try {
 				parameter = element.LookupParameter(name);
@@ -1106,12 +1108,12 @@ internal sealed class SpaceTabulator {
 			}
 
 			string text = FormatParameter(parameter).ToUpperInvariant();
-			if (text.Length > 0 && CategoryMaps.ViewNames.Contains(text)) {
+			if (text.Length > 0 && CategoryMaps.NotExportedValues.Contains(text)) {
 				return true;
 			}
 		}
 
-		foreach (string name in CategoryMaps.ReversedLabels) {
+		foreach (string name in CategoryMaps.ExclusionClassParameters) {
 			Parameter parameter = null;
 			try {
 				parameter = element.LookupParameter(name);

@@ -93,9 +93,10 @@ internal static class RuleXmlReader {
             foreach (var ident in entities) {
                 var key = TextNormalizer.ToRuleKey(ident);
 
-                // ToRuleKey returns null for blank names and for names in CategoryMaps.KnownNames,
-                // so such classes get no key. Several names that normalise to the same key are
-                // stored once.
+                // ToRuleKey returns null for blank names and for names in
+                // CategoryMaps.GenericClassNames, so such classes get no key. Several names that
+                // normalise to the same key are stored once.
+
                 if (key != null && !classKeys.Contains(key)) {
                     classKeys.Add(key);
                 }

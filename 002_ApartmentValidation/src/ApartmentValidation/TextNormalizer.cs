@@ -79,9 +79,10 @@ internal static class TextNormalizer {
         var key = s.ToUpperInvariant().Replace(Messages.Space(), Messages.Empty()).Replace(Messages.KeyStripFirst(), Messages.Empty())
             .Replace(Messages.KeyStripSecond(), Messages.Empty());
 
-        // KnownNames is checked before the prefix is added, so it is compared against unprefixed
-        // keys; a match yields null.
-        if (CategoryMaps.KnownNames.Contains(key)) {
+        // GenericClassNames is checked before the prefix is added, so it is compared against
+        // unprefixed keys; a match yields null.
+
+        if (CategoryMaps.GenericClassNames.Contains(key)) {
             return null;
         }
 
@@ -89,7 +90,7 @@ internal static class TextNormalizer {
             key = Messages.RuleKeyPrefix() + key;
         }
 
-        foreach (var suffix in CategoryMaps.PrimaryLabels) {
+        foreach (var suffix in CategoryMaps.ClassSuffixes) {
             // A suffix is removed only if more than three characters would remain; for example, a
             // four-character suffix is stripped only from keys of at least 8 characters. Each
             // entry is tried in turn on the already shortened key.

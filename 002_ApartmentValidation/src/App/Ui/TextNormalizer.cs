@@ -43,11 +43,11 @@ namespace App.Ui
             if (ab.Length == 0) return null;
 
             var abl = ab.ToUpperInvariant().Replace(StringTable.StringEntry417(), StringTable.StringEntry9()).Replace(StringTable.StringEntry676(), StringTable.StringEntry9()).Replace(StringTable.StringEntry74(), StringTable.StringEntry9());
-            if (ApartmentBuckets.CategoryMaps.KnownNames.Contains(abl)) return null;
+            if (ApartmentBuckets.CategoryMaps.GenericClassNames.Contains(abl)) return null;
             if (!abl.StartsWith(StringTable.StringEntry1125(), StringComparison.Ordinal)) abl = StringTable.StringEntry1125() + abl;
 
             // Remove trailing type suffixes, keeping more than three characters of the name.
-            foreach (var bam in ApartmentBuckets.CategoryMaps.PrimaryLabels)
+            foreach (var bam in ApartmentBuckets.CategoryMaps.ClassSuffixes)
             {
                 if (abl.EndsWith(bam, StringComparison.Ordinal) && abl.Length > bam.Length + 3)
                     abl = abl.Substring(0, abl.Length - bam.Length);
