@@ -22,34 +22,34 @@ internal static class ParameterExporter
     /// </summary>
     private static List<ParameterRow> CreateRows()
     {
-        var list = new List<ParameterRow>();
-        list.Add(new ParameterRow { Name = Localization.Messages.afr(), Label = Localization.Messages.aBx(), Kind = 2 });
+        var rows = new List<ParameterRow>();
+        rows.Add(new ParameterRow { Name = Localization.Messages.afr(), Label = Localization.Messages.aBx(), Kind = 2 });
         // Scale 1e-4 turns a matched value of 25000 into 2.5, and Kind 4 selects the CellStyle.FourDecimals format
         // in WriteReport.
-        list.Add(new ParameterRow { Name = Localization.Messages.aOg(), Label = Localization.Messages.aoh(), Code = Localization.Messages.amS(), Scale = 1e-4, Kind = 4 });
-        list.Add(new ParameterRow { Name = Localization.Messages.anO(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anO() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoi(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anJ() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoJ(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jW() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoj(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jX() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoK(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jY() });
-        list.Add(new ParameterRow { Name = Localization.Messages.anq(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anQ() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aok(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jZ() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoL(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jz() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aNl(), Label = Localization.Messages.aoI(), Code = Localization.Messages.KB() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aol(), Label = Localization.Messages.aoI(), Code = Localization.Messages.Kb() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoM(), Label = Localization.Messages.aoI(), Code = Localization.Messages.KA() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aom(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anZ() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aOB(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aDa(), Kind = 0 });
-        list.Add(new ParameterRow { Name = Localization.Messages.aon(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aoO(), Kind = 0 });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoo(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aoP(), Kind = 0 });
-        list.Add(new ParameterRow { Name = Localization.Messages.aop(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aoQ(), Kind = 0 });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoq(), Label = Localization.Messages.aoI(), Code = Localization.Messages.Kc() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aOJ(), Label = Localization.Messages.aoI(), Code = Localization.Messages.aNP() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aOk(), Label = Localization.Messages.aoI(), Code = Localization.Messages.aNQ() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aOM(), Label = Localization.Messages.aoI(), Code = Localization.Messages.aNR() });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoR(), Label = Localization.Messages.aor(), Kind = 0 });
-        list.Add(new ParameterRow { Name = Localization.Messages.aoS(), Label = Localization.Messages.aor(), Kind = 0 });
-        return list;
+        rows.Add(new ParameterRow { Name = Localization.Messages.aOg(), Label = Localization.Messages.aoh(), Code = Localization.Messages.amS(), Scale = 1e-4, Kind = 4 });
+        rows.Add(new ParameterRow { Name = Localization.Messages.anO(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anO() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoi(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anJ() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoJ(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jW() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoj(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jX() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoK(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jY() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.anq(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anQ() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aok(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jZ() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoL(), Label = Localization.Messages.aoI(), Code = Localization.Messages.jz() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aNl(), Label = Localization.Messages.aoI(), Code = Localization.Messages.KB() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aol(), Label = Localization.Messages.aoI(), Code = Localization.Messages.Kb() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoM(), Label = Localization.Messages.aoI(), Code = Localization.Messages.KA() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aom(), Label = Localization.Messages.aoI(), Code = Localization.Messages.anZ() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aOB(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aDa(), Kind = 0 });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aon(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aoO(), Kind = 0 });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoo(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aoP(), Kind = 0 });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aop(), Label = Localization.Messages.aoN(), Code = Localization.Messages.aoQ(), Kind = 0 });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoq(), Label = Localization.Messages.aoI(), Code = Localization.Messages.Kc() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aOJ(), Label = Localization.Messages.aoI(), Code = Localization.Messages.aNP() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aOk(), Label = Localization.Messages.aoI(), Code = Localization.Messages.aNQ() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aOM(), Label = Localization.Messages.aoI(), Code = Localization.Messages.aNR() });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoR(), Label = Localization.Messages.aor(), Kind = 0 });
+        rows.Add(new ParameterRow { Name = Localization.Messages.aoS(), Label = Localization.Messages.aor(), Kind = 0 });
+        return rows;
     }
 
     /// <summary>
@@ -58,41 +58,41 @@ internal static class ParameterExporter
     /// </summary>
     public static List<ParameterRow> FillNumericValues(IEnumerable<IdsIfcValidator.Core.TepFieldRow> fields)
     {
-        var dictionary = new Dictionary<string, double?>(StringComparer.Ordinal);
-        foreach (var tepFieldRow in fields ?? Enumerable.Empty<IdsIfcValidator.Core.TepFieldRow>())
+        var numericByCode = new Dictionary<string, double?>(StringComparer.Ordinal);
+        foreach (var field in fields ?? Enumerable.Empty<IdsIfcValidator.Core.TepFieldRow>())
         {
-            if (tepFieldRow != null && !string.IsNullOrEmpty(tepFieldRow.Code))
+            if (field != null && !string.IsNullOrEmpty(field.Code))
             {
                 // Later fields with the same Code overwrite earlier ones. This includes a null
                 // Numeric, which then hides an earlier non-null value.
-                dictionary[tepFieldRow.Code] = tepFieldRow.Numeric;
+                numericByCode[field.Code] = field.Numeric;
             }
         }
 
-        var list = CreateRows();
-        foreach (var row in list)
+        var rows = CreateRows();
+        foreach (var row in rows)
         {
-            double? x;
+            double? numeric;
             // A row stays null when its Code has no entry or its entry is null. Null means missing
             // to every caller below.
-            if (!string.IsNullOrEmpty(row.Code) && dictionary.TryGetValue(row.Code, out x) && x.HasValue)
+            if (!string.IsNullOrEmpty(row.Code) && numericByCode.TryGetValue(row.Code, out numeric) && numeric.HasValue)
             {
                 // The stored value is the input times Scale; the default Scale of 1.0 leaves it
                 // unchanged.
-                row.NumericValue = x * row.Scale;
+                row.NumericValue = numeric * row.Scale;
             }
         }
 
-        return list;
+        return rows;
     }
 
     public static void WriteReport(string path, IEnumerable<IdsIfcValidator.Core.TepFieldRow> fields)
     {
-        var list = FillNumericValues(fields);
+        var rows = FillNumericValues(fields);
         var sheet = new Sheet();
         sheet.Name = Localization.Messages.Ir();
         sheet.AddRow(new double[] { 46, 14, 7 });
-        foreach (var row in list)
+        foreach (var row in rows)
         {
             // Kind 0 uses CellStyle.Text, Kind 4 uses CellStyle.FourDecimals, and every other Kind, including the default 2,
             // uses CellStyle.TwoDecimals.
@@ -111,7 +111,7 @@ internal static class ParameterExporter
         // Logs the total row count, the filled row count and the path. For example, with 24 rows
         // of which 20 matched, the arguments are 24, 20 and the path. Invariant culture keeps the
         // number formatting independent of the user's locale.
-        Logger.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, Localization.Messages.aos(), list.Count, list.Count(item => item.NumericValue.HasValue), path));
+        Logger.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture, Localization.Messages.aos(), rows.Count, rows.Count(item => item.NumericValue.HasValue), path));
     }
 
     /// <summary>
@@ -120,9 +120,9 @@ internal static class ParameterExporter
     /// </summary>
     public static List<string> GetMissingNames(IEnumerable<ParameterRow> rows)
     {
-        return (from val in rows ?? Enumerable.Empty<ParameterRow>()
-                where val.NumericValue == null
-                select val.Name).ToList<string>();
+        return (from row in rows ?? Enumerable.Empty<ParameterRow>()
+                where row.NumericValue == null
+                select row.Name).ToList<string>();
     }
     /// <summary>
     /// One report line. NumericValue is the only field that FillNumericValues changes after

@@ -44,14 +44,14 @@ internal sealed class ProjectFile
 
     public static ProjectFile Load(string path)
     {
-        var array = File.ReadAllBytes(path);
+        var bytes = File.ReadAllBytes(path);
         // Checks for the three leading bytes that Save later puts back when hasBom is set, and
         // skips them before decoding.
-        var hasBom = array.Length >= 3 && array[0] == 239 && array[1] == 187 && array[2] == 191;
-        var @string = new UTF8Encoding(false).GetString(array, (hasBom ? 3 : 0), array.Length - (hasBom ? 3 : 0));
+        var hasBom = bytes.Length >= 3 && bytes[0] == 239 && bytes[1] == 187 && bytes[2] == 191;
+        var content = new UTF8Encoding(false).GetString(bytes, (hasBom ? 3 : 0), bytes.Length - (hasBom ? 3 : 0));
         // PreserveWhitespace keeps element values as written, so GetValue sees the same text that
         // the raw string contains.
-        return new ProjectFile(XDocument.Parse(@string, LoadOptions.PreserveWhitespace), @string, hasBom, path);
+        return new ProjectFile(XDocument.Parse(content, LoadOptions.PreserveWhitespace), content, hasBom, path);
     }
 
     public string RootElementName
@@ -158,24 +158,24 @@ internal sealed class ProjectFile
     /// </summary>
     public void Save(string path)
     {
-        var array = new UTF8Encoding(false).GetBytes(text);
+        var bytes = new UTF8Encoding(false).GetBytes(text);
         if (hasBom)
         {
             // Restores the same three-byte prefix that Load stripped, so the saved file starts the
             // way the loaded one did.
-            var array2 = new byte[]
+            var byteOrderMark = new byte[]
             {
                 239,
                 187,
                 191
             };
-            var array3 = new byte[array2.Length + array.Length];
-            Buffer.BlockCopy(array2, 0, array3, 0, array2.Length);
-            Buffer.BlockCopy(array, 0, array3, array2.Length, array.Length);
-            array = array3;
+            var prefixed = new byte[byteOrderMark.Length + bytes.Length];
+            Buffer.BlockCopy(byteOrderMark, 0, prefixed, 0, byteOrderMark.Length);
+            Buffer.BlockCopy(bytes, 0, prefixed, byteOrderMark.Length, bytes.Length);
+            bytes = prefixed;
         }
 
-        File.WriteAllBytes(path, array);
+        File.WriteAllBytes(path, bytes);
         FilePath = path;
     }
 

@@ -184,7 +184,7 @@ namespace ApartmentBuckets
 			}
 			// Names are built before the old file is deleted, so a failure here leaves any
 			// existing file in place.
-			List<string> list = Sheet.BuildSheetNames(sheets);
+			List<string> sheetNames = Sheet.BuildSheetNames(sheets);
 			string directory = Path.GetDirectoryName(path);
 			if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
 			{
@@ -200,7 +200,7 @@ namespace ApartmentBuckets
 				{
 					Sheet.WriteEntry(zipArchive, Localization.Messages.apu(), Sheet.BuildContentTypes(sheets.Count));
 					Sheet.WriteEntry(zipArchive, Localization.Messages.apV(), Sheet.BuildRootRelationships());
-					Sheet.WriteEntry(zipArchive, Localization.Messages.FT(), Sheet.BuildWorkbook(list));
+					Sheet.WriteEntry(zipArchive, Localization.Messages.FT(), Sheet.BuildWorkbook(sheetNames));
 					Sheet.WriteEntry(zipArchive, Localization.Messages.FU(), Sheet.BuildWorkbookRelationships(sheets.Count));
 					Sheet.WriteEntry(zipArchive, Localization.Messages.Fz(), Sheet.BuildStyles());
 					for (int i = 0; i < sheets.Count; i++)
@@ -218,7 +218,7 @@ namespace ApartmentBuckets
 		/// </summary>
 		private static List<string> BuildSheetNames(IList<Sheet> sheets)
 		{
-			char[] array = new char[]
+			char[] invalidChars = new char[]
 			{
 				':',
 				'\\',
@@ -229,12 +229,12 @@ namespace ApartmentBuckets
 				']'
 			};
 			// Uniqueness ignores case, so "Data" and "DATA" count as the same name.
-			HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			List<string> list = new List<string>();
+			HashSet<string> usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+			List<string> names = new List<string>();
 			for (int i = 0; i < sheets.Count; i++)
 			{
 				string text = sheets[i].Name ?? Localization.Messages.e();
-				foreach (char oldChar in array)
+				foreach (char oldChar in invalidChars)
 				{
 					text = text.Replace(oldChar, ' ');
 				}
@@ -247,18 +247,18 @@ namespace ApartmentBuckets
 				{
 					text = text.Substring(0, 31);
 				}
-				string item = text;
+				string name = text;
 				// On a clash, suffix number 2, then 3 and so on, is tried until the name is free;
 				// with a suffix of n characters, a 31-character base is cut to 31 - n first, so
 				// the result stays at 31.
-				for (int j = 2; !hashSet.Add(item); j++)
+				for (int j = 2; !usedNames.Add(name); j++)
 				{
-					string text2 = Localization.Messages.BQ() + j.ToString() + Localization.Messages.BR();
-					item = ((text.Length + text2.Length > 31) ? (text.Substring(0, 31 - text2.Length) + text2) : (text + text2));
+					string suffix = Localization.Messages.BQ() + j.ToString() + Localization.Messages.BR();
+					name = ((text.Length + suffix.Length > 31) ? (text.Substring(0, 31 - suffix.Length) + suffix) : (text + suffix));
 				}
-				list.Add(item);
+				names.Add(name);
 			}
-			return list;
+			return names;
 		}
 
 		/// <summary>
@@ -384,16 +384,16 @@ namespace ApartmentBuckets
 			stringBuilder.Append(Localization.Messages.aQx());
 			for (int j = 0; j < this.rows.Count; j++)
 			{
-				List<Cell> list = this.rows[j];
+				List<Cell> cells = this.rows[j];
 				stringBuilder.Append(Localization.Messages.aQY()).Append(j + 1).Append(Localization.Messages.aQy());
-				for (int k = 0; k < list.Count; k++)
+				for (int k = 0; k < cells.Count; k++)
 				{
-					Cell cell = list[k];
+					Cell cell = cells[k];
 					// A cell with no number and no text is skipped only when its style is CellStyle.Text;
 					// with any other style it is kept, so formatting such as fills still appears
 					// on blank cells.
-					bool flag = cell.Number == null && string.IsNullOrEmpty(cell.Text);
-					if (!flag || cell.Style != CellStyle.Text)
+					bool isEmpty = cell.Number == null && string.IsNullOrEmpty(cell.Text);
+					if (!isEmpty || cell.Style != CellStyle.Text)
 					{
 						stringBuilder.Append(Localization.Messages.aQZ()).Append(Sheet.CellReference(j + 1, k + 1)).Append(Localization.Messages.aQz()).Append((int)cell.Style).Append(Localization.Messages.br());
 						// When a cell has both a number and text, the number wins and the text is
@@ -402,7 +402,7 @@ namespace ApartmentBuckets
 						{
 							stringBuilder.Append(Localization.Messages.aqA()).Append(Sheet.FormatNumber(cell.Number.Value)).Append(Localization.Messages.aqa());
 						}
-						else if (flag)
+						else if (isEmpty)
 						{
 							stringBuilder.Append(Localization.Messages.aqC());
 						}
@@ -465,8 +465,8 @@ namespace ApartmentBuckets
 			string text = Localization.Messages.e();
 			while (column > 0)
 			{
-				int num = (column - 1) % 26;
-				char c = (char)(65 + num);
+				int digit = (column - 1) % 26;
+				char c = (char)(65 + digit);
 				text = c.ToString() + text;
 				column = (column - 1) / 26;
 			}

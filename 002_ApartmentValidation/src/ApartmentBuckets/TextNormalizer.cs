@@ -46,8 +46,8 @@ internal static class TextNormalizer
 
                 // Messages.aot must be at least as long as Messages.aoT, because the index found
                 // in one is used to read the other.
-                var num = Localization.Messages.aoT().IndexOf(c);
-                _ = builder.Append((num >= 0) ? Localization.Messages.aot()[num] : c);
+                var index = Localization.Messages.aoT().IndexOf(c);
+                _ = builder.Append((index >= 0) ? Localization.Messages.aot()[index] : c);
             }
         }
 
@@ -61,18 +61,18 @@ internal static class TextNormalizer
 
     public static string MostFrequent(IEnumerable<string> values)
     {
-        var list = (from val in values ?? Enumerable.Empty<string>()
-                    select (val ?? Localization.Messages.e()).Trim() into val
-                    where val.Length > 0
-                    select val).ToList<string>();
-        if (list.Count == 0)
+        var trimmed = (from val in values ?? Enumerable.Empty<string>()
+                       select (val ?? Localization.Messages.e()).Trim() into val
+                       where val.Length > 0
+                       select val).ToList<string>();
+        if (trimmed.Count == 0)
         {
             return Localization.Messages.e();
         }
 
         // Highest count wins, and ties go to the key that sorts first. For " b", "a", "b", "a",
         // "c" the counts are 2, 2 and 1, so "a" is returned.
-        return (from grouping in list.GroupBy(n => n, StringComparer.Ordinal)
+        return (from grouping in trimmed.GroupBy(n => n, StringComparer.Ordinal)
                 orderby grouping.Count<string>()
                 descending, grouping.Key
                 select grouping).First<IGrouping<string, string>>().Key;
