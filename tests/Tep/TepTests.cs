@@ -218,7 +218,7 @@ namespace IdsIfcValidator.Tests.Tep
         [Fact]
         public void RoomCodesFollowGroupTypeLoggiaFloorAndSummerFlags()
         {
-            var loggia = new ReportFields.ApartmentInput { GroupType = Messages.ms(), AreaType = Messages.aHy(), IsFirstFloor = false, IsSummerRoom = true };
+            var loggia = new ReportFields.ApartmentInput { RusName = Messages.ms(), Fno = Messages.aHy(), IsFirstFloor = false, IsSummerRoom = true };
             Assert.Equal(new[] { Messages.jW() }, ReportFields.CollectRoomCodes(loggia, true));
             loggia.IsSummerRoom = false;
             Assert.Equal(new[] { Messages.jX() }, ReportFields.CollectRoomCodes(loggia, true));
@@ -226,7 +226,7 @@ namespace IdsIfcValidator.Tests.Tep
             Assert.Empty(ReportFields.CollectRoomCodes(loggia, true));
             Assert.Equal(new[] { Messages.jX() }, ReportFields.CollectRoomCodes(loggia, false));
 
-            var common = new ReportFields.ApartmentInput { GroupType = Messages.mS(), IsFirstFloor = true };
+            var common = new ReportFields.ApartmentInput { RusName = Messages.mS(), IsFirstFloor = true };
             Assert.Equal(new[] { Messages.jz() }, ReportFields.CollectRoomCodes(common, true));
             Assert.Equal(new[] { Messages.Kc(), Messages.aNQ() }, ReportFields.GetGroupCodes(" " + Messages.anh() + " "));
         }

@@ -69,7 +69,7 @@ namespace ApartmentBuckets
         /// <summary>
         /// BuildTepRows does not read this table. IsKnownGroupType compares against it ordinally,
         /// and its two entries are the same ms() and mS() values that CollectRoomCodes tests
-        /// GroupType against.
+        /// RusName against.
         /// </summary>
         public static readonly string[] GroupTypeNames =
         {
@@ -157,10 +157,10 @@ namespace ApartmentBuckets
             // specialBranchAllowed gates only the last, special-room branch.
             var groupBranchesAllowed = !strictZoneKind || !room.IsResidential;
             var specialBranchAllowed = !strictZoneKind || room.IsResidential;
-            // A GroupType that equals neither ms() nor mS() ordinally leaves both flags false, so
+            // A RusName that equals neither ms() nor mS() ordinally leaves both flags false, so
             // only the last branch can add a code.
-            var isFirstGroupType = groupBranchesAllowed && string.Equals(room.GroupType, Localization.Messages.ms(), StringComparison.Ordinal);
-            var isSecondGroupType = groupBranchesAllowed && string.Equals(room.GroupType, Localization.Messages.mS(), StringComparison.Ordinal);
+            var isFirstGroupType = groupBranchesAllowed && string.Equals(room.RusName, Localization.Messages.ms(), StringComparison.Ordinal);
+            var isSecondGroupType = groupBranchesAllowed && string.Equals(room.RusName, Localization.Messages.mS(), StringComparison.Ordinal);
             // IsFirstFloor and IsSummerRoom are nullable, and "== false" or "== true" is false for
             // null. A room whose floor or summer state is unknown therefore gets none of the codes
             // that need that state. For example, a loggia with IsSummerRoom null gets neither jW()
@@ -180,9 +180,9 @@ namespace ApartmentBuckets
                 codes.Add(Localization.Messages.jY());
             }
 
-            // With isSecondGroupType set, a room with a known floor always gets exactly one of jZ() or jz(),
-            // and the loggia and terrace branches below can add more codes. For example, a
-            // non-first-floor loggia that is not a summer room yields jZ() and KB().
+            // With isSecondGroupType set, a room with a known floor always gets exactly one of
+            // jZ() or jz(), and the loggia and terrace branches below can add more codes. For
+            // example, a non-first-floor loggia that is not a summer room yields jZ() and KB().
             if (isSecondGroupType && room.IsFirstFloor == false)
             {
                 codes.Add(Localization.Messages.jZ());
@@ -208,7 +208,7 @@ namespace ApartmentBuckets
                 codes.Add(Localization.Messages.KC());
             }
 
-            // This branch ignores GroupType, so the room can get this code on top of codes added
+            // This branch ignores RusName, so the room can get this code on top of codes added
             // above. IsAdultArea chooses between Ka() and KA().
             if ((specialBranchAllowed && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSpecialRoom)
             {
@@ -686,36 +686,37 @@ namespace ApartmentBuckets
 
             public bool IsResidential;
 
+            public string RusName = Localization.Messages.e();
+
+            public string Fno = Localization.Messages.e();
+
             public string GroupType = Localization.Messages.e();
 
-            public string AreaType = Localization.Messages.e();
+            public string GroupNumber = Localization.Messages.e();
 
-            public string RoomName = Localization.Messages.e();
+            public string MsskName = Localization.Messages.e();
 
-            public string RoomNote = Localization.Messages.e();
+            public string MsskCode = Localization.Messages.e();
 
-            public string RoomCode = Localization.Messages.e();
-
-            public string RoomAltCode = Localization.Messages.e();
-
-            public string RoomFallback = Localization.Messages.e();
+            public string ElementName = Localization.Messages.e();
 
             /// <summary>
-            /// Exact ordinal match on AreaType, with no trimming or case folding.
+            /// Exact ordinal match on Fno, with no trimming or case folding.
             /// </summary>
-            public bool IsLoggiaType => string.Equals(AreaType, Localization.Messages.aHy(), StringComparison.Ordinal);
+            public bool IsLoggiaType => string.Equals(Fno, Localization.Messages.aHy(), StringComparison.Ordinal);
 
-            public bool IsTerraceType => string.Equals(AreaType, Localization.Messages.aHZ(), StringComparison.Ordinal);
+            public bool IsTerraceType => string.Equals(Fno, Localization.Messages.aHZ(), StringComparison.Ordinal);
 
             /// <summary>
-            /// True only when the lowercased RoomName contains acw() and does not contain acW(); a
-            /// null name gives false.
+            /// True only when the lowercased GroupType contains acw() and does not contain acW(); a
+            /// null group type gives false.
+
             /// </summary>
             public bool IsSpecialRoom
             {
                 get
                 {
-                    var text = (RoomName ?? Localization.Messages.e()).ToLowerInvariant();
+                    var text = (GroupType ?? Localization.Messages.e()).ToLowerInvariant();
                     if (text.IndexOf(Localization.Messages.acw(), StringComparison.Ordinal) < 0)
                     {
                         return false;
@@ -726,20 +727,20 @@ namespace ApartmentBuckets
             }
 
             /// <summary>
-            /// A trimmed, non-blank RoomCode takes priority; RoomFallback is consulted only when
-            /// RoomCode is blank, and IsAdultAreaName then handles null and blank values.
+            /// A trimmed, non-blank MsskName takes priority; ElementName is consulted only when
+            /// MsskName is blank, and IsAdultAreaName then handles null and blank values.
             /// </summary>
             public bool IsAdultArea
             {
                 get
                 {
-                    var text = (RoomCode ?? Localization.Messages.e()).Trim();
+                    var text = (MsskName ?? Localization.Messages.e()).Trim();
                     if (text.Length > 0)
                     {
                         return IsAdultAreaName(text);
                     }
 
-                    return IsAdultAreaName(RoomFallback);
+                    return IsAdultAreaName(ElementName);
                 }
             }
         }

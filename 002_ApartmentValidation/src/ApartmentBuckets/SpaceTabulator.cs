@@ -253,20 +253,19 @@ internal sealed class SpaceTabulator {
 				area = GetSpaceArea(element);
 			}
 
-			// Input fields are filled from these sources: GroupType from rusName, RoomName from
-			// the group type, RoomNote from the group number, IsFirstFloor from BasementParams,
-			// IsSummerRoom from ResidentialParams; an absent area becomes 0.
+			// The string fields are read from the parameters of the same name, IsFirstFloor from
+			// BasementParams and IsSummerRoom from ResidentialParams; an absent area becomes 0.
 			ReportFields.ApartmentInput input = new() {
-				GroupType = rusName,
-				AreaType = fno,
-				RoomName = ReadFirst(element, parameters.GroupTypeParams),
-				RoomNote = ReadFirst(element, parameters.GroupNumberParams),
-				RoomCode = ReadFirst(element, parameters.MsskNameParams),
-				RoomAltCode = ReadFirst(element, parameters.MsskCodeParams),
+				RusName = rusName,
+				Fno = fno,
+				GroupType = ReadFirst(element, parameters.GroupTypeParams),
+				GroupNumber = ReadFirst(element, parameters.GroupNumberParams),
+				MsskName = ReadFirst(element, parameters.MsskNameParams),
+				MsskCode = ReadFirst(element, parameters.MsskCodeParams),
 				IsFirstFloor = ReadFlag(element, parameters.BasementParams),
 				IsSummerRoom = ReadFlag(element, parameters.ResidentialParams),
 				AreaValue = area.GetValueOrDefault(),
-				RoomFallback = GetElementName(element),
+				ElementName = GetElementName(element),
 				IsResidential = residential
 			};
 
@@ -276,11 +275,11 @@ internal sealed class SpaceTabulator {
 			TepSpaceRow row = new() {
 				ElementId = ElementIdConverter.ToLong(element.Id), Source = source.Title, Kind = residential ? Messages.ame() : Messages.Hz(), Category = GetCategoryName(element),
 				IfcClass = Messages.afe(),
-				Name = input.RoomFallback, RusName = input.GroupType, Fno = input.AreaType, Object = ReadFirst(element, parameters.ObjectParams), Subobject = ReadFirst(element, parameters.SubobjectParams),
+				Name = input.ElementName, RusName = input.RusName, Fno = input.Fno, Object = ReadFirst(element, parameters.ObjectParams), Subobject = ReadFirst(element, parameters.SubobjectParams),
 				Floor = GetLevelName(element, parameters.FloorParams), Basement = FormatFlag(input.IsFirstFloor),
-				ResRoom = FormatFlag(input.IsSummerRoom), GroupType = input.RoomName, GroupNumber = input.RoomNote,
+				ResRoom = FormatFlag(input.IsSummerRoom), GroupType = input.GroupType, GroupNumber = input.GroupNumber,
 				// номер квартиры — из параметра в настройках, иначе номер группы
-				ApartKey = GetApartmentKey(element, parameters, options, input), MsskName = input.RoomCode, MsskCode = input.RoomAltCode, Area = input.AreaValue,
+				ApartKey = GetApartmentKey(element, parameters, options, input), MsskName = input.MsskName, MsskCode = input.MsskCode, Area = input.AreaValue,
 				AreaText = input.AreaValue.ToString(Messages.PF(), CultureInfo.InvariantCulture)
 			};
 			// Names come from the first residential element; if it has no text parameters, the
@@ -343,7 +342,7 @@ internal sealed class SpaceTabulator {
 	private static string GetApartmentKey(Element element, MappingParameters parameters, TepOptions options, ReportFields.ApartmentInput input) {
 		string paramName = (options.ApartmentParam ?? Messages.e()).Trim();
 		if (paramName.Length == 0) {
-			return input.RoomNote;
+			return input.GroupNumber;
 		}
 
 		return ReadFirst(element, [paramName]);
@@ -383,7 +382,7 @@ internal sealed class SpaceTabulator {
 		// rusName is a known group type is counted in RoomsWithZoneName, with a note that depends
 		// on StrictZoneKind.
 		if (input.IsResidential) {
-			if (ReportFields.IsKnownGroupType(input.GroupType)) {
+			if (ReportFields.IsKnownGroupType(input.RusName)) {
 				result.RoomsWithZoneName++;
 				return options.StrictZoneKind ? Messages.amP() : Messages.amo();
 			}
@@ -395,7 +394,7 @@ internal sealed class SpaceTabulator {
 
 			static string Combine(ReportFields.ApartmentInput room) {
 				List<string> missing = [];
-				if (string.IsNullOrEmpty(room.AreaType)) {
+				if (string.IsNullOrEmpty(room.Fno)) {
 					missing.Add(Messages.jH());
 				}
 
@@ -403,7 +402,7 @@ internal sealed class SpaceTabulator {
 					missing.Add(Messages.Qj());
 				}
 
-				if (string.IsNullOrEmpty(room.RoomNote)) {
+				if (string.IsNullOrEmpty(room.GroupNumber)) {
 					missing.Add(Messages.amp());
 				}
 
@@ -416,15 +415,15 @@ internal sealed class SpaceTabulator {
 
 		// A zone whose rusName is not a known group type is counted in ZonesWrongName and returns
 		// early, so its other fields are not checked.
-		if (!ReportFields.IsKnownGroupType(input.GroupType)) {
+		if (!ReportFields.IsKnownGroupType(input.RusName)) {
 			result.ZonesWrongName++;
-			return string.IsNullOrEmpty(input.GroupType) ? Messages.amN() : Messages.amM() + input.GroupType + Messages.amm();
+			return string.IsNullOrEmpty(input.RusName) ? Messages.amN() : Messages.amM() + input.RusName + Messages.amm();
 		}
 
 		// For zones with a known type, the summer-room flag takes the group number's place in the
 		// required list.
 		List<string> missing = [];
-		if (string.IsNullOrEmpty(input.AreaType)) {
+		if (string.IsNullOrEmpty(input.Fno)) {
 			missing.Add(Messages.jH());
 		}
 
@@ -444,24 +443,25 @@ internal sealed class SpaceTabulator {
 	/// </summary>
 	private static void AddApartmentRoom(ReportFields.AreaAccumulator totals, string sourceKey, ReportFields.ApartmentInput input) {
 		// A special room without group number belongs to no apartment and only raises StoryCount.
-		if (string.IsNullOrEmpty(input.RoomNote)) {
+		if (string.IsNullOrEmpty(input.GroupNumber)) {
 			totals.StoryCount = totals.StoryCount + 1;
 			return;
 		}
 
 		// The key includes the source key, so apartment 12 in the host and apartment 12 in a link
 		// are counted as two apartments.
-		string key = sourceKey + Messages.Cy() + input.RoomNote;
+		string key = sourceKey + Messages.Cy() + input.GroupNumber;
 		// Created at 0, so an apartment is listed even when none of its rooms is in
 		// ChildAreaNames.
 		if (!totals.RoomCounts.ContainsKey(key)) {
 			totals.RoomCounts[key] = 0;
 		}
 
-		// Only a room whose trimmed alternative code is in ChildAreaNames (ordinal,
+		// Only a room whose trimmed MSSK code is in ChildAreaNames (ordinal,
+
 		// case-sensitive) adds one; e.g. an apartment of three rooms, two of them listed, ends at
 		// 2.
-		if (ReportFields.ChildAreaNames.Contains((input.RoomAltCode ?? Messages.e()).Trim(), StringComparer.Ordinal)) {
+		if (ReportFields.ChildAreaNames.Contains((input.MsskCode ?? Messages.e()).Trim(), StringComparer.Ordinal)) {
 			totals.RoomCounts[key]++;
 		}
 	}
