@@ -96,7 +96,6 @@ internal static class RuleXmlReader {
                 // ToRuleKey returns null for blank names and for names in
                 // CategoryMaps.GenericClassNames, so such classes get no key. Several names that
                 // normalise to the same key are stored once.
-
                 if (key != null && !classKeys.Contains(key)) {
                     classKeys.Add(key);
                 }

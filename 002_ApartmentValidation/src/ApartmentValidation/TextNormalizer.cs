@@ -81,7 +81,6 @@ internal static class TextNormalizer {
 
         // GenericClassNames is checked before the prefix is added, so it is compared against
         // unprefixed keys; a match yields null.
-
         if (CategoryMaps.GenericClassNames.Contains(key)) {
             return null;
         }
