@@ -71,7 +71,7 @@ namespace ApartmentBuckets
                     RoomsText = rooms.Count.ToString(CultureInfo.InvariantCulture),
                     Area = includeSummerArea ? (mainArea + summerArea) : mainArea,
                     SummerText = summerArea > 0 ? summerArea.ToString(Localization.Messages.PF(), CultureInfo.InvariantCulture) : Localization.Messages.e(),
-                    HasLivingRoom = rooms.Any(space => ReportFields.ChildAreaNames.Contains((space.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
+                    HasLivingRoom = rooms.Any(space => ReportFields.LivingRoomCodes.Contains((space.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
                 };
 
                 // Text and bucket are derived after construction because both depend on the final
@@ -165,7 +165,7 @@ namespace ApartmentBuckets
             string name = (space.MsskName ?? Localization.Messages.e()).Trim();
             // The MSSK name wins when it has text; only a blank one falls back to the plain space
             // name.
-            return name.Length > 0 ? ReportFields.IsAdultAreaName(name) : ReportFields.IsAdultAreaName(space.Name);
+            return name.Length > 0 ? ReportFields.IsSummerRoomName(name) : ReportFields.IsSummerRoomName(space.Name);
         }
 
         private static void FillNotes(List<TepApartmentRow> apartments)

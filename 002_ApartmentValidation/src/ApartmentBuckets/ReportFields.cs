@@ -78,10 +78,10 @@ namespace ApartmentBuckets
         };
 
         /// <summary>
-        /// Whole-name matches for IsAdultAreaName; the input is lowercased and trimmed before the
+        /// Whole-name matches for IsSummerRoomName; the input is lowercased and trimmed before the
         /// ordinal comparison, so an entry that is not in that form can never match.
         /// </summary>
-        public static readonly string[] AdultAreaNames =
+        public static readonly string[] SummerRoomNames =
         {
             Localization.Messages.aOQ(),
             Localization.Messages.aOq(),
@@ -90,10 +90,10 @@ namespace ApartmentBuckets
         };
 
         /// <summary>
-        /// Substring matches for IsAdultAreaName, tried only after no whole-name match is found;
-        /// like AdultAreaNames, they are compared against the lowercased input.
+        /// Substring matches for IsSummerRoomName, tried only after no whole-name match is found;
+        /// like SummerRoomNames, they are compared against the lowercased input.
         /// </summary>
-        public static readonly string[] AdultAreaKeywords =
+        public static readonly string[] SummerRoomKeywords =
         {
             Localization.Messages.aOS(),
             Localization.Messages.aOs(),
@@ -101,7 +101,7 @@ namespace ApartmentBuckets
             Localization.Messages.aOt()
         };
 
-        public static readonly string[] ChildAreaNames =
+        public static readonly string[] LivingRoomCodes =
         {
             Localization.Messages.aOU(),
             Localization.Messages.aOu(),
@@ -209,10 +209,10 @@ namespace ApartmentBuckets
             }
 
             // This branch ignores RusName, so the room can get this code on top of codes added
-            // above. IsAdultArea chooses between Ka() and KA().
+            // above. HasSummerRoomName chooses between Ka() and KA().
             if ((specialBranchAllowed && room.IsLoggiaType) && room.IsFirstFloor == false && room.IsSpecialRoom)
             {
-                codes.Add(room.IsAdultArea ? Localization.Messages.Ka() : Localization.Messages.KA());
+                codes.Add(room.HasSummerRoomName ? Localization.Messages.Ka() : Localization.Messages.KA());
             }
 
             return codes;
@@ -220,10 +220,10 @@ namespace ApartmentBuckets
 
         /// <summary>
         /// Normalizes null to e(), then lowercases and trims the text. A blank result is never an
-        /// adult area. Otherwise the text matches if it equals an entry of AdultAreaNames or
-        /// contains any entry of AdultAreaKeywords, both compared ordinally.
+        /// summer room. Otherwise the text matches if it equals an entry of SummerRoomNames or
+        /// contains any entry of SummerRoomKeywords, both compared ordinally.
         /// </summary>
-        public static bool IsAdultAreaName(string name)
+        public static bool IsSummerRoomName(string name)
         {
             var normalized = (name ?? Localization.Messages.e()).ToLowerInvariant().Trim();
             if (normalized.Length == 0)
@@ -231,13 +231,13 @@ namespace ApartmentBuckets
                 return false;
             }
 
-            if (AdultAreaNames.Contains(normalized, StringComparer.Ordinal))
+            if (SummerRoomNames.Contains(normalized, StringComparer.Ordinal))
             {
                 return true;
             }
 
             // Substring test, so a longer name that merely contains a keyword also counts.
-            return AdultAreaKeywords.Any(x => normalized.IndexOf(x, StringComparison.Ordinal) >= 0);
+            return SummerRoomKeywords.Any(x => normalized.IndexOf(x, StringComparison.Ordinal) >= 0);
         }
 
         /// <summary>
@@ -485,7 +485,6 @@ namespace ApartmentBuckets
             // One rule text shared by every bucket row. It names the apartment parameter from
             // options (trimmed, or QJ() when missing or blank) and picks aNX() or aNw() by
             // ApartmentAreaWithSummer.
-
             var bucketRule = Localization.Messages.aOF() + (string.IsNullOrWhiteSpace(options?.ApartmentParam) ? Localization.Messages.QJ() : options.ApartmentParam.Trim()) + Localization.Messages.aNW() + (((options != null) && options.ApartmentAreaWithSummer) ? Localization.Messages.aNX() : Localization.Messages.aNw());
             for (var j = 0; j < ApartmentAggregator.BucketNames.Length; j++)
             {
@@ -710,7 +709,6 @@ namespace ApartmentBuckets
             /// <summary>
             /// True only when the lowercased GroupType contains acw() and does not contain acW(); a
             /// null group type gives false.
-
             /// </summary>
             public bool IsSpecialRoom
             {
@@ -728,19 +726,19 @@ namespace ApartmentBuckets
 
             /// <summary>
             /// A trimmed, non-blank MsskName takes priority; ElementName is consulted only when
-            /// MsskName is blank, and IsAdultAreaName then handles null and blank values.
+            /// MsskName is blank, and IsSummerRoomName then handles null and blank values.
             /// </summary>
-            public bool IsAdultArea
+            public bool HasSummerRoomName
             {
                 get
                 {
                     var text = (MsskName ?? Localization.Messages.e()).Trim();
                     if (text.Length > 0)
                     {
-                        return IsAdultAreaName(text);
+                        return IsSummerRoomName(text);
                     }
 
-                    return IsAdultAreaName(ElementName);
+                    return IsSummerRoomName(ElementName);
                 }
             }
         }
@@ -790,7 +788,6 @@ namespace ApartmentBuckets
             /// A missing key reads as 0 through TryGetValue, so the first call sets the sum to area
             /// and the count to 1. Each later call adds area and one more to the count, even when
             /// area is 0.
-
             /// </summary>
             public void AddArea(string code, double area)
             {

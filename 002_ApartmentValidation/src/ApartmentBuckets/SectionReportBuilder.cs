@@ -220,8 +220,8 @@ internal sealed class SectionReportBuilder
                 // counted rooms still feed the fallback total.
                 roomsByGroup[key] = 0;
             }
-            // Only rows whose trimmed MsskCode is listed in ChildAreaNames raise the room count.
-            if (ReportFields.ChildAreaNames.Contains((row.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
+            // Only rows whose trimmed MsskCode is listed in LivingRoomCodes raise the room count.
+            if (ReportFields.LivingRoomCodes.Contains((row.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
             {
                 roomsByGroup[key]++;
             }

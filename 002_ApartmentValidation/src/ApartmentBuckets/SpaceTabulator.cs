@@ -452,16 +452,15 @@ internal sealed class SpaceTabulator {
 		// are counted as two apartments.
 		string key = sourceKey + Messages.Cy() + input.GroupNumber;
 		// Created at 0, so an apartment is listed even when none of its rooms is in
-		// ChildAreaNames.
+		// LivingRoomCodes.
 		if (!totals.RoomCounts.ContainsKey(key)) {
 			totals.RoomCounts[key] = 0;
 		}
 
-		// Only a room whose trimmed MSSK code is in ChildAreaNames (ordinal,
-
+		// Only a room whose trimmed MSSK code is in LivingRoomCodes (ordinal,
 		// case-sensitive) adds one; e.g. an apartment of three rooms, two of them listed, ends at
 		// 2.
-		if (ReportFields.ChildAreaNames.Contains((input.MsskCode ?? Messages.e()).Trim(), StringComparer.Ordinal)) {
+		if (ReportFields.LivingRoomCodes.Contains((input.MsskCode ?? Messages.e()).Trim(), StringComparer.Ordinal)) {
 			totals.RoomCounts[key]++;
 		}
 	}
@@ -1082,7 +1081,6 @@ internal sealed class SpaceTabulator {
 		// In this list an integer of exactly 2 excludes and any other integer goes to the next
 		// name without a text check; text is uppercased and matched against
 		// CategoryMaps.NotExportedValues.
-
 		foreach (string name in CategoryMaps.ExportSwitchParameters) {
 			Parameter parameter = null;
 			try {

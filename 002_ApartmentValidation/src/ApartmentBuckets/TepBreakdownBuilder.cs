@@ -109,9 +109,9 @@ namespace ApartmentBuckets {
                         // as two apartments. Duplicates within a source collapse in the set.
                         string key = row.Source + Localization.Messages.KeySeparator() + row.GroupNumber;
                         allKeys.Add(key);
-                        // The trimmed MsskCode must match an entry of ReportFields.ChildAreaNames
+                        // The trimmed MsskCode must match an entry of ReportFields.LivingRoomCodes
                         // exactly, using ordinal comparison.
-                        if (Enumerable.Contains<string>(ReportFields.ChildAreaNames, (row.MsskCode ?? Localization.Messages.Empty()).Trim(), StringComparer.Ordinal)) {
+                        if (Enumerable.Contains<string>(ReportFields.LivingRoomCodes, (row.MsskCode ?? Localization.Messages.Empty()).Trim(), StringComparer.Ordinal)) {
                             codedKeys.Add(key);
                         }
                     }

@@ -68,7 +68,7 @@ namespace ApartmentValidation
             /// <summary>
             /// Tests UnitNumber when it has text and falls back to RoomName only when it is blank.
             /// </summary>
-            public bool HasCustomNumber() => UnitNumber.Length > 0 ? ReportFields.IsAdultAreaName(UnitNumber) : ReportFields.IsAdultAreaName(RoomName);
+            public bool HasCustomNumber() => UnitNumber.Length > 0 ? ReportFields.IsSummerRoomName(UnitNumber) : ReportFields.IsSummerRoomName(RoomName);
         }
 
 
