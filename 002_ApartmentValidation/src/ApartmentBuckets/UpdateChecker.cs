@@ -1,7 +1,7 @@
 /*
  * Checks a remote manifest for a newer version, downloads the installer into a per-user folder,
  * and verifies the download's SHA-256 hash before keeping it. StartUpdateCheck repeats
- * CheckForUpdate every CheckInterval until IsDownloaded is set. StartBackgroundLoop runs it once.
+ * CheckForUpdate every CheckInterval until IsDownloaded is set. StartSingleCheck runs it once.
  * CheckForUpdate publishes the installer path, release notes and version, which LaunchInstaller
  * then uses to start the installer.
  */
@@ -88,7 +88,7 @@ internal static class UpdateChecker
         });
     }
 
-    public static void StartBackgroundLoop()
+    public static void StartSingleCheck()
     {
         // Runs a single check, without retries, and the task is not awaited.
         _ = Task.Run(() =>
@@ -211,13 +211,13 @@ internal static class UpdateChecker
     /// </summary>
     internal static bool IsNewerVersion(string candidate, string current)
     {
-        Version version;
-        if (Version.TryParse(candidate ?? Localization.Messages.e(), out version))
+        Version candidateVersion;
+        if (Version.TryParse(candidate ?? Localization.Messages.e(), out candidateVersion))
         {
-            Version version2;
-            if (Version.TryParse(current ?? Localization.Messages.e(), out version2))
+            Version currentVersion;
+            if (Version.TryParse(current ?? Localization.Messages.e(), out currentVersion))
             {
-                return version > version2;
+                return candidateVersion > currentVersion;
             }
         }
 
