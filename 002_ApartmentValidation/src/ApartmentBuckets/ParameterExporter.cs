@@ -122,7 +122,7 @@ internal static class ParameterExporter
     {
         return (from row in rows ?? Enumerable.Empty<ParameterRow>()
                 where row.NumericValue == null
-                select row.Name).ToList<string>();
+                select row.Name).ToList();
     }
     /// <summary>
     /// One report line. NumericValue is the only field that FillNumericValues changes after

@@ -237,7 +237,7 @@ internal sealed class SectionReportBuilder
         // If no group has a counted room, the total falls back to the number of groups and the
         // buckets stay null. For example, counts {2, 0, 7} give a total of 2, with bucket 2 = 1
         // and bucket 6 = 1.
-        summary.Total = withRooms > 0 ? (double?)withRooms : roomsByGroup.Count;
+        summary.Total = withRooms > 0 ? withRooms : roomsByGroup.Count;
         if (withRooms > 0)
         {
             for (int roomCount = 1; roomCount <= 6; roomCount++)

@@ -31,7 +31,7 @@ namespace ApartmentBuckets {
             // A dropped component gets the same placeholder for every space, so it never splits
             // groups. Source is used as is, while Object and Subobject go through
             // TextNormalizer.Normalize.
-            foreach (IGrouping<CompositeKey<string, string, string, string>, TepSpaceRow> group in rows.GroupBy<TepSpaceRow, CompositeKey<string, string, string, string>>(row => new CompositeKey<string, string, string, string>(
+            foreach (IGrouping<CompositeKey<string, string, string, string>, TepSpaceRow> group in rows.GroupBy(row => new CompositeKey<string, string, string, string>(
                 row.Source,
                 includeObjects ? TextNormalizer.Normalize(row.Object) : Localization.Messages.Empty(),
                 includeObjects ? TextNormalizer.Normalize(row.Subobject) : Localization.Messages.Empty(),
@@ -41,10 +41,10 @@ namespace ApartmentBuckets {
                 // become the Unspecified label.
                 TepBreakdownRow breakdownRow = new TepBreakdownRow() {
                     Source = group.Key.First(),
-                    Object = includeObjects ? TepBreakdownBuilder.DisplayValue(TextNormalizer.MostFrequent(group.Select<TepSpaceRow, string>(row => row.Object))) : Localization.Messages.Ungrouped(),
-                    Subobject = includeObjects ? TepBreakdownBuilder.DisplayValue(TextNormalizer.MostFrequent(group.Select<TepSpaceRow, string>(row => row.Subobject))) : Localization.Messages.Ungrouped(),
+                    Object = includeObjects ? TepBreakdownBuilder.DisplayValue(TextNormalizer.MostFrequent(group.Select(row => row.Object))) : Localization.Messages.Ungrouped(),
+                    Subobject = includeObjects ? TepBreakdownBuilder.DisplayValue(TextNormalizer.MostFrequent(group.Select(row => row.Subobject))) : Localization.Messages.Ungrouped(),
                     Floor = includeFloor ? TepBreakdownBuilder.DisplayValue(group.Key.Fourth()) : Localization.Messages.Ungrouped(),
-                    Elements = group.Count<TepSpaceRow>().ToString(CultureInfo.InvariantCulture)
+                    Elements = group.Count().ToString(CultureInfo.InvariantCulture)
                 };
                 // Totals come from the group's own spaces, not from other rows.
                 TepBreakdownBuilder.FillTotals(breakdownRow, group);
@@ -53,7 +53,7 @@ namespace ApartmentBuckets {
             // Text columns sort by current culture. Floors sort by numeric key first and then by
             // text. For example, "10", "2" and "Roof" come out as 2, 10, Roof, because Roof gets
             // double.MaxValue.
-            result = result.OrderBy<TepBreakdownRow, string>(row => row.Source, StringComparer.CurrentCulture).ThenBy<TepBreakdownRow, string>(row => row.Object, StringComparer.CurrentCulture).ThenBy<TepBreakdownRow, string>(row => row.Subobject, StringComparer.CurrentCulture).ThenBy<TepBreakdownRow, double>(row => TepBreakdownBuilder.FloorSortKey(row.Floor)).ThenBy<TepBreakdownRow, string>(row => row.Floor, StringComparer.CurrentCulture).ToList<TepBreakdownRow>();
+            result = result.OrderBy(row => row.Source, StringComparer.CurrentCulture).ThenBy(row => row.Object, StringComparer.CurrentCulture).ThenBy(row => row.Subobject, StringComparer.CurrentCulture).ThenBy(row => TepBreakdownBuilder.FloorSortKey(row.Floor)).ThenBy(row => row.Floor, StringComparer.CurrentCulture).ToList();
             // With zero rows or one row, no total is added, since it would only repeat that row.
             if (result.Count > 1) {
                 TepBreakdownRow totalRow = new TepBreakdownRow() {
@@ -77,7 +77,7 @@ namespace ApartmentBuckets {
         private static void FillTotals(TepBreakdownRow target, IEnumerable<TepSpaceRow> spaces) {
             // The list is built once because it is read eleven times by SumArea and once more by
             // CountApartments.
-            List<TepSpaceRow> rows = spaces.ToList<TepSpaceRow>();
+            List<TepSpaceRow> rows = spaces.ToList();
             target.Spp11 = TepBreakdownBuilder.SumArea(rows, Localization.Messages.RuleSpp11());
             target.Spp12 = TepBreakdownBuilder.SumArea(rows, Localization.Messages.RuleSpp12());
             target.Spp2 = TepBreakdownBuilder.SumArea(rows, Localization.Messages.RuleSpp2());
@@ -111,7 +111,7 @@ namespace ApartmentBuckets {
                         allKeys.Add(key);
                         // The trimmed MsskCode must match an entry of ReportFields.LivingRoomCodes
                         // exactly, using ordinal comparison.
-                        if (Enumerable.Contains<string>(ReportFields.LivingRoomCodes, (row.MsskCode ?? Localization.Messages.Empty()).Trim(), StringComparer.Ordinal)) {
+                        if (Enumerable.Contains(ReportFields.LivingRoomCodes, (row.MsskCode ?? Localization.Messages.Empty()).Trim(), StringComparer.Ordinal)) {
                             codedKeys.Add(key);
                         }
                     }

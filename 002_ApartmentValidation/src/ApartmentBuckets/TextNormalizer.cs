@@ -64,7 +64,7 @@ internal static class TextNormalizer
         var trimmed = (from val in values ?? Enumerable.Empty<string>()
                        select (val ?? Localization.Messages.e()).Trim() into val
                        where val.Length > 0
-                       select val).ToList<string>();
+                       select val).ToList();
         if (trimmed.Count == 0)
         {
             return Localization.Messages.e();
@@ -73,9 +73,9 @@ internal static class TextNormalizer
         // Highest count wins, and ties go to the key that sorts first. For " b", "a", "b", "a",
         // "c" the counts are 2, 2 and 1, so "a" is returned.
         return (from grouping in trimmed.GroupBy(n => n, StringComparer.Ordinal)
-                orderby grouping.Count<string>()
+                orderby grouping.Count()
                 descending, grouping.Key
-                select grouping).First<IGrouping<string, string>>().Key;
+                select grouping).First().Key;
     }
 
     public static List<string> DistinctExcept(IEnumerable<string> values, string excluded)
