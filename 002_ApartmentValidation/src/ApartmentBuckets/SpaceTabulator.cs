@@ -490,11 +490,9 @@ internal sealed class SpaceTabulator {
 			return HasAnyParameter(element, parameters.RoomDetectionParams);
 		}
 
-		// The nullable checks below equal == on RevitCat?: same value and both present.
 		foreach (string name in RoomCategories) {
 			RevitCat? candidate = CategoryMaps.ParseCategory(name);
-			RevitCat? actual = category;
-			if (candidate.GetValueOrDefault() == actual.GetValueOrDefault() && candidate.HasValue == actual.HasValue) {
+			if (candidate == category) {
 				return true;
 			}
 		}
@@ -504,9 +502,7 @@ internal sealed class SpaceTabulator {
 		// a detection parameter.
 		RevitCat? special = CategoryMaps.ParseCategory(Messages.akV());
 		if (special != null) {
-			RevitCat? expected = special;
-			RevitCat? actual = category;
-			if (expected.GetValueOrDefault() == actual.GetValueOrDefault() && expected.HasValue == actual.HasValue) {
+			if (special == category) {
 				return !ReportFields.IsKnownGroupType(rusName) && HasAnyParameter(element, parameters.RoomDetectionParams);
 			}
 		}
@@ -514,8 +510,7 @@ internal sealed class SpaceTabulator {
 		// Any other zone category is never residential.
 		foreach (string name in ZoneCategories) {
 			RevitCat? candidate = CategoryMaps.ParseCategory(name);
-			RevitCat? actual = category;
-			if (candidate.GetValueOrDefault() == actual.GetValueOrDefault() && candidate.HasValue == actual.HasValue) {
+			if (candidate == category) {
 				return false;
 			}
 		}
@@ -1310,8 +1305,7 @@ internal sealed class SpaceTabulator {
 
 		List<string> parts = [];
 		foreach (string code in ReportFields.RoomCodeList.Concat(ReportFields.SummaryCodes)) {
-			string current = code;
-			double area = rows.Where(row => TepBreakdownBuilder.ContainsCode(row.Hits, current)).Sum(row => row.Area);
+			double area = rows.Where(row => TepBreakdownBuilder.ContainsCode(row.Hits, code)).Sum(row => row.Area);
 			if (area > 0) {
 				parts.Add(code + Messages.dw() + area.ToString(Messages.PF(), CultureInfo.InvariantCulture));
 			}
