@@ -91,7 +91,7 @@ internal static class ParameterExporter
         var rows = FillNumericValues(fields);
         var sheet = new Sheet();
         sheet.Name = Localization.Messages.Ir();
-        sheet.AddRow(new double[] { 46, 14, 7 });
+        sheet.SetColumnWidths(new double[] { 46, 14, 7 });
         foreach (var row in rows)
         {
             // Kind 0 uses CellStyle.Text, Kind 4 uses CellStyle.FourDecimals, and every other Kind, including the default 2,

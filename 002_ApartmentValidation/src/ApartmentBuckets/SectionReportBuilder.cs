@@ -289,7 +289,7 @@ internal sealed class SectionReportBuilder
         {
             widths.Add(14d); // столбцы: объект + каждая подгруппа
         }
-        sheet.AddRow(widths);
+        sheet.SetColumnWidths(widths);
 
         List<Cell> titleRow = new() { Cell.Create(title, CellStyle.Title, 0) };
         sheet.AddRow(titleRow);

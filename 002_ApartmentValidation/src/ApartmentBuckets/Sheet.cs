@@ -115,10 +115,10 @@ namespace ApartmentBuckets
 		}
 
 		/// <summary>
-		/// Despite the name, this adds no row: it replaces all column widths, in column order
-		/// starting at column 1, and a null sequence clears them.
+		/// Adds no row: it replaces all column widths, in column order starting at column 1, and a
+		/// null sequence clears them.
 		/// </summary>
-		public void AddRow(IEnumerable<double> widths)
+		public void SetColumnWidths(IEnumerable<double> widths)
 		{
 			this.columnWidths.Clear();
 			if (widths != null)
@@ -147,10 +147,10 @@ namespace ApartmentBuckets
 		/// </summary>
 		public void Save(string path)
 		{
-			string text = Path.GetDirectoryName(path);
-			if (!string.IsNullOrEmpty(text) && !Directory.Exists(text))
+			string directory = Path.GetDirectoryName(path);
+			if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
 			{
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(directory);
 			}
 			// The file is deleted first so that FileMode.CreateNew can succeed; CreateNew still
 			// throws if another process creates the file in between.

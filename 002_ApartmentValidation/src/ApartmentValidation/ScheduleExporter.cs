@@ -101,10 +101,10 @@ namespace ApartmentValidation
             sheet.FrozenRows = 1;
 
             List<double> columnWidths = new List<double>();
-            // Every column gets the same width of 24.0; this AddRow overload sets the column
-            // widths and adds no row, so the frozen first row is the schedule's own first row.
+            // Every column gets the same width of 24.0; SetColumnWidths adds no row, so the
+            // frozen first row is the schedule's own first row.
             for (int c = 0; c < colCount; c++) columnWidths.Add(24.0);
-            sheet.AddRow(columnWidths);
+            sheet.SetColumnWidths(columnWidths);
 
             for (int r = 0; r < rowCount; r++)
             {
