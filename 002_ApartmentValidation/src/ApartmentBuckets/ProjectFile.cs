@@ -69,12 +69,12 @@ internal sealed class ProjectFile
 
     public string GetValue(string name)
     {
-        var xelement = FindElement(name);
-        if (xelement != null)
+        var element = FindElement(name);
+        if (element != null)
         {
             // The value is trimmed, while SetValue stores it untrimmed. A missing element gives
             // null rather than the Messages.e() text.
-            return (xelement.Value ?? Localization.Messages.e()).Trim();
+            return (element.Value ?? Localization.Messages.e()).Trim();
         }
 
         return null;
@@ -92,8 +92,8 @@ internal sealed class ProjectFile
     /// </summary>
     public bool SetValue(string name, string value)
     {
-        var xelement = FindElement(name);
-        if (xelement == null)
+        var element = FindElement(name);
+        if (element == null)
         {
             return false;
         }
@@ -108,7 +108,7 @@ internal sealed class ProjectFile
             text = text.Substring(0, match.Groups[2].Index) + escaped + text.Substring(match.Groups[2].Index + match.Groups[2].Length);
             // The document gets the unescaped value, while the text gets the escaped one. Both
             // must be updated, or a later GetValue would disagree with what Save writes.
-            xelement.Value = value ?? Localization.Messages.e();
+            element.Value = value ?? Localization.Messages.e();
             return true;
         }
 
@@ -131,7 +131,7 @@ internal sealed class ProjectFile
             + name
             + Localization.Messages.bY()
             + text.Substring(match.Index + match.Length);
-        xelement.Value = value ?? Localization.Messages.e();
+        element.Value = value ?? Localization.Messages.e();
         return true;
     }
 
@@ -205,7 +205,7 @@ internal sealed class ProjectFile
             return null;
         }
 
-        return document.Root.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Name.LocalName, name, StringComparison.Ordinal));
+        return document.Root.Descendants().FirstOrDefault(e => string.Equals(e.Name.LocalName, name, StringComparison.Ordinal));
     }
 
     private static string Escape(string value)
