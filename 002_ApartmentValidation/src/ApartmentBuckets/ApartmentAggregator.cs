@@ -38,11 +38,11 @@ namespace ApartmentBuckets
 
         public static List<TepApartmentRow> BuildApartments(IEnumerable<TepSpaceRow> spaces, bool includeSummerArea)
         {
-            // Null input becomes an empty list. Rows whose key fails IsUsableRoomName are dropped
-            // here and counted by CountUnassignedSpaces, so the two together cover every
+            // Null input becomes an empty list. Rows whose key fails IsUsableApartmentNumber are
+            // dropped here and counted by CountUnassignedSpaces, so the two together cover every
             // positive-area row of this kind.
             List<TepSpaceRow> apartmentSpaces = (spaces ?? Enumerable.Empty<TepSpaceRow>())
-                .Where(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && IsUsableRoomName(space.ApartKey))
+                .Where(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && IsUsableApartmentNumber(space.ApartKey))
                 .ToList();
 
             List<TepApartmentRow> apartments = new List<TepApartmentRow>();
@@ -95,7 +95,7 @@ namespace ApartmentBuckets
                 .ToList();
         }
 
-        public static bool IsUsableRoomName(string value)
+        public static bool IsUsableApartmentNumber(string value)
         {
             // Leading and trailing dashes of three widths, dots and spaces are removed before
             // testing, so a key made only of such marks counts as empty.
@@ -132,7 +132,7 @@ namespace ApartmentBuckets
 
         public static int CountUnassignedSpaces(IEnumerable<TepSpaceRow> spaces)
         {
-            return (spaces ?? Enumerable.Empty<TepSpaceRow>()).Count(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && !IsUsableRoomName(space.ApartKey));
+            return (spaces ?? Enumerable.Empty<TepSpaceRow>()).Count(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && !IsUsableApartmentNumber(space.ApartKey));
         }
 
         public static int[] CountByAreaBucket(IEnumerable<TepApartmentRow> apartments)

@@ -245,7 +245,7 @@ namespace ApartmentValidation
                 var num = Txt(el, cands);
                 // The first non-blank candidate value is the room number; rooms whose number
                 // ApartmentAggregator rejects never enter grouping.
-                if (!ApartmentAggregator.IsUsableRoomName(num)) continue;
+                if (!ApartmentAggregator.IsUsableApartmentNumber(num)) continue;
 
                 var entry = new RoomRecord
                 {
