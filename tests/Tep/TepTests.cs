@@ -218,7 +218,7 @@ namespace IdsIfcValidator.Tests.Tep
         [Fact]
         public void RoomCodesFollowGroupTypeLoggiaFloorAndSummerFlags()
         {
-            var loggia = new ReportFields.ApartmentInput { GroupType = Messages.ms(), AreaType = Messages.aHy(), IsFirstFloor = false, IsSummerRoom = true };
+            var loggia = new ReportFields.ApartmentInput { RusName = Messages.ms(), Fno = Messages.aHy(), IsFirstFloor = false, IsSummerRoom = true };
             Assert.Equal(new[] { Messages.jW() }, ReportFields.CollectRoomCodes(loggia, true));
             loggia.IsSummerRoom = false;
             Assert.Equal(new[] { Messages.jX() }, ReportFields.CollectRoomCodes(loggia, true));
@@ -226,7 +226,7 @@ namespace IdsIfcValidator.Tests.Tep
             Assert.Empty(ReportFields.CollectRoomCodes(loggia, true));
             Assert.Equal(new[] { Messages.jX() }, ReportFields.CollectRoomCodes(loggia, false));
 
-            var common = new ReportFields.ApartmentInput { GroupType = Messages.mS(), IsFirstFloor = true };
+            var common = new ReportFields.ApartmentInput { RusName = Messages.mS(), IsFirstFloor = true };
             Assert.Equal(new[] { Messages.jz() }, ReportFields.CollectRoomCodes(common, true));
             Assert.Equal(new[] { Messages.Kc(), Messages.aNQ() }, ReportFields.GetGroupCodes(" " + Messages.anh() + " "));
         }
@@ -265,13 +265,13 @@ namespace IdsIfcValidator.Tests.Tep
                     Messages.aJq() + "=" + Messages.ay(), Messages.ajA() + "=Квартира", Messages.aJP() + "=/models/a.rvt|HOST",
                 });
                 SettingsStore store = SettingsStore.Load();
-                Assert.Equal("/rules/tep.xml", store.ValueD);
-                Assert.Equal("Квартира", store.ValueF);
-                Assert.False(store.OptionI);
-                Assert.True(store.FlagM);
-                Assert.Equal(new[] { "/models/a.rvt", "HOST" }, store.PatternList);
+                Assert.Equal("/rules/tep.xml", store.TepRulesPath);
+                Assert.Equal("Квартира", store.ApartmentParam);
+                Assert.False(store.IncludeZones);
+                Assert.True(store.ApartmentAreaWithSummer);
+                Assert.Equal(new[] { "/models/a.rvt", "HOST" }, store.ExcludedSourceKeys);
 
-                store.OptionN = true;
+                store.TotalFloorAreaAsSummer = true;
                 store.Save();
                 string[] saved = File.ReadAllLines(path);
                 Assert.Contains(Messages.ajS() + "/rules/tep.xml", saved);

@@ -38,11 +38,11 @@ namespace ApartmentBuckets
 
         public static List<TepApartmentRow> BuildApartments(IEnumerable<TepSpaceRow> spaces, bool includeSummerArea)
         {
-            // Null input becomes an empty list. Rows whose key fails IsUsableRoomName are dropped
-            // here and counted by CountUnassignedSpaces, so the two together cover every
+            // Null input becomes an empty list. Rows whose key fails IsUsableApartmentNumber are
+            // dropped here and counted by CountUnassignedSpaces, so the two together cover every
             // positive-area row of this kind.
             List<TepSpaceRow> apartmentSpaces = (spaces ?? Enumerable.Empty<TepSpaceRow>())
-                .Where(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && IsUsableRoomName(space.ApartKey))
+                .Where(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && IsUsableApartmentNumber(space.ApartKey))
                 .ToList();
 
             List<TepApartmentRow> apartments = new List<TepApartmentRow>();
@@ -71,7 +71,7 @@ namespace ApartmentBuckets
                     RoomsText = rooms.Count.ToString(CultureInfo.InvariantCulture),
                     Area = includeSummerArea ? (mainArea + summerArea) : mainArea,
                     SummerText = summerArea > 0 ? summerArea.ToString(Localization.Messages.PF(), CultureInfo.InvariantCulture) : Localization.Messages.e(),
-                    HasLivingRoom = rooms.Any(space => ReportFields.ChildAreaNames.Contains((space.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
+                    HasLivingRoom = rooms.Any(space => ReportFields.LivingRoomCodes.Contains((space.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
                 };
 
                 // Text and bucket are derived after construction because both depend on the final
@@ -95,7 +95,7 @@ namespace ApartmentBuckets
                 .ToList();
         }
 
-        public static bool IsUsableRoomName(string value)
+        public static bool IsUsableApartmentNumber(string value)
         {
             // Leading and trailing dashes of three widths, dots and spaces are removed before
             // testing, so a key made only of such marks counts as empty.
@@ -132,7 +132,7 @@ namespace ApartmentBuckets
 
         public static int CountUnassignedSpaces(IEnumerable<TepSpaceRow> spaces)
         {
-            return (spaces ?? Enumerable.Empty<TepSpaceRow>()).Count(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && !IsUsableRoomName(space.ApartKey));
+            return (spaces ?? Enumerable.Empty<TepSpaceRow>()).Count(space => space != null && space.Kind == Localization.Messages.ame() && space.Area > 0 && !IsUsableApartmentNumber(space.ApartKey));
         }
 
         public static int[] CountByAreaBucket(IEnumerable<TepApartmentRow> apartments)
@@ -165,7 +165,7 @@ namespace ApartmentBuckets
             string name = (space.MsskName ?? Localization.Messages.e()).Trim();
             // The MSSK name wins when it has text; only a blank one falls back to the plain space
             // name.
-            return name.Length > 0 ? ReportFields.IsAdultAreaName(name) : ReportFields.IsAdultAreaName(space.Name);
+            return name.Length > 0 ? ReportFields.IsSummerRoomName(name) : ReportFields.IsSummerRoomName(space.Name);
         }
 
         private static void FillNotes(List<TepApartmentRow> apartments)

@@ -44,14 +44,14 @@ internal sealed class ProjectFile
 
     public static ProjectFile Load(string path)
     {
-        var array = File.ReadAllBytes(path);
+        var bytes = File.ReadAllBytes(path);
         // Checks for the three leading bytes that Save later puts back when hasBom is set, and
         // skips them before decoding.
-        var hasBom = array.Length >= 3 && array[0] == 239 && array[1] == 187 && array[2] == 191;
-        var @string = new UTF8Encoding(false).GetString(array, (hasBom ? 3 : 0), array.Length - (hasBom ? 3 : 0));
+        var hasBom = bytes.Length >= 3 && bytes[0] == 239 && bytes[1] == 187 && bytes[2] == 191;
+        var content = new UTF8Encoding(false).GetString(bytes, (hasBom ? 3 : 0), bytes.Length - (hasBom ? 3 : 0));
         // PreserveWhitespace keeps element values as written, so GetValue sees the same text that
         // the raw string contains.
-        return new ProjectFile(XDocument.Parse(@string, LoadOptions.PreserveWhitespace), @string, hasBom, path);
+        return new ProjectFile(XDocument.Parse(content, LoadOptions.PreserveWhitespace), content, hasBom, path);
     }
 
     public string RootElementName
@@ -69,12 +69,12 @@ internal sealed class ProjectFile
 
     public string GetValue(string name)
     {
-        var xelement = FindElement(name);
-        if (xelement != null)
+        var element = FindElement(name);
+        if (element != null)
         {
             // The value is trimmed, while SetValue stores it untrimmed. A missing element gives
             // null rather than the Messages.e() text.
-            return (xelement.Value ?? Localization.Messages.e()).Trim();
+            return (element.Value ?? Localization.Messages.e()).Trim();
         }
 
         return null;
@@ -92,8 +92,8 @@ internal sealed class ProjectFile
     /// </summary>
     public bool SetValue(string name, string value)
     {
-        var xelement = FindElement(name);
-        if (xelement == null)
+        var element = FindElement(name);
+        if (element == null)
         {
             return false;
         }
@@ -108,7 +108,7 @@ internal sealed class ProjectFile
             text = text.Substring(0, match.Groups[2].Index) + escaped + text.Substring(match.Groups[2].Index + match.Groups[2].Length);
             // The document gets the unescaped value, while the text gets the escaped one. Both
             // must be updated, or a later GetValue would disagree with what Save writes.
-            xelement.Value = value ?? Localization.Messages.e();
+            element.Value = value ?? Localization.Messages.e();
             return true;
         }
 
@@ -131,7 +131,7 @@ internal sealed class ProjectFile
             + name
             + Localization.Messages.bY()
             + text.Substring(match.Index + match.Length);
-        xelement.Value = value ?? Localization.Messages.e();
+        element.Value = value ?? Localization.Messages.e();
         return true;
     }
 
@@ -158,24 +158,24 @@ internal sealed class ProjectFile
     /// </summary>
     public void Save(string path)
     {
-        var array = new UTF8Encoding(false).GetBytes(text);
+        var bytes = new UTF8Encoding(false).GetBytes(text);
         if (hasBom)
         {
             // Restores the same three-byte prefix that Load stripped, so the saved file starts the
             // way the loaded one did.
-            var array2 = new byte[]
+            var byteOrderMark = new byte[]
             {
                 239,
                 187,
                 191
             };
-            var array3 = new byte[array2.Length + array.Length];
-            Buffer.BlockCopy(array2, 0, array3, 0, array2.Length);
-            Buffer.BlockCopy(array, 0, array3, array2.Length, array.Length);
-            array = array3;
+            var prefixed = new byte[byteOrderMark.Length + bytes.Length];
+            Buffer.BlockCopy(byteOrderMark, 0, prefixed, 0, byteOrderMark.Length);
+            Buffer.BlockCopy(bytes, 0, prefixed, byteOrderMark.Length, bytes.Length);
+            bytes = prefixed;
         }
 
-        File.WriteAllBytes(path, array);
+        File.WriteAllBytes(path, bytes);
         FilePath = path;
     }
 
@@ -205,7 +205,7 @@ internal sealed class ProjectFile
             return null;
         }
 
-        return document.Root.Descendants().FirstOrDefault((XElement e) => string.Equals(e.Name.LocalName, name, StringComparison.Ordinal));
+        return document.Root.Descendants().FirstOrDefault(e => string.Equals(e.Name.LocalName, name, StringComparison.Ordinal));
     }
 
     private static string Escape(string value)

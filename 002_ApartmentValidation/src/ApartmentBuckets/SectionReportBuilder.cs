@@ -220,8 +220,8 @@ internal sealed class SectionReportBuilder
                 // counted rooms still feed the fallback total.
                 roomsByGroup[key] = 0;
             }
-            // Only rows whose trimmed MsskCode is listed in ChildAreaNames raise the room count.
-            if (ReportFields.ChildAreaNames.Contains((row.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
+            // Only rows whose trimmed MsskCode is listed in LivingRoomCodes raise the room count.
+            if (ReportFields.LivingRoomCodes.Contains((row.MsskCode ?? Localization.Messages.e()).Trim(), StringComparer.Ordinal))
             {
                 roomsByGroup[key]++;
             }
@@ -237,7 +237,7 @@ internal sealed class SectionReportBuilder
         // If no group has a counted room, the total falls back to the number of groups and the
         // buckets stay null. For example, counts {2, 0, 7} give a total of 2, with bucket 2 = 1
         // and bucket 6 = 1.
-        summary.Total = withRooms > 0 ? (double?)withRooms : roomsByGroup.Count;
+        summary.Total = withRooms > 0 ? withRooms : roomsByGroup.Count;
         if (withRooms > 0)
         {
             for (int roomCount = 1; roomCount <= 6; roomCount++)
@@ -289,7 +289,7 @@ internal sealed class SectionReportBuilder
         {
             widths.Add(14d); // столбцы: объект + каждая подгруппа
         }
-        sheet.AddRow(widths);
+        sheet.SetColumnWidths(widths);
 
         List<Cell> titleRow = new() { Cell.Create(title, CellStyle.Title, 0) };
         sheet.AddRow(titleRow);

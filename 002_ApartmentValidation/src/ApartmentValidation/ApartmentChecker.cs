@@ -68,7 +68,7 @@ namespace ApartmentValidation
             /// <summary>
             /// Tests UnitNumber when it has text and falls back to RoomName only when it is blank.
             /// </summary>
-            public bool HasCustomNumber() => UnitNumber.Length > 0 ? ReportFields.IsAdultAreaName(UnitNumber) : ReportFields.IsAdultAreaName(RoomName);
+            public bool HasCustomNumber() => UnitNumber.Length > 0 ? ReportFields.IsSummerRoomName(UnitNumber) : ReportFields.IsSummerRoomName(RoomName);
         }
 
 
@@ -245,7 +245,7 @@ namespace ApartmentValidation
                 var roomNumber = ReadFirstValue(el, candidates);
                 // The first non-blank candidate value is the room number; rooms whose number
                 // ApartmentAggregator rejects never enter grouping.
-                if (!ApartmentAggregator.IsUsableRoomName(roomNumber)) continue;
+                if (!ApartmentAggregator.IsUsableApartmentNumber(roomNumber)) continue;
 
                 var entry = new RoomRecord
                 {

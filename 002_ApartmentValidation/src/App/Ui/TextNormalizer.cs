@@ -43,11 +43,11 @@ namespace App.Ui
             if (text.Length == 0) return null;
 
             var key = text.ToUpperInvariant().Replace(StringTable.StringEntry417(), StringTable.StringEntry9()).Replace(StringTable.StringEntry676(), StringTable.StringEntry9()).Replace(StringTable.StringEntry74(), StringTable.StringEntry9());
-            if (ApartmentBuckets.CategoryMaps.KnownNames.Contains(key)) return null;
+            if (ApartmentBuckets.CategoryMaps.GenericClassNames.Contains(key)) return null;
             if (!key.StartsWith(StringTable.StringEntry1125(), StringComparison.Ordinal)) key = StringTable.StringEntry1125() + key;
 
             // Remove trailing type suffixes, keeping more than three characters of the name.
-            foreach (var suffix in ApartmentBuckets.CategoryMaps.PrimaryLabels)
+            foreach (var suffix in ApartmentBuckets.CategoryMaps.ClassSuffixes)
             {
                 if (key.EndsWith(suffix, StringComparison.Ordinal) && key.Length > suffix.Length + 3)
                     key = key.Substring(0, key.Length - suffix.Length);
