@@ -874,18 +874,18 @@ internal sealed class ValidationWindow : Window
                 return;
             }
         }
-        string mapped = GetSelectedParameter(_nameParamCombo);
-        string mapped2 = GetSelectedParameter(_sectionParamCombo);
+        string nameParameter = GetSelectedParameter(_nameParamCombo);
+        string sectionParameter = GetSelectedParameter(_sectionParamCombo);
         // The name parameter is required; a blank section parameter is passed through as it is.
-        if (mapped.Length == 0)
+        if (nameParameter.Length == 0)
         {
             _statusText.Text = Localization.Messages.adj();
             return;
         }
         // The choices are stored and saved before the model write starts, so they are kept even if
         // the write fails.
-        _settings.NameParameter = mapped;
-        _settings.SectionParameter = mapped2;
+        _settings.NameParameter = nameParameter;
+        _settings.SectionParameter = sectionParameter;
         _settings.Save();
         SetBusy(busy: true, Localization.Messages.JK());
         _dataSource.Enqueue(delegate (UIApplication app)
@@ -926,7 +926,7 @@ internal sealed class ValidationWindow : Window
                                 continue;
                             }
                         }
-                        LabelBuilder counts = ParameterHelper.ApplyParameterValues(document, ids, mapped, task.Item2, mapped2, task.Item3);
+                        LabelBuilder counts = ParameterHelper.ApplyParameterValues(document, ids, nameParameter, task.Item2, sectionParameter, task.Item3);
                         summary.Updated += counts.Updated;
                         summary.SkippedNoParameter += counts.SkippedNoParameter;
                         summary.SkippedReadOnly += counts.SkippedReadOnly;
@@ -944,7 +944,7 @@ internal sealed class ValidationWindow : Window
                 // The message is shown when nothing was built, or when the updated count is zero
                 // and a message exists. Otherwise BuildLabel produces the summary for the two
                 // parameter names.
-                string text = ((summary == null || (summary.Updated == 0 && message.Length > 0)) ? message : summary.BuildLabel(mapped, mapped2));
+                string text = ((summary == null || (summary.Updated == 0 && message.Length > 0)) ? message : summary.BuildLabel(nameParameter, sectionParameter));
                 // The report changes only when a summary was created. A missing document, a
                 // read-only document or an early failure leaves it unchanged.
                 if (summary != null)
